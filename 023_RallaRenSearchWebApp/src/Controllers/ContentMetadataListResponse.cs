@@ -1,0 +1,31 @@
+using RallaRen.Search.EnrichmentPipeline;
+using RallaRen.Search.Security;
+using RallaRen.Search.WebApp.Controllers.Common;
+using RallaRen.Search.WebApp.Filters;
+using RallaRen.Search.WebApp.Models;
+using RallaRen.Search.WebApp.Util;
+using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.DataAccess.EncryptorUtil;
+using DorbeRex.Search.Service;
+using DorbeRex.Search.Services.Interfaces;
+using System.Collections.Generic;
+using System.Net.Http;
+
+namespace RallaRen.Search.WebApp.Controllers
+{
+    /// <summary>
+    /// Both lists start empty, so an empty response serializes as [] rather than null.
+    /// </summary>
+    public class ContentMetadataListResponse
+    {
+        public ContentMetadataListResponse()
+        {
+            AvailableProperties = new List<string>();
+            AvailableEnrichmentPipelineProperties = new List<string>();
+        }
+
+        public List<string> AvailableProperties { get; set; }
+
+        public List<string> AvailableEnrichmentPipelineProperties { get; set; }
+    }
+}

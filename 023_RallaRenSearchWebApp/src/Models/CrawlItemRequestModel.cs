@@ -1,0 +1,15 @@
+using System;
+
+namespace RallaRen.Search.WebApp.Models
+{
+    public class CrawlItemRequestModel
+    {
+        public string Id { get; set; }
+        public string SubId { get; set; }
+        public string FolderId { get; set; }
+        public string FolderSubId { get; set; }
+        public bool Deleted { get; set; }
+        public bool IsFolder { get; set; }
+        public DateTime ModifiedDate { get; set; }
+    }
+}

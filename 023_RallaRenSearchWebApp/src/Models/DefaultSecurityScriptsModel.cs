@@ -1,0 +1,8 @@
+namespace RallaRen.Search.WebApp.Models
+{
+    public class DefaultSecurityScriptsModel
+    {
+        public string UserLoadScript { get; set; }
+        public string GroupLoadScript { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RallaRen.Search.WebApp.Models
+{
+    public class SetMetadataSettingActionModel
+    {
+        public bool DuplicateMasterMetadata;
+    }
+}

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+
+namespace DorbeRex.Search.DataAccess
+{
+    public static class CompatibilityExtensions
+    {
+        /// <summary>
+        /// Returns an empty string when there is no stored value; otherwise renames elements
+        /// through the mapping below.
+        /// </summary>
+        public static string GetWSDataStoreValue(this WsConnectionItem connectionItem)
+        {
+            if (connectionItem.WSDataStoreValue == null || connectionItem.WSDataStoreValue == null)
+                return "";
+
+            // Keys are matched exactly, with case, against element names; names not listed pass
+            // through unchanged.
+            var mapping = new Dictionary<string, string>
+                {
+                    {"datastores", "DataStores"},
+                    {"error", "Error"},
+                    {"errorMsg", "ErrorMsg"},
+                    {"traceInfo", "TraceInfo"},
+                    {"name", "Name"},
+                    {"desc", "Desc"},
+                    {"owner", "Owner"},
+                    {"id", "Id"},
+                    {"server", "Server"},
+                    {"templateid", "TemplateId"},
+                    {"templatedesc", "TemplateDesc"},
+                    {"defaultviewname", "DefaultViewName"},
+                    {"defaultviewid", "DefaultViewId"},
+                    {"alert", "Alert"}
+                };
+            return connectionItem.WSDataStoreValue.ReplaceElementNames(name =>
+            {
+                string newName;
+                mapping.TryGetValue(name, out newName);
+                // TryGetValue leaves newName null on a miss, so the fallback keeps the original
+                // name.
+                return newName ?? name;
+            });
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace DorbeRex.Search.DataAccess
+{
+    /// <summary>
+    /// Keep numbers stable; default is IncludeAll.
+    /// </summary>
+    public enum ContentTypesFilterType
+    {
+        IncludeAll = 0,
+        ExcludeSelected = 1,
+        IncludeSelected = 2
+    }
+}

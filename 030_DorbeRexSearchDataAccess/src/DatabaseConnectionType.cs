@@ -1,0 +1,11 @@
+namespace DorbeRex.Search.DataAccess
+{
+    /// <summary>
+    /// Keep numbers stable; default is ConfigurationDatabase.
+    /// </summary>
+    public enum DatabaseConnectionType
+    {
+        ConfigurationDatabase = 0,
+        CacheDatabase = 1
+    }
+}

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+
+namespace DorbeRex.Search.DataAccess.DbImpl
+{
+    public class DbQueryStringProvider
+    {
+        /// <summary>
+        /// A null id yields every row; otherwise the id is concatenated as an int, e.g. "SELECT *
+        /// FROM T WHERE Id = 5".
+        /// </summary>
+        public static String GetGetQuery(string table, int? id = null)
+        {
+            var condition = id == null ? "" : "WHERE Id = " + id;
+            var query = $"SELECT * FROM {table} {condition}";
+            return query;
+        }
+       
+        public static String GetUpdateQueryByFilter(string table, Dictionary<string, string> values,string whereClause)
+        {
+            List<string> columnValues = new List<string>();
+            foreach (var column in values)
+            {
+                columnValues.Add(column.Key + " = " + column.Value + " ");
+            }
+            // whereClause must include its own WHERE keyword; an empty one updates every row.
+            var query = $"UPDATE {table} SET {string.Join(",", columnValues)} {whereClause}"; 
+            return query;
+        }
+
+        public static String GetDeleteQuery(string table, int id)
+        {
+            var query = $"DELETE FROM {table} WHERE Id = {id}";
+            return query;
+        }
+
+        /// <summary>
+        /// Deletes at most top rows matching the filter, so large purges can proceed in batches.
+        /// </summary>
+        public static String GetDeleteTopByFilterQuery(int top, string table, string whereClause)
+        {
+            var query = $"DELETE TOP({top}) FROM {table} {whereClause}";
+            return query;
+        }
+
+        public static String GetGetAllQuery(string table)
+        {
+            var query = $"SELECT * FROM {table}";
+            return query;
+        }
+
+        public static String GetGetByFilterQuery(string table, string whereClause)
+        {
+            var query = $"SELECT * FROM {table} {whereClause}";
+            return query;
+        }
+
+        public static String GetGetTopByFilterQuery(int top, string table, string whereClause)
+        {
+            var query = $"SELECT TOP {top} * FROM {table} {whereClause}";
+            return query;
+        }
+
+        public static String GetGetByFilterQuery(string table, IEnumerable<string> columns, string whereClause)
+        {
+            var query = $"SELECT {string.Join(",", columns)} FROM {table} {whereClause}";
+            return query;
+        }
+
+        /// <summary>
+        /// The "##" prefix makes a global temporary table, visible to other connections while it
+        /// exists; an already prefixed name is returned unchanged.
+        /// </summary>
+        public static String EnsureTempTableName(string tableName)
+        {
+
+            if (!tableName.StartsWith("##"))
+            {
+                tableName = "##" + tableName;
+            }
+            return tableName;
+        }
+
+        /// <summary>
+        /// Maps a .NET type's full name to a SQL column type; an unlisted type yields an empty
+        /// string.
+        /// </summary>
+        public static string NetType2SqlType(string netType, int maxLength)
+        {
+			string sqlType = "";
+
+            switch (netType)
+            {
+                case "System.Boolean":
+                    sqlType = "[bit]";
+                    break;
+
+                case "System.Byte":
+                    sqlType = "[tinyint]";
+                    break;
+
+                case "System.Int16":
+                    sqlType = "[smallint]";
+                    break;
+
+                case "System.Int32":
+                    sqlType = "[int]";
+                    break;
+
+                case "System.Int64":
+                    sqlType = "[bigint]";
+                    break;
+
+                // binary without a length means binary(1) in SQL Server.
+                case "System.Byte[]":
+                    sqlType = "[binary]";
+                    break;
+
+                case "System.Char[]":
+                    sqlType = "[nchar] (" + maxLength.ToString() + ")";
+                    break;
+
+                case "System.String":
+                    // 1073741823 (2^30 - 1) is the maximum length of ntext, used here as the
+                    // marker for unbounded strings.
+                    if (maxLength == 1073741823)
+                        sqlType = "[ntext]";
+                    else
+                        sqlType = "[nvarchar] (" + maxLength.ToString() + ")";
+                    break;
+
+                case "System.Single":
+                    sqlType = "[real]";
+                    break;
+
+                case "System.Double":
+                    sqlType = "[float]";
+                    break;
+
+                // decimal without precision means decimal(18,0) in SQL Server, so fractional
+                // digits are lost.
+                case "System.Decimal":
+                    sqlType = "[decimal]";
+                    break;
+
+                case "System.DateTime":
+                    sqlType = "[datetime2]";
+                    break;
+
+                case "System.Guid":
+                    sqlType = "[uniqueidentifier]";
+                    break;
+
+                case "System.Object":
+                    sqlType = "[sql_variant]";
+                    break;
+            }
+
+            return sqlType;
+
+        }
+    }
+}

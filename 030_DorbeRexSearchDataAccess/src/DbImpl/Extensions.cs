@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace DorbeRex.Search.DataAccess.DbImpl
+{
+    internal static class Extensions
+    {
+        /// <summary>
+        /// Eagerly copies the input once, so a lazy source is enumerated only once. Example: 7
+        /// items, chunkSize 3 gives chunks of 3, 3, 1. Empty input yields nothing.
+        /// </summary>
+        public static IEnumerable<IEnumerable<T>> ToChunks<T>(this IEnumerable<T> enumerable, int chunkSize)
+        {
+            int itemsReturned = 0;
+            List<T> list = enumerable.ToList();
+            int count = list.Count;
+            while (itemsReturned < count)
+            {
+                int currentChunkSize = Math.Min(chunkSize, count - itemsReturned);
+                yield return list.GetRange(itemsReturned, currentChunkSize);
+                itemsReturned += currentChunkSize;
+            }
+        }
+    }
+
+}

@@ -1,0 +1,14 @@
+namespace DorbeRex.Search.DataAccess
+{
+    /// <summary>
+    /// Keep numbers stable; default is Static.
+    /// </summary>
+    public enum GroupMappingType
+    {
+        Static = 0,
+        Dynamic = 1,
+        Expanded = 2,
+        Remapped = 3,
+        Native = 4
+    }
+}

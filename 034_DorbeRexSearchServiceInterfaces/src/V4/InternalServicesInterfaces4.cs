@@ -1,0 +1,38 @@
+namespace DorbeRex.Search.Service.Interfaces.V4
+{
+    /// <summary>
+    /// The custom param categories enumeration.
+    /// </summary>
+    public enum CustomParamCategory
+    {
+        /// <summary>
+        /// Values are set explicitly and are not in declaration order. ConnectionDataStore (5) and
+        /// ConnectionSecurity (6) come after ContentAdvanced (4). Keep the existing numbers when
+        /// adding a category.
+        /// </summary>
+        ConnectionInfo = 0,
+        ConnectionDataStore = 5,
+        ConnectionSecurity = 6,
+        ContentItem = 1,
+        ContentFilter = 2,
+        ContentSecurity = 3,
+        /// <summary>
+        /// ContentAdvanced are less common custom params that are generally only configured by technical experts.
+        /// </summary>
+        ContentAdvanced = 4
+    }
+
+    /// <summary>
+    /// DataStoreTypeFilterEnum
+    /// Describes the valid options for configuring DataStoreTypeFilter.
+    /// </summary>
+    public enum DataStoreTypeFilterEnum
+    {
+        /// <summary>
+        /// IncludeAll is 0, so a filter left at its default includes every type.
+        /// </summary>
+        IncludeAll,
+        IncludeOnly,
+        ExcludeOnly
+    }
+}
