@@ -77,6 +77,26 @@ namespace DorbeRex.Search.Logging
     }
 
     /// <summary>
+    /// Sets a property that the log layouts of this logical thread (and the tasks it starts) can
+    /// show, such as the crawl id of the call being served.
+    /// </summary>
+    public static void SetLogicalThreadContextProperty(string name, object value)
+    {
+      log4net.LogicalThreadContext.Properties[name] = value;
+    }
+
+    /// <summary>
+    /// Sets the process properties that Initialize sets globally on the logical thread context too.
+    /// </summary>
+    public static void SetLocalContextProperties()
+    {
+      Process proc = Process.GetCurrentProcess();
+      SetLogicalThreadContextProperty("ProcessName", proc.ProcessName);
+      SetLogicalThreadContextProperty("ProcessId", proc.Id);
+      SetLogicalThreadContextProperty("MachineName", Environment.MachineName);
+    }
+
+    /// <summary>
     /// Setting the flag to true here skips reading the config file for later loggers.
     /// </summary>
     public static void Reconfigure<TLogger, TDataReporter>()
