@@ -71,7 +71,7 @@ namespace RallaRen.Scripting
             List<string> refs = new List<string>(new string[] {
                 "System.dll",
                 "System.Data.dll",
-                "System.XML.dll",
+                "System.Xml.dll",
                 "System.Web.dll",
                 "System.DirectoryServices.dll",
                 "System.Security.dll",
