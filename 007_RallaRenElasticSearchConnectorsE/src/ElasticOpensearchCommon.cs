@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Newtonsoft.Json.Linq;
 
 namespace RallaRen.ElasticSearch.ConnectorsExtension

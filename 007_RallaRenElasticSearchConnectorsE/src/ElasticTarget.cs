@@ -6,7 +6,7 @@ using DorbeRex.Search.Common.Helpers;
 using DorbeRex.Search.ExternalTargetConnectors;
 using RallaRen.Elasticsearch.Models;
 using RallaRen.ElasticSearch.Indexing.Managers;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 namespace RallaRen.ElasticSearch.ConnectorsExtension
 {

@@ -2,7 +2,7 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension
 {
     using RallaRen.ElasticSearch.ConnectorsExtension.Builders;
     using RallaRen.Elasticsearch.Helpers;
-    using RallaRen.Logging;
+    using DorbeRex.Search.Logging;
     using RallaRen.Elasticsearch.Models.ElasticResponseModels;
     using RallaRen.ElasticSearch.Indexing;
     using RallaRen.ElasticSearch.Indexing.Managers;

@@ -6,7 +6,7 @@ using System.Text;
 
 using Newtonsoft.Json;
 
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Common;

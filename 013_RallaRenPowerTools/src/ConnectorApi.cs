@@ -13,7 +13,7 @@ using RallaRen.PowerTools;
 using System.Collections.Specialized;
 using System.Web;
 using System.Threading;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System.Text.RegularExpressions;
 
 namespace RallaRen.PowerTools

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using RallaRen.Licensing.Shared;
 using RallaRen.Licensing.Validator;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 namespace RallaRen.Search.Common
 {

@@ -8,7 +8,7 @@ namespace DorbeRex.Search.Service
   using RallaRen.Search.JobFramework;
   using RallaRen.Search.JobFramework.BackgroundTasks;
 
-  using RallaRen.Logging;
+  using DorbeRex.Search.Logging;
 
   using DorbeRex.Search.Common;
   using DorbeRex.Search.DataAccess;

@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using RallaRen.Search.Security;
 using RallaRen.Search.WebApp.Controllers.Common;
 using RallaRen.Search.WebApp.Models;

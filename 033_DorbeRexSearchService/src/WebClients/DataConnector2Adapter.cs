@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces;

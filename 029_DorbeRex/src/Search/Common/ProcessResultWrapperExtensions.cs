@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using DorbeRex.Search.Common.Targets;
 using DorbeRex.Search.DataAccess.DbImpl;
 using System.Linq;

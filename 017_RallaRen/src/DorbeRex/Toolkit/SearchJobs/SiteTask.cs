@@ -2,7 +2,7 @@ using System;
 using System.Security;
 
 using RallaRen.Search.Jobs;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;

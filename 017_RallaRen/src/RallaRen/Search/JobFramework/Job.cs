@@ -7,8 +7,8 @@ using System.Threading;
 using RallaRen.Search.JobFramework.NotificationModels;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
-using LogManager = RallaRen.Logging.LogManager;
-using ILogger = RallaRen.Logging.ILogger;
+using LogManager = DorbeRex.Search.Logging.LogManager;
+using ILogger = DorbeRex.Search.Logging.ILogger;
 
 namespace RallaRen.Search.JobFramework
 {

@@ -8,8 +8,8 @@ using System.Net;
 using System.Threading;
 using RallaRen.Search.Jobs;
 using RallaRen.Search.JobFramework.NotificationModels;
-using LogManager = RallaRen.Logging.LogManager;
-using ILogger = RallaRen.Logging.ILogger;
+using LogManager = DorbeRex.Search.Logging.LogManager;
+using ILogger = DorbeRex.Search.Logging.ILogger;
 
 namespace RallaRen.Search.JobFramework
 {

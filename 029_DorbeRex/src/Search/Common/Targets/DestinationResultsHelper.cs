@@ -1,5 +1,5 @@
 using System;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 namespace DorbeRex.Search.Common.Targets
 {

@@ -3,7 +3,7 @@ using System.Configuration;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using RallaRen.Search.Security.HMAC;
 using Newtonsoft.Json;
 using Polly;
