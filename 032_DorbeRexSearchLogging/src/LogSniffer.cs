@@ -14,6 +14,14 @@ namespace DorbeRex.Search.Logging
     {
     }
 
+    /// <summary>
+    /// A new sniffer that captures messages at or above the level given.
+    /// </summary>
+    public static LogSniffer ConfigureSniffer(LogLevel logLevel)
+    {
+      return new LogSniffer { LogLevel = logLevel };
+    }
+
     #region ILogSniffer class
     public LogLevel LogLevel
     {
