@@ -1,5 +1,3 @@
-using DorbeRex.Connectors.Framework.Contracts;
-using DorbeRex.Connectors.Framework.Basic;
 using System;
 
 namespace DorbeRex.Search.Service.Interfaces

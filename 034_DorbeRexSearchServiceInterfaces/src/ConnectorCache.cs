@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -39,7 +39,7 @@ namespace DorbeRex.Search.Service.Interfaces
             }
             // The response is stored again even when it came from the cache. Error responses are
             // kept with the Error state, not Complete. A null crawl result throws here.
-            requestManager.CacheResponse(uniqueId, cr, cr.error == true ? RequestState.Error : RequestState.Complete);
+            requestManager.CacheResponse(uniqueId, cr, cr.error == true ? RequestState.Errored : RequestState.Done);
             return cr;
         }
 

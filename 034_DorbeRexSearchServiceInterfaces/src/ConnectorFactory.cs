@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces.V4;
 using System;
 using System.IO;

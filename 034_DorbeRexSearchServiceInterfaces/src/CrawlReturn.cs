@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using RallaRen.ErrorHandling;
 
 namespace DorbeRex.Search.Service.Interfaces
 {

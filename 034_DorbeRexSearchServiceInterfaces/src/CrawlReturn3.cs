@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using RallaRen.ErrorHandling;
 
 namespace DorbeRex.Search.Service.Interfaces
 {

@@ -1,4 +1,5 @@
 using System;
+using DorbeRex.Search.Service.Interfaces.V4;
 
 namespace DorbeRex.Search.Service.Interfaces
 {

@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Configuration;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using HarmonyLib;
 
 namespace DorbeRex.Search.Service.Interfaces

@@ -1,4 +1,3 @@
-using DorbeRex.Connectors.Framework.Basic;
 
 namespace DorbeRex.Search.Service.Interfaces
 {

@@ -16,7 +16,7 @@ using System.Web.Services;
 using System.Web.Services.Discovery;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Reflection;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System.Xml;
 using System.Xml.Serialization;
 using System.Data.Odbc;
@@ -180,7 +180,7 @@ namespace DorbeRex.Search.Service.Interfaces
     {
       foreach( var val in dataRow )
       {
-        if (val.DataType == ResultType.String)
+        if (val.DataType == MetaDataTypeEnum.String)
         {
           // Multivalue strings may arrive as a List<string> or as a string[]. Both are cleaned and
           // stored back as a string[].

@@ -1,6 +1,6 @@
 using System.Web.Services;
 using System.ComponentModel;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 namespace DorbeRex.Search.Service.Interfaces {
 

@@ -6,7 +6,7 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 
 using System.DirectoryServices;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System.Linq;
 using System.Runtime.Caching;
 using DorbeRex.Search.Service.Interfaces.Common;

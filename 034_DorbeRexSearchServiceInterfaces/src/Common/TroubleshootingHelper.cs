@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System.Xml.Linq;
 using System.IO;
 using DorbeRex.Search.Service.Interfaces.Common;

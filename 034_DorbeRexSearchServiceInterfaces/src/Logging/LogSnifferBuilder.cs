@@ -1,4 +1,4 @@
-using BALogging = RallaRen.Logging;
+using BALogging = DorbeRex.Search.Logging;
 
 namespace DorbeRex.Search.Service.Interfaces.Logging
 {

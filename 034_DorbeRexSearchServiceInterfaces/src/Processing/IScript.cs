@@ -7,6 +7,6 @@ namespace DorbeRex.Search.Service.Interfaces.Processing
     /// </summary>
     public interface IScript
     {
-        void Run(IBaseItemReturn item, ConnectionParams param);
+        void Run(ItemReturn item, ConnectionParams param);
     }
 }

@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using RallaRen.Scripting;
 using System;
 using System.IO;
@@ -56,7 +56,7 @@ namespace DorbeRex.Search.Service.Interfaces.Processing
                 // The match is case-sensitive, so a file ending in ".CS" is compiled as VB.
                 if (scriptPath.EndsWith(".cs"))
                 {
-                    lang = Scripting.Languages.CS;
+                    lang = Scripting.Languages.CSharp;
                 }
                 using (StreamReader inputFile = new StreamReader(scriptPath))
                 {
@@ -75,7 +75,7 @@ namespace DorbeRex.Search.Service.Interfaces.Processing
                     // which the wrapper built by BuildScript always supplies.
                     var script = (IScript)Scripting.FindInterface(results.CompiledAssembly, "IScript");
 
-                    script.Run(itemReturn, param);
+                    script.Run((ItemReturn)itemReturn, param);
 
                 }
             }
@@ -88,7 +88,7 @@ namespace DorbeRex.Search.Service.Interfaces.Processing
         private string BuildScript(string baseScript, Scripting.Languages lang)
         {
             string scriptBase = string.Empty;
-            if (lang == Scripting.Languages.CS)
+            if (lang == Scripting.Languages.CSharp)
             {
                 scriptBase = @"
                     using System;

@@ -26,7 +26,7 @@ namespace DorbeRex.Search.Service.Interfaces.V2
             return _baseConnector.Describe();
         }
 
-        public V2.WebServiceInfo GetWebServices(TraceLevel tl)
+        public WebServiceInfo GetWebServices(TraceLevel tl)
         {
             // Throws rather than returning an empty result, so callers must catch
             // NotSupportedException when the connector is adapted.

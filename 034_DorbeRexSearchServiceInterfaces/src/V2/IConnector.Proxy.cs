@@ -5,7 +5,6 @@ namespace DorbeRex.Search.Service.Interfaces.V2 {
     using System.Web.Services.Protocols;
     using System.Xml.Serialization;
     using System.ComponentModel;
-    using System.Diagnostics;
     
     /// <summary>
     /// SOAP client for a remote V2 connector. Each method sends its arguments positionally under

@@ -71,20 +71,19 @@ namespace DorbeRex.Search.Service.Interfaces.V3
         /// This maps a V3 log level to a V2 trace level. Error and Fatal both become Error, and
         /// Info, Info2 and Debug all become Trace.
         /// </summary>
-        internal static TraceLevel DowngradeEnum(RallaRen.Logging.LogLevel logLevel)
+        internal static TraceLevel DowngradeEnum(DorbeRex.Search.Logging.LogLevel logLevel)
         {
             switch (logLevel)
             {
-                case RallaRen.Logging.LogLevel.Error:
-                case RallaRen.Logging.LogLevel.Fatal:
+                case DorbeRex.Search.Logging.LogLevel.Error:
+                case DorbeRex.Search.Logging.LogLevel.Fatal:
                     return TraceLevel.Error;
 
-                case RallaRen.Logging.LogLevel.Warn:
+                case DorbeRex.Search.Logging.LogLevel.Warn:
                     return TraceLevel.Warning;
 
-                case RallaRen.Logging.LogLevel.Info:
-                case RallaRen.Logging.LogLevel.Info2:
-                case RallaRen.Logging.LogLevel.Debug:
+                case DorbeRex.Search.Logging.LogLevel.Info:
+                case DorbeRex.Search.Logging.LogLevel.Debug:
                     return TraceLevel.Trace;
 
                 // Any level not listed here, including levels added later, throws instead of being

@@ -14,49 +14,49 @@ namespace DorbeRex.Search.Service.Interfaces.V3
         /// Returns an instance of DiscoveryService detailing all the properties and methods supported by this service.
         /// </summary>
         /// <returns>The discovery information as a DiscoveryInfo object.</returns>
-        V1.DiscoveryInfo Describe();
+        DiscoveryInfo Describe();
 
         /// <summary>
         /// The V3 methods use the "3" suffix and return V1 types, but take
         /// V4.CommonRequestParameters in place of a trace level.
         /// </summary>
-        V1.SystemIdentityInfoReturn GetUsers3(ConnectionInfo conn, CustomPair[] customparams, string additionalColumns, V4.CommonRequestParameters commonRequestParameters);
+        SystemIdentityInfoReturn GetUsers3(ConnectionInfo conn, CustomPair[] customparams, string additionalColumns, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of GetGroups. It returns all groups at once, not paged.
         /// </summary>
-        V1.SystemIdentityInfoReturn GetGroups3(ConnectionInfo conn, CustomPair[] customparams, string additionalColumns, V4.CommonRequestParameters commonRequestParameters);
+        SystemIdentityInfoReturn GetGroups3(ConnectionInfo conn, CustomPair[] customparams, string additionalColumns, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of GetGroupsUsers.
         /// </summary>
-        V1.StringArrayReturn GetGroupsUsers3(ConnectionInfo conn, CustomPair[] customparams, string groupId, V4.CommonRequestParameters commonRequestParameters);
+        StringArrayReturn GetGroupsUsers3(ConnectionInfo conn, CustomPair[] customparams, string groupId, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of GetGroupsGroups.
         /// </summary>
-        V1.StringArrayReturn GetGroupsGroups3(ConnectionInfo conn, CustomPair[] customparams, string groupId, V4.CommonRequestParameters commonRequestParameters);
+        StringArrayReturn GetGroupsGroups3(ConnectionInfo conn, CustomPair[] customparams, string groupId, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// Unlike V2, this carries a suffix, so it does not share a signature with the V1
         /// SecuritySyncComplete.
         /// </summary>
-        V1.ReturnInterface SecuritySyncComplete3(ConnectionInfo conn, V4.CommonRequestParameters commonRequestParameters);
+        ReturnInterface SecuritySyncComplete3(ConnectionInfo conn, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of CheckSecurity, taking an array of userids and the common request parameters.
         /// </summary>
-        V1.SecurityItemReturn CheckSecurity3(ConnectionInfo conn, CustomPair[] customparams, V1.SecurityItem[] items, string username, string[] userids, V4.CommonRequestParameters commonRequestParameters);
+        SecurityItemReturn CheckSecurity3(ConnectionInfo conn, CustomPair[] customparams, SecurityItem[] items, string username, string[] userids, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of GetAvailableDatastores. It matches V4 except for the return type namespace.
         /// </summary>
-        V1.DataStoreInfoReturn GetAvailableDatastores3(ConnectionInfo conn, CustomPair[] customparams, string filter1, string filter2, string filter3, string templateService, bool loadTemplates, V4.CommonRequestParameters commonRequestParameters);
+        DataStoreInfoReturn GetAvailableDatastores3(ConnectionInfo conn, CustomPair[] customparams, string filter1, string filter2, string filter3, string templateService, bool loadTemplates, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of GetDatastoreTypes. Unlike V4, it has no cancellation token.
         /// </summary>
-        V1.DataStoreTypeReturn GetDatastoreTypes3(ConnectionInfo conn, CustomPair[] customparams, V1.DataStoreInfo datastore, V4.CommonRequestParameters commonRequestParameters);
+        DataStoreTypeReturn GetDatastoreTypes3(ConnectionInfo conn, CustomPair[] customparams, DataStoreInfo datastore, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// Perform the full crawl. This may return just the datastore data, or may return the items for the first page of data.
@@ -65,7 +65,7 @@ namespace DorbeRex.Search.Service.Interfaces.V3
         /// <param name="crawlRequestFilters">The CrawlRequestFilters.</param>
         /// <param name="commonRequestParameters">The guid used in all logs for this process ID as it cycles through all steps of the crawl.</param>
         /// <returns>The details of the results of the request.</returns>
-        V4.FullCrawlFirstPageReturn FullCrawlFirstPage3(V4.CrawlRequestDetails crawlRequestDetails, V4.CrawlRequestFilters crawlRequestFilters, V4.CommonRequestParameters commonRequestParameters);
+        FullCrawlFirstPageReturn FullCrawlFirstPage3(CrawlRequestDetails crawlRequestDetails, CrawlRequestFilters crawlRequestFilters, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// Perform the next page of indexing within the start.  This method should only return items.
@@ -75,7 +75,7 @@ namespace DorbeRex.Search.Service.Interfaces.V3
         /// <param name="commonRequestParameters">The guid used in all logs for this process ID as it cycles through all steps of the crawl.</param>
         /// <param name="pageSyncToken">The SyncToken containing information needed to process this next page of items.</param>
         /// <returns>The details of the results of the request.</returns>
-        CrawlReturn3 FullCrawlNextPage3(V4.CrawlRequestDetails crawlRequestDetails, V4.CrawlRequestFilters crawlRequestFilters, V4.CommonRequestParameters commonRequestParameters, V4.SyncToken pageSyncToken);
+        CrawlReturn3 FullCrawlNextPage3(CrawlRequestDetails crawlRequestDetails, CrawlRequestFilters crawlRequestFilters, CommonRequestParameters commonRequestParameters, SyncToken pageSyncToken);
 
         /// <summary>
         /// Perform the incremental crawl.  This may return just the datastore data, or may return the items for the first page of data.
@@ -85,40 +85,40 @@ namespace DorbeRex.Search.Service.Interfaces.V3
         /// <param name="commonRequestParameters">The guid used in all logs for this process ID as it cycles through all steps of the crawl.</param>
         /// <param name="deltaSyncToken">The SyncToken containing information needed to process this next page of items.</param>
         /// <returns>The details of the results of the request.</returns>
-        CrawlReturn3 IncrementalCrawlFirstPage3(V4.CrawlRequestDetails crawlRequestDetails, V4.CrawlRequestFilters crawlRequestFilters, V4.CommonRequestParameters commonRequestParameters, V4.SyncToken deltaSyncToken);
+        CrawlReturn3 IncrementalCrawlFirstPage3(CrawlRequestDetails crawlRequestDetails, CrawlRequestFilters crawlRequestFilters, CommonRequestParameters commonRequestParameters, SyncToken deltaSyncToken);
 
         /// <summary>
         /// Perform the next page of indexing within the increment.  This method should only return items.
         /// </summary>
         /// <param name="deltaSyncToken">The SyncToken containing information needed to process this next page of items.</param>
         /// <returns>The details of the results of the request.</returns>
-        CrawlReturn3 IncrementalCrawlNextPage3(V4.CrawlRequestDetails crawlRequestDetails, V4.CrawlRequestFilters crawlRequestFilters, V4.CommonRequestParameters commonRequestParameters, V4.SyncToken deltaSyncToken);
+        CrawlReturn3 IncrementalCrawlNextPage3(CrawlRequestDetails crawlRequestDetails, CrawlRequestFilters crawlRequestFilters, CommonRequestParameters commonRequestParameters, SyncToken deltaSyncToken);
 
         /// <summary>
         /// Starts the additional-changes pass from deltaSyncToken. It returns CrawlReturn3, so V3
         /// callers get the V3 result shape even though the request types are V4.
         /// </summary>
-        CrawlReturn3 GetAdditionalChangesFirstPage3(V4.CrawlRequestDetails crawlRequestDetails, V4.AdditionalChangesRequestFilters additionalChangesRequestFilters, V4.CommonRequestParameters commonRequestParameters, V4.SyncToken deltaSyncToken);
+        CrawlReturn3 GetAdditionalChangesFirstPage3(CrawlRequestDetails crawlRequestDetails, AdditionalChangesRequestFilters additionalChangesRequestFilters, CommonRequestParameters commonRequestParameters, SyncToken deltaSyncToken);
 
         /// <summary>
         /// Perform the next page of additional changes. This method should only return items.
         /// </summary>
         /// <param name="pageSyncToken">The SyncToken containing information needed to process this next page of items.</param>
         /// <returns>The details of the results of the request.</returns>
-        CrawlReturn3 GetAdditionalChangesNextPage3(V4.CrawlRequestDetails crawlRequestDetails, V4.AdditionalChangesRequestFilters additionalChangesRequestFilters, V4.CommonRequestParameters commonRequestParameters, V4.SyncToken pageSyncToken);
+        CrawlReturn3 GetAdditionalChangesNextPage3(CrawlRequestDetails crawlRequestDetails, AdditionalChangesRequestFilters additionalChangesRequestFilters, CommonRequestParameters commonRequestParameters, SyncToken pageSyncToken);
 
         /// <summary>
         /// V3 still fetches an item through loose arguments, with get switches, where V4 bundles
         /// them into ItemDataRequestDetails. Unlike V2, it takes V3.DataStoreTypeFilter and has no
         /// sharePath.
         /// </summary>
-        ItemReturn ItemData3(ConnectionInfo conn, CustomPair[] customparams, string id, string subid, string foldersubid, V1.DataStoreInfo datastore, V3.DataStoreTypeFilter typefilters, int maxFileSize, string[] allowedExtensions, DateTime lastUpdate, bool isIncremental, int crawlID, int contentID, string crawler, bool getmetadata, bool getsecurity, bool getfile, V4.CommonRequestParameters commonRequestParameters);
+        ItemReturn ItemData3(ConnectionInfo conn, CustomPair[] customparams, string id, string subid, string foldersubid, DataStoreInfo datastore, DataStoreTypeFilter typefilters, int maxFileSize, string[] allowedExtensions, DateTime lastUpdate, bool isIncremental, int crawlID, int contentID, string crawler, bool getmetadata, bool getsecurity, bool getfile, CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// V3 form of GetWebServices, taking the common request parameters but returning the V1
         /// type.
         /// </summary>
-        V1.WebServiceInfo GetWebServices3(V4.CommonRequestParameters commonRequestParameters);
+        WebServiceInfo GetWebServices3(CommonRequestParameters commonRequestParameters);
 
         /// <summary>
         /// The call made to enable troubleshooting mode for this connector.

@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 namespace DorbeRex.Search.Service.Interfaces.V4
 {

@@ -20,7 +20,7 @@ using VistaDB.Provider;
 using System.Web.Hosting;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Security.Cryptography;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System.Web;
 using System.Diagnostics;
 using System.Web.Configuration;
@@ -225,7 +225,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
             for (int i = 0; i < dataRow.Length; i++)
             {
                 MetaDataValue ch = dataRow[i];
-                if (ch.DataType == MetaDataTypes.String)
+                if (ch.DataType == MetaDataTypeEnum.String)
                 {
                     if (!ch.IsMultiValue)
                     {

@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System;
 using System.Collections.Specialized;
 using System.IO;
