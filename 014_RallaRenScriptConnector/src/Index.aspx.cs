@@ -36,7 +36,7 @@ namespace RallaRen.ScriptConnector
 			{
 				// The href value is URL-encoded but the link text is written raw. Folder names
 				// reaching the compiler must still pass EnsureSubConnector.
-				sb.AppendLine("<a href=\"Default.aspx?Name=" + HttpUtility.UrlEncode(subConnectorDir.Name) + "\" style=\"text-decoration:none;color:rgb(51, 122, 183);\">" + subConnectorDir.Name + "</a><br/>");
+				sb.AppendLine("<a href=\"Index.aspx?Name=" + HttpUtility.UrlEncode(subConnectorDir.Name) + "\" style=\"text-decoration:none;color:rgb(51, 122, 183);\">" + subConnectorDir.Name + "</a><br/>");
 			}
 
 			sb.AppendLine("</div>");

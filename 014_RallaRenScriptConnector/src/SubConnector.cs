@@ -90,7 +90,7 @@ namespace RallaRen.ScriptConnector
 			{
 				var uriBuilder = new UriBuilder(requestUrl);
 				// Swaps the path for the error page and keeps the query, including Name.
-				uriBuilder.Path = "Default.aspx";
+				uriBuilder.Path = "Index.aspx";
 				throw new ScriptConnectorCompilationException(uriBuilder.ToString());
 			}
 

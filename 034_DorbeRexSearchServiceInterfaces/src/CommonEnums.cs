@@ -15,7 +15,10 @@ namespace DorbeRex.Search.Service.Interfaces
         [Obsolete("Not used any more")]
         OriginalFilePath,
         BinaryObject,
-        NoFile
+        NoFile,
+        // Names connectors use: a downloaded file, or the item's properties only.
+        stream = BinaryObject,
+        xml = NoFile
     }
 
     public enum OpenDBTypes
@@ -62,7 +65,13 @@ namespace DorbeRex.Search.Service.Interfaces
         DATE = 4,
         TABLE = 5,
         ROW = 6,
-        FILE = 7
+        FILE = 7,
+
+        // Names connectors use for the same types; a long number travels as a double.
+        Text = String,
+        YesNo = Bool,
+        NumberLong = Double,
+        DateTime = Date
     }
 
     public enum UserMode

@@ -39,7 +39,13 @@ namespace DorbeRex.Search.Service.Interfaces
         public void SetCustomPaging(CrawlReturn rt, string crawler, int crawlID, int contentID, int maxReturns)
         {
             log.Debug("Before Utilities.CustomFullCrawlFix:" + System.DateTime.Now.ToLongTimeString());
-            rt = Utilities.CustomFullCrawlFix(rt, crawler, crawlID, contentID, maxReturns);
+            CrawlReturn page = Utilities.CustomFullCrawlFix(rt, crawler, crawlID, contentID, maxReturns);
+            // The caller keeps rt, so the trimmed page is copied into it.
+            if (page == null)
+                return;
+            rt.items = page.items;
+            rt.moreExist = page.moreExist;
+            rt.lastUpdateDate = page.lastUpdateDate;
             log.Debug("After Utilities.CustomFullCrawlFix:" + System.DateTime.Now.ToLongTimeString());
         }
     }

@@ -1,11 +1,14 @@
 // Stand-in for the VistaDB.Provider ADO.NET classes of the VistaDB embedded database engine
 // (commercial, served by no registry). It hands every call on to SQLite through Mono's
 // Mono.Data.Sqlite (native libsqlite3): a database file is a SQLite file, and the one piece of
-// VistaDB's T-SQL the callers use that SQLite lacks, "SELECT TOP n", is turned into LIMIT n.
+// VistaDB's T-SQL the callers use that SQLite lacks, "SELECT TOP n", is turned into LIMIT n and
+// GETDATE() into SQLite's local time. A DateTimeOffset column (declared DATETIMEOFFSET) keeps
+// its values as round-trip text and reads back as DateTimeOffset.
 // Only the members the callers use are here.
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -125,6 +128,10 @@ namespace VistaDB.Provider
 
         public VistaDBParameter Add(string parameterName, object value)
         {
+            if (value is DateTime date)
+            {
+                value = new DateTimeOffset(date).ToString("o", CultureInfo.InvariantCulture);
+            }
             var parameter = new SqliteParameter(parameterName, value ?? DBNull.Value);
             _command.Parameters.Add(parameter);
             return new VistaDBParameter(parameter);
@@ -138,6 +145,7 @@ namespace VistaDB.Provider
     public class VistaDBCommand : IDisposable
     {
         private static readonly Regex SelectTop = new Regex(@"^\s*SELECT\s+TOP\s+(\d+)\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex GetDate = new Regex(@"\bgetdate\(\)", RegexOptions.IgnoreCase);
 
         private readonly SqliteCommand _inner = new SqliteCommand();
         private VistaDBConnection _connection;
@@ -205,10 +213,11 @@ namespace VistaDB.Provider
 
         private void Sync()
         {
-            var match = SelectTop.Match(CommandText ?? string.Empty);
+            var text = GetDate.Replace(CommandText ?? string.Empty, "datetime('now','localtime')");
+            var match = SelectTop.Match(text);
             _inner.CommandText = match.Success
                 ? "SELECT " + match.Groups[2].Value.TrimEnd().TrimEnd(';') + " LIMIT " + match.Groups[1].Value
-                : CommandText;
+                : text;
         }
 
         public void Dispose() => _inner.Dispose();
@@ -227,8 +236,8 @@ namespace VistaDB.Provider
         }
 
         public override bool Read() => _inner.Read();
-        public override object this[string name] => _inner[name];
-        public override object this[int ordinal] => _inner[ordinal];
+        public override object this[string name] => GetValue(_inner.GetOrdinal(name));
+        public override object this[int ordinal] => GetValue(ordinal);
         public override void Close() => _inner.Close();
         public override int Depth => _inner.Depth;
         public override int FieldCount => _inner.FieldCount;
@@ -254,7 +263,13 @@ namespace VistaDB.Provider
         public override string GetName(int ordinal) => _inner.GetName(ordinal);
         public override int GetOrdinal(string name) => _inner.GetOrdinal(name);
         public override string GetString(int ordinal) => _inner.GetString(ordinal);
-        public override object GetValue(int ordinal) => _inner.GetValue(ordinal);
+        public override object GetValue(int ordinal)
+        {
+            var value = _inner.GetValue(ordinal);
+            return value is string text && string.Equals(_inner.GetDataTypeName(ordinal), "DATETIMEOFFSET", StringComparison.OrdinalIgnoreCase)
+                ? DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+                : value;
+        }
         public override int GetValues(object[] values) => _inner.GetValues(values);
         public override bool IsDBNull(int ordinal) => _inner.IsDBNull(ordinal);
         public override DataTable GetSchemaTable() => _inner.GetSchemaTable();

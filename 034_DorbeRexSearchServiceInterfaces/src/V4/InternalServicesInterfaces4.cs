@@ -19,7 +19,18 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// <summary>
         /// ContentAdvanced are less common custom params that are generally only configured by technical experts.
         /// </summary>
-        ContentAdvanced = 4
+        ContentAdvanced = 4,
+        // The names the admin site and the data access layer write and read keys under
+        // ("Parameters-TextBox-1"). Names of one value render as one name, so keys written under
+        // one and read under the other meet.
+        Parameters = ConnectionInfo,
+        Mailbox = 7,
+        CalsavelBilling = Mailbox,
+        Repository = 8,
+        ConnectorParam = 9,
+        Content = 10,
+        Filter = Content,
+        CustomFunction = 11
     }
 
     /// <summary>

@@ -1,0 +1,1 @@
+return new DataStoreTypeReturn { DataStoreTypes = new[] { new DataStoreType { Id = "FILE", Name = "File", System = true, TypeData = new[] { new MetaData { PropertyName = "size", DataType = MetaDataTypeEnum.Integer } } } } };

@@ -1,0 +1,1 @@
+return new SystemIdentityInfoPageReturn { Items = new List<SystemIdentityInfo> { new SystemIdentityInfo { UniqueId = "sample-readers", Name = "Sample Readers" } } };

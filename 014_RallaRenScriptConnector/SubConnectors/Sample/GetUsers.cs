@@ -1,0 +1,1 @@
+return new SystemIdentityInfoPageReturn { Items = new List<SystemIdentityInfo> { new SystemIdentityInfo { UniqueId = "sample-reader", Name = "Sample Reader" }, new SystemIdentityInfo { UniqueId = "sample-editor", Name = "Sample Editor" } } };
