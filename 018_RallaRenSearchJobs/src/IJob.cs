@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using DorbeRex.Search.Common.DynamicUi;
-using DorbeRex.Search.Common.MultiTenant;
 using DorbeRex.Search.DataAccess;
-using DorbeRex.Search.DataAccess.DataObjects;
-using DorbeRex.Search.DataAccess.MultiTenantDataObjects;
 using DorbeRex.Search.Logging;
 using System.Collections.ObjectModel;
 using System.Linq.Expressions;

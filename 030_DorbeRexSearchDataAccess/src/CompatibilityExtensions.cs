@@ -41,5 +41,16 @@ namespace DorbeRex.Search.DataAccess
                 return newName ?? name;
             });
         }
+
+        /// <summary>
+        /// Renames every element of the XML text (local names, namespaces kept) by the given function.
+        /// </summary>
+        public static string ReplaceElementNames(this string xml, System.Func<string, string> rename)
+        {
+            var document = System.Xml.Linq.XDocument.Parse(xml);
+            foreach (var element in document.Descendants())
+                element.Name = element.Name.Namespace + rename(element.Name.LocalName);
+            return document.ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+        }
     }
 }

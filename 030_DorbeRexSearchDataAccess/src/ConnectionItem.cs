@@ -99,6 +99,12 @@ namespace DorbeRex.Search.DataAccess
         [DoNotExport]
         public DateTime CreatedAt { get; set; }
 
+        /// <summary>
+        /// Title of the master security connection, set in exported data in place of its id.
+        /// </summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public string MasterSecurityConnectionTitle { get; set; }
+
         [DoNotBackup]
         [DoNotExport]
         public DateTime ModifiedAt { get; set; }

@@ -48,6 +48,12 @@ namespace DorbeRex.Search.DataAccess
         public DateTime CustomDate2 { get; set; }
         public DateTime CustomDate3 { get; set; }
         public DateTime CustomDate4 { get; set; }
+
+        /// <summary>
+        /// Title of the target, set in exported data in place of its id.
+        /// </summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public string TargetTitle { get; set; }
         public double CustomNumber2 { get; set; }
         public double CustomNumber3 { get; set; }
         public double CustomNumber4 { get; set; }

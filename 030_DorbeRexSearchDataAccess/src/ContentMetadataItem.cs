@@ -37,7 +37,7 @@ namespace DorbeRex.Search.DataAccess
             get =>
                 ValueCalculationMode switch
                 {
-                    MetadataCalculationMode.None => Value.Column,
+                    MetadataCalculationMode.Template => Value.Column,
                     MetadataCalculationMode.Content => Value.Column,
                     MetadataCalculationMode.EnrichmentPipeline => EnrichmentPipelineColumn,
                     MetadataCalculationMode.Script => "Scripted value",

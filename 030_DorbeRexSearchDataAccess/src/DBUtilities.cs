@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DorbeRex.Search.Service.Interfaces.V4;
 using Microsoft.Data.SqlClient;
-using static DorbeRex.Search.Service.Interfaces.V4.Constants;
 
 namespace DorbeRex.Search.DataAccess
 {

@@ -48,6 +48,14 @@ namespace DorbeRex.Search.DataAccess
         }
 
         /// <summary>
+        /// The items of one crawl in a temporary table of the given cache database.
+        /// </summary>
+        public ITempItemService GetTempItemService(DatabaseConnectionItem dbConnection, string tempTableName)
+        {
+            return new DbTempItemService(dbConnection, tempTableName);
+        }
+
+        /// <summary>
         /// Initializes a new instance of the DbDatasetMetadataPropertyService class using the database connection of this factory.
         /// </summary>
         /// <returns>An instance of the DbDatasetMetadataPropertyService class.</returns>

@@ -126,7 +126,8 @@ namespace DorbeRex.Search.DataAccess
     {
         Ready,
         Failed,
-        Restoring
+        Restoring,
+        Initializing
     }
 
     /// <summary>

@@ -19,6 +19,20 @@ namespace DorbeRex.Search.DataAccess
         public DbAclGroupsService(string connectionString)
             : base(connectionString, "AclGroups") { }
 
+        public override AclGroupsItem Create() => new AclGroupsItem();
+
+        protected override IEntityTypeConfiguration<AclGroupsItem> CreateEntityMapping() => new AclGroupsMap();
+
+        private class AclGroupsMap : IEntityTypeConfiguration<AclGroupsItem>
+        {
+            public void Configure(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<AclGroupsItem> builder)
+            {
+                builder.ToTable("AclGroups");
+                builder.HasKey(x => x.Id);
+                builder.Ignore(x => x.NullableId);
+            }
+        }
+
         /// <summary>
         /// Id goes through NullableId so that a row without an Id is read as no value rather than
         /// zero.

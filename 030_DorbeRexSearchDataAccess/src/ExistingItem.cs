@@ -9,6 +9,8 @@ namespace DorbeRex.Search.DataAccess
     {
         public string RemoteId { get; set; }
         public SyncToken? FailedPage { get; set; }
+
+        public int? LastFullCrawlId { get; set; }
         public System.DateTime LastUpdate { get; set; }
         public int? ChangeIndicatorHash { get; set; }
         public int? LastFullCrawlJobHistoryId { get; set; }

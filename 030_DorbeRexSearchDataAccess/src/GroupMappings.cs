@@ -1,4 +1,3 @@
-using DorbeRex.Search.Logging.Helpers;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.Security;
 using System;

@@ -137,7 +137,7 @@ namespace DorbeRex.Search.DataAccess
         System.Collections.Generic.IEnumerable<CrawlJobItem> GetBatch(int jobHistoryId, int maxBatchSize, bool includeFolders);
 
         // Gets the amount of items for the given job
-        (int itemCount, int errorCount) GetQueueItemCountByStatus(int jobHistoryId, CrawlItemStatus status);
+        (int folderCount, int nonFolderCount) GetQueueItemCountByStatus(int jobHistoryId, CrawlItemStatus status);
 
         // Updates the status of a queue item and adds the generated child nodes of it to the queue
         void UpdateQueueItemAndAddChildren(int jobHistoryId, int destinationId, int contentId, bool isIncremental, CrawlJobItem jobItem, IEnumerable<CrawlJobItem> childjobItems);

@@ -83,6 +83,8 @@ namespace DorbeRex.Search.DataAccess
         /// </summary>
         IItemService GetItemService(DatabaseConnectionItem dbConnection);
 
+        ITempItemService GetTempItemService(DatabaseConnectionItem dbConnection, string tempTableName);
+
         /// <summary>
         /// The crawl job, change log, crawl log and crawl queue services take the cache database
         /// connection string.

@@ -25,6 +25,6 @@ namespace DorbeRex.Search.DataAccess
         /// <param name="connectionId"></param>
         /// <param name="pageSize">Size of the page</param>
         /// <returns></returns>
-        List<(int MasterId, string SourceId)> GetGroupLevelsByConnectionIdPaged(int connectionId, int pageSize);
+        List<(int GroupId, string Level)> GetGroupLevelsByConnectionIdPaged(int connectionId, int pageSize);
     }
 }

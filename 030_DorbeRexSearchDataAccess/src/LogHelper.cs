@@ -2,6 +2,7 @@ using System;
 
 using System.Data;
 using Microsoft.Data.SqlClient;
+using DorbeRex.Search.DataAccess.DbImpl;
 
 
 namespace DorbeRex.Search.DataAccess

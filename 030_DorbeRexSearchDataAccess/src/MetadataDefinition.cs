@@ -1,6 +1,5 @@
 using System;
 using DorbeRex.Search.Service.Interfaces.V4;
-using static DorbeRex.Search.Service.Interfaces.V4.Constants;
 
 namespace DorbeRex.Search.DataAccess
 {

@@ -1,4 +1,4 @@
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Microsoft.Data.SqlClient;
 using Polly;
 using System;

@@ -32,7 +32,7 @@ namespace DorbeRex.Search.DataAccess
 		public IEnumerable<MetadataDefinition> GetMetadataDefinitions(string contentTypes, ContentTypesFilterType mappingTypes, bool supportsTypeFilters)
 		{
 			Hashtable matchtypes = new Hashtable();
-			if (supportsTypeFilters && mappingTypes != ContentTypesFilterType.AllContent)
+			if (supportsTypeFilters && mappingTypes != ContentTypesFilterType.IncludeAll)
 			{
 				string tempMatchTypes = contentTypes != null ? contentTypes.Trim().Trim(',') : null;
 				string[] arrMatchTypes = tempMatchTypes != null ? tempMatchTypes.Split(',') : null;

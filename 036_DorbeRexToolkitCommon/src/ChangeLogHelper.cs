@@ -4,7 +4,6 @@ namespace DorbeRex.Toolkit.Common
     using System.IO;
     using System.Collections.Generic;
     using System.Data;
-    using DorbeRex.Toolkit.Common.Constants;
     using System.Text;
     using Microsoft.Data.SqlClient;
     using DorbeRex.Search.DataAccess.DbImpl;

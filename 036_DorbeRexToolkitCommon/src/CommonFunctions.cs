@@ -9,7 +9,7 @@ using System.Text;
 using System.Web;
 using System.Linq;
 using System.Text.RegularExpressions;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using DorbeRex.Search.DataAccess;
 using System.IO.Hashing;
 
@@ -544,6 +544,15 @@ namespace DorbeRex.Toolkit.Common
             // negative, for example 0xFFFFFFFF gives -1.
             var hashUInt32 = Crc32.HashToUInt32(inputBytes);
             return (int)hashUInt32;
+        }
+
+        /// <summary>
+        /// Whether adding an access rule failed because the ACL outgrew its binary size limit
+        /// (64 KB); the framework reports that as an OverflowException.
+        /// </summary>
+        public static bool IsACLExceededLengthException(Exception e)
+        {
+            return e is OverflowException;
         }
     }
 }

@@ -1,6 +1,5 @@
 namespace DorbeRex.Toolkit.Common
 {
-    using DorbeRex.Toolkit.Common.Constants;
     using System;
     using System.Collections.Generic;
     using System.Data;

@@ -1,4 +1,3 @@
-using DorbeRex.Search.DataAccessLogic.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.V4;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
 {
@@ -71,6 +72,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         public string Url { get; set; }
 
         public int? LastFullCrawlJobHistoryId { get; set; }
+
+        public int? LastFullCrawlId { get; set; }
 
         /// <summary>
         /// The state is serialized as the base type, so the subclass name goes into the XML.

@@ -101,6 +101,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         {
             public void Configure(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<AdPrincipalItem> builder)
             {
+                builder.ToTable("SIDMapping");
                 builder.HasKey(x => x.Id);
                 builder.Property(x => x.Id).HasColumnName("id");
                 builder.Property(x => x.ConnectionId).HasColumnName("connectionid");

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Newtonsoft.Json;
 using DorbeRex.Search.DataAccess.BackupAndRestore;
 

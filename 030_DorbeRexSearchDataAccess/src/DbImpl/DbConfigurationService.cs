@@ -65,7 +65,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                         dataObject.SiteStatus = dbItem["TextValue"] != null ? EnumHelper.Parse<SiteStatus>((string) dbItem["TextValue"]) : SiteStatus.Initializing;
                         break;
                     case "SiteHealthStatus":
-                        dataObject.SiteHealthStatus = dbItem["TextValue"] != null ? EnumHelper.Parse<SiteHealthStatus>((string) dbItem["TextValue"]) : SiteHealthStatus.NotChecked;
+                        dataObject.SiteHealthStatus = dbItem["TextValue"] != null ? EnumHelper.Parse<SiteHealthStatus>((string) dbItem["TextValue"]) : SiteHealthStatus.NotVerified;
                         break;
                     case "LastJobServer":
                         Guid g;

@@ -1,10 +1,8 @@
 using Azure.Search.Documents.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using DorbeRex.Search.DataAccess.Filtering;
-using DorbeRex.Search.Service.Interfaces.Service;
-using DorbeRex.Search.Service.Models.FilterItemTypes;
 using System;
 using System.Collections.Generic;
 using System.Data;

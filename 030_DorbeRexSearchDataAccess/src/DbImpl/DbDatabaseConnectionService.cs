@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
-using DorbeRex.Search.Database;
 using DorbeRex.Search.DataAccess.EncryptorUtil;
-using DorbeRex.Search.Service.Interfaces.Exceptions;
-using DorbeRex.Search.Utilities;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
 {
@@ -135,8 +132,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                 // Integrated Security in the string selects Windows authentication; anything else,
                 // including an absent key, is treated as SQL authentication.
                 dataObject.DatabaseAuthenticationType = advancedConnectionStringBuilder.IntegratedSecurity
-                    ? DatabaseAuthenticationType.Windows
-                    : DatabaseAuthenticationType.Sql;
+                    ? DatabaseAuthenticationType.Service
+                    : DatabaseAuthenticationType.Impersonate;
                 dataObject.UserId = advancedConnectionStringBuilder.UserID;
                 dataObject.Password = advancedConnectionStringBuilder.Password;
 

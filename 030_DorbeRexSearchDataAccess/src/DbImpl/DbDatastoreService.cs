@@ -1,4 +1,3 @@
-using DorbeRex.Search.DataAccess.Extensions;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

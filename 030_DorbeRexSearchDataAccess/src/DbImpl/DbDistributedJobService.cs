@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 
@@ -678,7 +679,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
             table.Columns.Add("lastfullsync_id", typeof(int));
             table.Columns.Add("NextEnumerationSyncToken", typeof(string));
             table.Columns.Add("NextAdditionalChangesSyncToken", typeof(string));
-
+            table.Columns.Add("ChangeIndicatorHash", typeof(int));
+            table.Columns.Add("GroupsHash", typeof(string));
+            table.Columns.Add("MembersHash", typeof(string));
 
             table.PrimaryKey = new DataColumn[] { table.Columns["dest_id"], table.Columns["contentid"], table.Columns["uniqueHash"] };
 
@@ -896,6 +899,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                                 ItemState itemState = (ItemState)crawlItemState;
                                 dataRow["extension"] = itemState.Extension;
                                 dataRow["groupHash"] = itemState.ExpandedGroupsThumbprint;
+                                dataRow["GroupsHash"] = itemState.GroupHash;
+                                dataRow["MembersHash"] = itemState.MembersHash;
+                                dataRow["ChangeIndicatorHash"] = itemState.ChangeIndicatorHash;
 
                                 // remoteId is written only on success. On failure the column stays
                                 // DBNull, and the MergeItems procedure decides what happens to the
@@ -948,7 +954,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                             // IsDeleted). An item with no recrawl reason, or one deleted while
                             // recrawled for the hub, leaves the change log. Every other reason
                             // adds or updates its entry.
-                            if (crawlItemState.RecrawlReason == ItemProcessingContext.Source.None || crawlItemState.RecrawlReason == ItemProcessingContext.Source.ConnectivityHub && crawlItemState.IsDeleted)
+                            if (crawlItemState.RecrawlReason == DorbeRex.Search.DataAccess.Source.None || crawlItemState.RecrawlReason == DorbeRex.Search.DataAccess.Source.ConnectivityHub && crawlItemState.IsDeleted)
                             {
                                 var changeLogDeleteRow = dataTableForPermanentChangelogForDelete.NewRow();
                                 changeLogDeleteRow["contentId"] = contentId;
@@ -1029,9 +1035,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
             {
                 string sourceName = message.Source.ToString();
                 // Two sources are stored under display names; all others under their enum name.
-                if (message.Source == ItemProcessingContext.Source.ConnectivityHub)
+                if (message.Source == DorbeRex.Search.DataAccess.Source.ConnectivityHub)
                     sourceName = "Connectivity Hub";
-                else if (message.Source == ItemProcessingContext.Source.ContentEnrichment)
+                else if (message.Source == DorbeRex.Search.DataAccess.Source.ContentEnrichment)
                     sourceName = "Content Enrichment";
 
                 var dataRow = table.NewRow();

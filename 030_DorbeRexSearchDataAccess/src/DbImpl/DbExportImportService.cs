@@ -6,8 +6,6 @@ using System;
 using System.Text;
 using System.Linq;
 using System.IO;
-using DorbeRex.Search.DataAccess.Utilities;
-using DorbeRex.Search.DataAccess.Helper;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
 {

@@ -43,8 +43,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         /// Tries the command up to four times, retrying deadlock-type errors with waits of 2, 4 and
         /// 6 seconds; any other error is thrown at once.
         /// </summary>
-        public static int ExecuteCommand(IDbCommand cmd, Logging.ILogger logger)
+        public static int ExecuteCommand(IDbCommand cmd, Logging.ILogger logger = null)
         {
+            logger = logger ?? m_Logger;
             int result = 0;
             string strDanLockMsg = "";
 
@@ -114,7 +115,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         /// <summary>
         /// Null and DBNull both become an empty string.
         /// </summary>
-        public static string MyToString(object obj)
+        public static string MyToString(this object obj)
         {
             if (obj == null)
                 return "";
@@ -129,6 +130,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         {
             sqlCommandPolociy.Execute(sqlAction);
         }
+
+        public static void RetryOnDeadlock(Action sqlAction) => AutomaticRetry(sqlAction);
 
         /// <summary>
         /// Enums are written as their names, and null input gives null rather than the JSON text

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Microsoft.Data.SqlClient;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;

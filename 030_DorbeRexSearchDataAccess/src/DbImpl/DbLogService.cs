@@ -22,6 +22,11 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 
         public override LogItem Create() => new LogItem();
 
+        public IEnumerable<LogItem> GetByJob(int jobId)
+        {
+            return GetByFilter("WHERE JobId = @jobId", new SqlParameter("@jobId", jobId.ToString()));
+        }
+
         protected override void UpdateDataObjectFromDatabaseItem(LogItem dataObject, SqlDataReader dbItem, Dictionary<string, int> dataReaderColumns)
         {
             dataObject.NullableId = ReadColumnValue<int>(CommonColumns.Id, dbItem, dataReaderColumns);

@@ -68,6 +68,27 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         }
 
         /// <summary>
+        /// Rows of the left table with their match in the right one (if any); the filter comes last,
+        /// e.g. "WHERE right.itemid IS NULL" for left rows without a match.
+        /// </summary>
+        public static String BuildLeftJoinQuery(string leftTable, string rightTable, string onClause, string whereClause)
+        {
+            return $"SELECT {leftTable}.* FROM {leftTable} LEFT JOIN {rightTable} ON {onClause} {whereClause}";
+        }
+
+        /// <summary>
+        /// Drops and creates the temporary table with the DataTable's columns; a string column
+        /// without a length gets nvarchar(4000).
+        /// </summary>
+        public static String CreateTemporaryTableQuery(string tempDbPrefix, string tableName, System.Data.DataTable dataTable)
+        {
+            var columns = new List<string>();
+            foreach (System.Data.DataColumn column in dataTable.Columns)
+                columns.Add($"[{column.ColumnName}] {NetType2SqlType(column.DataType.FullName, column.MaxLength > 0 ? column.MaxLength : 4000)}");
+            return $"IF OBJECT_ID('{tempDbPrefix}{tableName}') IS NOT NULL DROP TABLE {tableName}; CREATE TABLE {tableName} ({string.Join(", ", columns)})";
+        }
+
+        /// <summary>
         /// The "##" prefix makes a global temporary table, visible to other connections while it
         /// exists; an already prefixed name is returned unchanged.
         /// </summary>

@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore.SqlServer.Infrastructure.Internal;
 using Microsoft.Extensions.Logging;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
 using DorbeRex.Search.Logging;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
 {
@@ -63,6 +64,11 @@ namespace DorbeRex.Search.DataAccess.DbImpl
             }
 
             public DbSet<TItem> Items { get; set; }
+
+            protected override void OnModelCreating(ModelBuilder modelBuilder)
+            {
+                modelBuilder.ApplyConfiguration(_entityMap);
+            }
         }
 
         class LoggerProvider : Microsoft.Extensions.Logging.ILoggerProvider

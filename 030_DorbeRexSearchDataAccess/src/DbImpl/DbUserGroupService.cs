@@ -251,8 +251,8 @@ foreach (DictionaryEntry entry in grpHT)
                 myConnection.OpenWithRetry();
 
                 var command = new SqlCommand(sql, myConnection);
-                command.Parameters.AddRange(parametersUserAccounts);
-                command.Parameters.AddRange(parametersConnectionIds);
+                command.Parameters.AddRange(parametersUserAccounts.ToArray());
+                command.Parameters.AddRange(parametersConnectionIds.ToArray());
 
                 m_Logger.Trace("Executing SQL command: {0}.", command.CommandText);
                 SqlDataReader dr = command.ExecuteReader();

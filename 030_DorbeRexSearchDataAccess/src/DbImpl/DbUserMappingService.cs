@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using System.Data.Common;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
 {

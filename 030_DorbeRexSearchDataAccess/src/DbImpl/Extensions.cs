@@ -23,6 +23,23 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                 itemsReturned += currentChunkSize;
             }
         }
+
+        /// <summary>
+        /// Splits the input into lists of at most batchSize items, in order.
+        /// </summary>
+        public static IEnumerable<List<T>> CreateBatches<T>(this IEnumerable<T> enumerable, int batchSize)
+        {
+            return enumerable.ToChunks(batchSize).Select(chunk => (List<T>)chunk);
+        }
+
+        /// <summary>
+        /// Keeps the first item of each key, in order.
+        /// </summary>
+        public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> enumerable, Func<T, TKey> keySelector)
+        {
+            var seen = new HashSet<TKey>();
+            return enumerable.Where(item => seen.Add(keySelector(item)));
+        }
     }
 
 }

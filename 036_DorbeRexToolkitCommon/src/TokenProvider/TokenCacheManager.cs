@@ -1,5 +1,5 @@
 using System;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Microsoft.Identity.Client;
 using System.Runtime.Caching;
 

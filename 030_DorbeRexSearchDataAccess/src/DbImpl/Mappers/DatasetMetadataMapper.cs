@@ -1,5 +1,4 @@
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
-using DorbeRex.Search.DataAccessLogic.Entities;
 
 namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
 {

@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using DorbeRex.Search.DataAccess.DbImpl.Contexts.SQLServer;
-using DorbeRex.Search.DataAccess.DbImpl.Services.SQLServer;
-using DorbeRex.Search.DataAccess.Util;
 using DorbeRex.Search.Logging;
 using System;
 using System.Collections.Concurrent;

@@ -1,6 +1,5 @@
 using AutoMapper;
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
-using DorbeRex.Search.DataAccessLogic.Entities;
 
 namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
 {

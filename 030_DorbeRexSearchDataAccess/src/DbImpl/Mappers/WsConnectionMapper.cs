@@ -1,7 +1,6 @@
 using System;
 using AutoMapper;
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
-using DorbeRex.Search.DataAccessLogic.Entities;
 using DorbeRex.Search.Service.Interfaces.V4;
 
 namespace DorbeRex.Search.DataAccess.DbImpl.Mappers

@@ -1,6 +1,5 @@
 using System;
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
-using DorbeRex.Search.DataAccessLogic.Entities;
 using DorbeRex.Search.Service.Interfaces.V4;
 
 namespace DorbeRex.Search.DataAccess.DbImpl.Mappers

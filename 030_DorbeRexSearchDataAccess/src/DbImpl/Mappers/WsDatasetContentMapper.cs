@@ -1,5 +1,4 @@
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
-using DorbeRex.Search.DataAccessLogic.Entities;
 using AutoMapper;
 
 namespace DorbeRex.Search.DataAccess.DbImpl.Mappers

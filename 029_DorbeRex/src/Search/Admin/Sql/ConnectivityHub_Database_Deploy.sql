@@ -116,7 +116,7 @@ CREATE TABLE items (Id INT IDENTITY PRIMARY KEY, dest_id INT NOT NULL, contentid
   uniqueHash VARCHAR(32), folderHash VARCHAR(32), groupHash VARCHAR(32), remoteid NVARCHAR(MAX), failedPage NVARCHAR(MAX), folderParent VARCHAR(32),
   deleted BIT NOT NULL DEFAULT 0, isDeleted BIT NOT NULL DEFAULT 0, status CHAR(1), url NVARCHAR(MAX), changeType CHAR(1), processingTime INT,
   NextEnumerationSyncToken NVARCHAR(MAX), NextAdditionalChangesSyncToken NVARCHAR(MAX), ChangeIndicatorHash INT, GroupsHash INT, MembersHash INT,
-  customint1 INT NOT NULL DEFAULT 0, lastactiontimespan BIGINT)
+  customint1 INT NOT NULL DEFAULT 0, lastactiontimespan BIGINT, ModifiedAt DATETIME NOT NULL DEFAULT GETUTCDATE())
 GO
 CREATE TABLE itemgroups (id INT NOT NULL, group_id INT NOT NULL)
 GO
@@ -134,7 +134,8 @@ GO
 CREATE TABLE CrawlLog (content_id INT NOT NULL, crawl_id INT NOT NULL, folder_id NVARCHAR(MAX), folder_subid NVARCHAR(MAX), changelog NVARCHAR(MAX),
   update_d DATETIME NOT NULL DEFAULT GETUTCDATE())
 GO
-CREATE TABLE AclGroups (Id INT IDENTITY PRIMARY KEY, ContentId INT NOT NULL, Groups NVARCHAR(MAX), GroupsHash INT, MembersHash INT)
+CREATE TABLE AclGroups (Id INT IDENTITY PRIMARY KEY, ContentId INT NOT NULL, Groups NVARCHAR(MAX), GroupsHash INT, MembersHash INT,
+  ModifiedAt DATETIME NOT NULL DEFAULT GETUTCDATE())
 GO
 CREATE TABLE usergroups (connection_id INT NOT NULL, group_id INT NOT NULL, user_id INT NOT NULL, user_acct NVARCHAR(MAX), grouplevels NVARCHAR(MAX), lastupdate_d DATETIME)
 GO
