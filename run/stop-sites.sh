@@ -1,8 +1,9 @@
 #!/bin/bash
-# Stops the connector sites that run/connector-site.sh started (their nginx and fastcgi server).
+# Stops what the run/ scripts started: every process whose pid file is under site/run/<Name>/
+# (nginx, the fastcgi server, azurite and the stand-in servers).
 RUN="$(cd "$(dirname "$0")/.." && pwd)/site/run"
-for d in "$RUN"/*/; do
-  [ -f "$d/nginx.pid" ] && kill "$(cat "$d/nginx.pid")" 2>/dev/null
-  [ -f "$d/fastcgi.pid" ] && kill "$(cat "$d/fastcgi.pid")" 2>/dev/null
+for f in "$RUN"/*/*.pid; do
+  [ -f "$f" ] && kill "$(cat "$f")" 2>/dev/null
+  rm -f "$f"
 done
 exit 0

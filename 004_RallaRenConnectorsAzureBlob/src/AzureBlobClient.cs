@@ -1,11 +1,12 @@
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using RallaRen.Connectors.AzureBlob.Business.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Newtonsoft.Json;
 using DorbeRex.Search.Service.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -16,6 +17,7 @@ namespace RallaRen.Connectors.AzureBlob
     public class AzureBlobClient : IBlobServiceClient
     {
         private static readonly ILogger _logger = LogManager.GetLogger(typeof(AzureBlobClient));
+        private static readonly string _managementEndpoint = ConfigurationManager.AppSettings["ManagementEndpoint"] ?? "https://management.azure.com";
 
         private readonly RequestExecutor _requestExecutor;
         private readonly CacheManager _cacheManager;
@@ -171,7 +173,7 @@ namespace RallaRen.Connectors.AzureBlob
             var scope = _azureBlobConnection.BlobServiceResourceId;
 
             // Role assignments are read at container scope beneath the blob service resource id.
-            var requestUrl = $"https://management.azure.com/{scope}/containers/{containerName}/providers/Microsoft.Authorization/roleAssignments?api-version=2015-07-01";
+            var requestUrl = $"{_managementEndpoint}/{scope}/containers/{containerName}/providers/Microsoft.Authorization/roleAssignments?api-version=2015-07-01";
 
             // This call skips ExecuteWithRetry, so throttling here is not retried; only a 401 gets
             // one retry with a fresh token.
@@ -195,7 +197,7 @@ namespace RallaRen.Connectors.AzureBlob
             var logPrefix = "[GetPermmissionForRole]";
             _logger.Debug($"{logPrefix} Entered method");
 
-            var requestUrl = $"https://management.azure.com/{roleDefinitionId}?api-version=2015-07-01";
+            var requestUrl = $"{_managementEndpoint}/{roleDefinitionId}?api-version=2015-07-01";
 
             var responseMessage = RunRequestWithTokenRefresh(requestUrl);
             var responseMessageTask = responseMessage.Content.ReadAsStringAsync();
@@ -235,7 +237,7 @@ namespace RallaRen.Connectors.AzureBlob
         {
             var logPrefix = "[GetBlobServiceEndpoint]";
             var stopwatch = Stopwatch.StartNew();
-            var requestUrl = $"https://management.azure.com{storageAccountResourceId}?api-version=2021-01-01";
+            var requestUrl = $"{_managementEndpoint}{storageAccountResourceId}?api-version=2021-01-01";
 
             _logger.Debug($"{logPrefix} Retrieving blob service endpoint. Making request to '{requestUrl}'");
 

@@ -1,5 +1,5 @@
 using RallaRen.Connectors.AzureBlob.Business.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using RallaRen.Connectors.AzureBlob.Business.Graph;
 using RallaRen.Connectors.AzureBlob.Business.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using System.Net;
 
 using RallaRen.Connectors.AzureBlob.Business.Graph;
 using RallaRen.Connectors.AzureBlob.Business.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 
 using Azure.Storage.Blobs.Models;
 

@@ -1,5 +1,5 @@
 using RallaRen.Connectors.AzureBlob.Business.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System;
 using System.IO;
 using System.Reflection;

@@ -9,7 +9,7 @@ namespace RallaRen.Connectors.AzureBlob
 
     using RallaRen.Connectors.AzureBlob.Business.Graph;
     using RallaRen.Connectors.AzureBlob.Business.Models;
-    using RallaRen.Logging;
+    using DorbeRex.Search.Logging;
 
     using Azure;
 
@@ -266,6 +266,21 @@ namespace RallaRen.Connectors.AzureBlob
             {
             };
             return returnValue;
+        }
+
+        public override StringArrayReturn DoGetServers(ConnectionInfo conn, Hashtable customparams)
+        {
+            return new StringArrayReturn();
+        }
+
+        public override SecurityItemReturn DoRealtimeSecurityCheck(ConnectionInfo conn, Hashtable customparams, SecurityItem[] items, string adusername, string[] userids)
+        {
+            return new SecurityItemReturn();
+        }
+
+        public override WebServiceInfo DoGetWebServices()
+        {
+            return new WebServiceInfo();
         }
 
         public override ItemReturn DoItemData(

@@ -1,5 +1,5 @@
 using Azure;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using System;
 using System.Collections.Concurrent;
 using System.Net.Http;

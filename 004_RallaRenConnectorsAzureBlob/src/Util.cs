@@ -1,7 +1,7 @@
 using Azure.Core;
 using Azure.Identity;
 using RallaRen.Connectors.AzureBlob.Business.Models;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Newtonsoft.Json;
 using System;
 using System.Configuration;
@@ -18,6 +18,7 @@ namespace RallaRen.Connectors.AzureBlob
     {
         private static ILogger _logger = LogManager.GetLogger(typeof(Util));
         private static HttpClient _client = new HttpClient();
+        private static readonly string _authorityHost = ConfigurationManager.AppSettings["AuthorityHost"] ?? "https://login.microsoftonline.com";
 
         public static string CleanString(string input)
         {
@@ -45,7 +46,7 @@ namespace RallaRen.Connectors.AzureBlob
         public static TokenCredential GetTokenCredential(string certificateName, string tenantName, string applicationId)
         {
             X509Certificate2 certificate = GetCertificate(certificateName);
-            TokenCredential tokenCredential = new ClientCertificateCredential(LoadTenantIdFromCache(tenantName), applicationId, certificate);
+            TokenCredential tokenCredential = new ClientCertificateCredential(LoadTenantIdFromCache(tenantName), applicationId, certificate, new ClientCertificateCredentialOptions { AuthorityHost = new Uri(_authorityHost), DisableInstanceDiscovery = ConfigurationManager.AppSettings["DisableInstanceDiscovery"] == "true" });
             return tokenCredential;
         }
 
@@ -159,7 +160,7 @@ namespace RallaRen.Connectors.AzureBlob
         {
             var logPrefix = "[GetTenantId]";
             var stopwatch = Stopwatch.StartNew();
-            var requestUrl = $"https://login.microsoftonline.com/{tenantName}/v2.0/.well-known/openid-configuration";
+            var requestUrl = $"{_authorityHost}/{tenantName}/v2.0/.well-known/openid-configuration";
             _logger.Debug($"{logPrefix} Retrieving tenant id. Making request to '{requestUrl}'");
 
             var httpTask = _client.GetAsync(requestUrl);

@@ -4,7 +4,7 @@ using System.Configuration;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Graph.Community;
 using Microsoft.Graph;
 
@@ -84,7 +84,7 @@ namespace RallaRen.Connectors.AzureBlob.Business.Graph
             });
 
 
-            _graphServiceClient = new GraphServiceClient(authProvider, _graphHttpProvider);
+            _graphServiceClient = new GraphServiceClient(_url + "/v1.0", authProvider, _graphHttpProvider);
         }
 
         public List<GraphUser> GetUsers()

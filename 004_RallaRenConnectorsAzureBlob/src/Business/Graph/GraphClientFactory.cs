@@ -6,7 +6,7 @@ namespace RallaRen.Connectors.AzureBlob.Business.Graph
     /// </summary>
     public class GraphClientFactory : IGraphClientFactory
     {
-        private const string url = "https://graph.microsoft.com";
+        private static readonly string url = System.Configuration.ConfigurationManager.AppSettings["GraphEndpoint"] ?? "https://graph.microsoft.com";
 
         public IGraphClient Create(string tenantName, string certificateName, string appId)
         {

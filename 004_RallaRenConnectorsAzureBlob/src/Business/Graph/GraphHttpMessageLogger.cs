@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Graph.Community;
 
 namespace RallaRen.Connectors.AzureBlob.Business.Graph

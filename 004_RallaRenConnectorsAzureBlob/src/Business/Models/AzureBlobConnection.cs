@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Caching;
 using Azure.Core;
-using RallaRen.Logging;
+using DorbeRex.Search.Logging;
 using Newtonsoft.Json;
 
 namespace RallaRen.Connectors.AzureBlob.Business.Models
