@@ -25,6 +25,11 @@ namespace Foundation.Tests
             LogManager.Reconfigure(Path.Combine(Dir, "Logging.config"), Dir);
         }
 
+        /// <summary>
+        /// Other test classes call this first, as a host configures logging before its first logger.
+        /// </summary>
+        internal static void EnsureConfigured() { }
+
         static string LogText()
         {
             using (var s = new FileStream(Path.Combine(Dir, "app.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

@@ -32,6 +32,7 @@ namespace Foundation.Tests
         /// </summary>
         static PerformanceTests()
         {
+            LoggingTests.EnsureConfigured();
             if (PerformanceCounterCategory.Exists("RallaRen Connectivity Hub Jobs"))
                 return;
             var jobCounters = new CounterCreationDataCollection();
