@@ -24,6 +24,8 @@ namespace DataAccess.Tests
         {
             var factory = new DalServiceFactory(ConnectionString);
             Assert.Throws<SqlException>(() => factory.GetConnectionService().GetAll());
+            using (var result = factory.GetDestinationService().GetQueryable())
+                Assert.Throws<SqlException>(() => System.Linq.Enumerable.ToList(result.Data));
         }
 
         [Fact]
