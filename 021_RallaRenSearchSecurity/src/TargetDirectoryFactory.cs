@@ -20,13 +20,13 @@ namespace RallaRen.Search.Security
         public static ITargetDirectoryReader Create(ConfigurationItem configuration, ConnectionItem connection = null, IDalServiceFactory dalService = null)
         {
             // A type string that does not parse to the enum gets the same message as an explicit
-            // None.
+            // NotConfigured.
             if (!Enum.TryParse(configuration.TargetDirectory.Type, out TargetDirectoryType targetDirectoryType))
                 throw new ApplicationException("Target directory is not configured. Please specify it on Target Directory tab of generic configuration page.");
 
             switch (targetDirectoryType)
             {
-                case TargetDirectoryType.None:
+                case TargetDirectoryType.NotConfigured:
                     throw new ApplicationException("Target directory is not configured. Please specify it on Target Directory tab of generic configuration page.");
                 case TargetDirectoryType.ActiveDirectory:
                     var password = PasswordEncryption.Decrypt(configuration.TargetDirectory.Password);
@@ -47,7 +47,7 @@ namespace RallaRen.Search.Security
                         GetCustomPropertiesToLoadFromConfigItem(configuration),
                         configuration.TargetDirectory.AdditionalSettings["AuthorityEndpoint"],
                         configuration.TargetDirectory.AdditionalSettings["GraphEndpoint"]);
-                case TargetDirectoryType.AzureActiveDirectoryMSSearch:
+                case TargetDirectoryType.MicrosoftSearchDirectory:
                     var clientSecret2 = PasswordEncryption.Decrypt(configuration.TargetDirectory.Password);
                     // Takes the same settings as the cloud directory case, plus the connection and
                     // the data service.
@@ -66,16 +66,16 @@ namespace RallaRen.Search.Security
                     // The stored password holds the API token for this directory.
                     var oktaHttpClient = new OktaHttpClient(oktaDirectoryDomain, oktaApiToken);
                     return new OktaTargetDirectory(oktaHttpClient);
-                case TargetDirectoryType.ScriptCSharpFile:
+                case TargetDirectoryType.ScriptDirectory:
                     var scriptFilePath = configuration.TargetDirectory.AdditionalSettings["ScriptFilePath"];
                     var targetDirectoryTypeName = configuration.TargetDirectory.AdditionalSettings["TargetDirectoryTypeName"];
                     var targetDirecotryCustomParameters = configuration.TargetDirectory.AdditionalSettings["TargetDirectoryCustomParameters"];
                     // With no data service the script is compiled with a null connection string,
                     // and that null is part of the compile cache key.
                     return ScriptTargetDirectoryCompiler.Compile(scriptFilePath, targetDirectoryTypeName, targetDirecotryCustomParameters, dalService?.GetConnectionString());
-                case TargetDirectoryType.NoTargetDirectoryDefined:
+                case TargetDirectoryType.NullDirectory:
                     // The type that means "no directory" maps to the pass-through reader, unlike
-                    // None, which throws.
+                    // NotConfigured, which throws.
                     return new NullTargetDirectory();    
                 default:
                     // Enum values without a case give a null reader, so callers must handle null.

@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 using RallaRen.Search.Security.Interfaces;
+using Encoder = Microsoft.Security.Application.Encoder;
 
 namespace RallaRen.Search.Security.ActiveDirectory
 {

@@ -164,7 +164,7 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
             var groupName = group.SourceId.Length > 64 ? group.SourceId.Substring(0, 64) : groupId;
 
             CreateGroupImpl(groupId, groupName);
-            var groupAD = new AADGroup(groupId, group.AdAccount, group.Status != GroupMappingItem.GroupStatus.Enabled);
+            var groupAD = new AADGroup(groupId, group.AdAccount, group.Status != GroupMappingStatus.Valid);
 
 
             return groupAD;
