@@ -2,8 +2,9 @@
 // Serves what RallaRen.Connectors.AzureBlob calls: the tenant's OpenID configuration (Util.GetTenantId),
 // and, for MSAL under Azure.Identity's ClientCertificateCredential, instance discovery and the
 // client-credentials token endpoint. The client assertion is checked against the certificate
-// registered for the application in data.json; the access token names the requested resource as
-// its audience. Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem, certificates>
+// registered for the application in data.json; an application registered with a secret instead
+// (the Azure AD security directories of 021, through MSAL's client secret) must send that
+// client_secret. The access token names the requested resource as its audience. Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem, certificates>
 const https = require('https'), fs = require('fs'), path = require('path'), crypto = require('crypto');
 const [port, state] = [Number(process.argv[2] || 8441), process.argv[3] || '.'];
 const data = JSON.parse(fs.readFileSync(path.join(__dirname, 'data.json'), 'utf8'));
@@ -63,7 +64,8 @@ https.createServer({ key: fs.readFileSync(path.join(state, 'tls-key.pem')), cert
       const app = data.applications.find((a) => a.appId === form.get('client_id') && a.tenantId === tenant.id);
       if (!app) return send(res, 400, { error: 'unauthorized_client', error_description: `Application '${form.get('client_id')}' not found in tenant.` });
       if (form.get('grant_type') !== 'client_credentials') return send(res, 400, { error: 'unsupported_grant_type' });
-      const problem = checkAssertion(app, form.get('client_assertion'), `${base}${url.pathname}`);
+      const problem = app.secret ? (form.get('client_secret') === app.secret ? null : 'Invalid client secret provided.')
+        : checkAssertion(app, form.get('client_assertion'), `${base}${url.pathname}`);
       if (problem) return send(res, 401, { error: 'invalid_client', error_description: problem });
       return issueToken(res, tenant, app, form.get('scope'));
     }

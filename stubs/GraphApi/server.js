@@ -1,7 +1,10 @@
 // Stand-in for Microsoft Graph v1.0, for local runs only. Serves the directory reads
-// RallaRen.Connectors.AzureBlob makes through Microsoft.Graph: users, groups and a group's direct
-// members, from data.json, honouring $select, $top and paging by @odata.nextLink. Requests need a
-// bearer token whose audience is Graph. Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem>
+// RallaRen.Connectors.AzureBlob makes through Microsoft.Graph (users, groups and a group's direct
+// members) and those of the Azure AD security directory of 021 (a user by id or principal name, a
+// group by id, $filter equality on users and groups, transitiveMemberOf of a user or group, and the
+// user entity's properties in $metadata), from data.json, honouring $select, $top and paging by
+// @odata.nextLink (pages of data.json's defaultPageSize when no $top is asked). Requests need a bearer token whose audience is Graph.
+// Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem>
 const https = require('https'), fs = require('fs'), path = require('path');
 const [port, state] = [Number(process.argv[2] || 8443), process.argv[3] || '.'];
 const data = JSON.parse(fs.readFileSync(path.join(__dirname, 'data.json'), 'utf8'));
@@ -16,20 +19,54 @@ function tokenProblem(req) {
   if (!m) return 'Access token is empty.';
   try {
     const claims = JSON.parse(Buffer.from(m[1].split('.')[1].replace(/-/g, '+').replace(/_/g, '/'), 'base64'));
-    if (claims.aud.replace(/\/$/, '') !== data.audience) return 'Invalid audience.';
+    // The public Graph resource, or this server's own address as a national cloud's Graph is named.
+    if (![data.audience, `https://${req.headers.host}`].includes(claims.aud.replace(/\/$/, ''))) return 'Invalid audience.';
     if (claims.exp * 1000 < Date.now()) return 'Access token has expired.';
   } catch (e) { return 'Invalid JWT token.'; }
   return null;
 }
 
-function page(res, url, items, type) {
-  const top = Number(url.searchParams.get('$top') || 100), skip = Number(url.searchParams.get('$skiptoken') || 0);
+function pick(url, item, out) {
   const select = (url.searchParams.get('$select') || '').split(',').filter((x) => x);
-  const value = items.slice(skip, skip + top).map((item) => {
-    const out = { '@odata.type': `#microsoft.graph.${item.userPrincipalName ? 'user' : 'group'}` };
-    for (const [k, v] of Object.entries(item)) if (k !== 'members' && (!select.length || select.includes(k) || k === 'id')) out[k] = v;
-    return out;
-  });
+  for (const [k, v] of Object.entries(item)) if (k !== 'members' && (!select.length || select.includes(k) || k === 'id')) out[k] = v;
+  return out;
+}
+
+// $filter=<property> eq '<value>' (quotes doubled inside), the one form the directory sends.
+function filtered(url, items) {
+  const f = url.searchParams.get('$filter');
+  if (!f) return items;
+  const m = /^(\w+) eq '((?:[^']|'')*)'$/.exec(f);
+  if (!m) return null;
+  const value = m[2].replace(/''/g, "'");
+  return items.filter((i) => String(i[m[1]]).toLowerCase() === value.toLowerCase());
+}
+
+// Every group holding the object, directly or through groups it is in.
+function transitiveMemberOf(id) {
+  const found = [];
+  const walk = (member) => data.groups.filter((g) => g.members.includes(member) && !found.includes(g)).forEach((g) => { found.push(g); walk(g.id); });
+  walk(id);
+  return found;
+}
+
+function metadata(res) {
+  // Property types as the users in data.json hold them; an object value is a complex graph type.
+  const edm = (k, v) => (Array.isArray(v) ? 'Collection(Edm.String)' : typeof v === 'boolean' ? 'Edm.Boolean' : v !== null && typeof v === 'object' ? 'graph.' + k : 'Edm.String');
+  const props = {};
+  data.users.forEach((u) => Object.entries(u).forEach(([k, v]) => { if (!props[k] || v !== null) props[k] = edm(k, v); }));
+  const xml = '<?xml version="1.0" encoding="utf-8"?><edmx:Edmx Version="4.0" xmlns:edmx="http://docs.oasis-open.org/odata/ns/edmx"><edmx:DataServices>'
+    + '<Schema Namespace="microsoft.graph" xmlns="http://docs.oasis-open.org/odata/ns/edm"><EntityType Name="user" BaseType="graph.directoryObject" OpenType="true">'
+    + Object.entries(props).map(([k, t]) => `<Property Name="${k}" Type="${t}" />`).join('') + '</EntityType></Schema></edmx:DataServices></edmx:Edmx>';
+  res.writeHead(200, { 'Content-Type': 'application/xml' });
+  res.end(xml);
+}
+
+function page(res, url, items, type) {
+  const top = Number(url.searchParams.get('$top') || data.defaultPageSize), skip = Number(url.searchParams.get('$skiptoken') || 0);
+  items = filtered(url, items);
+  if (!items) return send(res, 400, { error: { code: 'BadRequest', message: 'Invalid filter clause.' } });
+  const value = items.slice(skip, skip + top).map((item) => pick(url, item, { '@odata.type': `#microsoft.graph.${item.userPrincipalName ? 'user' : 'group'}` }));
   const body = { '@odata.context': `https://${url.host}/v1.0/$metadata#${type}`, value };
   if (skip + top < items.length) {
     const next = new URL(url.href);
@@ -41,10 +78,11 @@ function page(res, url, items, type) {
 
 https.createServer({ key: fs.readFileSync(path.join(state, 'tls-key.pem')), cert: fs.readFileSync(path.join(state, 'tls.pem')) }, (req, res) => {
   const url = new URL(req.url, `https://${req.headers.host}`);
-  const parts = url.pathname.split('/').filter((x) => x);
+  const parts = url.pathname.split('/').filter((x) => x).map(decodeURIComponent);
   const problem = tokenProblem(req);
   if (problem) return send(res, 401, { error: { code: 'InvalidAuthenticationToken', message: problem } });
   if (req.method !== 'GET' || parts[0] !== 'v1.0') return send(res, 400, { error: { code: 'BadRequest', message: 'Unsupported request.' } });
+  if (parts.length === 2 && parts[1] === '$metadata') return metadata(res);
   if (parts.length === 2 && parts[1] === 'users') return page(res, url, data.users, 'users');
   if (parts.length === 2 && parts[1] === 'groups') return page(res, url, data.groups, 'groups');
   if (parts.length === 4 && parts[1] === 'groups' && parts[3] === 'members') {
@@ -53,5 +91,11 @@ https.createServer({ key: fs.readFileSync(path.join(state, 'tls-key.pem')), cert
     const members = group.members.map((id) => data.users.find((u) => u.id === id) || data.groups.find((g) => g.id === id)).filter((m) => m);
     return page(res, url, members, 'directoryObjects');
   }
+  const object = parts.length >= 3 && (parts[1] === 'users'
+    ? data.users.find((u) => u.id === parts[2] || u.userPrincipalName.toLowerCase() === parts[2].toLowerCase())
+    : parts[1] === 'groups' ? data.groups.find((g) => g.id === parts[2]) : null);
+  if (parts.length >= 3 && !object) return send(res, 404, { error: { code: 'Request_ResourceNotFound', message: `Resource '${parts[2]}' does not exist or one of its queried reference-property objects are not present.` } });
+  if (parts.length === 3) return send(res, 200, pick(url, object, { '@odata.context': `https://${url.host}/v1.0/$metadata#${parts[1]}/$entity` }));
+  if (parts.length === 4 && parts[3] === 'transitiveMemberOf') return page(res, url, transitiveMemberOf(object.id), 'directoryObjects');
   send(res, 404, { error: { code: 'Request_ResourceNotFound', message: `Resource not found for the segment '${parts[1]}'.` } });
 }).listen(port, '127.0.0.1');

@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
+using ConfidentialClientApplicationBuilder = Microsoft.Identity.Client.ConfidentialClientApplicationBuilder;
+using Microsoft.Kiota.Abstractions.Authentication;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RallaRen.Search.Security.Interfaces;
@@ -64,7 +68,51 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
         /// </summary>
         protected ITokenProvider GetTokenProvider()
         {
-            return new ClientSecretTokenProvider(_clientId, _clientSecret, _authorityEndpoint, _graphEndpoint, _tenant);
+            return new DirectoryTokenProvider(this);
+        }
+
+        /// <summary>
+        /// An application token for the graph, kept in the memory cache until it expires. Instance
+        /// discovery asks the public cloud's login about the authority, so a configured authority
+        /// endpoint of another cloud is used as it is given.
+        /// </summary>
+        private string GetAccessToken(bool forceReauthentication)
+        {
+            if (forceReauthentication)
+                _cache.RemoveAADAuthResultFromCache();
+
+            var result = _cache.GetAADAuthResultFromCache();
+            if (result == null)
+            {
+                var builder = ConfidentialClientApplicationBuilder.Create(_clientId).WithClientSecret(_clientSecret).WithAuthority(_authorityEndpoint + "/" + _tenant);
+                if (_authorityEndpoint != PublicLoginUrl)
+                    builder = builder.WithInstanceDiscovery(false);
+                result = builder.Build().AcquireTokenForClient(new[] { _graphEndpoint + "/.default" }).ExecuteAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                _cache.AddAADAuthResultToCache(result);
+            }
+            return result.AccessToken;
+        }
+
+        private class DirectoryTokenProvider : ITokenProvider
+        {
+            private readonly AADTargetDirectory _directory;
+
+            public DirectoryTokenProvider(AADTargetDirectory directory)
+            {
+                _directory = directory;
+            }
+
+            public AllowedHostsValidator AllowedHostsValidator { get; } = new AllowedHostsValidator();
+
+            public string GetAccessToken(bool forceReauthentication = false)
+            {
+                return _directory.GetAccessToken(forceReauthentication);
+            }
+
+            public Task<string> GetAuthorizationTokenAsync(Uri uri, Dictionary<string, object> additionalAuthenticationContext = null, CancellationToken cancellationToken = default)
+            {
+                return Task.FromResult(GetAccessToken());
+            }
         }
 
         #region ITargetDirectoryReader Members

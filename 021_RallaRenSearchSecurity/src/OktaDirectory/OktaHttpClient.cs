@@ -81,7 +81,7 @@ namespace RallaRen.Search.Security.OktaDirectory
 
                     response.EnsureSuccessStatusCode();
 
-                    var headers = new Dictionary<string, string>();
+                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var header in response.Headers)
                     {
                         foreach (var value in header.Value)
