@@ -3,7 +3,10 @@
 // members) and those of the Azure AD security directory of 021 (a user by id or principal name, a
 // group by id, $filter equality on users and groups, transitiveMemberOf of a user or group, and the
 // user entity's properties in $metadata), from data.json, honouring $select, $top and paging by
-// @odata.nextLink (pages of data.json's defaultPageSize when no $top is asked). Requests need a bearer token whose audience is Graph.
+// @odata.nextLink (pages of data.json's defaultPageSize when no $top is asked); and the external
+// connections of Microsoft Search that 011's connection and schema managers keep (create, read,
+// delete; schema registered through an operation that completes after schemaProvisionSeconds),
+// held in memory. Requests need a bearer token whose audience is Graph.
 // Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem>
 const https = require('https'), fs = require('fs'), path = require('path');
 const [port, state] = [Number(process.argv[2] || 8443), process.argv[3] || '.'];
@@ -76,11 +79,50 @@ function page(res, url, items, type) {
   send(res, 200, body);
 }
 
+const connections = {}, operations = {};
+const types = ['String', 'Int64', 'Double', 'DateTime', 'Boolean'].flatMap((t) => [t, t + 'Collection']).map((t) => t.toLowerCase());
+
+function external(req, res, url, parts, body) {
+  const [id, sub, opId] = [parts[3], parts[4], parts[5]], conn = connections[id];
+  const notFound = () => send(res, 404, { error: { code: 'NotFound', message: `Connection '${id}' was not found.` } });
+  if (req.method === 'POST' && !id) {
+    const c = JSON.parse(body || '{}');
+    if (!/^[a-zA-Z0-9]{3,32}$/.test(c.id || '')) return send(res, 400, { error: { code: 'BadRequest', message: 'The connection id must be 3 to 32 letters or digits.' } });
+    if (connections[c.id]) return send(res, 409, { error: { code: 'Conflict', message: `Connection '${c.id}' already exists.` } });
+    connections[c.id] = { connection: { id: c.id, name: c.name, description: c.description, state: 'draft', activitySettings: c.activitySettings } };
+    return send(res, 201, connections[c.id].connection);
+  }
+  if (!conn) return notFound();
+  if (!sub && req.method === 'GET') return send(res, 200, conn.connection);
+  if (!sub && req.method === 'DELETE') { delete connections[id]; res.writeHead(204); return res.end(); }
+  if (sub === 'schema' && req.method === 'GET') return conn.schema ? send(res, 200, conn.schema) : send(res, 404, { error: { code: 'NotFound', message: 'The schema is not registered.' } });
+  if (sub === 'schema' && req.method === 'PATCH') {
+    const schema = JSON.parse(body || '{}');
+    const bad = (schema.properties || []).find((p) => !/^[a-zA-Z0-9]{1,32}$/.test(p.name || '') || !types.includes((p.type || '').toLowerCase()));
+    if (bad) return send(res, 400, { error: { code: 'InvalidRequest', message: `Property '${bad.name}' has an invalid name or type '${bad.type}'.` } });
+    const op = String(Object.keys(operations).length + 1);
+    operations[op] = { connection: id, schema, readyAt: Date.now() + data.schemaProvisionSeconds * 1000 };
+    res.writeHead(202, { Location: `https://${url.host}/v1.0/external/connections/${id}/operations/${op}` });
+    return res.end();
+  }
+  if (sub === 'operations' && req.method === 'GET' && operations[opId]) {
+    const o = operations[opId], done = Date.now() >= o.readyAt;
+    if (done) { conn.schema = o.schema; conn.connection.state = 'ready'; }
+    return send(res, 200, { id: opId, status: done ? 'completed' : 'inprogress' });
+  }
+  send(res, 400, { error: { code: 'BadRequest', message: 'Unsupported request.' } });
+}
+
 https.createServer({ key: fs.readFileSync(path.join(state, 'tls-key.pem')), cert: fs.readFileSync(path.join(state, 'tls.pem')) }, (req, res) => {
   const url = new URL(req.url, `https://${req.headers.host}`);
   const parts = url.pathname.split('/').filter((x) => x).map(decodeURIComponent);
   const problem = tokenProblem(req);
   if (problem) return send(res, 401, { error: { code: 'InvalidAuthenticationToken', message: problem } });
+  if (parts[0] === 'v1.0' && parts[1] === 'external' && parts[2] === 'connections') {
+    let body = '';
+    req.on('data', (c) => (body += c));
+    return req.on('end', () => external(req, res, url, parts, body));
+  }
   if (req.method !== 'GET' || parts[0] !== 'v1.0') return send(res, 400, { error: { code: 'BadRequest', message: 'Unsupported request.' } });
   if (parts.length === 2 && parts[1] === '$metadata') return metadata(res);
   if (parts.length === 2 && parts[1] === 'users') return page(res, url, data.users, 'users');

@@ -150,7 +150,6 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
         /// </summary>
         public IUser GetUserByAttribute(string attributeName, string attributeValue)
         {
-            UserInputValidator.ValidateLdapAttributeName(attributeName);
             return _cache.GetEntityByAttributeFromCache<AADUser>(attributeName, attributeValue)
                 ?? ToUser(GetList("users?$filter=" + Uri.EscapeDataString(attributeName + " eq " + ODataString(attributeValue)) + "&$select=" + SelectedUserProperties, DictionaryObjectType.User).FirstOrDefault());
         }
