@@ -76,6 +76,9 @@ namespace Search.Performance
         TargetChangeTime,
         ExternalProcessingTime,
         TotalProcessingTime,
-        TextExtractionTime
+        TextExtractionTime,
+        FillItemDataSet,
+        ExternalEnrichmentService = ExternalProcessingTime,
+        ExternalTextExtraction = TextExtractionTime
     } 
 }

@@ -43,6 +43,20 @@ namespace DorbeRex.Search.DataAccess
         /// Text Extraction remote module
         /// </summary>
         TextExtraction = 6,
+        // The names the crawl engine and the jobs log under.
+        Crawl = Connector,
+        Crawler = Connector,
+        CrawlJob = Connector,
+        Enumeration = Connector,
+        Source = Connector,
+        Indexing = Target,
+        DestinationConnector = Target,
+        EnrichmentPipeline = ContentEnrichment,
+        Pipeline = ContentEnrichment,
+        General = ConnectivityHub,
+        IdfOther = ConnectivityHub,
+        Sync = ConnectivityHub,
+        ChIssue = ConnectivityHub,
     }
 
     /// <summary>
@@ -86,7 +100,16 @@ namespace DorbeRex.Search.DataAccess
         Numeric,
         DateTime,
         Boolean,
-        Table
+        Table,
+        Object,
+        Array,
+        String = Text,
+        StringType = Text,
+        IntegerType = Integer,
+        Double = Numeric,
+        NumericType = Numeric,
+        DateTimeType = DateTime,
+        BooleanType = Boolean
     }
 
     public enum MetadataCalculationMode
@@ -94,7 +117,15 @@ namespace DorbeRex.Search.DataAccess
         Template,
         Script,
         EnrichmentPipeline,
-        Content
+        Content,
+        None,
+        Extracted,
+        Dynamic,
+        CombineValue,
+        Scripted = Script,
+        Enrich = EnrichmentPipeline,
+        GET_FROM_ENRICHMENT_PIPELINE = EnrichmentPipeline,
+        CALCULATE_FROM_COLUMN = Content
     }
 
     /// <summary>
@@ -161,7 +192,10 @@ namespace DorbeRex.Search.DataAccess
         /// </summary>
         NoPostProcessing = 1,
         Cews,
-        WebAPI
+        WebAPI,
+        PostCrawlProcessingDisabled = NoPostProcessing,
+        EnrichmentPipelineServices = Cews,
+        EnrichmentPipelineWebAPI = WebAPI
     }
 
     public enum PluginType

@@ -11,6 +11,7 @@ namespace DorbeRex.Search.DataAccess
         ActiveDirectoryServicePrincipal = 3,
         ActiveDirectoryManagedIdentity = 4,
         ActiveDirectoryMSI = 5,
-        ActiveDirectoryPassword = 6
+        ActiveDirectoryPassword = 6,
+        SQL = 7
     }
 }

@@ -6,6 +6,7 @@ namespace DorbeRex.Search.DataAccess
     public enum DatabaseConnectionType
     {
         ConfigurationDatabase = 0,
-        CacheDatabase = 1
+        CacheDatabase = 1,
+        Sql = 2
     }
 }

@@ -6,6 +6,9 @@ namespace DorbeRex.Search.DataAccess
     public enum GroupMappingStatus
     {
         Valid = 0,
-        Invalid = 1
+        Invalid = 1,
+        VALID = Valid,
+        NOTVALID = Invalid,
+        PendingActivation = 2
     }
 }

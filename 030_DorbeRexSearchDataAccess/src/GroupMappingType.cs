@@ -9,6 +9,15 @@ namespace DorbeRex.Search.DataAccess
         Dynamic = 1,
         Expanded = 2,
         Remapped = 3,
-        Native = 4
+        Native = 4,
+        // The kinds the security map and the purge job name.
+        NORMAL = Static,
+        PROJECTED = Expanded,
+        ROLE = 5,
+        DOMAINLOCAL = 6,
+        LOOPCONTROLGROUP = 7,
+        SyncGroup = 8,
+        UserSignedIntoProvider = 9,
+        ActiveDirectoryGroup = 10
     }
 }

@@ -1,7 +1,6 @@
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
-using RallaRen.ContentProcessing;
 using RallaRen.ContentProcessing.V1;
 using System.Linq;
 using System.Collections.Generic;
@@ -130,7 +129,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
                 ItemProperties = itemProps,
                 RawData = data
             };
-            if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= LogSnifferLevelEnum.TRACE))
+            if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= DorbeRex.Search.Logging.LogLevel.Trace))
             {
                 m_Logger.Trace("Properties which will be sent to Enrichment Pipeline processing: {0}.", string.Join(", ", itemProps.Select(x => string.Format("{0}={1}", x.Name, x.ObjectValue.ToStringEx())).ToArray()));
             }
@@ -141,7 +140,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
             //Call the enrichment pipeline Service               
             m_Logger.Trace("Calling the Enrichment Pipeline service.");
 
-            if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= LogSnifferLevelEnum.TRACE))
+            if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= DorbeRex.Search.Logging.LogLevel.Trace))
             {
                 m_Logger.Trace("Properties which will be sent to Enrichment Pipeline processing: {0}.", string.Join(", ", itemProps.Select(x => string.Format("{0}={1}", x.Name, x.ObjectValue.ToStringEx())).ToArray()));
             }
@@ -205,7 +204,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
             if (response.ForceRecrawl.HasValue)
                 item.AnnotationForceRecrawl = response.ForceRecrawl.Value;
 
-            if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= LogSnifferLevelEnum.TRACE))
+            if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= DorbeRex.Search.Logging.LogLevel.Trace))
             {
                 m_Logger.Trace("[ProcessEnrichmentResponse]Properties returned by Enrichment Pipeline: {0}.", string.Join(", ", response.Item.ItemProperties.Select(x => string.Format("{0}={1}", x.Name, x.ObjectValue.ToStringEx())).ToArray()));
             }

@@ -5,7 +5,6 @@ using System.IO;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
-using RallaRen.ContentProcessing;
 using RallaRen.ContentProcessing.V1;
 using System.Collections.Generic;
 
@@ -138,7 +137,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
 
                 // The property dump is built only when trace output would be kept, by either the
                 // logger or the active log sniffer.
-                if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= LogSnifferLevelEnum.TRACE))
+                if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= DorbeRex.Search.Logging.LogLevel.Trace))
                 {
                     m_Logger.Trace("Properties which will be sent to Enrichment Pipeline processing: {0}.", string.Join(", ", itemProps.Select(x => string.Format("{0}={1}", x.Name, x.ObjectValue.ToStringEx())).ToArray()));
                 }
@@ -166,7 +165,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
                 if (processingResult.ForceRecrawl.HasValue)
                     item.AnnotationForceRecrawl = processingResult.ForceRecrawl.Value;
 
-                if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= LogSnifferLevelEnum.TRACE))
+                if (m_Logger.IsTraceEnabled || (LoggingContext.Current.LogSniffer != null && LoggingContext.Current.LogSniffer.LogLevel <= DorbeRex.Search.Logging.LogLevel.Trace))
                 {
                     m_Logger.Trace("Properties returned by Enrichment Pipeline: {0}.", string.Join(", ", processingResult.Item.ItemProperties.Select(x => string.Format("{0}={1}", x.Name, x.ObjectValue.ToStringEx())).ToArray()));
                 }

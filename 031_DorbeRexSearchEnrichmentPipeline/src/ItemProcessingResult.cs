@@ -10,6 +10,13 @@ namespace DorbeRex.Search.EnrichmentPipeline
     public class ItemProcessingResult
     {
         /// <summary>
+        /// The result of sending an item to a target: its new state and the error text, if any.
+        /// </summary>
+        public ItemProcessingResult()
+        {
+        }
+
+        /// <summary>
         /// forceRecrawl defaults to false rather than null, so a caller that omits it forces a
         /// false flag onto the item.
         /// </summary>
@@ -28,5 +35,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
         /// </summary>
         public bool OfflineProcessing { get; private set; }
         public bool? ForceRecrawl { get; private set; }
+        public DorbeRex.Search.DataAccess.DbImpl.ItemState NewState { get; set; }
+        public string Error { get; set; }
     }
 }

@@ -62,7 +62,16 @@ namespace DorbeRex.Search.Service.Interfaces
     {
         public string id = "";
         public string subid = "";
+        public string folderid = "";
         public string foldersubid = "";
+        /// <summary>
+        /// What a crawl URL names besides the ids: the handler (first host label), the site path,
+        /// the page name and the URL itself.
+        /// </summary>
+        public string handlerClass = "";
+        public string path = "";
+        public string extension = "";
+        public string originalURL = "";
         public int contentid;
         public int indexpos;
         public bool validated = false;

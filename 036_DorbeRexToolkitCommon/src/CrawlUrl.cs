@@ -125,6 +125,7 @@ namespace DorbeRex.Toolkit.Common
             switch (Type)
             {
                 case UrlType.Item:
+                case UrlType.ItemVersion:
                     return GenItemURL(encode);
                 case UrlType.Folder:
                     return GenFolderURL(encode);
@@ -190,7 +191,8 @@ namespace DorbeRex.Toolkit.Common
         {
             Folder,
             Item,
-            Paging
+            Paging,
+            ItemVersion
         }
     }
 }

@@ -69,4 +69,11 @@ public class SystemIdentityInfo : DorbeRex.Search.Service.Interfaces.V4.SystemId
 /// </summary>
 public class SystemIdentityInfoCollection : List<SystemIdentityInfo>
 {
+    /// <summary>
+    /// Adds every identity of another list.
+    /// </summary>
+    public void Add(IEnumerable<SystemIdentityInfo> identities)
+    {
+        AddRange(identities);
+    }
 }

@@ -198,7 +198,16 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         Date,
         Table,
         Row,
-        File
+        File,
+        // The names the crawl engine's metadata processing uses.
+        stringMD_type = String,
+        boolMD_type = Bool,
+        realMD_type = Double,
+        intMD_type = Integer,
+        datetimeMD_type = Date,
+        MetaData_type = Table,
+        Boolean = Bool,
+        DateTime = Date
     }
 
     /// <summary>
@@ -212,7 +221,10 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// so existing values keep their meaning.
         /// </summary>
         ViewItem,
-        ViewItemContent
+        ViewItemContent,
+        FullControl,
+        Read = ViewItem,
+        Allow = ViewItemContent
     }
 
     /// <summary>
@@ -238,7 +250,8 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// Group is 0, so an IdentityType left at its default reads as Group.
         /// </summary>
         Group, 
-        User
+        User,
+        DomainAccount = User
     }
 
     /// <summary>
@@ -262,7 +275,9 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// </summary>
         SkipBlobProcessing = 16,
         SkipSecurityProcessing = 32,
-        SkipMetadataProcessing = 64
+        SkipMetadataProcessing = 64,
+        Meta = Metadata,
+        Content = RawData
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using System.Data.SqlTypes;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.Business;
-using DorbeRex.Search.Common.Enums;
 using DorbeRex.Search.Common.Interfaces;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;

@@ -1,6 +1,7 @@
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Common.Targets;
 using DorbeRex.Search.DataAccess.DbImpl;
+using DorbeRex.Search.EnrichmentPipeline;
 using System.Linq;
 
 namespace DorbeRex.Search.Common

@@ -16,7 +16,6 @@ using System.Web.SessionState;
 using RallaRen.Scripting;
 using RallaRen.Search.Security;
 using RallaRen.Search.Security.Interfaces;
-using RallaRen.Search.Security.Utils;
 using RallaRen.TextExtraction;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Data.SqlClient;
@@ -31,7 +30,6 @@ using DorbeRex.Search.Common.Security;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
-using DorbeRex.Search.DataAccess.Json;
 using DorbeRex.Search.DataAccess.ListImpl;
 using DorbeRex.Search.EnrichmentPipeline;
 using DorbeRex.Search.Logging;
@@ -494,7 +492,7 @@ namespace DorbeRex.Search.Common
         protected virtual RetrieveFileData GetDownloadImpl(string id, string subid, string folderID, string folderSubId, string ext, string username, string groups, bool clientPreferDownload, string filenamePattern)
         {
             SecurityItemCollection securityItems = new SecurityItemCollection();
-            SecurityItem securityItem = new SecurityItem();
+            var securityItem = new DorbeRex.Search.Service.Interfaces.SecurityItem();
             securityItem.id = id;
             securityItem.subid = subid;
             securityItem.folderid = folderID;

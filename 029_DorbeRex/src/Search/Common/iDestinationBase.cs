@@ -1,6 +1,5 @@
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
-using DorbeRex.Search.DataAccess.LangResource;
 using DorbeRex.Search.Logging;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Toolkit.Common.Crawl;
@@ -166,6 +165,15 @@ namespace DorbeRex.Search.Common
             var uiDiscoveryInfo = GetUIDiscoveryInfo();
             return TranslateIntoiDestinationExtensibleUI(uiDiscoveryInfo);
         }
+
+        /// <summary>
+        /// As in DestinationBase: no diagnostics, only the given items deleted, no child items.
+        /// </summary>
+        public virtual string GetDiagnosticInformation(IEnumerable<ContentMetadataItem> contentMetadataItems) => string.Empty;
+
+        public virtual CrawlItem[] GetRelatedItemsToDelete(CrawlItem[] ci) => ci;
+
+        public virtual IEnumerable<string> GetExistingChildItemIds(CrawlItemData[] ci, string parentIdPropertyName) => new List<string>();
 
         public int destID { get; set; }
 

@@ -3,7 +3,6 @@
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces;
-using DorbeRex.Search.LdapTools;
 using DorbeRex.Toolkit.Common.Crawl;
 #endregion
 

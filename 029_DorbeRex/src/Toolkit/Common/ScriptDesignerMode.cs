@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.DataAccess;
-using DorbeRex.Search.Security;
 #endregion
 
 namespace DorbeRex.Toolkit.Common

@@ -15,7 +15,10 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
 
         SECURITY_PURGE,
         
-        CRAWLER
+        CRAWLER,
+        SOURCE,
+        READ_ONLY,
+        READ_CREATE_IF_MISSING
     }
 
     /// <summary>

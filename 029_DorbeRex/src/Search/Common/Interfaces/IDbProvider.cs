@@ -1,4 +1,3 @@
-using DorbeRex.Search.Common.Utilities;
 using System;
 using System.Data;
 using System.Data.Common;

@@ -1,0 +1,65 @@
+using System;
+using DorbeRex.Search.DataAccess;
+
+namespace DorbeRex.Search.Common
+{
+    /// <summary>
+    /// One metadata property of a crawled item: its id, type and value, as the crawl engine builds
+    /// it and the targets read it.
+    /// </summary>
+    public class SPWMetaData
+    {
+        /// <summary>
+        /// The value types. Each type has the names the parts of the engine and the targets use for
+        /// it, so a value set under one name matches the others.
+        /// </summary>
+        public enum DataTypeEnum
+        {
+            SPWMDataString = 0, String = 0, STRING = 0, STR = 0, StringType = 0, Text = 0,
+            SPWMDataInt = 1, Int = 1, Integer = 1, INT = 1, INTEGER = 1, IntegerType = 1,
+            SPWMDataDouble = 2, Double = 2, DOUBLE = 2, FLOAT = 2, Numeric = 2, NumberType = 2,
+            SPWMDataBool = 3, Boolean = 3, BOOL = 3, BOOLEAN = 3, BooleanType = 3,
+            SPWMDataDateTime = 4, DateTime = 4, DATETIME = 4, DATE = 4, DateType = 4, Time = 4,
+            Object = 5, DataSetType = 5, TUPLE = 5
+        }
+
+        public SPWMetaData()
+        {
+        }
+
+        public SPWMetaData(bool isEmpty, DataTypeEnum type, object dataValue, string propName, bool overridePrefix, bool tableName)
+        {
+            this.isEmpty = isEmpty;
+            this.dataType = type;
+            this.dataValue = dataValue;
+            this.strPropID = propName;
+            this.DisplayName = propName;
+            this.overridePrefix = overridePrefix;
+            this.tableName = tableName;
+            this.isArrayValue = dataValue is Array;
+        }
+
+        /// <summary>
+        /// The property id is the prefix followed by the name.
+        /// </summary>
+        public SPWMetaData(bool isEmpty, DataTypeEnum type, object dataValue, string prefix, string propName, bool overridePrefix, bool tableName)
+            : this(isEmpty, type, dataValue, prefix + propName, overridePrefix, tableName)
+        {
+        }
+
+        public bool isEmpty;
+        public DataTypeEnum dataType;
+        public object dataValue;
+        public string strPropID;
+        public string DisplayName;
+        public bool overridePrefix;
+        public bool tableName;
+        public bool isArrayValue;
+        public bool isMultiValueType;
+        /// <summary>
+        /// Set on the property that carries the item's native ACL groups.
+        /// </summary>
+        public bool isBADocACL;
+        public MetadataCalculationMode ValueCalculationMode;
+    }
+}

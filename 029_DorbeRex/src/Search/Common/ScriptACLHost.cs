@@ -1,0 +1,6 @@
+namespace DorbeRex.Search.Common
+{
+    public class ScriptACLHost : DorbeRex.Security.Common.ScriptBaseHost
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace DorbeRex.Search.Common
+{
+    public class ScriptNameResolutionHost : DorbeRex.Security.Common.ScriptBaseHost
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace DorbeRex.Search.Common
+{
+    public class ScriptSecurityHost : DorbeRex.Security.Common.ScriptBaseHost
+    {
+    }
+}

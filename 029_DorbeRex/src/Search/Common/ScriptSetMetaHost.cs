@@ -1,0 +1,6 @@
+namespace DorbeRex.Search.Common
+{
+    public class ScriptSetMetaHost : DorbeRex.Security.Common.ScriptBaseHost
+    {
+    }
+}
