@@ -4,6 +4,8 @@ using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.V4;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
+using FetchTypeFlags = DorbeRex.Search.Service.Interfaces.V4.FetchTypeFlags;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Toolkit.Common.Crawl;
 using System;

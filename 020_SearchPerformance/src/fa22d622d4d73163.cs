@@ -78,6 +78,7 @@ namespace Search.Performance
         TotalProcessingTime,
         TextExtractionTime,
         FillItemDataSet,
+        Crawl = EnumerationTime,
         ExternalEnrichmentService = ExternalProcessingTime,
         ExternalTextExtraction = TextExtractionTime
     } 

@@ -44,6 +44,39 @@ namespace RallaRen.TextExtraction
         _dynamicPropertiesByName.Add(fp.Name, fp);
     }
 
+    /// <summary>
+    /// Extracts a content's metadata properties as the metadata processor defines them: the
+    /// built-in document properties it names and its own columns, each by property id in
+    /// ExtractedProperties.
+    /// </summary>
+    public TextExtractionResult Extract(ContentMetadataDefinition definition, byte[] content, int maxTextSize)
+    {
+      var template = new Dictionary<string, ContentMetadataItem>(StringComparer.OrdinalIgnoreCase);
+      foreach (var property in definition.CustomProperties)
+      {
+        var elementType = property.Type.IsArray ? property.Type.GetElementType() : property.Type;
+        template[FixPropertyName(property.Value)] = new ContentMetadataItem
+        {
+          Property = property.Name,
+          IsMultiValued = property.Type.IsArray,
+          DataType = elementType == typeof(int) ? MetadataValueDataType.Integer
+            : elementType == typeof(double) ? MetadataValueDataType.Numeric
+            : elementType == typeof(DateTime) ? MetadataValueDataType.DateTime
+            : elementType == typeof(bool) ? MetadataValueDataType.Boolean
+            : MetadataValueDataType.Text
+        };
+      }
+
+      var result = Extract(template, content, maxTextSize);
+      foreach (var property in definition.PredefinedProperties.Values)
+        if (result.PredefinedProperties.TryGetValue(property.Value, out var metadata))
+          result.ExtractedProperties[property.Name] = metadata.dataValue;
+      foreach (var property in definition.CustomProperties)
+        if (result.ManuallyDefinedProperties.TryGetValue(property.Name, out var value))
+          result.ExtractedProperties[property.Name] = value;
+      return result;
+    }
+
     public TextExtractionResult Extract(
       Dictionary<string, ContentMetadataItem> propertiesByTemplate,
       byte[] content, int maxTextSize)

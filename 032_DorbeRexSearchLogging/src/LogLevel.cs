@@ -9,6 +9,11 @@ namespace DorbeRex.Search.Logging
         Warning,
         Warn = 4,
         Error,
-        Fatal
+        Fatal,
+        /// <summary>
+        /// The most detailed level, below every other (the enrichment pipeline's name for what
+        /// it sends as its own Verbose).
+        /// </summary>
+        Verbose = -1
     }
 }

@@ -420,6 +420,23 @@ namespace DorbeRex.Toolkit.Common
         /// ContentSpecificPropertyDefinitions. Matching against this list must use PrefixedName,
         /// and the match is an exact string comparison.
         /// </summary>
+        /// <summary>
+        /// The document properties text extraction reads from a file, by the name the extraction
+        /// gives them (its key without namespace, dashes as underscores); a content takes one as
+        /// the column "[escbase_content_name]".
+        /// </summary>
+        public static PropertyDefinition[] DynamicPropertyDefinitions = new[] {
+                new PropertyDefinition { Name = "title", PrefixedName = "escbase_content_title", Type = typeof(string) },
+                new PropertyDefinition { Name = "creator", PrefixedName = "escbase_content_creator", Type = typeof(string[]) },
+                new PropertyDefinition { Name = "subject", PrefixedName = "escbase_content_subject", Type = typeof(string) },
+                new PropertyDefinition { Name = "description", PrefixedName = "escbase_content_description", Type = typeof(string) },
+                new PropertyDefinition { Name = "language", PrefixedName = "escbase_content_language", Type = typeof(string) },
+                new PropertyDefinition { Name = "Content_Type", PrefixedName = "escbase_content_content_type", Type = typeof(string) },
+                new PropertyDefinition { Name = "created", PrefixedName = "escbase_content_created", Type = typeof(DateTime) },
+                new PropertyDefinition { Name = "modified", PrefixedName = "escbase_content_modified", Type = typeof(DateTime) },
+                new PropertyDefinition { Name = "page_count", PrefixedName = "escbase_content_page_count", Type = typeof(int) }
+        };
+
         public static string[] ScriptableProperties = new[] {
             PREFIXED_AUTHOR, PREFIXED_CONTAINER, PREFIXED_SIZE, 
             PREFIXED_CRAWLURL, PREFIXED_FILEEXTENSION, PREFIXED_ID, PREFIXED_ORIGINALDOCUMENTID, PREFIXED_ISDOCUMENT, PREFIXED_ISPUBLIC, 

@@ -112,7 +112,7 @@ namespace DorbeRex.Toolkit.Common
                 return obj.ToString().Trim();
         }
 
-        public static string[] BreakoutParams(string instr)
+        public static string[] BreakoutParams(this string instr)
         {
             ArrayList afields = new ArrayList();
             Hashtable paramMatcher = new Hashtable();
@@ -172,7 +172,7 @@ namespace DorbeRex.Toolkit.Common
         /// Drops the sub-second ticks but keeps Kind, so dates differing only in milliseconds
         /// compare equal while paging.
         /// </summary>
-        public static DateTime RoundDateToSecond(DateTime dateTime)
+        public static DateTime RoundDateToSecond(this DateTime dateTime)
         {
             return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second, dateTime.Kind);
         }
@@ -404,7 +404,7 @@ namespace DorbeRex.Toolkit.Common
         }
 
         /// <summary>ensure that path always ends in a terminating "\" for directories</summary>
-        public static string FixPath(string p)
+        public static string FixPath(this string p)
         {
             // Null gives an empty string, not "\".
             if (p == null)

@@ -5,6 +5,10 @@ namespace DorbeRex.Toolkit.Common {
     public enum CrawlType {
         FirstPage,
         IncrementalUpdates,
-        Paging
+        Paging,
+        /// <summary>
+        /// A full crawl from the start, whatever the sync token says.
+        /// </summary>
+        Full
     }
 }

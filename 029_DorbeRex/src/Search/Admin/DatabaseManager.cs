@@ -323,9 +323,9 @@ namespace DorbeRex.Search.Admin
         sqlCsb["Database"] = "Master";
         sqlCsb["User ID"] = cdb.UserId;
         sqlCsb["Password"] = cdb.Password;
-        // The Encryption value is cast directly to SqlConnectionEncryptOption, so its values must
-        // line up with that type.
-        sqlCsb.Encrypt = (SqlConnectionEncryptOption)cdb.Encryption;
+        // Encryption on means the connection must be encrypted (SqlClient 5's Mandatory), off that
+        // it may be (Optional).
+        sqlCsb.Encrypt = cdb.Encryption;
         connectionString = sqlCsb.ConnectionString;
       }
       else
@@ -334,7 +334,7 @@ namespace DorbeRex.Search.Admin
         windowCsb["Server"] = cdb.ServerName;
         windowCsb["Integrated security"] = "SSPI";
         windowCsb["database"] = "master";
-        windowCsb.Encrypt = (SqlConnectionEncryptOption)cdb.Encryption;
+        windowCsb.Encrypt = cdb.Encryption;
         connectionString = windowCsb.ConnectionString;
       }
 

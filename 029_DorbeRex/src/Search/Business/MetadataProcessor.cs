@@ -12,6 +12,7 @@ using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.Business;
 using DorbeRex.Search.Common.Interfaces;
 using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service;
 

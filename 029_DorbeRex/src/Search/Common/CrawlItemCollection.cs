@@ -3,6 +3,8 @@ namespace DorbeRex.Search.Common
     using DorbeRex.Search.Service.Interfaces.V4;
     using System;
     using System.Collections;
+    using System.Collections.Generic;
+    using System.Linq;
 
     /// <summary>
     /// Typed list of crawl items, plus the batch-level paging and sync state for one enumeration
@@ -10,6 +12,14 @@ namespace DorbeRex.Search.Common
     /// </summary>
     public class CrawlItemCollection : CollectionBase
     {
+        /// <summary>
+        /// Enumerates the entries as the CrawlItems that Add takes.
+        /// </summary>
+        public new IEnumerator<CrawlItem> GetEnumerator()
+        {
+            return InnerList.Cast<CrawlItem>().GetEnumerator();
+        }
+
         public void Add(CrawlItem value)
         {
             this.List.Add(value);

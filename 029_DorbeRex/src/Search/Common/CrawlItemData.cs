@@ -52,7 +52,7 @@ namespace DorbeRex.Search.Common
         /// A chunk of this item for one child of the pipeline's answer: the item's identity and
         /// security with no metadata, content or chunks of its own yet.
         /// </summary>
-        public CrawlItemData CreateChildChunk(ProcessedItem childItem)
+        public CrawlItemData CreateChildChunk(ProcessedItemBase childItem)
         {
             var chunk = (CrawlItemData)MemberwiseClone();
             chunk.metadata = new SPWMetaDataCollection();

@@ -1,4 +1,6 @@
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using DorbeRex.Search.DataAccess;
 
 namespace DorbeRex.Search.Common
@@ -8,6 +10,14 @@ namespace DorbeRex.Search.Common
 	/// </summary>
 	public class MetaPropertiesCollection : CollectionBase
 	{
+		/// <summary>
+		/// Enumerates the entries as the ContentMetadataItems that Add takes.
+		/// </summary>
+		public new IEnumerator<ContentMetadataItem> GetEnumerator()
+		{
+			return InnerList.Cast<ContentMetadataItem>().GetEnumerator();
+		}
+
 		public void Add(ContentMetadataItem value)
 		{
 			List.Add(value);

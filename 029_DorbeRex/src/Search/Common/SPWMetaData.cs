@@ -27,6 +27,10 @@ namespace DorbeRex.Search.Common
         {
         }
 
+        /// <summary>
+        /// overridePrefix marks a multi-valued property (the engine passes true with its array
+        /// values, text extraction its multi-value flag).
+        /// </summary>
         public SPWMetaData(bool isEmpty, DataTypeEnum type, object dataValue, string propName, bool overridePrefix, bool tableName)
         {
             this.isEmpty = isEmpty;
@@ -34,7 +38,7 @@ namespace DorbeRex.Search.Common
             this.dataValue = dataValue;
             this.strPropID = propName;
             this.DisplayName = propName;
-            this.overridePrefix = overridePrefix;
+            this.isMultiValueType = overridePrefix;
             this.tableName = tableName;
             this.isArrayValue = dataValue is Array;
         }
@@ -52,7 +56,6 @@ namespace DorbeRex.Search.Common
         public object dataValue;
         public string strPropID;
         public string DisplayName;
-        public bool overridePrefix;
         public bool tableName;
         public bool isArrayValue;
         public bool isMultiValueType;
@@ -60,6 +63,10 @@ namespace DorbeRex.Search.Common
         /// Set on the property that carries the item's native ACL groups.
         /// </summary>
         public bool isBADocACL;
+        /// <summary>
+        /// Set on the properties that carry the item's ACL groups by level.
+        /// </summary>
+        public bool isBaseACL;
         public MetadataCalculationMode ValueCalculationMode;
     }
 }

@@ -12,6 +12,7 @@ using System.Web;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces.V4;
+using SyncTokenUtils = DorbeRex.Search.Service.Interfaces.SyncTokenUtils;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Search.Common.Providers;
 using DorbeRex.Search.Common.Processors;

@@ -1,6 +1,11 @@
+using DorbeRex.Security.Common;
+
 namespace DorbeRex.Search.Common
 {
-    public class ScriptSecurityHost : DorbeRex.Security.Common.ScriptBaseHost
+    /// <summary>
+    /// The HOST of a real-time security script.
+    /// </summary>
+    public class ScriptSecurityHost : ScriptBaseHost
     {
     }
 }

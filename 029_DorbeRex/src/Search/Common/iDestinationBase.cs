@@ -799,7 +799,7 @@ namespace DorbeRex.Search.Common
             {
                 cleanUpDatabaseSQL.Connection = oConn;
                 cleanUpDatabaseSQL.Parameters["@CURSYNC"].Value = currentSyncID;
-                int nProccess = CommonMethods.ExecuteCommand(cleanUpDatabaseSQL);
+                int nProccess = DbHelper.ExecuteCommand(cleanUpDatabaseSQL);
                 return nProccess;
             }
         }
@@ -828,7 +828,7 @@ namespace DorbeRex.Search.Common
                 if (batchCount == 1)
                 {
                     clearBatchSQL.Parameters["@DESTID"].Value = destID;
-                    int rows = CommonMethods.ExecuteCommand(clearBatchSQL);
+                    int rows = DbHelper.ExecuteCommand(clearBatchSQL);
                 }
 
                 batchSQL.Parameters["@DESTID"].Value = destID;
@@ -867,7 +867,7 @@ namespace DorbeRex.Search.Common
                     // claimed can still be picked by a call made at the same time.
                     updateBatchSQL.Parameters["@PROCESSBATCH"].Value = batchCount;
                     updateBatchSQL.Parameters["@ID"].Value = ci.uid;
-                    int rows = CommonMethods.ExecuteCommand(updateBatchSQL);
+                    int rows = DbHelper.ExecuteCommand(updateBatchSQL);
                 }
                 return lic;
             }
@@ -956,7 +956,7 @@ namespace DorbeRex.Search.Common
                             itemFlagUpdate.Parameters["@ITEMLASTUPDATE"].Value = ci.LastUpdateDate;
                             sql = itemFlagUpdate.CommandText;
                             itemFlagUpdate.Connection = oConn;
-                            totalRows += CommonMethods.ExecuteCommand(itemFlagUpdate);
+                            totalRows += DbHelper.ExecuteCommand(itemFlagUpdate);
                         }
                         catch (Exception ex)
                         {
@@ -1193,7 +1193,7 @@ namespace DorbeRex.Search.Common
                         // An empty extension is stored as "SPW".
                         updateSQL.Parameters["@EXTENSION"].Value = (string.IsNullOrEmpty(item.extension) ? "SPW" : item.extension);
 
-                        int rows = CommonMethods.ExecuteCommand(updateSQL);
+                        int rows = DbHelper.ExecuteCommand(updateSQL);
                     }
                     else
                     {
@@ -1215,7 +1215,7 @@ namespace DorbeRex.Search.Common
 
                         insertSQL.Parameters["@NextEnumerationSyncToken"].Value = item.NextEnumerationSyncToken;
                         insertSQL.Parameters["@NextAdditionalChangesSyncToken"].Value = item.NextAdditionalChangesSyncToken;
-                        int rows = CommonMethods.ExecuteCommand(insertSQL);
+                        int rows = DbHelper.ExecuteCommand(insertSQL);
                     }
                 }
 
@@ -1250,7 +1250,7 @@ namespace DorbeRex.Search.Common
                 updateFailedSQL.Parameters["@ERROR"].Value = errorMsg;
                 updateFailedSQL.Parameters["@ERRORCOUNT"].Value = currentErrorCount;
 
-                if (CommonMethods.ExecuteCommand(updateFailedSQL) > 0)
+                if (DbHelper.ExecuteCommand(updateFailedSQL) > 0)
                 {
                     return true;
                 }
@@ -1265,7 +1265,7 @@ namespace DorbeRex.Search.Common
                 updateGroupChangeSQL.Connection = oConn;
                 updateGroupChangeSQL.Parameters["@DESTID"].Value = destID;
                 updateGroupChangeSQL.Parameters["@GROUPID"].Value = groupid;
-                int rows = CommonMethods.ExecuteCommand(updateGroupChangeSQL);
+                int rows = DbHelper.ExecuteCommand(updateGroupChangeSQL);
                 return rows;
             }
         }
@@ -1276,7 +1276,7 @@ namespace DorbeRex.Search.Common
             {
                 updateSubidChangeSQL.Connection = oConn;
                 updateSubidChangeSQL.Parameters["@DESTID"].Value = destID;
-                int rows = CommonMethods.ExecuteCommand(updateSubidChangeSQL);
+                int rows = DbHelper.ExecuteCommand(updateSubidChangeSQL);
                 return rows;
             }
         }
@@ -1294,10 +1294,10 @@ namespace DorbeRex.Search.Common
                 deleteItemSQL.Connection = oConn;
 
                 groupDeleteSQL.Parameters["@ID"].Value = id;
-                CommonMethods.ExecuteCommand(groupDeleteSQL);
+                DbHelper.ExecuteCommand(groupDeleteSQL);
 
                 deleteItemSQL.Parameters["@ID"].Value = id;
-                int rows = CommonMethods.ExecuteCommand(deleteItemSQL);
+                int rows = DbHelper.ExecuteCommand(deleteItemSQL);
                 return rows;
             }
         }
@@ -1314,7 +1314,7 @@ namespace DorbeRex.Search.Common
                 flagdeleteSyncSQL.Parameters["@DESTID"].Value = destID;
                 flagdeleteSyncSQL.Parameters["@CURSYNC"].Value = currentSyncID;
 
-                int rows = CommonMethods.ExecuteCommand(flagdeleteSyncSQL);
+                int rows = DbHelper.ExecuteCommand(flagdeleteSyncSQL);
                 return rows;
             }
         }
@@ -1354,10 +1354,10 @@ namespace DorbeRex.Search.Common
                     itemupdateSQL.Parameters["@ERRORCOUNT"].Value = errorCount;
                     itemupdateSQL.Parameters["@ITEMLASTUPDATE"].Value = itemlastupdate;
 
-                    int rows = CommonMethods.ExecuteCommand(itemupdateSQL);
+                    int rows = DbHelper.ExecuteCommand(itemupdateSQL);
 
                     groupDeleteSQL.Parameters["@ID"].Value = uid;
-                    CommonMethods.ExecuteCommand(groupDeleteSQL);
+                    DbHelper.ExecuteCommand(groupDeleteSQL);
                     groupInsertSQL.Parameters["@ID"].Value = uid;
                     Hashtable ht = new Hashtable();
                     if (expandedgroupList != null)
@@ -1368,7 +1368,7 @@ namespace DorbeRex.Search.Common
                             {
                                 groupInsertSQL.Parameters["@GROUPID"].Value = expandedgroupList[i];
                                 ht[expandedgroupList[i]] = true;
-                                CommonMethods.ExecuteCommand(groupInsertSQL);
+                                DbHelper.ExecuteCommand(groupInsertSQL);
                             }
                         }
                     }
@@ -1401,7 +1401,7 @@ namespace DorbeRex.Search.Common
             {
                 folderFlagSQL.Connection = oConn;
                 folderFlagSQL.Parameters["@DESTID"].Value = destID;
-                return CommonMethods.ExecuteCommand(folderFlagSQL);
+                return DbHelper.ExecuteCommand(folderFlagSQL);
             }
         }
 
@@ -1415,7 +1415,7 @@ namespace DorbeRex.Search.Common
             {
                 folderPurgeSQL.Connection = oConn;
                 folderPurgeSQL.Parameters["@DESTID"].Value = destID;
-                return CommonMethods.ExecuteCommand(folderPurgeSQL);
+                return DbHelper.ExecuteCommand(folderPurgeSQL);
             }
         }
 
@@ -1456,7 +1456,7 @@ namespace DorbeRex.Search.Common
                 {
                     folderFlagDeleteSQL.Parameters["@FOLDERID"].Value = ci.folderid;
                     folderFlagDeleteSQL.Parameters["@FOLDERSUBID"].Value = ci.foldersubid;
-                    crows += CommonMethods.ExecuteCommand(folderFlagDeleteSQL);
+                    crows += DbHelper.ExecuteCommand(folderFlagDeleteSQL);
                 }
 
                 return crows;
@@ -1526,7 +1526,7 @@ namespace DorbeRex.Search.Common
                     folderUpdateSQL.Parameters["@LASTACTION"].Value = tspan;
                     folderUpdateSQL.Parameters["@ITEMLASTUPDATE"].Value = itemlastupdate;
 
-                    int rows = CommonMethods.ExecuteCommand(folderUpdateSQL);
+                    int rows = DbHelper.ExecuteCommand(folderUpdateSQL);
                     return rows;
                 }
                 catch (Exception ex)
@@ -1564,7 +1564,7 @@ namespace DorbeRex.Search.Common
                     folderStatusUpdateSQL.Parameters["@FOLDERSUBID"].Value = foldersubid;
                     folderStatusUpdateSQL.Parameters["@LASTACTION"].Value = tspan;
 
-                    int rows = CommonMethods.ExecuteCommand(folderStatusUpdateSQL);
+                    int rows = DbHelper.ExecuteCommand(folderStatusUpdateSQL);
                     return rows;
                 }
                 catch (Exception ex)

@@ -54,7 +54,7 @@ namespace DorbeRex.Search.Common.Crawl
                 // The fourth argument is false here, unlike the plain strategy, so the crawler
                 // returns the full listing rather than only changes.
                 pageCollectionResult = crawler.Invoke(folderID, folderSubId, syncToken, false, isFirstPage);
-                syncToken = pageCollectionResult.NextSyncToken;
+                syncToken = new SyncToken(pageCollectionResult.NextSyncToken.Value);
 
                 List<CrawledItem> pageItems = new List<CrawledItem>();
                 foreach (CrawlItem ci in pageCollectionResult)
