@@ -68,9 +68,11 @@ namespace RallaRen.TextExtraction
       }
 
       var result = Extract(template, content, maxTextSize);
+      // Built-in names are matched ignoring case, as the definitions are ("[escbase_content_content_type]"
+      // names Content_Type).
       foreach (var property in definition.PredefinedProperties.Values)
-        if (result.PredefinedProperties.TryGetValue(property.Value, out var metadata))
-          result.ExtractedProperties[property.Name] = metadata.dataValue;
+        foreach (var extracted in result.PredefinedProperties.Where(p => string.Equals(p.Key, property.Value, StringComparison.OrdinalIgnoreCase)))
+          result.ExtractedProperties[property.Name] = extracted.Value.dataValue;
       foreach (var property in definition.CustomProperties)
         if (result.ManuallyDefinedProperties.TryGetValue(property.Name, out var value))
           result.ExtractedProperties[property.Name] = value;

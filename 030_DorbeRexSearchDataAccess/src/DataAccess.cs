@@ -68,7 +68,10 @@ namespace DorbeRex.Search.DataAccess
         Application,
         Target,
         Connection,
-        ContentSource
+        ContentSource,
+        // The older job providers' names for the site-wide and the target jobs.
+        Site = Application,
+        Destination = Target
     }
 
     /// <summary>
