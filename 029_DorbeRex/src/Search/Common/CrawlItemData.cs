@@ -31,7 +31,7 @@ namespace DorbeRex.Search.Common
         public string[] Author { get; set; }
         public string CrawlUrl { get; set; }
         public DateTime LastModifiedDate { get; set; }
-        public string FileName { get; set; }
+        public string FileName { get; set; } = "";
         public string Extension { get; set; }
         /// <summary>
         /// The extension of the content as found in it (e.g. by its file name), which wins over
