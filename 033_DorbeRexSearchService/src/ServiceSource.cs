@@ -156,36 +156,36 @@ namespace DorbeRex.Search.Service
         /// <summary>
         /// Levels with no mapping fall back to Info with a warning, instead of throwing.
         /// </summary>
-        public static RallaRen.Logging.LogLevel ChLogLevelToLogLevel(LogLevel logLevel)
+        public static DorbeRex.Search.Logging.LogLevel ChLogLevelToLogLevel(LogLevel logLevel)
         {
             switch (logLevel)
             {
-                case LogLevel.Debug: return RallaRen.Logging.LogLevel.Debug;
-                case LogLevel.Error: return RallaRen.Logging.LogLevel.Error;
-                case LogLevel.Fatal: return RallaRen.Logging.LogLevel.Fatal;
-                case LogLevel.Info: return RallaRen.Logging.LogLevel.Info;
-                case LogLevel.Trace: return RallaRen.Logging.LogLevel.Trace;
-                case LogLevel.Warn: return RallaRen.Logging.LogLevel.Warn;
+                case LogLevel.Debug: return DorbeRex.Search.Logging.LogLevel.Debug;
+                case LogLevel.Error: return DorbeRex.Search.Logging.LogLevel.Error;
+                case LogLevel.Fatal: return DorbeRex.Search.Logging.LogLevel.Fatal;
+                case LogLevel.Info: return DorbeRex.Search.Logging.LogLevel.Info;
+                case LogLevel.Trace: return DorbeRex.Search.Logging.LogLevel.Trace;
+                case LogLevel.Warn: return DorbeRex.Search.Logging.LogLevel.Warn;
                 default:
                     m_Logger.Warn($"Unknown log level '{logLevel}', defaulting to Info.");
-                    return RallaRen.Logging.LogLevel.Info;
+                    return DorbeRex.Search.Logging.LogLevel.Info;
             }
         }
 
-        private RallaRen.Logging.LogLevel GetTraceLevel3()
+        private DorbeRex.Search.Logging.LogLevel GetTraceLevel3()
         {
             LogLevel logLevel = LoggingContext.Current.LogSniffer != null ? LoggingContext.Current.LogSniffer.LogLevel : LoggingContext.Current.LogLevel;
             switch (logLevel)
             {
-                case LogLevel.Debug: return RallaRen.Logging.LogLevel.Debug;
-                case LogLevel.Error: return RallaRen.Logging.LogLevel.Error;
-                case LogLevel.Fatal: return RallaRen.Logging.LogLevel.Fatal;
-                case LogLevel.Info: return RallaRen.Logging.LogLevel.Info;
-                case LogLevel.Trace: return RallaRen.Logging.LogLevel.Trace;
-                case LogLevel.Warn: return RallaRen.Logging.LogLevel.Warn;
+                case LogLevel.Debug: return DorbeRex.Search.Logging.LogLevel.Debug;
+                case LogLevel.Error: return DorbeRex.Search.Logging.LogLevel.Error;
+                case LogLevel.Fatal: return DorbeRex.Search.Logging.LogLevel.Fatal;
+                case LogLevel.Info: return DorbeRex.Search.Logging.LogLevel.Info;
+                case LogLevel.Trace: return DorbeRex.Search.Logging.LogLevel.Trace;
+                case LogLevel.Warn: return DorbeRex.Search.Logging.LogLevel.Warn;
                 default:
                     m_Logger.Warn($"Unknown log level '{logLevel}', defaulting to Info.");
-                    return RallaRen.Logging.LogLevel.Info;
+                    return DorbeRex.Search.Logging.LogLevel.Info;
             }
         }
 
