@@ -54,7 +54,7 @@ namespace RallaRen.Search.Targets.NullTarget
                     Properties = cid.metadata.ToList().Select(p => new TraceProperty
                     {
                         Name = p.DisplayName,
-                        Type = (TracePropertyType)Enum.Parse(typeof(TracePropertyType), p.dataType.ToString()),
+                        Type = (TracePropertyType)(int)p.dataType,
                         Value = PropertyValueToString(p.dataValue)
                     })
                     .ToList()
@@ -144,7 +144,7 @@ namespace RallaRen.Search.Targets.NullTarget
                     Properties = cid.metadata.ToList().Select(p => new TraceProperty
                     {
                         Name = p.DisplayName,
-                        Type = (TracePropertyType)Enum.Parse(typeof(TracePropertyType), p.dataType.ToString()),
+                        Type = (TracePropertyType)(int)p.dataType,
                         Value = PropertyValueToString(p.dataValue)
                     })
                     .ToList()

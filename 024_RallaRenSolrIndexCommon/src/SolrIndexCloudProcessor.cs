@@ -1,5 +1,4 @@
 using RallaRen.ContentProcessing;
-using RallaRen.SolrIndexCommon.Exceptions;
 using RallaRen.SolrIndexCommon.Model;
 using RallaRen.SolrIndexCommon.Utilities;
 using Newtonsoft.Json;

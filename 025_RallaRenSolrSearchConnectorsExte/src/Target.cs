@@ -199,7 +199,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
             foreach (var curItem in crawlItemData)
             {
                _logger.Debug(String.Format("[AddOrUpdateContent] Indexing crawl item with UID: {0}, ID: {1}, remote ID: {2} and URL: {3}",
-                  curItem.uid, curItem.id, curItem.remoteid, curItem.url));
+                  curItem.uid, curItem.id, curItem.remoteid, curItem.Url));
 
                //UIDs are case sensitive, Solr strings are not, hence the same UID in different cases will occupy different entries in Solr
                string docId = GetDocumentId(curItem);
@@ -219,7 +219,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                item.ItemProperties.Add(new Property<SolrAction>
                {
                   Name = typeof(SolrAction).ToString(),
-                  Value = SolrAction.Update
+                  Value = SolrAction.AddUpdate
                });
 
                var bulkValues = new List<String>();
@@ -265,9 +265,9 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
 
                // File content is appended after all metadata values, so it always comes last in
                // the combined text.
-               if (curItem.fileContent != null)
+               if (curItem.Content != null)
                {
-                  AddBulkValues(bulkValues, curItem.fileContent);
+                  AddBulkValues(bulkValues, (string)curItem.Content);
                }
 
                // Added even when empty, so every document carries the combined text field.

@@ -10,17 +10,19 @@ namespace DorbeRex.Search.Common
     public class SPWMetaData
     {
         /// <summary>
-        /// The value types. Each type has the names the parts of the engine and the targets use for
-        /// it, so a value set under one name matches the others.
+        /// The value types, numbered as the other type lists of the engine (STRING, BOOLEAN,
+        /// NUMBER, INTEGER, DATE, TABLE). Each type has the names the parts of the engine and the
+        /// targets use for it, so a value set under one name matches the others; its ToString may
+        /// give any of them, so compare values, not names.
         /// </summary>
         public enum DataTypeEnum
         {
-            SPWMDataString = 0, String = 0, STRING = 0, STR = 0, StringType = 0, Text = 0,
-            SPWMDataInt = 1, Int = 1, Integer = 1, INT = 1, INTEGER = 1, IntegerType = 1,
-            SPWMDataDouble = 2, Double = 2, DOUBLE = 2, FLOAT = 2, Numeric = 2, NumberType = 2,
-            SPWMDataBool = 3, Boolean = 3, BOOL = 3, BOOLEAN = 3, BooleanType = 3,
-            SPWMDataDateTime = 4, DateTime = 4, DATETIME = 4, DATE = 4, DateType = 4, Time = 4,
-            Object = 5, DataSetType = 5, TUPLE = 5
+            STRING = 0, String = 0, STR = 0, StringType = 0, Text = 0, SPWMDataString = 0,
+            BOOLEAN = 1, Boolean = 1, BOOL = 1, BooleanType = 1, SPWMDataBool = 1,
+            NUMBER = 2, Double = 2, DOUBLE = 2, FLOAT = 2, Numeric = 2, NumberType = 2, SPWMDataDouble = 2,
+            INTEGER = 3, Integer = 3, Int = 3, INT = 3, IntegerType = 3, SPWMDataInt = 3,
+            DATE = 4, DateTime = 4, DATETIME = 4, DateType = 4, Time = 4, SPWMDataDateTime = 4,
+            TABLE = 5, Object = 5, DataSetType = 5, TUPLE = 5
         }
 
         public SPWMetaData()
