@@ -252,14 +252,14 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                      if (mappingProperty.IsRefinable || mappingProperty.IsRetrievable || mappingProperty.IsSearchable || mappingProperty.IsSortable)
                      {
                         // The field is added only if at least one of these four flags is set.
-                        BuildItemProperty(item, propId, metadata);
+                        BuildItemProperty(item, propName, metadata);
                      }
                   }
                   var analyzedProperty = propId + SolrUtilities.AnalyzedFieldSuffix;
                   if(_solrMapping.ContainsKey(analyzedProperty))
                   {
                      // Fills the analyzed copy created by SyncMetadata with the same value.
-                     BuildItemProperty(item, analyzedProperty, metadata);
+                     BuildItemProperty(item, _solrMapping[analyzedProperty].Name, metadata);
                   }
                }
 
