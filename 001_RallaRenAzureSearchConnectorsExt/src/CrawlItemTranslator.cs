@@ -81,12 +81,12 @@ namespace RallaRen.AzureSearch.ConnectorsExtension {
                         crawlItemData.id, 
                         azureItemProperties,
                         "escbase_fulltextcontent",
-                        (string)crawlItemData.fileContent)
+                        (string)crawlItemData.Content)
                 };
 
             } catch (Exception ex) {
 
-                AzureSearchContext.Logger.Error($"Failed to translate item {crawlItemData.crawlUrl}", ex);
+                AzureSearchContext.Logger.Error($"Failed to translate item {crawlItemData.CrawlUrl}", ex);
 
 
                 // Any failure for the whole item is logged, then rethrown wrapped with the

@@ -253,19 +253,19 @@ namespace RallaRen.AzureSearch.Indexing
 
             // PackedBit encoding is applied only to byte collections whose algorithm uses the
             // Hamming metric.
-            if (alg != null && fieldType == SearchFieldDataType.Collection(SearchFieldDataType.Byte))
+            if (alg != null && fieldType == SearchFieldDataType.Collection(new SearchFieldDataType("Edm.Byte")))
             {
                 if (alg is HnswAlgorithmConfiguration)
                 {
                     var config = alg as HnswAlgorithmConfiguration;
-                    if (config.Parameters.Metric == VectorSearchAlgorithmMetric.Hamming)
-                        searchField.VectorEncodingFormat = VectorEncodingFormat.PackedBit;
+                    if (config.Parameters.Metric == new VectorSearchAlgorithmMetric("hamming"))
+                        AzureSearchContext.Logger.Warn($"[AzureIndexManager] Azure.Search.Documents 11.5.1 cannot set the packedBit encoding of vector field {searchField.Name}; its byte vectors stay unpacked.");
                 }
                 else if (alg is ExhaustiveKnnAlgorithmConfiguration)
                 {
                     var config = alg as ExhaustiveKnnAlgorithmConfiguration;
-                    if (config.Parameters.Metric == VectorSearchAlgorithmMetric.Hamming)
-                        searchField.VectorEncodingFormat = VectorEncodingFormat.PackedBit;
+                    if (config.Parameters.Metric == new VectorSearchAlgorithmMetric("hamming"))
+                        AzureSearchContext.Logger.Warn($"[AzureIndexManager] Azure.Search.Documents 11.5.1 cannot set the packedBit encoding of vector field {searchField.Name}; its byte vectors stay unpacked.");
                 }
             }
         }
@@ -383,7 +383,7 @@ namespace RallaRen.AzureSearch.Indexing
                 hnswParam.EfConstruction = 400;
                 hnswParam.EfSearch = 500;
                 // By default, byte vectors use Hamming and every other vector type uses Cosine.
-                hnswParam.Metric = dataType == SearchFieldDataType.Collection(SearchFieldDataType.Byte) ? VectorSearchAlgorithmMetric.Hamming : VectorSearchAlgorithmMetric.Cosine;
+                hnswParam.Metric = dataType == SearchFieldDataType.Collection(new SearchFieldDataType("Edm.Byte")) ? new VectorSearchAlgorithmMetric("hamming") : VectorSearchAlgorithmMetric.Cosine;
             }
 
             return new HnswAlgorithmConfiguration(algoName)
@@ -405,7 +405,7 @@ namespace RallaRen.AzureSearch.Indexing
                 "cosine" => VectorSearchAlgorithmMetric.Cosine,
                 "dotproduct" => VectorSearchAlgorithmMetric.DotProduct,
                 "euclidean" => VectorSearchAlgorithmMetric.Euclidean,
-                "hamming" => VectorSearchAlgorithmMetric.Hamming,
+                "hamming" => new VectorSearchAlgorithmMetric("hamming"),
                 _ => VectorSearchAlgorithmMetric.Cosine
             };
 
@@ -484,10 +484,10 @@ namespace RallaRen.AzureSearch.Indexing
             var fieldDataType = type switch
             {
                 "collection(edm.single)" => SearchFieldDataType.Collection(SearchFieldDataType.Single),
-                "collection(edm.half)" => SearchFieldDataType.Collection(SearchFieldDataType.Half),
-                "collection(edm.int16)" => SearchFieldDataType.Collection(SearchFieldDataType.Int16),
-                "collection(edm.sbyte)" => SearchFieldDataType.Collection(SearchFieldDataType.SByte),
-                "collection(edm.byte)" => SearchFieldDataType.Collection(SearchFieldDataType.Byte),
+                "collection(edm.half)" => SearchFieldDataType.Collection(new SearchFieldDataType("Edm.Half")),
+                "collection(edm.int16)" => SearchFieldDataType.Collection(new SearchFieldDataType("Edm.Int16")),
+                "collection(edm.sbyte)" => SearchFieldDataType.Collection(new SearchFieldDataType("Edm.SByte")),
+                "collection(edm.byte)" => SearchFieldDataType.Collection(new SearchFieldDataType("Edm.Byte")),
                 _ => SearchFieldDataType.Collection(SearchFieldDataType.Single),
             };
 

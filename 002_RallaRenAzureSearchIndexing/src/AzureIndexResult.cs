@@ -39,7 +39,7 @@ namespace RallaRen.AzureSearch.Indexing
         /// Merges a collection of indexing results.
         /// </summary>
         /// <param name="results">The collection of results to merge.</param>
-        public static AzureIndexingResult MergeResults(IEnumerable<AzureIndexingResult> results)
+        public static AzureIndexingResult MergeResults(this IEnumerable<AzureIndexingResult> results)
         {
             // An empty input yields Succeeded true, a null Key, an empty ErrorMessage and an empty
             // warning list.

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.DynamicUi;
-using DorbeRex.Search.Common.Helpers;
-using DorbeRex.Search.ExternalTargetConnectors;
 using RallaRen.Elasticsearch.Models;
 using RallaRen.ElasticSearch.Indexing.Managers;
 using DorbeRex.Search.Logging;

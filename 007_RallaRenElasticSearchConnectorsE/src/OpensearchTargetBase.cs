@@ -209,7 +209,7 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension
                 };
 
                 _logger.Debug($"[IndexBatchItems] Sending bulk request. Document ID: {documentId}");
-                var response = _elasticIndexManager.IndexBulkDocuments(document: document, batchSize: _batchPageSize);
+                var response = _elasticIndexManager.IndexBulkDocuments(document, batchSize: _batchPageSize);
                 _logger.Debug($"[IndexBatchItems] Bulk indexing completed successfully. Document ID: {documentId}");
                 return response;
             }

@@ -431,7 +431,7 @@ namespace RallaRen.KendraSearch.ConnectorsExtension
                     // get hash of valuse of escbase_crawlurl. we have already done escape so just directly hash
                     string docId = GetDocumentId(item);
                     item.remoteid = docId;
-                    _logger.Debug($"[AddOrUpdateContent] {(isAdd ? "Adding" : "Updating")} Indexing crawl Document ID: {docId} item with UID: {item.uid}, ID: {item.id}, remote ID: {item.remoteid} and URL: {item.url}");
+                    _logger.Debug($"[AddOrUpdateContent] {(isAdd ? "Adding" : "Updating")} Indexing crawl Document ID: {docId} item with UID: {item.uid}, ID: {item.id}, remote ID: {item.remoteid} and URL: {item.CrawlUrl}");
 
                     KendraIndexCommon.Model.KendraDocument doument = new KendraIndexCommon.Model.KendraDocument
                     {
@@ -468,9 +468,9 @@ namespace RallaRen.KendraSearch.ConnectorsExtension
                             AddBulkValues(bodyValues, metaData.dataValue);
 
                     }
-                    if (!string.IsNullOrEmpty((string)item.fileContent))
+                    if (!string.IsNullOrEmpty((string)item.Content))
                     {
-                        doument.Text = (string)item.fileContent;
+                        doument.Text = (string)item.Content;
                     }
                     if(bodyValues.Length > 0)
                         doument.FullTextProperties = bodyValues.ToString();

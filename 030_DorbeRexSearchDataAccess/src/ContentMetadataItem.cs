@@ -22,6 +22,11 @@ namespace DorbeRex.Search.DataAccess
 
         public string EnrichmentPipelineColumn { get; set; }
 
+        /// <summary>
+        /// The Microsoft Search semantic label given to the property in its target settings, if any.
+        /// </summary>
+        public SemanticLabel? SemanticLabel => (TargetSpecificParameters as MicrosoftSearchSpecificMetadataParameters)?.SemanticLabel;
+
         public string MappedTypes { get; set; }
         public string DynamicProperty { get; set; }
 

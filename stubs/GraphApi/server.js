@@ -5,8 +5,8 @@
 // user entity's properties in $metadata), from data.json, honouring $select, $top and paging by
 // @odata.nextLink (pages of data.json's defaultPageSize when no $top is asked); and the external
 // connections of Microsoft Search that 011's connection and schema managers keep (create, read,
-// delete; schema registered through an operation that completes after schemaProvisionSeconds),
-// held in memory. Requests need a bearer token whose audience is Graph.
+// delete; schema registered through an operation that completes after schemaProvisionSeconds) and
+// the external items 012's target puts, reads back and deletes, held in memory. Requests need a bearer token whose audience is Graph.
 // Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem>
 const https = require('https'), fs = require('fs'), path = require('path');
 const [port, state] = [Number(process.argv[2] || 8443), process.argv[3] || '.'];
@@ -105,12 +105,33 @@ function external(req, res, url, parts, body) {
     res.writeHead(202, { Location: `https://${url.host}/v1.0/external/connections/${id}/operations/${op}` });
     return res.end();
   }
+  if (sub === 'items' && opId) return item(req, res, conn, opId, body);
   if (sub === 'operations' && req.method === 'GET' && operations[opId]) {
     const o = operations[opId], done = Date.now() >= o.readyAt;
     if (done) { conn.schema = o.schema; conn.connection.state = 'ready'; }
     return send(res, 200, { id: opId, status: done ? 'completed' : 'inprogress' });
   }
   send(res, 400, { error: { code: 'BadRequest', message: 'Unsupported request.' } });
+}
+
+// An external item: acl entries of a known type and access, content, and properties the registered
+// schema defines (an "@odata.type" annotation goes with its property).
+const aclTypes = ['user', 'group', 'everyone', 'everyoneexceptguests', 'externalgroup'];
+function item(req, res, conn, itemId, body) {
+  conn.items = conn.items || {};
+  const missing = () => send(res, 404, { error: { code: 'NotFound', message: `Item '${itemId}' was not found.` } });
+  if (req.method === 'GET') return conn.items[itemId] ? send(res, 200, conn.items[itemId]) : missing();
+  if (req.method === 'DELETE') { if (!conn.items[itemId]) return missing(); delete conn.items[itemId]; res.writeHead(204); return res.end(); }
+  if (req.method !== 'PUT') return send(res, 400, { error: { code: 'BadRequest', message: 'Unsupported request.' } });
+  let it;
+  try { it = JSON.parse(body || '{}'); } catch (e) { return send(res, 400, { error: { code: 'BadRequest', message: 'Invalid JSON body.' } }); }
+  const badAcl = (it.acl || []).find((a) => !aclTypes.includes(String(a.type).toLowerCase()) || !['grant', 'deny'].includes(a.accessType) || !a.value);
+  if (!Array.isArray(it.acl) || !it.acl.length || badAcl) return send(res, 400, { error: { code: 'InvalidRequest', message: `The item's acl is missing or holds an invalid entry${badAcl ? ` (type '${badAcl.type}', value '${badAcl.value}')` : ''}.` } });
+  const known = conn.schema ? conn.schema.properties.map((p) => p.name.toLowerCase()) : null;
+  const unknown = Object.keys(it.properties || {}).map((k) => k.split('@')[0]).find((k) => known && !known.includes(k.toLowerCase()));
+  if (unknown) return send(res, 400, { error: { code: 'InvalidRequest', message: `Property '${unknown}' is not defined in the schema.` } });
+  conn.items[itemId] = { id: itemId, acl: it.acl, content: it.content, properties: it.properties || {} };
+  send(res, 200, conn.items[itemId]);
 }
 
 https.createServer({ key: fs.readFileSync(path.join(state, 'tls-key.pem')), cert: fs.readFileSync(path.join(state, 'tls.pem')) }, (req, res) => {

@@ -467,7 +467,7 @@ namespace RallaRen.Elasticsearch.Clients
             // with a 404.
             try
             {
-                _elasticRequestsManager.DoWebRequest(ElasticMethod.GET, documentPath);
+                _elasticRequestsManager.DoWebRequest(ElasticMethod.GET, documentPath, string.Empty);
             }
             catch (Exception ex)
             {

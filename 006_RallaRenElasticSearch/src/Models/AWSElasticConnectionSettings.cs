@@ -10,12 +10,12 @@ namespace RallaRen.Elasticsearch.Models
         public string AccessKey { get; set; }
         public string SecretAccessKey { get; set; }
 
-        public AWSElasticConnectionSettings(string service, string region, string accessKey, string secretAccessKey)
+        public AWSElasticConnectionSettings(string awsServiceName, string region, string accessKey, string secretKey)
         {
-            Service = service;
+            Service = awsServiceName;
             Region = region;
             AccessKey = accessKey;
-            SecretAccessKey = secretAccessKey;
+            SecretAccessKey = secretKey;
         }
     }
 }

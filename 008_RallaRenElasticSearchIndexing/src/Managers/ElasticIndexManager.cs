@@ -8,6 +8,7 @@ using System.Linq;
 using MoreLinq;
 using RallaRen.Elasticsearch.Models.ElasticResponseModels;
 using System.Diagnostics;
+using SourceFilter = RallaRen.Elasticsearch.Models.SourceFilter;
 
 namespace RallaRen.ElasticSearch.Indexing.Managers
 {

@@ -47,6 +47,11 @@ namespace DorbeRex.Search.Common
         /// The enrichment pipeline's request to crawl the item again, when it made one.
         /// </summary>
         public bool? AnnotationForceRecrawl { get; set; }
+        /// <summary>
+        /// Set on a chunk of another item (CreateChildChunk); OriginalId is then that item's id.
+        /// </summary>
+        public bool IsChildItem { get; set; }
+        public CrawlItemId OriginalId { get; set; }
 
         /// <summary>
         /// A chunk of this item for one child of the pipeline's answer: the item's identity and
@@ -59,6 +64,8 @@ namespace DorbeRex.Search.Common
             chunk.Content = null;
             chunk.ProcessedItemType = ProcessedItem.ProcessedItemType.Item;
             chunk.ChildChunks = new List<CrawlItemData>();
+            chunk.IsChildItem = true;
+            chunk.OriginalId = InternalId;
             return chunk;
         }
 

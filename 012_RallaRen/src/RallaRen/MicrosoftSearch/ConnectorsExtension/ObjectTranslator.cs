@@ -38,6 +38,18 @@ namespace RallaRen.MicrosoftSearch.ConnectorsExtension
                 {"Date","DateTime"}
             };
 
+        // The value's name as PropertyTypeMappings knows it: the type enum has several names per
+        // value, and ToString() may give any of them.
+        private static readonly Dictionary<SPWMetaData.DataTypeEnum, string> DataTypeNames =
+            new Dictionary<SPWMetaData.DataTypeEnum, string>
+            {
+                {SPWMetaData.DataTypeEnum.STRING, "Text"},
+                {SPWMetaData.DataTypeEnum.NUMBER, "Numeric"},
+                {SPWMetaData.DataTypeEnum.INTEGER, "Integer"},
+                {SPWMetaData.DataTypeEnum.BOOLEAN, "Boolean"},
+                {SPWMetaData.DataTypeEnum.DATE, "Date"}
+            };
+
         #endregion Constructors
 
         #region Methods
@@ -242,8 +254,8 @@ namespace RallaRen.MicrosoftSearch.ConnectorsExtension
                     if (itemMetadata.isMultiValueType || itemMetadata.isArrayValue)
                     {
                         // The collection type annotation is added next to the value. The data type
-                        // must be a key of PropertyTypeMappings or the lookup throws.
-                        item.Properties.Add($"{propNameForAPI}@odata.type", $"Collection({PropertyTypeMappings[itemMetadata.dataType.ToString()]})");
+                        // must map through DataTypeNames to a key of PropertyTypeMappings or the lookup throws.
+                        item.Properties.Add($"{propNameForAPI}@odata.type", $"Collection({PropertyTypeMappings[DataTypeNames[itemMetadata.dataType]]})");
                     }
 
                     // append the remote ID to the base url
