@@ -47,7 +47,7 @@ namespace RallaRen.Connectors.AzureBlob
 				new MetaData() { PropertyName = "leaseDuration", DataType = MetaDataTypeEnum.Text, Description = "Lease duration for this blob."},
 				new MetaData() { PropertyName = "accessTier", DataType = MetaDataTypeEnum.Text, Description = "Access tier for this blob."},
 				new MetaData() { PropertyName = "copyStatus", DataType = MetaDataTypeEnum.Text, Description = "Copy status for this blob."},
-				new MetaData() { PropertyName = "creationTime", DataType = MetaDataTypeEnum.DateTime, Description = "Creation time for this blob."},
+				new MetaData() { PropertyName = "creationTime", DataType = MetaDataTypeEnum.Date, Description = "Creation time for this blob."},
 				new MetaData() { PropertyName = "isArchived", DataType = MetaDataTypeEnum.YesNo, Description = "Specifies wether the blob's access tier is 'Archived'."},
 				new MetaData() { PropertyName = "versionId", DataType = MetaDataTypeEnum.Text, Description = "Version id for this blob."},
 			};

@@ -186,12 +186,12 @@ namespace RallaRen.CrawlService
                         errorMessagePipeline.Append(innerException.Message);
                         innerException = innerException.InnerException;
                     }
-                    DorbeRex.Search.DataAccess.ItemProcessingContext.AddErrorAndRecrawl(Source.Pipeline, e.Message, errorMessagePipeline.ToString());
+                    DorbeRex.Search.DataAccess.ItemProcessingContext.AddErrorAndRecrawl(Source.ContentEnrichment, e.Message, errorMessagePipeline.ToString());
                 }
                 catch (Exception e)
                 {
                     childrenCrawlJobItems = itemProcessor?.FailureIndependentItems;
-                    DorbeRex.Search.DataAccess.ItemProcessingContext.AddErrorAndRecrawl(Source.Crawl, e.Message, "");
+                    DorbeRex.Search.DataAccess.ItemProcessingContext.AddErrorAndRecrawl(Source.Connector, e.Message, "");
                 }
                 finally
                 {

@@ -204,7 +204,7 @@ namespace RallaRen.Search.Common
         /// </summary>
         public CrawlItemCollection Crawl(string folderId, string folderSubId, SyncToken syncToken, bool isIncremental, CrawlType crawlType, CancellationToken cancellationToken)
         {
-            using (new CrawlPerformanceData(CrawlPerformanceDataType.Crawl))
+            using (new CrawlPerformanceData(CrawlPerformanceDataType.EnumerationTime))
             {
                 Logger.Debug("[CrawlSourceAdapter] Crawl: Calling Crawl method for content {0}, syncToken {1}, isIncremental {2}, crawlType {3}.", _contentId, syncToken, isIncremental, crawlType.ToString());
 

@@ -381,6 +381,50 @@ namespace Search.Performance
         /// <summary>
         /// Processing time to extract refines base
         /// </summary>
-        ItemProcessingTimeInTextExtractionBase
+        ItemProcessingTimeInTextExtractionBase,
+
+        // The counters of the job framework (distributed destination sync and crawl jobs). A
+        // counter's name is its identity, so these are counters of their own, not other names
+        // of the counters above.
+
+        /// <summary>
+        /// Distributed jobs running on this service (+1 when one is added, -1 when removed)
+        /// </summary>
+        RunningCrawledItemsTotal,
+
+        /// <summary>
+        /// Items finished, items handled, and the queue lengths of a job
+        /// </summary>
+        CrawledItemsTotal,
+        Item,
+        QueueLength,
+        CrawledItemsQueueCount,
+        CrawlerQueueCount,
+
+        /// <summary>
+        /// Threads working on a job
+        /// </summary>
+        CrawlerThreadUsed,
+
+        /// <summary>
+        /// Time to fetch, filter, index and check access of items, and the rest of the enrichment
+        /// before and after indexing (milliseconds per job)
+        /// </summary>
+        FetchTime,
+        FilterTime,
+        IndexTime,
+        CheckAccessTime,
+        OtherEnrichmentTime,
+        OtherPostEnrichmentTime,
+
+        /// <summary>
+        /// Processed items removed from the queue because their service stopped
+        /// </summary>
+        DamagedItemsCount,
+
+        /// <summary>
+        /// Set to zero when a distributed job finishes
+        /// </summary>
+        ContentWarden
     }
 }

@@ -78,8 +78,10 @@ namespace Search.Performance
         TotalProcessingTime,
         TextExtractionTime,
         FillItemDataSet,
-        Crawl = EnumerationTime,
-        ExternalEnrichmentService = ExternalProcessingTime,
-        ExternalTextExtraction = TextExtractionTime
+        ContentSourceFetchTime,
+        FilterTime,
+        CheckAccessTime,
+        PostProcessingTime,
+        ConnectorMethodInvocation
     } 
 }

@@ -361,9 +361,9 @@ namespace RallaRen.TextExtraction
           return isMultiValue ? typeof(DateTime[]) : typeof(DateTime);
         case MetadataValueDataType.Boolean:
           return isMultiValue ? typeof(Boolean[]) : typeof(Boolean);
-        case MetadataValueDataType.String:
+        case MetadataValueDataType.Text:
           return isMultiValue ? typeof(string[]) : typeof(string);
-        case MetadataValueDataType.Double:
+        case MetadataValueDataType.Numeric:
           return isMultiValue ? typeof(double[]) : typeof(double);
         default:
           throw new ApplicationException("Unknown Property Type");

@@ -8,13 +8,6 @@ namespace DorbeRex.Search.DataAccess
         ServiceAccount = 0,
         Impersonate = 1,
         None = 2,
-        // The names the crawl sources, the enrichment pipeline and the admin site use: the
-        // process's own account, or a user name and password given with the connection.
-        NoAuthentication = None,
-        Integrated = ServiceAccount,
-        AlternateCredentials = 3,
-        TextLogin = AlternateCredentials,
-        SqlServer = AlternateCredentials,
-        Basic = AlternateCredentials
+        AlternateCredentials = 3
     }
 }

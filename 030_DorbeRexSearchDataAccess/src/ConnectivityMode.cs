@@ -6,12 +6,6 @@ namespace DorbeRex.Search.DataAccess
     public enum ConnectivityMode
     {
         Basic = 0,
-        Advanced = 1,
-        // Server and database named one by one, or a whole connection string.
-        Simple = Basic,
-        Native = Basic,
-        ExplicitLogin = Basic,
-        Custom = Advanced,
-        ConnectionString = Advanced
+        Advanced = 1
     }
 }

@@ -191,6 +191,14 @@ namespace DorbeRex.Search.DataAccess
 
         public bool PushIncrementalCrawlMode { get; set; }
 
+        /// <summary>
+        /// Whether the source tells item ids apart by letter case; then the ids in an item's crawl
+        /// address are encoded so their case survives. Not stored: false unless a caller sets it.
+        /// </summary>
+        [DoNotExport]
+        [DoNotBackup]
+        public bool IsIdCaseSensitive { get; set; }
+
         public bool IsCloned { get; set; }
         public int ClonedContentId { get; set; }
 

@@ -325,6 +325,16 @@ namespace DorbeRex.Search.DataAccess
         }
 
         /// <summary>
+        /// Initializes a new instance of the DbDistributedJobService class using the database connection of this factory and the given cacheConnectionString.
+        /// </summary>
+        /// <param name="cacheConnectionString">Database connection string; null or empty for the database of this factory.</param>
+        /// <returns>An instance of the DbDistributedJobService class.</returns>
+        public IDistributedJobService GetDistributedJobService(string cacheConnectionString = null)
+        {
+            return new DbDistributedJobService(_connectionString, string.IsNullOrEmpty(cacheConnectionString) ? _connectionString : cacheConnectionString);
+        }
+
+        /// <summary>
         /// Initializes a new instance of the DbFarmServerService class using the database connection of this factory.
         /// </summary>
         /// <returns>An instance of the IFarmServerService class.</returns>

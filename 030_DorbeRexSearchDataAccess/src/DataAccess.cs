@@ -43,20 +43,6 @@ namespace DorbeRex.Search.DataAccess
         /// Text Extraction remote module
         /// </summary>
         TextExtraction = 6,
-        // The names the crawl engine and the jobs log under.
-        Crawl = Connector,
-        Crawler = Connector,
-        CrawlJob = Connector,
-        Enumeration = Connector,
-        Source = Connector,
-        Indexing = Target,
-        DestinationConnector = Target,
-        EnrichmentPipeline = ContentEnrichment,
-        Pipeline = ContentEnrichment,
-        General = ConnectivityHub,
-        IdfOther = ConnectivityHub,
-        Sync = ConnectivityHub,
-        ChIssue = ConnectivityHub,
     }
 
     /// <summary>
@@ -68,10 +54,7 @@ namespace DorbeRex.Search.DataAccess
         Application,
         Target,
         Connection,
-        ContentSource,
-        // The older job providers' names for the site-wide and the target jobs.
-        Site = Application,
-        Destination = Target
+        ContentSource
     }
 
     /// <summary>
@@ -87,7 +70,14 @@ namespace DorbeRex.Search.DataAccess
         Completed,
         Failed,
         Skipped,
-        Interrupted
+        Interrupted,
+        Stopping,
+        Deleting,
+        CrawlCompleted,
+        PostProcessing,
+        Warning,
+        CompletedWithErrors,
+        Pending
     }
 
     public enum MetadataPropertyType
@@ -105,14 +95,7 @@ namespace DorbeRex.Search.DataAccess
         Boolean,
         Table,
         Object,
-        Array,
-        String = Text,
-        StringType = Text,
-        IntegerType = Integer,
-        Double = Numeric,
-        NumericType = Numeric,
-        DateTimeType = DateTime,
-        BooleanType = Boolean
+        Array
     }
 
     public enum MetadataCalculationMode
@@ -124,11 +107,7 @@ namespace DorbeRex.Search.DataAccess
         None,
         Extracted,
         Dynamic,
-        CombineValue,
-        Scripted = Script,
-        Enrich = EnrichmentPipeline,
-        GET_FROM_ENRICHMENT_PIPELINE = EnrichmentPipeline,
-        CALCULATE_FROM_COLUMN = Content
+        CombineValue
     }
 
     /// <summary>
@@ -195,10 +174,7 @@ namespace DorbeRex.Search.DataAccess
         /// </summary>
         NoPostProcessing = 1,
         Cews,
-        WebAPI,
-        PostCrawlProcessingDisabled = NoPostProcessing,
-        EnrichmentPipelineServices = Cews,
-        EnrichmentPipelineWebAPI = WebAPI
+        WebAPI
     }
 
     public enum PluginType

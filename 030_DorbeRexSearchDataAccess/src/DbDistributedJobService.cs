@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 
 namespace DorbeRex.Search.DataAccess
 {

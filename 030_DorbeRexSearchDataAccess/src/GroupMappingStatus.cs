@@ -7,8 +7,6 @@ namespace DorbeRex.Search.DataAccess
     {
         Valid = 0,
         Invalid = 1,
-        VALID = Valid,
-        NOTVALID = Invalid,
         PendingActivation = 2
     }
 }

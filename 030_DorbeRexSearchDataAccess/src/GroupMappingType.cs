@@ -10,9 +10,6 @@ namespace DorbeRex.Search.DataAccess
         Expanded = 2,
         Remapped = 3,
         Native = 4,
-        // The kinds the security map and the purge job name.
-        NORMAL = Static,
-        PROJECTED = Expanded,
         ROLE = 5,
         DOMAINLOCAL = 6,
         LOOPCONTROLGROUP = 7,

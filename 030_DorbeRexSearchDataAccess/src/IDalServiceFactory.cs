@@ -91,6 +91,12 @@ namespace DorbeRex.Search.DataAccess
         /// </summary>
         ICrawlJobService GetCrawlJobService(string cacheConnectionString);
 
+        /// <summary>
+        /// The distributed job queue of the given cache database; without one, the queue and the
+        /// services' heartbeats of the configuration database.
+        /// </summary>
+        IDistributedJobService GetDistributedJobService(string cacheConnectionString = null);
+
         IFarmServerService GetJobServiceService();
 
         IPermanentChangeLogService GetPermanentChangeLogService(string cacheConnectionString);

@@ -31,14 +31,14 @@ namespace DorbeRex.Search.EnrichmentPipeline
                 // Only the two listed methods are handled; any other value returns null.
                 switch (postProcessingMethodString)
                 {
-                    case PostProcessingMethod.EnrichmentPipelineServices:
+                    case PostProcessingMethod.Cews:
                         m_Logger.Trace("[CreatePipeline] Creating services pipline for enrichment processing.");
                         // The pipeline is built first so that its processor can be given a
                         // reference back to it.
                         enrichmentPipeline = new EnrichmentServicePipeline(url, loginInformation, outputPropertyDefinitionArray);
                         enrichmentPipeline.EnrichmentPipelineItemPocessor = new EnrichmentPipelineServiceItemProcessor(enrichmentPipeline);
                         break;
-                    case PostProcessingMethod.EnrichmentPipelineWebAPI:
+                    case PostProcessingMethod.WebAPI:
                         m_Logger.Trace("[CreatePipeline] Creating web API pipline for enrichment processing.");
                         enrichmentPipeline = new EnrichmentWebPipeline(url, loginInformation, outputPropertyDefinitionArray);
                         enrichmentPipeline.EnrichmentPipelineItemPocessor = new EnrichmentPipelineItemWebProcessor(enrichmentPipeline);                        

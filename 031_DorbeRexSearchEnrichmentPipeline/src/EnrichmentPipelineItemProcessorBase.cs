@@ -113,7 +113,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
             {
                 ContentMetadataItem contentMetadata;
                 pipelinePropertiesToDefinitions.TryGetValue(metadata.strPropID, out contentMetadata);
-                if (contentMetadata != null && contentMetadata.ValueCalculationMode == MetadataCalculationMode.Enrich)
+                if (contentMetadata != null && contentMetadata.ValueCalculationMode == MetadataCalculationMode.EnrichmentPipeline)
                 {
                     propertyShouldBeEnriched = true;
                 }
@@ -218,7 +218,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
 
                         // Marks the value as coming from enrichment, so later steps can tell it
                         // apart from crawled values.
-                        metadata.ValueCalculationMode = MetadataCalculationMode.Enrich;
+                        metadata.ValueCalculationMode = MetadataCalculationMode.EnrichmentPipeline;
                     }
                 }
             }
@@ -278,7 +278,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
                         m_Logger.Warn("Enrichment Pipeline message: [{0}] {1}", log.Level, log.Message);
 
                         ItemProcessingContext.AddWarning(
-                            DataAccess.Source.EnrichmentPipeline,
+                            DataAccess.Source.ContentEnrichment,
                             log.Message,
                             "");
                         break;
@@ -287,7 +287,7 @@ namespace DorbeRex.Search.EnrichmentPipeline
                         m_Logger.Error("Enrichment Pipeline message: [{0}] {1}", log.Level, log.Message);
 
                         ItemProcessingContext.AddErrorAndRecrawl(
-                            DataAccess.Source.EnrichmentPipeline,
+                            DataAccess.Source.ContentEnrichment,
                             log.Message,
                             "");
                         break;

@@ -1330,7 +1330,7 @@ namespace DorbeRex.Search.Service
                     {
                         var lPerm = new ServiceInterface.Permission
                         {
-                            AccessLevel = ServiceInterface.AccessLevel.Read,
+                            AccessLevel = ServiceInterface.AccessLevel.ViewItem,
                             IdentityType = ServiceInterface.IdentityType.User,
                             AccessType = ServiceInterface.AccessType.Grant,
                             IdentityId = ds.Owner.ToLower()
@@ -1819,23 +1819,23 @@ namespace DorbeRex.Search.Service
                         case ServiceInterface.MetaDataTypeEnum.Table:
                             dvt = MetadataValueDataType.Array;
                             break;
-                        case ServiceInterface.MetaDataTypeEnum.Boolean:
+                        case ServiceInterface.MetaDataTypeEnum.Bool:
                             dvt = MetadataValueDataType.Boolean;
                             break;
-                        case ServiceInterface.MetaDataTypeEnum.DateTime:
+                        case ServiceInterface.MetaDataTypeEnum.Date:
                             dvt = MetadataValueDataType.DateTime;
                             break;
                         case ServiceInterface.MetaDataTypeEnum.Double:
-                            dvt = MetadataValueDataType.Double;
+                            dvt = MetadataValueDataType.Numeric;
                             break;
                         case ServiceInterface.MetaDataTypeEnum.Integer:
                             dvt = MetadataValueDataType.Integer;
                             break;
                         case ServiceInterface.MetaDataTypeEnum.String:
-                            dvt = MetadataValueDataType.String;
+                            dvt = MetadataValueDataType.Text;
                             break;
                         default:
-                            dvt = MetadataValueDataType.String;
+                            dvt = MetadataValueDataType.Text;
                             break;
                     }
 
@@ -1910,14 +1910,14 @@ namespace DorbeRex.Search.Service
                 //try to cast as what we know the type to be
                 case ServiceInterface.MetaDataTypeEnum.Double:
                     return MetadataValueProcessor.SetValue<double>(mv, dr);
-                case ServiceInterface.MetaDataTypeEnum.Boolean:
+                case ServiceInterface.MetaDataTypeEnum.Bool:
                     // A Boolean is cast directly, so a value that is not a bool throws
                     // InvalidCastException. FillItemDS catches and traces it.
                     dr[mv.PropertyName] = (bool)mv.Value;
                     break;
                 case ServiceInterface.MetaDataTypeEnum.Integer:
                     return MetadataValueProcessor.SetValue<Int32>(mv, dr);
-                case ServiceInterface.MetaDataTypeEnum.DateTime:
+                case ServiceInterface.MetaDataTypeEnum.Date:
                     return MetadataValueProcessor.SetDateTimeValue(mv, dr);
             }
             return true;

@@ -395,8 +395,8 @@ namespace DorbeRex.Toolkit.Common
             return CommonFunctions.CalculateMD5Hash(folderId + "!!" + folderSubId + "!!");
         }
 
-        /// <returns>the folder/non-folder hash key - CalculateMD5Hash(id + "!!" + subId + "!!" + folderId + "!!" + folderSubId + "!!" + (isFolder ? "1" : "0"));</returns>
-        public static string CalculateUniqueHash(string id, string subId, string folderId, string folderSubId, bool isFolder)
+        /// <returns>the folder/non-folder hash key - CalculateMD5Hash(id + "!!" + subId + "!!" + folderId + "!!" + folderSubId + "!!" + (isFolder ? "1" : "0")); an item unless isFolder is given</returns>
+        public static string CalculateUniqueHash(string id, string subId, string folderId, string folderSubId, bool isFolder = false)
         {
             // The "!!" separators keep different field splits apart, so ("ab","c") and ("a","bc")
             // hash differently.

@@ -25,12 +25,12 @@ namespace Crawl.Tests
 		{
 			PostProcessingMethod = "WebAPI",
 			PipelineServiceUrl = url,
-			PipelineServiceAuthInfo = new LoginInformation { AuthenticationType = AuthenticationMode.NoAuthentication },
+			PipelineServiceAuthInfo = new LoginInformation { AuthenticationType = AuthenticationMode.None },
 		};
 
 		/// <summary>The content's metadata definitions that take their value from the pipeline.</summary>
 		static ContentMetadataItem[] Definitions(params string[] names) => names
-			.Select(n => new ContentMetadataItem { Property = n, EnrichmentPipelineColumn = n, ValueCalculationMode = MetadataCalculationMode.Enrich })
+			.Select(n => new ContentMetadataItem { Property = n, EnrichmentPipelineColumn = n, ValueCalculationMode = MetadataCalculationMode.EnrichmentPipeline })
 			.ToArray();
 
 		/// <summary>An item as the metadata processor leaves it: Title crawled, WordCount empty.</summary>
@@ -62,7 +62,7 @@ namespace Crawl.Tests
 			Process(item);
 			Assert.Equal("QUARTERLY SALES REPORT", Meta(item, "Title").dataValue);
 			var words = Meta(item, "WordCount");
-			Assert.Equal((6, false, MetadataCalculationMode.Enrich), (words.dataValue, words.isEmpty, words.ValueCalculationMode));
+			Assert.Equal((6, false, MetadataCalculationMode.EnrichmentPipeline), (words.dataValue, words.isEmpty, words.ValueCalculationMode));
 			Assert.Null(item.AnnotationForceRecrawl);
 		}
 

@@ -32,7 +32,7 @@ namespace Crawl.Tests
 		static SqlConnectionItem Connection() => new SqlConnectionItem
 		{
 			Id = 7, Title = "Intranet", DataProvider = DbProviderType.ODBC, ConnectionString = Odbc, DatabaseTimeout = "30",
-			DBLogin = new LoginInformation { AuthenticationType = AuthenticationMode.SqlServer, UserAccount = "crawl", Password = "crawl-secret" }
+			DBLogin = new LoginInformation { AuthenticationType = AuthenticationMode.AlternateCredentials, UserAccount = "crawl", Password = "crawl-secret" }
 		};
 
 		static SqlContentItem Content() => new SqlContentItem
@@ -128,7 +128,7 @@ namespace Crawl.Tests
 			Assert.Equal("Sales rose in the third quarter.", Encoding.UTF8.GetString((byte[])item.Content));
 
 			var permissions = source.Permissions("1", "a");
-			Assert.Equal(new[] { "alice", "bob" }, permissions.Where(p => p.IdentityType == IdentityType.DomainAccount).Select(p => p.IdentityId).OrderBy(id => id));
+			Assert.Equal(new[] { "alice", "bob" }, permissions.Where(p => p.IdentityType == IdentityType.User).Select(p => p.IdentityId).OrderBy(id => id));
 			Assert.Equal(new[] { "sales" }, permissions.Where(p => p.IdentityType == IdentityType.Group).Select(p => p.IdentityId));
 		}
 

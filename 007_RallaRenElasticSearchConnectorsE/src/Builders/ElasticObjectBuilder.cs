@@ -205,7 +205,7 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension.Builders
         {
             // hack - this will make sure that we can deserialize data (tables)
             // that has been processed by dataroom crawlers, which is not serializable by default
-            if (mappingType == MappingType.Complex && propertyValue is System.Data.DataTable)
+            if (mappingType == MappingType.Table && propertyValue is System.Data.DataTable)
             {
                 propertyValue = DataTableTranslator.DataTableToDictionary(propertyValue as System.Data.DataTable);
             }
@@ -314,11 +314,11 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension.Builders
         {
             return dataType switch
             {
-                SPWMetaData.DataTypeEnum.DATETIME => MappingType.DateTime,
-                SPWMetaData.DataTypeEnum.FLOAT or SPWMetaData.DataTypeEnum.INTEGER => MappingType.Integer,
+                SPWMetaData.DataTypeEnum.DATETIME => MappingType.Date,
+                SPWMetaData.DataTypeEnum.FLOAT or SPWMetaData.DataTypeEnum.INTEGER => MappingType.Numeric,
                 SPWMetaData.DataTypeEnum.BOOLEAN => MappingType.Boolean,
-                SPWMetaData.DataTypeEnum.STRING => MappingType.Text,
-                SPWMetaData.DataTypeEnum.TUPLE => MappingType.Complex,
+                SPWMetaData.DataTypeEnum.STRING => MappingType.String,
+                SPWMetaData.DataTypeEnum.TUPLE => MappingType.Table,
                 _ => MappingType.Unknown,
             };
         }

@@ -4,8 +4,7 @@ using System;
 namespace RallaRen.ElasticSearch.Indexing.Managers
 {
     /// <summary>
-    /// Kinds of field mapping; Text, Integer, DateTime and Complex are the names the object builder
-    /// uses for String, Numeric, Date and Table.
+    /// Kinds of field mapping.
     /// </summary>
-    public enum MappingType { String, Numeric, Date, Boolean, Attachment, Table, Unknown, Text = String, Integer = Numeric, DateTime = Date, Complex = Table };
+    public enum MappingType { String, Numeric, Date, Boolean, Attachment, Table, Unknown };
 }

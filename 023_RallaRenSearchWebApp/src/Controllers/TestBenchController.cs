@@ -398,7 +398,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 // Folders are never reported as duplicates. Only items are checked.
                 if (!ci.isFolder && dupHash.ContainsKey(key))
                 {
-                    ItemProcessingContext.AddWarning(Source.General, "Duplicate enumerated item. Please verify that your enumerated results are distinct.");
+                    ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Duplicate enumerated item. Please verify that your enumerated results are distinct.");
 
                     dupHash[key] = true;
                 }
@@ -413,7 +413,7 @@ namespace RallaRen.Search.WebApp.Controllers
                     }
                     catch (Exception ex)
                     {
-                        ItemProcessingContext.AddError(Source.General, ex.ToString());
+                        ItemProcessingContext.AddError(Source.ConnectivityHub, ex.ToString());
                         var folder = new TestBenchOutput.Folder
                         {
                             Index = itemIndex,

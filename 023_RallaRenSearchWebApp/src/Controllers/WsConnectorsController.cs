@@ -102,7 +102,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
             ServiceAdditionalConnectionFields additionalFields = new ServiceAdditionalConnectionFields
             {
-                EnableBasicAuthentication = wsConnectionModel.ServiceAuthInfo.AuthenticationType == AuthenticationMode.Basic,
+                EnableBasicAuthentication = wsConnectionModel.ServiceAuthInfo.AuthenticationType == AuthenticationMode.AlternateCredentials,
                 BasicAuthUser = wsConnectionModel.ServiceAuthInfo.UserAccount,
                 DecryptedPass = wsConnectionModel.ServiceAuthInfo.Password
             };

@@ -577,11 +577,11 @@ namespace RallaRen.Search.WebApp.Models
             {
                 if (string.IsNullOrEmpty(ConnectionString))
                 {
-                    return ConnectivityMode.Simple;
+                    return ConnectivityMode.Basic;
                 }
                 else
                 {
-                    return ConnectivityMode.Custom;
+                    return ConnectivityMode.Advanced;
                 }
             }
         }

@@ -64,7 +64,7 @@ namespace RallaRen.Search.WebApp.Providers
                         // configured.
                         if (!string.IsNullOrEmpty(content.PipelineServiceUrl))
                         {
-                            var processingMethod = PostProcessingMethod.PostCrawlProcessingDisabled;
+                            var processingMethod = PostProcessingMethod.NoPostProcessing;
                             // If the stored method name does not parse, TryParse leaves the out
                             // value at the enum default, not the value assigned above.
                             Enum.TryParse(content.PostProcessingMethod, out processingMethod);

@@ -72,7 +72,7 @@ namespace RallaRen.Search.WebApp.Util
         /// </summary>
         private void DeobfuscateLoginInfo(LoginInformation loginInfo, LoginInformation originalLoginInfo)
         {
-            if (loginInfo.AuthenticationType == AuthenticationMode.TextLogin &&
+            if (loginInfo.AuthenticationType == AuthenticationMode.AlternateCredentials &&
                 loginInfo.Password == WebAppUtils.GetPasswordHash(originalLoginInfo.Password))
             {
                 loginInfo.Password = originalLoginInfo.Password;

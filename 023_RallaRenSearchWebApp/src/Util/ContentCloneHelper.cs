@@ -62,7 +62,7 @@ namespace RallaRen.Search.WebApp.Util
         {
             // The clone gets the original's password and flag back only for text login whose value
             // still matches the original's hash.
-            if (loginInfo.AuthenticationType == AuthenticationMode.TextLogin &&
+            if (loginInfo.AuthenticationType == AuthenticationMode.AlternateCredentials &&
                 loginInfo.Password == WebAppUtils.GetPasswordHash(originalLoginInfo.Password))
             {
                 loginInfo.Password = originalLoginInfo.Password;

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
 {
-    internal static class Extensions
+    public static class Extensions
     {
         /// <summary>
         /// Eagerly copies the input once, so a lazy source is enumerated only once. Example: 7

@@ -43,7 +43,7 @@ namespace DorbeRex.Search.EnrichmentPipeline.CEWS
             if (url.StartsWith("https"))
             {
                 var basicHttpsBinding = new BasicHttpsBinding();
-                if (loginInformation.AuthenticationType != AuthenticationMode.NoAuthentication)
+                if (loginInformation.AuthenticationType != AuthenticationMode.None)
                 {
                     // Plain HTTP uses TransportCredentialOnly so that NTLM still works without
                     // TLS.
@@ -56,7 +56,7 @@ namespace DorbeRex.Search.EnrichmentPipeline.CEWS
             else
             {
                 var basicHttpBinding = new BasicHttpBinding();
-                if (loginInformation.AuthenticationType != AuthenticationMode.NoAuthentication)
+                if (loginInformation.AuthenticationType != AuthenticationMode.None)
                 {
                     basicHttpBinding.Security.Mode = BasicHttpSecurityMode.TransportCredentialOnly;
                     basicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Ntlm;
@@ -110,9 +110,9 @@ namespace DorbeRex.Search.EnrichmentPipeline.CEWS
             // Any other mode leaves the factory credentials at their defaults.
             switch (loginInformation.AuthenticationType)
             {
-                case AuthenticationMode.NoAuthentication:
+                case AuthenticationMode.None:
                     break;
-                case AuthenticationMode.Basic:
+                case AuthenticationMode.AlternateCredentials:
                     factory.Credentials.Windows.ClientCredential = new NetworkCredential(loginInformation.UserAccount, PasswordEncryption.Decrypt(loginInformation.Password));
 
                     break;
@@ -188,7 +188,7 @@ namespace DorbeRex.Search.EnrichmentPipeline.CEWS
 
 
             HttpClientHandler httpClientHandler = new HttpClientHandler();
-            if (loginInformation.AuthenticationType != AuthenticationMode.NoAuthentication)
+            if (loginInformation.AuthenticationType != AuthenticationMode.None)
             {
                 httpClientHandler.Credentials = new NetworkCredential(loginInformation.UserAccount, PasswordEncryption.Decrypt(loginInformation.Password));
                 // Setting UseDefaultCredentials to true makes the handler use the process

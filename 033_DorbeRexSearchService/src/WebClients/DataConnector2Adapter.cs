@@ -280,7 +280,7 @@ namespace DorbeRex.Search.Service.WebClients
             return client.ItemData2(connInfo, customPair.ToArray(),
                                id, subid, folderSubId, dataStoreInfo, dataStoreTypeFilter, null, maxFileSize,
                                allowedCrawlExtensions.ToArray(), lastUpdateDate, isIncremental, currentCrawlID,
-                               contentSourceId, crawler, fetchType.HasFlag(FetchTypeFlags.Permissions), fetchType.HasFlag(FetchTypeFlags.Metadata), fetchType.HasFlag(FetchTypeFlags.Content),
+                               contentSourceId, crawler, fetchType.HasFlag(FetchTypeFlags.Permissions), fetchType.HasFlag(FetchTypeFlags.Metadata), fetchType.HasFlag(FetchTypeFlags.RawData),
                                GetTraceLevel(commonRequestParameters.TraceLevel));
         }
 

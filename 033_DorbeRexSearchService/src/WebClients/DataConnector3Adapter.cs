@@ -198,7 +198,7 @@ namespace DorbeRex.Search.Service.WebClients
 
             // contentParams is not forwarded. allowedCrawlExtensions must not be null, and each
             // fetch flag is split into its own boolean.
-            return client.ItemData3(connInfo, cpList.ToArray(), id, subid, folderSubId, dataStoreInfo, dataStoreTypeFilter, maxFileSize, allowedCrawlExtensions.ToArray(), lastUpdateDate, isIncremental, currentCrawlID, contentSourceId, crawler, fetchType.HasFlag(FetchTypeFlags.Metadata), fetchType.HasFlag(FetchTypeFlags.Content), fetchType.HasFlag(FetchTypeFlags.Security), commonRequestParameters);
+            return client.ItemData3(connInfo, cpList.ToArray(), id, subid, folderSubId, dataStoreInfo, dataStoreTypeFilter, maxFileSize, allowedCrawlExtensions.ToArray(), lastUpdateDate, isIncremental, currentCrawlID, contentSourceId, crawler, fetchType.HasFlag(FetchTypeFlags.Metadata), fetchType.HasFlag(FetchTypeFlags.RawData), fetchType.HasFlag(FetchTypeFlags.Security), commonRequestParameters);
         }
 
         /// <summary>

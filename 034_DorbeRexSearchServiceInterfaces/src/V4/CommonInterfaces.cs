@@ -198,16 +198,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         Date,
         Table,
         Row,
-        File,
-        // The names the crawl engine's metadata processing uses.
-        stringMD_type = String,
-        boolMD_type = Bool,
-        realMD_type = Double,
-        intMD_type = Integer,
-        datetimeMD_type = Date,
-        MetaData_type = Table,
-        Boolean = Bool,
-        DateTime = Date
+        File
     }
 
     /// <summary>
@@ -222,9 +213,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// </summary>
         ViewItem,
         ViewItemContent,
-        FullControl,
-        Read = ViewItem,
-        Allow = ViewItemContent
+        FullControl
     }
 
     /// <summary>
@@ -250,8 +239,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// Group is 0, so an IdentityType left at its default reads as Group.
         /// </summary>
         Group, 
-        User,
-        DomainAccount = User
+        User
     }
 
     /// <summary>
@@ -275,9 +263,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// </summary>
         SkipBlobProcessing = 16,
         SkipSecurityProcessing = 32,
-        SkipMetadataProcessing = 64,
-        Meta = Metadata,
-        Content = RawData
+        SkipMetadataProcessing = 64
     }
 
     /// <summary>

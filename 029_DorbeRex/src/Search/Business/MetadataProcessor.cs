@@ -289,7 +289,7 @@ namespace DorbeRex.Search.Business
 
           // One combined warning for the whole item instead of one per property.
           if (multivalueMismatchProperties.Any())
-            ItemProcessingContext.AddWarning(Source.Indexing, "Multiple values were received for one ore more single valued properties", String.Join(", ", multivalueMismatchProperties));
+            ItemProcessingContext.AddWarning(Source.Target, "Multiple values were received for one ore more single valued properties", String.Join(", ", multivalueMismatchProperties));
          
          _logger.Trace("[ProcessMetadata] Method finished.");
          return result;
@@ -348,7 +348,7 @@ namespace DorbeRex.Search.Business
             metadata.isArrayValue = (obj is System.Array);
             // Marks the value as scripted even if the configuration declared another calculation
             // mode.
-            metadata.ValueCalculationMode = MetadataCalculationMode.Scripted;
+            metadata.ValueCalculationMode = MetadataCalculationMode.Script;
 
             // Only single-valued properties are checked; for multi-valued ones an array result is
             // expected.
@@ -438,9 +438,9 @@ namespace DorbeRex.Search.Business
                return isMultiValue ? typeof(DateTime[]) : typeof(DateTime);
             case MetadataValueDataType.Boolean:
                return isMultiValue ? typeof(Boolean[]) : typeof(Boolean);
-            case MetadataValueDataType.String:
+            case MetadataValueDataType.Text:
                return isMultiValue ? typeof(String[]) : typeof(String);
-            case MetadataValueDataType.Double:
+            case MetadataValueDataType.Numeric:
                return isMultiValue ? typeof(Double[]) : typeof(Double);
             default:
                throw new ApplicationException("Unknown Property Type");

@@ -70,9 +70,9 @@ namespace DorbeRex.Search.Business
                return SPWMetaData.DataTypeEnum.DateTime;
             case MetadataValueDataType.Integer:
                return SPWMetaData.DataTypeEnum.Int;
-            case MetadataValueDataType.Double:
+            case MetadataValueDataType.Numeric:
                return SPWMetaData.DataTypeEnum.Double;
-            case MetadataValueDataType.String:
+            case MetadataValueDataType.Text:
                return SPWMetaData.DataTypeEnum.String;
             case MetadataValueDataType.Object:
                return SPWMetaData.DataTypeEnum.Object;

@@ -126,8 +126,8 @@ namespace DorbeRex.Search.Common
                 ConnectionString = sqlConn.ConnectionString,
                 ConnectivityMode =
                     string.IsNullOrEmpty(sqlConn.ConnectionString) ?
-                        ConnectivityMode.ExplicitLogin :
-                        ConnectivityMode.ConnectionString,
+                        ConnectivityMode.Basic :
+                        ConnectivityMode.Advanced,
                 DatabaseName = sqlConn.SqlDatabaseName,
                 ServerName = sqlConn.SqlServerName,
                 DataProvider = sqlConn.DataProvider,
@@ -630,9 +630,9 @@ namespace DorbeRex.Search.Common
                     permissions.Add(new Permission
                     {
                         IdentityId = row["SPW_USERID"].ToString(),
-                        AccessLevel = AccessLevel.Allow,
+                        AccessLevel = AccessLevel.ViewItemContent,
                         AccessType = AccessType.Grant,
-                        IdentityType = IdentityType.DomainAccount
+                        IdentityType = IdentityType.User
                     });
                 }
             }
@@ -644,9 +644,9 @@ namespace DorbeRex.Search.Common
                     permissions.Add(new Permission
                     {
                         IdentityId = row["SPW_USERID"].ToString(),
-                        AccessLevel = AccessLevel.Allow,
+                        AccessLevel = AccessLevel.ViewItemContent,
                         AccessType = AccessType.Deny,
-                        IdentityType = IdentityType.DomainAccount
+                        IdentityType = IdentityType.User
                     });
                 }
             }
@@ -659,7 +659,7 @@ namespace DorbeRex.Search.Common
                     permissions.Add(new Permission
                     {
                         IdentityId = row["SPW_GROUPID"].ToString(),
-                        AccessLevel = AccessLevel.Allow,
+                        AccessLevel = AccessLevel.ViewItemContent,
                         AccessType = AccessType.Grant,
                         IdentityType = IdentityType.Group
                     });
@@ -673,7 +673,7 @@ namespace DorbeRex.Search.Common
                     permissions.Add(new Permission
                     {
                         IdentityId = row["SPW_GROUPID"].ToString(),
-                        AccessLevel = AccessLevel.Allow,
+                        AccessLevel = AccessLevel.ViewItemContent,
                         AccessType = AccessType.Deny,
                         IdentityType = IdentityType.Group
                     });
@@ -1332,28 +1332,28 @@ namespace DorbeRex.Search.Common
                     {
                         case MetaDataSettings.DataTypeEnum.BOOLEAN:
                             metaProp.ContentType = "Boolean Metadata";
-                            metaProp.DataType = MetadataValueDataType.BooleanType;
-                            metaProp.DataTypeString = MetadataValueDataType.BooleanType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Boolean;
+                            metaProp.DataTypeString = MetadataValueDataType.Boolean.ToString();
                             break;
                         case MetaDataSettings.DataTypeEnum.DATE:
                             metaProp.ContentType = "DateTime Metadata";
-                            metaProp.DataType = MetadataValueDataType.DateTimeType;
-                            metaProp.DataTypeString = MetadataValueDataType.DateTimeType.ToString();
+                            metaProp.DataType = MetadataValueDataType.DateTime;
+                            metaProp.DataTypeString = MetadataValueDataType.DateTime.ToString();
                             break;
                         case MetaDataSettings.DataTypeEnum.NUMBER:
                             metaProp.ContentType = "Numeric Metadata";
-                            metaProp.DataType = MetadataValueDataType.NumericType;
-                            metaProp.DataTypeString = MetadataValueDataType.NumericType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Numeric;
+                            metaProp.DataTypeString = MetadataValueDataType.Numeric.ToString();
                             break;
                         case MetaDataSettings.DataTypeEnum.INTEGER:
                             metaProp.ContentType = "Integer Metadata";
-                            metaProp.DataType = MetadataValueDataType.IntegerType;
-                            metaProp.DataTypeString = MetadataValueDataType.IntegerType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Integer;
+                            metaProp.DataTypeString = MetadataValueDataType.Integer.ToString();
                             break;
                         default:
                             metaProp.ContentType = "Text Metadata";
-                            metaProp.DataType = MetadataValueDataType.StringType;
-                            metaProp.DataTypeString = MetadataValueDataType.StringType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Text;
+                            metaProp.DataTypeString = MetadataValueDataType.Text.ToString();
                             break;
                     }
 
@@ -1436,8 +1436,8 @@ namespace DorbeRex.Search.Common
                     {
                         case "B":
                             metaProp.ContentType = "Boolean Metadata";
-                            metaProp.DataType = MetadataValueDataType.BooleanType;
-                            metaProp.DataTypeString = MetadataValueDataType.BooleanType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Boolean;
+                            metaProp.DataTypeString = MetadataValueDataType.Boolean.ToString();
                             metaProp.Value.Column = column;
                             metaProp.Value.ScriptText = "";
                             metaProp.Value.IsValueScripted = false;
@@ -1445,8 +1445,8 @@ namespace DorbeRex.Search.Common
                             break;
                         case "D":
                             metaProp.ContentType = "DateTime Metadata";
-                            metaProp.DataType = MetadataValueDataType.DateTimeType;
-                            metaProp.DataTypeString = MetadataValueDataType.DateTimeType.ToString();
+                            metaProp.DataType = MetadataValueDataType.DateTime;
+                            metaProp.DataTypeString = MetadataValueDataType.DateTime.ToString();
                             metaProp.Value.Column = column;
                             metaProp.Value.ScriptText = "";
                             metaProp.Value.IsValueScripted = multiple;
@@ -1462,8 +1462,8 @@ namespace DorbeRex.Search.Common
                             break;
                         case "N":
                             metaProp.ContentType = "Numeric Metadata";
-                            metaProp.DataType = MetadataValueDataType.NumericType;
-                            metaProp.DataTypeString = MetadataValueDataType.NumericType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Numeric;
+                            metaProp.DataTypeString = MetadataValueDataType.Numeric.ToString();
                             metaProp.Value.Column = column;
                             metaProp.Value.ScriptText = "";
                             metaProp.Value.IsValueScripted = multiple;
@@ -1476,8 +1476,8 @@ namespace DorbeRex.Search.Common
                             break;
                         case "I":
                             metaProp.ContentType = "Integer Metadata";
-                            metaProp.DataType = MetadataValueDataType.IntegerType;
-                            metaProp.DataTypeString = MetadataValueDataType.IntegerType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Integer;
+                            metaProp.DataTypeString = MetadataValueDataType.Integer.ToString();
                             metaProp.Value.Column = column;
                             metaProp.Value.ScriptText = "";
                             metaProp.Value.IsValueScripted = multiple;
@@ -1490,8 +1490,8 @@ namespace DorbeRex.Search.Common
                             break;
                         default:
                             metaProp.ContentType = "Text Metadata";
-                            metaProp.DataType = MetadataValueDataType.StringType;
-                            metaProp.DataTypeString = MetadataValueDataType.StringType.ToString();
+                            metaProp.DataType = MetadataValueDataType.Text;
+                            metaProp.DataTypeString = MetadataValueDataType.Text.ToString();
                             // Only text properties wrap the column name in brackets, for example
                             // Title becomes [Title]. The other types store the bare name.
                             metaProp.Value.Column = "[" + column + "]";

@@ -501,13 +501,13 @@ namespace DorbeRex.Search.Common
 
             RetrieveFileData rslt = new RetrieveFileData();
             FetchTypeFlags ft = 0;
-            ft |= FetchTypeFlags.Content;
+            ft |= FetchTypeFlags.RawData;
             // Metadata is also fetched when a filter script or a value script might need row data
             // to run.
             if (!String.IsNullOrEmpty(Content.FilterScript))
-                ft |= FetchTypeFlags.Meta;
+                ft |= FetchTypeFlags.Metadata;
             if (Content.ScriptableData != null && Content.ScriptableData.IsValueScripted && !String.IsNullOrEmpty(Content.ScriptableData.ScriptText))
-                ft |= FetchTypeFlags.Meta;
+                ft |= FetchTypeFlags.Metadata;
 
             int unused1, unused2;
             var cid = GetItem(id, subid, folderID, folderSubId, ext, false, false, ft, "", false, false, out unused1, out unused2);
@@ -793,7 +793,7 @@ namespace DorbeRex.Search.Common
                         {
                             string msg = "Unable to get SPW_LASTUPDATEUTC or SPW_LASTUPDATE column from Item Definition query. 'Last Modified Time' will be set to current date and the item will be re-crawled in all subsequent incremental crawls; ";
                             _logger.Debug(msg);
-                            ItemProcessingContext.AddWarning(Source.IdfOther, msg);
+                            ItemProcessingContext.AddWarning(Source.ConnectivityHub, msg);
                             lastUpdate = DateTime.UtcNow;
                         }
 
@@ -802,7 +802,7 @@ namespace DorbeRex.Search.Common
                     {
                         string msg = "Unable to get SPW_LASTUPDATEUTC or SPW_LASTUPDATE column from Item Definition query. 'Last Modified Time' will be set to current date and the item will be re-crawled in all subsequent incremental crawls; ";
                         _logger.Debug(msg, ex);
-                        ItemProcessingContext.AddWarning(Source.IdfOther, msg);
+                        ItemProcessingContext.AddWarning(Source.ConnectivityHub, msg);
                         lastUpdate = DateTime.UtcNow;
                     }
                     _logger.Debug("Item with ID = '{0}' has last update time is {1:o}.", id, lastUpdate);
@@ -889,7 +889,7 @@ namespace DorbeRex.Search.Common
                         {
                             ThreadAbortExceptionHandler.HandleException(err);
                             _logger.Debug(string.Format("Failed to process Public Flag for item with Id={0}, SubId={1}, FolderId={2}, FolderSubId={3}", id, subid, folderID, folderSubId), err);
-                            ItemProcessingContext.AddWarning(Source.IdfOther, "Failed to retrieve public flag for item");
+                            ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Failed to retrieve public flag for item");
 
                         }
 
@@ -957,7 +957,7 @@ namespace DorbeRex.Search.Common
                         catch (Exception err)
                         {
                             ThreadAbortExceptionHandler.HandleException(err);
-                            ItemProcessingContext.AddWarning(Source.IdfOther, "Failed to process the metadata 'Author'");
+                            ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Failed to process the metadata 'Author'");
                             author = new[] { HandleMetadataNotCriticalException(err, "Process Author") };
                         }
 
@@ -969,7 +969,7 @@ namespace DorbeRex.Search.Common
                         catch (Exception err)
                         {
                             ThreadAbortExceptionHandler.HandleException(err);
-                            ItemProcessingContext.AddWarning(Source.IdfOther, "Failed to process the metadata 'Container Url'");
+                            ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Failed to process the metadata 'Container Url'");
                             container = HandleMetadataNotCriticalException(err, "Container URL");
                         }
 
@@ -1021,7 +1021,7 @@ namespace DorbeRex.Search.Common
 
                     if (mdResult.ProcessingWarnings.Any())
                     {
-                        ItemProcessingContext.AddWarning(Source.IdfOther, "Failed to process metadata:",
+                        ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Failed to process metadata:",
                             string.Join(",", mdResult.ProcessingWarnings));
                     }
 
@@ -1037,7 +1037,7 @@ namespace DorbeRex.Search.Common
 
                         if (mdResult.ProcessingWarnings.Any())
                         {
-                            ItemProcessingContext.AddWarning(Source.IdfOther, "Failed to process dataset metadata:",
+                            ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Failed to process dataset metadata:",
                                 string.Join(",", mdResult.ProcessingWarnings));
                         }
 
@@ -1048,7 +1048,7 @@ namespace DorbeRex.Search.Common
                     {
                         if (!string.IsNullOrEmpty(Content.PipelineServiceUrl))
                         {
-                            using (new CrawlPerformanceData(CrawlPerformanceDataType.ExternalEnrichmentService))
+                            using (new CrawlPerformanceData(CrawlPerformanceDataType.ExternalProcessingTime))
                             {
                                 try
                                 {
@@ -1075,7 +1075,7 @@ namespace DorbeRex.Search.Common
                             }
                             else
                             {
-                                using (new CrawlPerformanceData(CrawlPerformanceDataType.ExternalTextExtraction))
+                                using (new CrawlPerformanceData(CrawlPerformanceDataType.TextExtractionTime))
                                 {
                                     try
                                     {
@@ -1104,7 +1104,7 @@ namespace DorbeRex.Search.Common
                                             {
                                                 prop.dataValue = propertyValue;
                                                 prop.isEmpty = false;
-                                                prop.ValueCalculationMode = MetadataCalculationMode.CALCULATE_FROM_COLUMN;
+                                                prop.ValueCalculationMode = MetadataCalculationMode.Content;
                                             }
                                         }
 
@@ -1133,7 +1133,7 @@ namespace DorbeRex.Search.Common
                     ProcessMetadataResult customScriptResult = _metadataProcessor.ProcessCustomScriptedMetadata(dataSet, metCol, rawSecurityHT, dsTitleHT, mpItem, persistHT);
 
                     if (customScriptResult.ProcessingWarnings.Any())
-                        ItemProcessingContext.AddWarning(Source.IdfOther, "Failed to process metadata:", string.Join(",", customScriptResult.ProcessingWarnings));
+                        ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Failed to process metadata:", string.Join(",", customScriptResult.ProcessingWarnings));
 
                     retItem.metadata.AddOrUpdateMetadata(customScriptResult.MetaDataCollection);
 
@@ -1156,7 +1156,7 @@ namespace DorbeRex.Search.Common
             {
                 ThreadAbortExceptionHandler.HandleException(err);
                 _logger.Warn("GetItemData: exception", err);
-                ItemProcessingContext.AddErrorAndRecrawl(Source.Pipeline, err.Message);
+                ItemProcessingContext.AddErrorAndRecrawl(Source.ContentEnrichment, err.Message);
                 // Every failure is recorded for recrawl before being rethrown, so the caller also
                 // sees the exception.
                 throw;
@@ -1178,7 +1178,7 @@ namespace DorbeRex.Search.Common
                 retItem.Delete = true;
                 string msg = "Item is skipped, because it was excluded by the filter script.";
                 _logger.Warn("GetItem: " + msg);
-                ItemProcessingContext.AddWarning(Source.IdfOther, msg);
+                ItemProcessingContext.AddWarning(Source.ConnectivityHub, msg);
                 return true;
             }
 
@@ -1203,7 +1203,7 @@ namespace DorbeRex.Search.Common
                 {
                     string msg = "Item is skipped, because it has no extension and items without extension are not enabled in target settings.";
                     _logger.Warn("GetItem: " + msg);
-                    ItemProcessingContext.AddWarning(Source.IdfOther, msg);
+                    ItemProcessingContext.AddWarning(Source.ConnectivityHub, msg);
                     retItem.Delete = true;
                     return true;
                 }
@@ -1217,7 +1217,7 @@ namespace DorbeRex.Search.Common
             {
                 string msg = "Item is skipped, because its extension '" + itemExtension + "' is set to exclude in target settings.";
                 _logger.Warn("GetItem: " + msg);
-                ItemProcessingContext.AddWarning(Source.IdfOther, msg);
+                ItemProcessingContext.AddWarning(Source.ConnectivityHub, msg);
                 retItem.Delete = true;
                 return true;
             }
@@ -1233,7 +1233,7 @@ namespace DorbeRex.Search.Common
             {
                 string msg = "Item is skipped, because its extension '" + itemExtension + "' is not set to include in target settings.";
                 _logger.Warn("GetItem: " + msg);
-                ItemProcessingContext.AddWarning(Source.IdfOther, msg);
+                ItemProcessingContext.AddWarning(Source.ConnectivityHub, msg);
                 retItem.Delete = true;
                 return true;
             }
@@ -1911,7 +1911,7 @@ namespace DorbeRex.Search.Common
                 if (notResolvedTheoristicUsers.Any())
                 {
                     var message = "Not all users from the item's ACL (" + aclLabel +") could be resolved. Some users were not found or are invalid.";
-                    ItemProcessingContext.AddWarningAndRecrawl(Source.IdfOther, message,
+                    ItemProcessingContext.AddWarningAndRecrawl(Source.ConnectivityHub, message,
                         "Users: " + GetSecurityWarningParameters(notResolvedTheoristicUsers));
                     _logger.Warn(message.ToString());
                 }
@@ -1919,7 +1919,7 @@ namespace DorbeRex.Search.Common
                 if (notResolvedTheoristicGroups.Any())
                 {
                     var message = "Not all groups from the item's ACL  (" + aclLabel + ") could be resolved. Some groups were not found or are invalid.";
-                    ItemProcessingContext.AddWarningAndRecrawl(Source.IdfOther, message,
+                    ItemProcessingContext.AddWarningAndRecrawl(Source.ConnectivityHub, message,
                         "Groups: " + GetSecurityWarningParameters(notResolvedTheoristicGroups));
                     _logger.Warn(message.ToString());
                 }
@@ -2104,7 +2104,7 @@ namespace DorbeRex.Search.Common
             catch (System.Exception x)
             {
                 ThreadAbortExceptionHandler.HandleException(x);
-                ItemProcessingContext.AddError(Source.IdfOther, x.Message);
+                ItemProcessingContext.AddError(Source.ConnectivityHub, x.Message);
             }
 
             return new AclScriptResult();
@@ -2671,7 +2671,7 @@ namespace DorbeRex.Search.Common
                 //get the item
                 saveLastDS = true;
                 int unused1, unused2;
-                crawlItemData = GetItem(crawlItems[0].id, crawlItems[0].subid, crawlItems[0].folderid, crawlItems[0].foldersubid, crawlItems[0].extension, false, false, FetchTypeFlags.Meta, "", false, false, out unused1, out unused2);
+                crawlItemData = GetItem(crawlItems[0].id, crawlItems[0].subid, crawlItems[0].folderid, crawlItems[0].foldersubid, crawlItems[0].extension, false, false, FetchTypeFlags.Metadata, "", false, false, out unused1, out unused2);
             }
             catch (Exception ex)
             {
@@ -2736,7 +2736,7 @@ namespace DorbeRex.Search.Common
                         DalFactory.GetContentSourceMetadataPropertyService(), false, "", false);
                     // Set the column to null and set it's value calculation mode
                     item.Column = "";
-                    item.ValueCalculationMode = MetadataCalculationMode.GET_FROM_ENRICHMENT_PIPELINE;
+                    item.ValueCalculationMode = MetadataCalculationMode.EnrichmentPipeline;
                     item.ValueCalculationModeString = "EnrichmentPipeline";
                     item.EnrichmentPipelineColumn = outputProperty.PropertyName;
                     item.IsMultiValued = outputProperty.IsMultivalued;

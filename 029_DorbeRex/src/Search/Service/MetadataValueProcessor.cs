@@ -16,23 +16,23 @@ namespace DorbeRex.Search.Service {
             if(mv.IsMultiValue || mv.Value is Array)
                 arrayIdent = "[]";
             switch (mv.DataType) {
-                case MetaDataTypeEnum.stringMD_type:
+                case MetaDataTypeEnum.String:
                     type = Type.GetType("System.String" + arrayIdent);
                     break;
-                case MetaDataTypeEnum.realMD_type:
+                case MetaDataTypeEnum.Double:
                     type = Type.GetType("System.Double" + arrayIdent);
                     break;
-                case MetaDataTypeEnum.boolMD_type:
+                case MetaDataTypeEnum.Bool:
                     // Booleans always map to a scalar column, even when the value is multi-valued.
                     type = Type.GetType("System.Boolean");
                     break;
-                case MetaDataTypeEnum.intMD_type:
+                case MetaDataTypeEnum.Integer:
                     type = Type.GetType("System.Int32" + arrayIdent);
                     break;
-                case MetaDataTypeEnum.datetimeMD_type:
+                case MetaDataTypeEnum.Date:
                     type = Type.GetType("System.DateTime" + arrayIdent);
                     break;
-                case MetaDataTypeEnum.MetaData_type:
+                case MetaDataTypeEnum.Table:
                     // Nested metadata is stored as a whole DataTable in one cell.
                     type = typeof(DataTable);
                     break;

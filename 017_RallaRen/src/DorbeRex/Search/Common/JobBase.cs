@@ -144,7 +144,7 @@ namespace DorbeRex.Search.Common
 
             return result;
         }
-        public bool InfoAlertEnabled => DalFactory.GetConfigurationService().Get().AlertLevel == AlertLevel.Notice;
+        public bool InfoAlertEnabled => DalFactory.GetConfigurationService().Get().AlertLevel == AlertLevel.Info;
 
         public virtual void InfoEmail()
         {

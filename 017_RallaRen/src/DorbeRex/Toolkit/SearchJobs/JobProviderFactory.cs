@@ -137,13 +137,13 @@ namespace DorbeRex.Toolkit.SearchJobs
         {
             switch (type)
             {
-                case JobType.Site:
+                case JobType.Application:
                     return GetSiteJobProvider();
                 case JobType.Connection:
                     return GetConnectionJobProviderById(parentItemId.Value);
                 case JobType.ContentSource:
                     return GetContentJobProviderById(parentItemId.Value);
-                case JobType.Destination:
+                case JobType.Target:
                     return GetTargetJobProviderById(parentItemId.Value);
                 default:
                     throw new ArgumentOutOfRangeException("type",string.Format("Unsupported job type '{0}'",type));

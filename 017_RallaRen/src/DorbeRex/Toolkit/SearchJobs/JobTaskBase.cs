@@ -60,16 +60,16 @@ namespace DorbeRex.Toolkit.SearchJobs
         }
 
         /// <summary>
-        /// True for every display status other than Waiting, Finished and Running, and also for
-        /// Error.
+        /// True for every display status other than Scheduled, Completed and Running, and also for
+        /// Failed.
         /// </summary>
         public bool IsWorking
         {
             get
             {
                 if (Job != null)
-                    return !(Job.DisplayStatus != DisplayJobStatus.Waiting && Job.DisplayStatus != DisplayJobStatus.Finished &&
-                          Job.DisplayStatus != DisplayJobStatus.Running) || Job.DisplayStatus == DisplayJobStatus.Error;
+                    return !(Job.DisplayStatus != DisplayJobStatus.Scheduled && Job.DisplayStatus != DisplayJobStatus.Completed &&
+                          Job.DisplayStatus != DisplayJobStatus.Running) || Job.DisplayStatus == DisplayJobStatus.Failed;
                 return false;
             }
         }
@@ -89,7 +89,7 @@ namespace DorbeRex.Toolkit.SearchJobs
         {
             Start(new JobStartOptions
             {
-                LogLevel = LogLevel.Detailed
+                LogLevel = LogLevel.Debug
             });
         }
 

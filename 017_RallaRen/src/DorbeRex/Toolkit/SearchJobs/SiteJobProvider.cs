@@ -45,7 +45,7 @@ namespace DorbeRex.Toolkit.SearchJobs
         public override List<JobDefinitionItem> GetJobDefinitions()
         {
             IJobDefinitionService jobDefinitionService = _context.DalServiceFactory.GetJobDefinitionService();
-            return jobDefinitionService.GetByType( JobType.Site ).ToList();
+            return jobDefinitionService.GetByType( JobType.Application ).ToList();
         }
 
         public override string BuildJobTitle(JobDefinitionItem jobDefinition)

@@ -181,10 +181,10 @@ namespace RallaRen.Search.JobFramework
 
                 // Send a notification about the job
                 if (!string.IsNullOrWhiteSpace(_configurationItem.SmtpServerAddress) &&
-                    _configurationItem.AlertLevel == AlertLevel.All)
+                    _configurationItem.AlertLevel == AlertLevel.Info)
                 {
                     // Success emails go out only with SMTP configured and the alert level set to
-                    // All. Error emails need only SMTP.
+                    // Info. Error emails need only SMTP.
                     InfoEmail();
                 }
             }

@@ -1,5 +1,6 @@
 using Mustache;
 using DorbeRex.Toolkit.Common.Providers;
+using RallaRen.Search.Jobs;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;

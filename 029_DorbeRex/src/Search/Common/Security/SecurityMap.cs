@@ -401,7 +401,7 @@ namespace DorbeRex.Search.Common.Security
                     return ret;
                 }
 
-                if (groupMappingItem.Status == GroupMappingStatus.NOTVALID) ret.Status = ENUM_RESOLVEACCOUNT.NOTVALID;
+                if (groupMappingItem.Status == GroupMappingStatus.Invalid) ret.Status = ENUM_RESOLVEACCOUNT.NOTVALID;
                 else
                 {
                     if (!groupMappingItem.IsActive) ret.Status = ENUM_RESOLVEACCOUNT.NOTACTIVE;
@@ -409,11 +409,11 @@ namespace DorbeRex.Search.Common.Security
                     {
                         // Only VALID groups produce identities. An active group with any other
                         // status is IGNORED.
-                        if (groupMappingItem.Status == GroupMappingStatus.VALID)
+                        if (groupMappingItem.Status == GroupMappingStatus.Valid)
                         {
                             switch (groupMappingItem.Type)
                             {
-                                case GroupMappingType.NORMAL:
+                                case GroupMappingType.Static:
                                 case GroupMappingType.DOMAINLOCAL:
                                 case GroupMappingType.ROLE:
                                     {
@@ -421,7 +421,7 @@ namespace DorbeRex.Search.Common.Security
                                         ret.Groups.Add(CreateSystemIdentityInfo(groupMappingItem));
                                     }
                                     break;
-                                case GroupMappingType.PROJECTED:
+                                case GroupMappingType.Expanded:
                                     {
                                         ret.Status = ENUM_RESOLVEACCOUNT.EXPANDED;
                                         HashSet<IGroupMember> groupGroups = GetGroupGroupsBySourceId(sourceId);
@@ -432,7 +432,7 @@ namespace DorbeRex.Search.Common.Security
                                             var item = GetGroupBySourceId(member.SourceId, level, false);
                                             if (item != null)
                                             {
-                                                if (item.Type != GroupMappingType.PROJECTED)
+                                                if (item.Type != GroupMappingType.Expanded)
                                                     ret.Groups.Add(CreateSystemIdentityInfo(item));
                                                 else ret.AdditionalExpandedGroups.Add(item.SourceId);
                                             }
@@ -485,7 +485,7 @@ namespace DorbeRex.Search.Common.Security
             if (group == null && Groups.ContainsKey(sourceId))
             {
                 Groups[sourceId].IsActive = false;
-                Groups[sourceId].Status = GroupMappingStatus.NOTVALID;
+                Groups[sourceId].Status = GroupMappingStatus.Invalid;
                 Groups[sourceId].IsModified = true;
                 Groups[sourceId].IsUsed = false;
             }
@@ -499,7 +499,7 @@ namespace DorbeRex.Search.Common.Security
                     newData.AdAccount = group.DisplayIdentifier;
                     newData.ADSid = group.InternalIdentifier;
                     newData.SourceId = sourceId;
-                    newData.Status = GroupMappingStatus.VALID;
+                    newData.Status = GroupMappingStatus.Valid;
                     newData.IsActive = !group.Disabled;
                     newData.IsUsed = true;
                     newData.IsModified = true;
@@ -516,7 +516,7 @@ namespace DorbeRex.Search.Common.Security
                         {
                             newData.NullableId = Groups[newData.SourceId].NullableId;
                             // This can never run, because newData.Status is always VALID here.
-                            if (newData.Status == GroupMappingStatus.NOTVALID) newData.IsUsed = false;
+                            if (newData.Status == GroupMappingStatus.Invalid) newData.IsUsed = false;
                             Groups[newData.SourceId] = newData;
                         }
                     }

@@ -1,4 +1,7 @@
 using System;
+using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.DataAccess.DbImpl;
+using DorbeRex.Search.EnrichmentPipeline;
 using DorbeRex.Search.Logging;
 
 namespace DorbeRex.Search.Common.Targets
@@ -61,6 +64,39 @@ namespace DorbeRex.Search.Common.Targets
             return pw;
         }
 
-       
+        /// <summary>
+        /// Turns a target's answer for one item (added, updated, or deleted when crawlItemData is
+        /// null) into the item's result: on success the state takes the id the target gave the
+        /// item, on failure Error carries the target's message. A warning of the target is added
+        /// to the item's processing context.
+        /// </summary>
+        public static ItemProcessingResult ConstructProcessingResult(CrawlItemData crawlItemData, ProcessResultWrapper result, ItemState state)
+        {
+            var itemResult = result?.pr != null && result.pr.Length > 0 ? result.pr[0] : null;
+
+            if (!string.IsNullOrEmpty(itemResult?.warningMSG))
+                ItemProcessingContext.AddWarning(Source.Target, itemResult.warningMSG);
+
+            if (result == null || result.errorFlag || itemResult?.errorFlag == true)
+            {
+                var error = result?.errorMSG;
+                if (string.IsNullOrEmpty(error))
+                    error = itemResult?.errorMSG;
+                if (string.IsNullOrEmpty(error))
+                    error = "The target reported an error without a message.";
+                _logger.Debug("Item with id '{0}' failed in the target: {1}", state.Id, error);
+                return new ItemProcessingResult { NewState = state, Error = error };
+            }
+
+            if (crawlItemData != null)
+            {
+                if (!string.IsNullOrEmpty(itemResult?.remoteID))
+                    state.TargetId = itemResult.remoteID;
+                else if (!string.IsNullOrEmpty(crawlItemData.TargetSpecificId))
+                    state.TargetId = crawlItemData.TargetSpecificId;
+            }
+
+            return new ItemProcessingResult { NewState = state };
+        }
     }
 }

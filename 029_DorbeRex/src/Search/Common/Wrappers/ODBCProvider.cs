@@ -17,11 +17,11 @@ namespace DorbeRex.Search.Common.Wrappers
             // Assigned after the base connection string, so these keys override any uid/pwd it
             // already holds. Integrated logins get blank values.
             csb.Add("uid",
-                (connInfo.DBLogin.AuthenticationType == DataAccess.AuthenticationMode.Integrated)
+                (connInfo.DBLogin.AuthenticationType == DataAccess.AuthenticationMode.ServiceAccount)
                     ? ""
                     : connInfo.DBLogin.UserAccount);
             csb.Add("pwd",
-                (connInfo.DBLogin.AuthenticationType == DataAccess.AuthenticationMode.Integrated)
+                (connInfo.DBLogin.AuthenticationType == DataAccess.AuthenticationMode.ServiceAccount)
                     ? ""
                     : connInfo.DBLogin.Password);
         }

@@ -19,7 +19,7 @@ namespace DorbeRex.Search.Common.Wrappers
 
             // Native mode builds the connection from server and database names. Other modes take
             // the stored connection string whole.
-            if (connInfo.ConnectivityMode == DataAccess.ConnectivityMode.Native)
+            if (connInfo.ConnectivityMode == DataAccess.ConnectivityMode.Basic)
             {
                 sqlCsb.DataSource = connInfo.ServerName;
                 sqlCsb.InitialCatalog = connInfo.DatabaseName;
@@ -38,10 +38,10 @@ namespace DorbeRex.Search.Common.Wrappers
             // already has them.
             switch (connInfo.DBLogin.AuthenticationType)
             {
-                case DataAccess.AuthenticationMode.Integrated:
+                case DataAccess.AuthenticationMode.ServiceAccount:
                     sqlCsb.IntegratedSecurity = true;
                     break;
-                case DataAccess.AuthenticationMode.SqlServer:
+                case DataAccess.AuthenticationMode.AlternateCredentials:
                     sqlCsb.UserID = connInfo.DBLogin.UserAccount;
                     sqlCsb.Password = connInfo.DBLogin.Password;
                     break;

@@ -7,6 +7,7 @@ namespace DorbeRex.Toolkit.Common.Crawl
     {
         Error,
         Warning,
-        Trace
+        Trace,
+        TRACE_DATABASE
     }
 }

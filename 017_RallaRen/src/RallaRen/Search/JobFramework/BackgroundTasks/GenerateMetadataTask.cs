@@ -64,7 +64,7 @@ namespace RallaRen.Search.JobFramework.BackgroundTasks
 
                 try
                 {
-                    propMetaService.Save(ps[x]);
+                    propMetaService.Save((ContentMetadataItem)ps[x]);
                     _progress = ((double)x + 1) / ((double)ps.Count);
                     if (_progress > 1)
                     {

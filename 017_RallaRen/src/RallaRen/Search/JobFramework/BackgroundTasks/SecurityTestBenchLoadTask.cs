@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Toolkit.Common.Crawl;

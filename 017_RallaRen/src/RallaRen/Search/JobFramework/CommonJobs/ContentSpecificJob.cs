@@ -1,6 +1,5 @@
 using RallaRen.Search.Jobs;
 using DorbeRex.Search.DataAccess;
-using DorbeRex.Search.DataAccess.Interfaces;
 using System.Collections.Generic;
 using System.Linq;
 

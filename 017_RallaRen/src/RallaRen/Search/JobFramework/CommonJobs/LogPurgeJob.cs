@@ -2,6 +2,8 @@ using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.DynamicUi;
 using DorbeRex.Search.DataAccess;
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using DorbeRex.Search.Logging;
 
 namespace RallaRen.Search.JobFramework.CommonJobs
@@ -21,6 +23,48 @@ namespace RallaRen.Search.JobFramework.CommonJobs
         private BooleanParameter _deleteCrawlReportsCustomParameter;
         private BooleanParameter _deleteAuditLogsCustomParameter;
         private BooleanParameter _deleteAclGroupsCustomParameter;
+
+        /// <summary>
+        /// Offers the maximum age (30 days unless set) and one switch per kind of data; logs, job
+        /// history, crawl logs and crawl reports are purged unless switched off, audit logs and
+        /// unused ACL groups only when switched on.
+        /// </summary>
+        public LogPurgeJob(IDalServiceFactory dalServiceFactory) : base(dalServiceFactory, true)
+        {
+            Logger = LogManager.GetLogger(typeof(LogPurgeJob));
+
+            _maxAgeCustomParameter = new TimeSpanParameter
+            {
+                Id = "MaxAge",
+                Prompt = "Maximum age",
+                Description = "Entries older than this are deleted.",
+                Required = true,
+                DefaultValue = new TimeSpanParameterValue(30, TimeUnit.Days),
+                SupportedTimeUnits = new[] { TimeUnit.Hours, TimeUnit.Days, TimeUnit.Weeks, TimeUnit.Months }
+            };
+            _deleteLogsCustomParameter = CreateSwitch("DeleteLogs", "Delete logs", true);
+            _deleteJobHistoryCustomParameter = CreateSwitch("DeleteJobHistory", "Delete job history", true);
+            _deleteCrawlLogsCustomParameter = CreateSwitch("DeleteCrawlLogs", "Delete crawl logs", true);
+            _deleteCrawlReportsCustomParameter = CreateSwitch("DeleteCrawlReports", "Delete crawl reports", true);
+            _deleteAuditLogsCustomParameter = CreateSwitch("DeleteAuditLogs", "Delete audit logs", false);
+            _deleteAclGroupsCustomParameter = CreateSwitch("DeleteAclGroups", "Delete unused ACL groups", false);
+
+            CustomParameters = new ReadOnlyCollection<CustomParameter>(new List<CustomParameter>
+            {
+                _maxAgeCustomParameter,
+                _deleteLogsCustomParameter,
+                _deleteJobHistoryCustomParameter,
+                _deleteCrawlLogsCustomParameter,
+                _deleteCrawlReportsCustomParameter,
+                _deleteAuditLogsCustomParameter,
+                _deleteAclGroupsCustomParameter
+            });
+        }
+
+        private static BooleanParameter CreateSwitch(string id, string prompt, bool defaultValue)
+        {
+            return new BooleanParameter { Id = id, Prompt = prompt, CheckboxPrompt = prompt, DefaultValue = defaultValue };
+        }
 
         public override void Execute()
         {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using RallaRen.Search.Performance;
 using RallaRen.Search.Security;
 using RallaRen.Search.Security.AzureActiveDirectory;
 using RallaRen.Search.Security.Interfaces;
@@ -111,7 +110,7 @@ namespace RallaRen.Search.JobFramework.CommonJobs
             multiStopwatch.StartMeasuring("Purge Security");
             try
             {
-                securityMap.LoadMapData(SECURITY_MAP_USAGE.GroupsForPurge);
+                securityMap.LoadMapData(SECURITY_MAP_USAGE.SECURITY_PURGE);
                 // Groups are removed from the directory only when it supports writing; the map is
                 // purged in either case.
                 if (targetDirectory is ITargetDirectoryWriter)

@@ -74,7 +74,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
                 _crawlJobService.GetBatch(
                 _jobHistoryId, 
                 maxBatchSize, 
-                numberOfNonFolderItems: (_numberOfNonFolderItems < _maxNonFolderItemCount)                
+                includeFolders: (_numberOfNonFolderItems < _maxNonFolderItemCount)                
                 );
 
             int batchCount = batch.Count();
@@ -97,7 +97,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
             // after a restart or reset.
             _crawlJobService.ResetBatch(_jobHistoryId);
 
-            (int withoutFolders, int withFolders) = _crawlJobService.GetQueueItemCountByStatus(_jobHistoryId, CrawlItemStatus.ReadyForProcessing);
+            (int withoutFolders, int withFolders) = _crawlJobService.GetQueueItemCountByStatus(_jobHistoryId, CrawlItemStatus.New);
             _numberOfNewItems = withoutFolders + withFolders;
             _numberOfNonFolderItems = withFolders;
             _numberOfBatchedItems = 0;
@@ -140,7 +140,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
             // This item is no longer batched; if it returns with a ready status it is counted as
             // new again, for example when more pages remain.
             _numberOfBatchedItems--;
-            if (jobItem.Status == CrawlItemStatus.ReadyForProcessing)
+            if (jobItem.Status == CrawlItemStatus.New)
                 _numberOfNewItems++;
 
             _numberOfNewItems += childJobItems.Count();

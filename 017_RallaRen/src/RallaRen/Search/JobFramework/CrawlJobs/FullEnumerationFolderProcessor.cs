@@ -43,9 +43,9 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
                 // other token continues from a stored position as a forced full crawl.
                 enumerated = (state.NextEnumerationSyncToken == SyncToken.Empty
                     ? _crawlSource.Crawl(state.FolderId, state.FolderSubId, state.NextEnumerationSyncToken,
-                        isSinglePageOnly: false, CrawlType.FullCrawl, ItemProcessingContext.CancellationToken)
+                        isIncremental: false, CrawlType.Full, ItemProcessingContext.CancellationToken)
                     : _crawlSource.Crawl(state.FolderId, state.FolderSubId, state.NextEnumerationSyncToken,
-                        isSinglePageOnly: false, CrawlType.ForceFullCrawl, ItemProcessingContext.CancellationToken));
+                        isIncremental: false, CrawlType.Paging, ItemProcessingContext.CancellationToken));
 
                 var crawlResult = new CrawlResult
                 {
@@ -59,7 +59,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
                 {
                     // A missing folder yields its known children flagged deleted, and no page
                     // results are used.
-                    var deletedStates = GetChildrenAsDeleted(state, isCaseInsensitive: false);
+                    var deletedStates = GetChildrenAsDeleted(state, hardDelete: false);
                     crawlResult.Items.AddRange(deletedStates);
                                             
                     // Setting this on the passed-in state lets the caller record the folder itself
@@ -168,7 +168,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
                 // The error is recorded on the processing context and then rethrown, so the caller
                 // still sees the failure.
                 _logger.Error("Error during enumeration: ", exc);
-                ItemProcessingContext.AddError(Source.Enumeration, exc.Message, "");                
+                ItemProcessingContext.AddError(Source.Connector, exc.Message, "");                
 
                 throw;
             }
@@ -229,7 +229,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
                     var uniqueHash = CommonFunctions.CalculateUniqueHash(
                         changeLogItem.id, changeLogItem.subid, 
                         changeLogItem.folderid, changeLogItem.foldersubid, 
-                        isChangeLogItem: false
+                        isFolder: false
                         );
 
                     // Only items already known from earlier crawls and absent from this page are

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Caching;
-using RallaRen.Search.Common.CrawlJobs;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Toolkit.Common;
 using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
+using SyncTokenUtils = DorbeRex.Search.Service.Interfaces.SyncTokenUtils;
 
 namespace RallaRen.Search.JobFramework.CrawlJobs
 {
@@ -31,7 +31,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
 			{
 				// The error is recorded on the processing context before being rethrown to the
 				// caller.
-				ItemProcessingContext.AddError(Source.Crawler, ex.Message);
+				ItemProcessingContext.AddError(Source.Connector, ex.Message);
 				throw;
 			}
 		}
@@ -53,11 +53,11 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
 				else
 				{
 					// An empty PageToken means this is the first page for the folder, so the crawl
-					// resumes from the stored enumeration token with CrawlType.FULL. Later pages
-					// continue from PageToken with CrawlType.SINGLE_FOLDER.
+					// resumes from the stored enumeration token with CrawlType.Full. Later pages
+					// continue from PageToken with CrawlType.Paging.
 					var deltaToken = state.PageToken == SyncToken.Empty ? state.NextEnumerationSyncToken : state.PageToken;
 					var crawlItems = _crawlSource.Crawl(state.FolderId, state.FolderSubId, deltaToken,
-						true, state.PageToken == SyncToken.Empty ? CrawlType.FULL : CrawlType.SINGLE_FOLDER, 
+						true, state.PageToken == SyncToken.Empty ? CrawlType.Full : CrawlType.Paging, 
 						ItemProcessingContext.CancellationToken) 
 						?? throw new InvalidOperationException("Crawl returned a null collection");
 

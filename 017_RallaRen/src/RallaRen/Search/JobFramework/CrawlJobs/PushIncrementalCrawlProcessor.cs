@@ -2,8 +2,6 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
 {
     using DorbeRex.Search.DataAccess;
     using DorbeRex.Search.DataAccess.DbImpl;
-    using DorbeRex.Search.EMail;
-    using DorbeRex.Search.JobFramework.Common;
     using DorbeRex.Search.Logging;
     using DorbeRex.Search.Common;
     using System;
@@ -11,6 +9,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
     using System.Linq;
     using DorbeRex.Toolkit.Common;
     using DorbeRex.Search.Service.Interfaces.V4;
+    using SyncTokenUtils = DorbeRex.Search.Service.Interfaces.SyncTokenUtils;
 
     /// <summary>
     /// Extracts entries based on a push model. Instead of a traversal crawl all available items are placed on a queue and this queue is consumed by this Work item.
@@ -35,7 +34,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
             }
             catch (Exception ex)
             {
-                ItemProcessingContext.AddError(Source.CrawlJob, ex.Message, "");
+                ItemProcessingContext.AddError(Source.Connector, ex.Message, "");
                 // The error is recorded on the processing context and then rethrown, so the caller
                 // still sees the failure.
                 throw;
@@ -404,7 +403,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
         private bool WasFolderCrawledBefore(string uniqueHash, string folderHash)
         {
             IItemService _mailboxItemService = _dalServiceFactory.GetItemService(_jobData.CacheDbConnectionItem);
-            ItemState folderState = _mailboxItemService.GetFolder(_jobData.DestinationId, _jobData.ContentId, folderHash, uniqueHash);
+            CrawledItem folderState = _mailboxItemService.GetFolder(_jobData.DestinationId, _jobData.ContentId, folderHash, uniqueHash);
 
             // The folder counts as crawled before whenever the cache returns any record for this
             // hash pair.

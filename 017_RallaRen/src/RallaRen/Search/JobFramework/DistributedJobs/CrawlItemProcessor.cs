@@ -11,6 +11,7 @@ using DorbeRex.Search.EnrichmentPipeline;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Toolkit.Common.Crawl;
+using FetchTypeFlags = DorbeRex.Search.Service.Interfaces.V4.FetchTypeFlags;
 
 namespace RallaRen.Search.JobFramework.DistributedJobs
 {
@@ -139,7 +140,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
         public ItemProcessingResult ProcessItemData(CrawlItemData crawlItemData, ItemState state, Func<CrawlItemData[], int, ProcessResultWrapper> crawlItemDataAction)
         {
             ProcessResultWrapper result = null;
-            _logger.Debug("Running 'crawlItemDataAction' for Item with crawl url:'" + crawlItemData.crawlUrl + "'");
+            _logger.Debug("Running 'crawlItemDataAction' for Item with crawl url:'" + crawlItemData.CrawlUrl + "'");
             using (new CrawlPerformanceData(CrawlPerformanceDataType.ConnectorMethodInvocation))
             {
 
@@ -180,7 +181,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
                 // Every failure is recorded against the destination connector and requests a
                 // recrawl.
-                ItemProcessingContext.AddErrorAndRecrawl(Source.DestinationConnector, targetResult.errorMSG, "");
+                ItemProcessingContext.AddErrorAndRecrawl(Source.Target, targetResult.errorMSG, "");
             }
         }
 
@@ -199,7 +200,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                 Type = "target"
             };
             // Built with case-insensitive ids regardless of the content source setting.
-            return builder.ToString(isIdCaseSensitive: false);
+            return builder.ToString(encode: false);
         }
 
         private CrawlItemData RetrieveSourceItem(ItemState state)
@@ -220,19 +221,21 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             // The URL passed to the source honours id case sensitivity, but the one stored in
             // state.Url is always case-insensitive.
             var isIdCaseSensitive = _jobData.ContentSourceItem.IsIdCaseSensitive;
-            var stateCrawlUrl = builder.ToString(isIdCaseSensitive: isIdCaseSensitive);
+            var stateCrawlUrl = builder.ToString(encode: isIdCaseSensitive);
 
-            state.Url = builder.ToString(isIdCaseSensitive: false);
+            state.Url = builder.ToString(encode: false);
 
-            var flags = FetchTypeFlags.Text | FetchTypeFlags.Metadata;
-            // A date fifty years back acts as a last-modified bound that every item passes.
+            var flags = FetchTypeFlags.RawData | FetchTypeFlags.Metadata;
+            // The member and group hashes of the item's security are kept on the state.
             var data = _crawlSource.GetItemData(state.Id, state.SubId, state.FolderId, state.FolderSubId, state.Extension,
-                DateTime.Now.AddYears(-50), _jobData.IsIncremental, false, flags, stateCrawlUrl);
+                _jobData.IsIncremental, false, flags, stateCrawlUrl, out var membersHash, out var groupsHash);
+            state.MembersHash = membersHash;
+            state.GroupHash = groupsHash;
             // A forced recrawl from enrichment only adds a warning; the data is still returned.
             if (data.AnnotationForceRecrawl.HasValue && data.AnnotationForceRecrawl.Value)
             {
                 _logger.Debug("Content Enrichment Re-Crawl Requested");
-                ItemProcessingContext.AddWarningAndRecrawl(Source.EnrichmentPipeline, "Offline Processing Re-Crawl Requested", "");
+                ItemProcessingContext.AddWarningAndRecrawl(Source.ContentEnrichment, "Offline Processing Re-Crawl Requested", "");
             }
 
             return data;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using RallaRen.Search.Common;
 using RallaRen.Search.Jobs;
 
+using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.Crawl;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces;

@@ -1,18 +1,10 @@
 using RallaRen.Search.Common;
 using RallaRen.Search.JobFramework.DistributedJobs;
-using RallaRen.Search.JobFramework.IndexClientJobs.DataClasses;
 using RallaRen.Search.Jobs;
-using RallaRen.Search.JobDefinitions;
-using RallaRen.Search.Jobs.ActiveJobData;
 
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.EnrichmentPipeline;
-using DorbeRex.Search.EnrichmentPipeline.ClientBatchProcessors;
-using DorbeRex.Search.EnrichmentPipeline.ClientSecurityTrimmers;
-using DorbeRex.Search.EnrichmentPipeline.SiteBatchProcessors;
-using DorbeRex.Search.IndexService.IndexClient.Pipeline;
-using DorbeRex.Search.IndexService.IndexClient.Pipeline.Trackers;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Toolkit.Common;

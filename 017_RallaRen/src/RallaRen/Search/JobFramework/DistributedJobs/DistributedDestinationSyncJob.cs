@@ -11,22 +11,13 @@ using System.Xml;
 
 using RallaRen.Search.Common;
 using RallaRen.Search.JobFramework.DistributedJobs;
-using RallaRen.Search.JobFramework.IndexClientJobs.DataClasses;
 using RallaRen.Search.JobFramework.NotificationModels;
 using RallaRen.Search.Jobs;
-using RallaRen.Search.JobDefinitions;
-using RallaRen.Search.Jobs.ActiveJobData;
 
 using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
-using DorbeRex.Search.DataAccess.Utilities;
 using DorbeRex.Search.EnrichmentPipeline;
-using DorbeRex.Search.EnrichmentPipeline.ClientBatchProcessors;
-using DorbeRex.Search.EnrichmentPipeline.ClientSecurityTrimmers;
-using DorbeRex.Search.EnrichmentPipeline.SiteBatchProcessors;
-using DorbeRex.Search.IndexService.IndexClient.Pipeline;
-using DorbeRex.Search.IndexService.IndexClient.Pipeline.Trackers;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Toolkit.Common;
@@ -140,7 +131,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 					var cacheDatabaseConnection = DalFactory.GetDatabaseConnectionService().Get(cacheDatabaseConnectionId);
 
 					var changeLogItems = DalFactory.GetPermanentChangeLogService(cacheDatabaseConnection.ConnectionString).GetByContent(_distributedJobData.ContentId);
-					foreach (PermanentChangeLogItem changelogItem in changeLogItems)
+					foreach (var changelogItem in changeLogItems)
 					{
 						var crawlItem = new CrawlItem()
 							{
@@ -248,7 +239,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 			var crawlLogService = DalFactory.GetCrawlLogService(databaseConnectionItem.ConnectionString);
 
 			var crawlStatistics = crawlLogService.GetCrawlStatistics(contentSourceItem.DestinationId, contentSourceItem.Id, this.JobData.JobHistoryId.Value);
-			var systemWarningStatistics = crawlLogService.GetCrawlLogSummaryItems(contentSourceItem.DestinationId, contentSourceItem.Id, this.JobData.JobHistoryId.Value);
+			var systemWarningStatistics = crawlLogService.GetCrawlLogSummaryItems(contentSourceItem.DestinationId, contentSourceItem.Id, this.JobData.JobHistoryId.Value, null, 0, 0, out _);
 
 			var configurationItem = DalFactory.GetConfigurationService().Get();
 
@@ -389,14 +380,15 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 			// Whichever of the two times is later becomes the cutoff, so changes already covered
 			// are not flagged again.
 			DateTime dtContentSourceSecurityUpdate = destinationItem.ContentLastUpdateTime < contentSourceItem.CrawlStartDate ? contentSourceItem.CrawlStartDate : destinationItem.ContentLastUpdateTime;
-			foreach (DictionaryEntry de in crawlSource.GroupHashtable)
+			// The source's group mappings; ModifiedAt is the last time the security sync wrote a
+			// mapping, which stands for the last change of its users or groups.
+			foreach (GroupMappingItem gmi in crawlSource.CrawlSource.Groups.Values)
 			{
-				GroupMappingItem gmi = (GroupMappingItem)de.Value;
-				if (gmi.AccountStatus == "Valid")
+				if (gmi.Status == GroupMappingStatus.Valid)
 				{
-					if (gmi.LastUsersChange > dtContentSourceSecurityUpdate || gmi.LastGroupChange > dtContentSourceSecurityUpdate)
+					if (gmi.ModifiedAt > dtContentSourceSecurityUpdate)
 					{
-						destination.UpdateGroupChanged(gmi.SourceId);
+						(destination as iDestinationBase)?.UpdateGroupChanged(gmi.SourceId);
 						iCount++;
 					}
 				}

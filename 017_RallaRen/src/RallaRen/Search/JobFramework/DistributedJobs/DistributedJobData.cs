@@ -4,6 +4,7 @@ using DorbeRex.Search.Common.DynamicUi;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using DorbeRex.Toolkit.Common;
 using System.Threading;
 

@@ -8,6 +8,7 @@ using System.Threading;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using Search.Performance;
 
 namespace RallaRen.Search.JobFramework.DistributedJobs

@@ -5,7 +5,6 @@ using System.Threading;
 using RallaRen.Search.Jobs;
 using Search.Performance;
 using DorbeRex.Search.Common;
-using DorbeRex.Search.Common.JobItems;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
@@ -113,7 +112,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                             IItemProcessor itemProcessor = null;
                             try
                             {
-                                using (new CrawlPerformanceData(CrawlPerformanceDataType.ProcessingTime))
+                                using (new CrawlPerformanceData(CrawlPerformanceDataType.TotalProcessingTime))
                                 {
                                     ItemProcessingContext.Reset();
                                     itemProcessor = JobData.ItemProcessorFactory.GetProcessor(JobData, Item,
@@ -159,7 +158,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                     crawlItemState.Warnings = ItemProcessingContext.Warnings;
                                     crawlItemState.Errors = ItemProcessingContext.Errors;
                                     crawlItemState.ProcessingTime +=
-                                        (int)(CrawlPerformanceData.Get(CrawlPerformanceDataType.ProcessingTime) / 1000000);
+                                        (int)(CrawlPerformanceData.Get(CrawlPerformanceDataType.TotalProcessingTime) / 1000000);
                                     Item.Data = crawlItemState.Serialize();
                                 }
                                 if (enumeratedItems != null)
@@ -203,7 +202,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                             // A recrawl reason set by the processor takes precedence; the generic
                             // issue reason is added only when none was recorded.
                             if (ItemProcessingContext.RecrawlReason == Source.None)
-                                ItemProcessingContext.AddErrorAndRecrawl(Source.ChIssue, e.Message, "");
+                                ItemProcessingContext.AddErrorAndRecrawl(Source.ConnectivityHub, e.Message, "");
                             distributedJobService.SetJobItemStatus(Item.JobId, Item.ItemId, Item.IsFolder, Item.Depth,
                                 DistributedItemStatus.Failed, Item.Data);
                         }
@@ -256,7 +255,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             {
                 {CrawlPerformanceDataType.ContentSourceFetchTime, ChPerformanceCounterType.FetchTime},
                 {CrawlPerformanceDataType.FilterTime, ChPerformanceCounterType.FilterTime},
-                {CrawlPerformanceDataType.IndexingTime, ChPerformanceCounterType.IndexTime},
+                {CrawlPerformanceDataType.TargetChangeTime, ChPerformanceCounterType.IndexTime},
                 {CrawlPerformanceDataType.CheckAccessTime, ChPerformanceCounterType.CheckAccessTime},
                 {CrawlPerformanceDataType.PostProcessingTime, ChPerformanceCounterType.OtherPostEnrichmentTime}
             };
@@ -274,11 +273,11 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             // processing 100 minus fetch 40, filter 10 and indexing 20 gives 30. It is added even
             // when it is zero.
             long num =
-                System.Convert.ToInt64(CrawlPerformanceData.Get(CrawlPerformanceDataType.ProcessingTime)
+                System.Convert.ToInt64(CrawlPerformanceData.Get(CrawlPerformanceDataType.TotalProcessingTime)
                 - CrawlPerformanceData.Get(CrawlPerformanceDataType.ContentSourceFetchTime)
                 - CrawlPerformanceData.Get(CrawlPerformanceDataType.PostProcessingTime)
                 - CrawlPerformanceData.Get(CrawlPerformanceDataType.FilterTime)
-                - CrawlPerformanceData.Get(CrawlPerformanceDataType.IndexingTime)
+                - CrawlPerformanceData.Get(CrawlPerformanceDataType.TargetChangeTime)
                 - CrawlPerformanceData.Get(CrawlPerformanceDataType.CheckAccessTime)
                 );
 

@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 
 using RallaRen.Search.Common;
-using RallaRen.Search.JobFramework.ActiveJobs;
 using RallaRen.Search.JobFramework.DistributedJobs;
-using RallaRen.Search.JobDefinitions;
 
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.EnrichmentPipeline;
-using DorbeRex.Search.EnrichmentPipeline.Common;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Toolkit.Common.Crawl;

@@ -7,6 +7,7 @@ using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 
 namespace RallaRen.Search.JobFramework.DistributedJobs
 {
@@ -63,7 +64,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                     var crawlResult = _crawlSource.Crawl(state.FolderId,
                                                         state.FolderSubId,
                                                         syncToken,
-                                                        false, syncToken == SyncToken.Empty ? DorbeRex.Toolkit.Common.CrawlType.Full : DorbeRex.Toolkit.Common.CrawlType.PartialFull) ??
+                                                        false, syncToken == SyncToken.Empty ? DorbeRex.Toolkit.Common.CrawlType.Full : DorbeRex.Toolkit.Common.CrawlType.Paging, ItemProcessingContext.CancellationToken) ??
                                       throw new InvalidOperationException("Crawl returned a null collection");
 
                     _logger.Debug($"Retrieved '{crawlResult.Count}' items from connector");

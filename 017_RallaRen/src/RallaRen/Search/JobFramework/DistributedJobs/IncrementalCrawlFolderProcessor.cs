@@ -8,6 +8,7 @@ using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using DorbeRex.Toolkit.Common;
 using CrawlItem = DorbeRex.Search.Common.CrawlItem;
 
@@ -30,7 +31,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             }
             catch (Exception ex)
             {
-                ItemProcessingContext.AddError(Source.Source, ex.Message, "");
+                ItemProcessingContext.AddError(Source.Connector, ex.Message, "");
                 throw;
             }
         }
@@ -53,7 +54,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                         // A continuation page type is used whenever a page token is already held;
                         // an empty token means this is the folder's first page. A null collection
                         // is turned into an exception so the catch below flags the destination.
-                        var collection = _crawlSource.Crawl(state.FolderId, state.FolderSubId, state.NextEnumerationSyncToken, true, state.PageToken == SyncToken.Empty ? CrawlType.Initial : CrawlType.Continuation) ?? throw new InvalidOperationException("Crawl returned a null collection");
+                        var collection = _crawlSource.Crawl(state.FolderId, state.FolderSubId, state.NextEnumerationSyncToken, true, state.PageToken == SyncToken.Empty ? CrawlType.Full : CrawlType.Paging, ItemProcessingContext.CancellationToken) ?? throw new InvalidOperationException("Crawl returned a null collection");
 
                         
                         _logger.Debug($"Retrieved '{collection.Count}' items from connector");
@@ -304,7 +305,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
             // A null result is replaced by an empty collection so the caller can iterate it; the
             // special-page flag returned by reference is not used.
-            var collection = _crawlSource.DoCrawlChanges(folderId, folderSubId, deltaSyncToken, ref isSpecialPageNeedToBeCalled, isFirstPage) ?? new CrawlItemCollection();
+            var collection = _crawlSource.DoCrawlChanges(folderId, folderSubId, deltaSyncToken, ref isSpecialPageNeedToBeCalled, isFirstPage, ItemProcessingContext.CancellationToken) ?? new CrawlItemCollection();
 
             return collection;
         }

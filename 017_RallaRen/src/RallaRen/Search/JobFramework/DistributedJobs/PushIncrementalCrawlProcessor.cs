@@ -3,6 +3,7 @@ using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using DorbeRex.Toolkit.Common;
 using System;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             {
                 // The error is recorded in the item processing context and then rethrown with its
                 // stack intact. The caller decides how the folder ends.
-                ItemProcessingContext.AddError(Source.Sync, exp.Message, "");
+                ItemProcessingContext.AddError(Source.ConnectivityHub, exp.Message, "");
                 throw;
             }
         }

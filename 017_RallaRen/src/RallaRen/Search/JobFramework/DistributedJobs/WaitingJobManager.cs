@@ -172,7 +172,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                             {
                                 switch (state)
                                 {
-                                    case DistributedJobState.Finished:
+                                    case DistributedJobState.ItemsAvailable:
                                         //finished => break waiting
                                         logger.Info("Notify waiting threads that items are available");
                                         // Flags are set before the event is signalled, so woken
@@ -182,17 +182,17 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                         jobWaitingThreads.Remove(jobData);
                                         jobData.IsWaiting = false;
                                         break;
-                                    case DistributedJobState.Running:
+                                    case DistributedJobState.ItemsWillBeAvailable:
                                         //nothing to do
                                         break;
-                                    case DistributedJobState.Stopping:
+                                    case DistributedJobState.ProcessingItemsOnly:
                                         //stopping => requeue
                                         int requeueCount = jobData.DistributedJobService.RequeueItemsFromStoppedServices(jobData.Id, configuration.HertbeatPeriod, configuration.HertbeatGraceTime);
                                         if (requeueCount > 0)
                                             logger.Warn(String.Format("{0} items were requeued, becauase a service is stopped", requeueCount));
                                         break;
-                                    case DistributedJobState.Queueing:
-                                    case DistributedJobState.Processing:
+                                    case DistributedJobState.ProcessedItemsOnly:
+                                    case DistributedJobState.NoItems:
                                         // clear damaged items
                                         int deleted = jobData.DistributedJobService.RemoveProcessedItems(jobData.Id, jobData.DestinationId, jobData.ContentId, jobData.IsIncremental);
                                         // The counter is incremented even when nothing was

@@ -7,6 +7,7 @@ using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
+using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Toolkit.Common.Crawl;
 
