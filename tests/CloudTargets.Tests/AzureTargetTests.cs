@@ -28,7 +28,7 @@ namespace CloudTargets.Tests
 		const string Service = "https://localhost:8450", Key = "admin-key";
 		static readonly HttpClient Http = new HttpClient();
 
-		static AzureTargetTests() => Dal.ConfigureLogging();
+		static AzureTargetTests() => Logging.Configure();
 
 		static string NewIndex() => "docs-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 

@@ -31,7 +31,7 @@ namespace CloudTargets.Tests
 		const string Handler = "RallaRen.KendraSearch.ConnectorsExtension.KendraTarget, RallaRen.KendraSearch.ConnectorsExtension";
 		const string Endpoint = "http://127.0.0.1:8451", Index = "search-index";
 
-		static KendraTargetTests() => Dal.ConfigureLogging();
+		static KendraTargetTests() => Logging.Configure();
 
 		/// <summary>
 		/// KendraTarget as its constructor leaves it for an Endpoint setting (TextParam4), the index

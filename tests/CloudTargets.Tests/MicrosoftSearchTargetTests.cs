@@ -29,7 +29,7 @@ namespace CloudTargets.Tests
 		const string Alex = "0a6f1c2e-0002-4000-8000-000000000002", Research = "0b7e2d3f-0001-4000-8000-000000000011";
 		static readonly HttpClient Http = new HttpClient();
 
-		static MicrosoftSearchTargetTests() => Dal.ConfigureLogging();
+		static MicrosoftSearchTargetTests() => Logging.Configure();
 
 		static string NewConnection() => "docs" + Guid.NewGuid().ToString("N").Substring(0, 8);
 

@@ -35,7 +35,7 @@ namespace ElasticTargets.Tests
 
         static ElasticTargetTests()
         {
-            Dal.ConfigureLogging();
+            Logging.Configure();
             Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes("elastic:elastic-secret")));
         }
 

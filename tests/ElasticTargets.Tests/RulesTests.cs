@@ -26,7 +26,7 @@ namespace ElasticTargets.Tests
     /// <summary>The rules the targets rest on: documents, bulk bodies, V5/V7 answers, signing, errors.</summary>
     public class RulesTests
     {
-        static RulesTests() => Dal.ConfigureLogging();
+        static RulesTests() => Logging.Configure();
 
         [Fact]
         public void DocumentsKeepSchemaFieldsNestDottedNamesAndCutTheFullText()

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using DorbeRex.Search.Common.DynamicUi;
 using DorbeRex.Search.DataAccess;
-using DorbeRex.Search.Logging;
 using Moq;
 using RallaRen.Search.JobFramework.CommonJobs;
 using RallaRen.Search.Jobs;
@@ -25,11 +23,7 @@ namespace Jobs.Tests
 
 		public LogPurgeJobTests()
 		{
-			var dir = Path.Combine(Path.GetTempPath(), "jobs-tests");
-			Directory.CreateDirectory(dir);
-			File.WriteAllText(Path.Combine(dir, "Logging.config"), "<log4net><root><level value=\"WARN\" /></root></log4net>");
-			LogManager.Reconfigure(Path.Combine(dir, "Logging.config"), dir, false);
-
+			Logging.Configure();
 			var configuration = new Mock<IConfigurationService>();
 			configuration.Setup(s => s.Get()).Returns(_configuration);
 			_dal.Setup(d => d.GetConfigurationService()).Returns(configuration.Object);

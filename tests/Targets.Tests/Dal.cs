@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using DorbeRex.Search.DataAccess;
-using DorbeRex.Search.Logging;
 using Moq;
 
 namespace Targets.Tests
@@ -13,11 +11,9 @@ namespace Targets.Tests
 	/// </summary>
 	static class Dal
 	{
-		static bool _logging;
-
 		public static IDalServiceFactory For(DestinationItem destination, params ContentMetadataItem[] metadata)
 		{
-			ConfigureLogging();
+			Logging.Configure();
 			var dal = new Mock<IDalServiceFactory>();
 			var destinations = new Mock<IDestinationService>();
 			destinations.Setup(s => s.Get(destination.Id)).Returns(destination);
@@ -41,20 +37,6 @@ namespace Targets.Tests
 			foreach (var (name, value) in settings)
 				values[name] = value;
 			return new DestinationItem { Id = id, Title = "Target " + id, Handler = handler, CustomParameterValues = values };
-		}
-
-		/// <summary>Once per test run: the targets log through 032, which a host configures at start.</summary>
-		public static void ConfigureLogging()
-		{
-			var dir = Path.Combine(Path.GetTempPath(), "targets-tests");
-			lock (typeof(Dal))
-			{
-				if (_logging) return;
-				Directory.CreateDirectory(dir);
-				File.WriteAllText(Path.Combine(dir, "Logging.config"), "<log4net><root><level value=\"WARN\" /></root></log4net>");
-				LogManager.Reconfigure(Path.Combine(dir, "Logging.config"), dir, false);
-				_logging = true;
-			}
 		}
 	}
 }

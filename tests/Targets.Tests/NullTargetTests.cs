@@ -22,7 +22,7 @@ namespace Targets.Tests
 		const string NullHandler = "RallaRen.Search.Targets.NullTarget.Processor, RallaRen.Search.Targets.NullTarget";
 		const string TestHandler = "RallaRen.Search.Targets.NullTarget.TestTarget, RallaRen.Search.Targets.NullTarget";
 
-		static NullTargetTests() => Dal.ConfigureLogging();
+		static NullTargetTests() => Logging.Configure();
 
 		static CrawlItemData Item(string id, string title)
 		{

@@ -30,7 +30,7 @@ namespace Targets.Tests
 		const string StandAloneHandler = "RallaRen.SolrSearch.ConnectorsExtension.StandAloneTarget, RallaRen.SolrSearch.ConnectorsExtension";
 		static readonly HttpClient Http = new HttpClient();
 
-		static SolrTargetTests() => Dal.ConfigureLogging();
+		static SolrTargetTests() => Logging.Configure();
 
 		/// <summary>
 		/// SolrTarget as its constructor leaves it: address from TextParam1, the content's TargetIndex,
