@@ -19,7 +19,7 @@ namespace RallaRen.Search.Jobs.Quartz
     /// Quartz will not run two instances of the same job detail at once.
     /// </summary>
     [DisallowConcurrentExecution]
-    public class QuartzJob : IJob
+    public class QuartzJob : global::Quartz.IJob
     {
         private IDalServiceFactory _dalServiceFactory;
 

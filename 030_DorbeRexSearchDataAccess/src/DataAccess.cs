@@ -77,7 +77,10 @@ namespace DorbeRex.Search.DataAccess
         PostProcessing,
         Warning,
         CompletedWithErrors,
-        Pending
+        Pending,
+        Error,
+        NeverRan,
+        Undefined
     }
 
     public enum MetadataPropertyType

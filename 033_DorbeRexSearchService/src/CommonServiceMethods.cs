@@ -2,9 +2,12 @@ using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces.V4;
 using DorbeRex.Toolkit.Common;
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Web;
+using System.Web.Services.Protocols;
 
 namespace DorbeRex.Search.Service
 {
@@ -142,6 +145,48 @@ namespace DorbeRex.Search.Service
 
       ci.ScrubAllData = conn.ScrubAllData;
       return ci;
+    }
+
+    public static int GetConnectorServiceTimeout() => CommonMethods.GetConnectorServiceTimeout();
+
+    public static int GetConnectorServiceJobsTimeout() => CommonMethods.GetConnectorServiceJobsTimeout();
+
+    /// <summary>
+    /// A SOAP client of type T for the connector at the connection's service path. Basic
+    /// authentication from the additional fields is used when enabled, else the process account.
+    /// </summary>
+    public static T GetConnection<T, TConn>(TConn connectionItem, ServiceAdditionalConnectionFields additionalFields, int timeout)
+      where T : SoapHttpClientProtocol
+    {
+      string url = (connectionItem as WsConnectionItem)?.ServicePath ?? (connectionItem as WsDatasetConnectionItem)?.ServicePath;
+      NetworkCredential credentials = additionalFields != null && additionalFields.EnableBasicAuthentication
+        ? new NetworkCredential(additionalFields.BasicAuthUser, additionalFields.DecryptedPass)
+        : null;
+      return GetConnection<T>(url, credentials, credentials != null ? AuthenticationMode.AlternateCredentials : AuthenticationMode.ServiceAccount, timeout);
+    }
+
+    /// <summary>
+    /// A SOAP client of type T for the connector at url: alternate credentials are sent as given,
+    /// the service account and impersonation use the default credentials, None sends none.
+    /// </summary>
+    public static T GetConnection<T>(string url, NetworkCredential credentials, AuthenticationMode authenticationMode, int timeout)
+      where T : SoapHttpClientProtocol
+    {
+      T client = typeof(T).GetConstructor(Type.EmptyTypes) != null
+        ? (T)Activator.CreateInstance(typeof(T))
+        : (T)Activator.CreateInstance(typeof(T), url);
+      client.Url = url;
+      client.Timeout = timeout;
+      if (authenticationMode == AuthenticationMode.AlternateCredentials)
+      {
+        client.PreAuthenticate = true;
+        client.Credentials = credentials;
+      }
+      else if (authenticationMode != AuthenticationMode.None)
+      {
+        client.UseDefaultCredentials = true;
+      }
+      return client;
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ namespace DorbeRex.Search.Service
         case LogLevel.Trace:
           return ConnectorServiceInterfaces.TraceLevel.Trace;
         case LogLevel.Info:
-          return ConnectorServiceInterfaces.TraceLevel.Info;
+          return ConnectorServiceInterfaces.TraceLevel.Trace;
         case LogLevel.Fatal:
         case LogLevel.Error:
         case LogLevel.Warn:

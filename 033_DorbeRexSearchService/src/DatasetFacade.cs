@@ -6,6 +6,7 @@ using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.Contracts;
 using DorbeRex.Toolkit.Common;
+using CustomDataset = DorbeRex.Search.Service.Interfaces.DatasetConnectorProxy;
 
 namespace DorbeRex.Search.Service
 {

@@ -9,6 +9,9 @@ using DorbeRex.Toolkit.Common;
 using System;
 using System.Linq;
 using IConnector = DorbeRex.Search.Service.Interfaces.V4.IConnector;
+using DiscoveryInfo = DorbeRex.Search.Service.Interfaces.V4.DiscoveryInfo;
+using CustomPair = DorbeRex.Search.Service.Interfaces.V4.CustomPair;
+using CommonRequestParameters = DorbeRex.Search.Service.Interfaces.V4.CommonRequestParameters;
 
 namespace DorbeRex.Search.Service
 {

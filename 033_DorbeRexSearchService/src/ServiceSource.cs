@@ -21,6 +21,7 @@ using RallaRen.Search.JobFramework.CommonJobs;
 using DorbeRex.Search.Common.Crawl;
 using DorbeRex.Search.Common.Processors;
 using DorbeRex.Search.Common.Security;
+using DorbeRex.Search.DataAccess.DbImpl;
 
 namespace DorbeRex.Search.Service
 {
@@ -198,7 +199,7 @@ namespace DorbeRex.Search.Service
             )
         {
             if (jobType == typeof(TypeLoadJob) ||
-                jobType == typeof(UserGroupSyncJob) ||
+                jobType.Name == "UserGroupSyncJob" ||
                 jobType == typeof(SecurityTestBenchLoadTask)
                 )
             {
@@ -283,14 +284,14 @@ namespace DorbeRex.Search.Service
 
                 switch (this.Content.ContentTypesFilterType)
                 {
-                    case ContentTypesFilterType.Mapped:
-                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.Mapped;
+                    case ContentTypesFilterType.IncludeSelected:
+                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.IncludeOnly;
                         break;
-                    case ContentTypesFilterType.UnMapped:
-                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.AllUnmapped;
+                    case ContentTypesFilterType.ExcludeSelected:
+                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.ExcludeOnly;
                         break;
                     default:
-                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.Specific;
+                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.IncludeAll;
                         break;
                 }
 
@@ -458,13 +459,13 @@ namespace DorbeRex.Search.Service
                     // With Include, a mailbox is kept only if its Id is listed in the filter. With
                     // Exclude, a listed mailbox is dropped. With any other filter type, every
                     // valid and active mailbox is kept.
-                    if (Content.DatastoresFilterType == DatastoresFilterType.Include)
+                    if (Content.DatastoresFilterType == DatastoresFilterType.IncludeSelected)
                     {
                         if (!datastoreFilter.Contains("," + m.Id + ","))
                             continue;
                     }
 
-                    if (Content.DatastoresFilterType == DatastoresFilterType.Exclude)
+                    if (Content.DatastoresFilterType == DatastoresFilterType.ExcludeSelected)
                     {
                         if (datastoreFilter.Contains("," + m.Id + ","))
                             continue;
@@ -857,14 +858,14 @@ namespace DorbeRex.Search.Service
             {
                 switch (MappingTypes)
                 {
-                    case ContentTypesFilterType.Mapped:
-                        typeAsEnum.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.Mapped;
+                    case ContentTypesFilterType.IncludeSelected:
+                        typeAsEnum.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.IncludeOnly;
                         break;
-                    case ContentTypesFilterType.UnMapped:
-                        typeAsEnum.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.AllUnmapped;
+                    case ContentTypesFilterType.ExcludeSelected:
+                        typeAsEnum.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.ExcludeOnly;
                         break;
                     default:
-                        typeAsEnum.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.Specific;
+                        typeAsEnum.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.IncludeAll;
                         break;
                 }
 
@@ -1119,14 +1120,14 @@ namespace DorbeRex.Search.Service
 
                 switch (this.Content.ContentTypesFilterType)
                 {
-                    case ContentTypesFilterType.Mapped:
-                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.Mapped;
+                    case ContentTypesFilterType.IncludeSelected:
+                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.IncludeOnly;
                         break;
-                    case ContentTypesFilterType.UnMapped:
-                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.AllUnmapped;
+                    case ContentTypesFilterType.ExcludeSelected:
+                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.ExcludeOnly;
                         break;
                     default:
-                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.Specific;
+                        lTypeFilter.FilterAction = ServiceInterface.DataStoreTypeFilterEnum.IncludeAll;
                         break;
                 }
                 
@@ -1296,7 +1297,7 @@ namespace DorbeRex.Search.Service
             switch (ret.FileRetType)
             {
                 //We handle all the different types here. No need to double-process when a type is added.
-                case ServiceInterface.FileReturnType.ByteArray:
+                case ServiceInterface.FileReturnType.BinaryObject:
                     fileContent = new FileContent(ret.FileData);
 
                     //if the source is in a file path the extension may not have returned anything, we catch the actual extension to make sure the

@@ -12,6 +12,7 @@ namespace DorbeRex.Search.Service
 
   using DorbeRex.Search.Common;
   using DorbeRex.Search.DataAccess;
+  using DorbeRex.Search.DataAccess.DbImpl;
   using System.Data.SqlClient;
   using DorbeRex.Toolkit.Common.Crawl;
   using RallaRen.Search.Security;
@@ -40,7 +41,7 @@ namespace DorbeRex.Search.Service
     ITypeDefinitionService _typeDefinitionService;
 
     public TypeLoadJob(IDalServiceFactory dalServiceFactory)
-      : base(dalServiceFactory, isCancellable: true)
+      : base(dalServiceFactory, true)
     {
     }
     public override void Execute()

@@ -122,7 +122,7 @@ namespace RallaRen.Search.Jobs.Quartz.Server
                 {
                     var encryptedPassword = builder["Password"].ToString();
                     if (!String.IsNullOrEmpty(encryptedPassword))
-                        builder["Password"] = encryptedPassword.Decrypt();
+                        builder["Password"] = PasswordEncryption.Decrypt(encryptedPassword);
                 }
 
                 return builder.ConnectionString;

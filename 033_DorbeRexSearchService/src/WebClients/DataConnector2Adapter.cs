@@ -7,6 +7,7 @@ using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.Contracts;
+using DataConnector2 = DorbeRex.Search.Service.Interfaces.V2.ConnectorProxy;
 
 namespace DorbeRex.Search.Service.WebClients
 {
@@ -280,7 +281,7 @@ namespace DorbeRex.Search.Service.WebClients
             return client.ItemData2(connInfo, customPair.ToArray(),
                                id, subid, folderSubId, dataStoreInfo, dataStoreTypeFilter, null, maxFileSize,
                                allowedCrawlExtensions.ToArray(), lastUpdateDate, isIncremental, currentCrawlID,
-                               contentSourceId, crawler, fetchType.HasFlag(FetchTypeFlags.Permissions), fetchType.HasFlag(FetchTypeFlags.Metadata), fetchType.HasFlag(FetchTypeFlags.RawData),
+                               contentSourceId, crawler, fetchType.HasFlag(FetchTypeFlags.Security), fetchType.HasFlag(FetchTypeFlags.Metadata), fetchType.HasFlag(FetchTypeFlags.RawData),
                                GetTraceLevel(commonRequestParameters.TraceLevel));
         }
 
@@ -304,12 +305,12 @@ namespace DorbeRex.Search.Service.WebClients
             {
                 case LogLevel.Debug:
                 case LogLevel.All:
-                    return TraceLevel.Verbose;
-                case LogLevel.Information:
-                    return TraceLevel.Info;
+                    return TraceLevel.Trace;
+                case LogLevel.Info:
+                    return TraceLevel.Trace;
                 case LogLevel.Error:
                 case LogLevel.Warning:
-                case LogLevel.Critical:
+                case LogLevel.Fatal:
                     return TraceLevel.Error;
                 default:
                     throw new InvalidOperationException("Invalid trace level");

@@ -1,6 +1,7 @@
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.Contracts;
+using DataConnector3 = DorbeRex.Search.Service.Interfaces.V3.ConnectorProxy;
 using System;
 using System.Linq;
 using System.Net;
