@@ -1172,7 +1172,7 @@ namespace DorbeRex.Search.Service
 
             // This assumes ret is not null. HandleException always throws, so the catch never
             // falls through.
-            m_Logger.Trace(ret.TraceInfo);
+            m_Logger.Trace(" WebServiceTrace:" + ret.TraceInfo);
             if (!string.IsNullOrEmpty(ret.ErrorDetails?.ErrorMessage))
                 throw new ApplicationException(ret.ErrorDetails.ErrorMessage);
 
