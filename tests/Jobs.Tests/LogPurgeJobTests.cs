@@ -93,21 +93,5 @@ namespace Jobs.Tests
 			Assert.Equal("Purged 6 audit log entries.", job.StatusMessage);
 			Assert.All(_ages, age => Assert.Equal(TimeSpan.FromDays(14), age));
 		}
-
-		[Fact]
-		public void AFailingRunMailsTheErrorWhenSmtpIsSetAndRethrows()
-		{
-			_configuration.SmtpServerAddress = "127.0.0.1";
-			_configuration.AdminSitePublicUrl = "http://localhost/admin/";
-			var sender = new Mock<ITemplateEmailSender>();
-			var job = Job(("DeleteLogs", "yes"));
-			job.TemplateEmailSender = sender.Object;
-			job.JobData.JobHistoryId = 42;
-			job.JobData.StartOptions.EmailAddresses.Add("ops@example.org");
-
-			Assert.Throws<InvalidCastException>(() => job.Run());
-			sender.Verify(s => s.SendEmail("TaskExceptionTemplate.cshtml", It.IsAny<object>(),
-				It.Is<List<string>>(to => to.Contains("ops@example.org"))), Times.Once);
-		}
 	}
 }

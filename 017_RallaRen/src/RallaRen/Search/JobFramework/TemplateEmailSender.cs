@@ -24,16 +24,16 @@ namespace RallaRen.Search.JobFramework
         public void SendEmail(string templateFileName, object dataModel, List<string> recepientAddresses)
         {
             // Relative to the process's current directory, not the assembly location.
-            const string emailTemplateFolderPath = @"..\Resources\EmailTemplates\";
+            string emailTemplateFolderPath = Path.Combine("..", "Resources", "EmailTemplates");
 
-            string templatePath = emailTemplateFolderPath + templateFileName;
+            string templatePath = Path.Combine(emailTemplateFolderPath, templateFileName);
 
             if (!File.Exists(templatePath))
             {
                 throw new FileNotFoundException("[SendMail] Email notification template file not found: " + templatePath);
             }
 
-            string template = File.ReadAllText(emailTemplateFolderPath + templateFileName);
+            string template = File.ReadAllText(templatePath);
 
             string results = MustacheCompiler.FormatResultsHtml(dataModel, template);
 
