@@ -199,7 +199,7 @@ namespace DorbeRex.Search.Service
             )
         {
             if (jobType == typeof(TypeLoadJob) ||
-                jobType.Name == "UserGroupSyncJob" ||
+                jobType == typeof(UserGroupSyncJob) ||
                 jobType == typeof(SecurityTestBenchLoadTask)
                 )
             {
