@@ -1,9 +1,9 @@
 #!/bin/bash
 # Starts one built connector site (site/<Name>: pages, Web.config, bin/) under Debian's
 # mono-fastcgi-server4 behind its own nginx on 127.0.0.1:<port>, and waits until the
-# DataConnector.asmx page answers. Usage: run/connector-site.sh <Name> <port>
+# page <path> (default DataConnector.asmx) answers. Usage: run/connector-site.sh <Name> <port> [<path>]
 set -e
-NAME=$1; PORT=$2; FCGI=$((PORT + 1000))
+NAME=$1; PORT=$2; PROBE=${3:-DataConnector.asmx}; FCGI=$((PORT + 1000))
 REPO="$(cd "$(dirname "$0")/.." && pwd)"
 SITE="$REPO/site/$NAME"; RUN="$REPO/site/run/$NAME"
 [ -f "$SITE/bin/$(ls "$SITE/bin" | grep -m1 '^RallaRen\.')" ] || { echo "site/$NAME is not built" >&2; exit 1; }
@@ -39,7 +39,7 @@ MONO_PATH="$SITE/bin" nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket
 echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf" -p "$RUN"
 for i in $(seq 1 120); do
-  if curl -sf -o /dev/null "http://127.0.0.1:$PORT/DataConnector.asmx"; then echo "$NAME up on http://127.0.0.1:$PORT/"; exit 0; fi
+  if curl -sf -o /dev/null "http://127.0.0.1:$PORT/$PROBE"; then echo "$NAME up on http://127.0.0.1:$PORT/"; exit 0; fi
   sleep 1
 done
 echo "$NAME did not answer; see $RUN" >&2; exit 1

@@ -72,16 +72,16 @@ namespace RallaRen.ConnectivityEngine.PowerShell
             var searchJobsContext = new SearchJobsContext(_dalFactory, new RemoteJobEngine(_dalFactory));
             var jobProviderFactory = searchJobsContext.GetJobProviderFactory();
 
-            if (providerType == ProviderType.JobProviderSite)
+            if (providerType == ProviderType.Site)
                 return jobProviderFactory.GetSiteJobProvider();
 
-            if (providerType == ProviderType.JobProviderConnection)
+            if (providerType == ProviderType.Connection)
                 return jobProviderFactory.GetConnectionJobProviderByTitle(runJobFor.Trim());
 
-            if (providerType == ProviderType.JobProviderContent)
+            if (providerType == ProviderType.Content)
                 return jobProviderFactory.GetContentJobProviderByTitle(runJobFor.Trim());
 
-            if (providerType == ProviderType.JobProviderTarget)
+            if (providerType == ProviderType.Target)
                 return jobProviderFactory.GetTargetJobProviderByTitle(runJobFor.Trim());
             return null;
         }

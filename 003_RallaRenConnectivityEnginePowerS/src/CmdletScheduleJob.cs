@@ -3,6 +3,7 @@ using RallaRen.Search.Jobs;
 using RallaRen.Search.Jobs.Quartz.Client;
 using DorbeRex.Search.Logging;
 using DorbeRex.Toolkit.SearchJobs;
+using IJob = DorbeRex.Toolkit.SearchJobs.IJob;
 using System;
 using System.Management.Automation;
 
@@ -85,16 +86,16 @@ namespace RallaRen.ConnectivityEngine.PowerShell
       try
       {
         bool bError = false;
-        var theType = ProviderType.JobProviderUnknown;
+        var theType = ProviderType.None;
         // Exactly one of the four task switches must be set; each later switch reports a conflict
         // with the type chosen before it.
         if (ConnectionTask)
-          theType = ProviderType.JobProviderConnection;
+          theType = ProviderType.Connection;
 
         if (ContentTask)
         {
-          if (theType == ProviderType.JobProviderUnknown)
-            theType = ProviderType.JobProviderContent;
+          if (theType == ProviderType.None)
+            theType = ProviderType.Content;
           else
           {
             bError = true;
@@ -104,8 +105,8 @@ namespace RallaRen.ConnectivityEngine.PowerShell
         }
         if (TargetTask)
         {
-          if (theType == ProviderType.JobProviderUnknown)
-            theType = ProviderType.JobProviderTarget;
+          if (theType == ProviderType.None)
+            theType = ProviderType.Target;
           else
           {
             bError = true;
@@ -114,15 +115,15 @@ namespace RallaRen.ConnectivityEngine.PowerShell
         }
         if (SiteTask)
         {
-          if (theType == ProviderType.JobProviderUnknown)
-            theType = ProviderType.JobProviderSite;
+          if (theType == ProviderType.None)
+            theType = ProviderType.Site;
           else
           {
             bError = true;
             WriteHost("The different provider was already specified" + theType.ToString(), ConsoleColor.Red);
           }
         }
-        if (theType == ProviderType.JobProviderUnknown)
+        if (theType == ProviderType.None)
         {
           bError = true;
           WriteHost("Please specify one provider type: connectiontask, contenttask, targettask or sitetask", ConsoleColor.Red);

@@ -47,7 +47,8 @@ namespace RallaRen.ConnectivityEngine.PowerShell
         /// </summary>
         protected override void BeginProcessing()
         {
-            if (TemplateToImport == null)
+            // A piped template is bound only after BeginProcessing, so only a direct call is checked here.
+            if (TemplateToImport == null && !MyInvocation.ExpectingInput)
             {
                 throw new Exception("You need to specify an XDocument object to be imported");
             }

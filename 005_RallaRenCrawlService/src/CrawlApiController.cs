@@ -220,12 +220,13 @@ namespace RallaRen.CrawlService
                                      ChildCrawlJobItems = childrenCrawlJobItems ?? new List<CrawlJobItem>()
                                  };
 
-                // Errors mark only a root item, and not a cleanup request, as Errored; any other
-                // item with errors still becomes Completed or Pending by its paging state.
+                // Errors mark only a root item, and not a cleanup request, as Failed; any other
+                // item with errors still becomes Finished, or New again while it has more pages
+                // (the item queue's statuses).
                 if (result.CrawlJobItem.IsRootItem && !result.CrawlJobItem.IsCleanupRequest
                     && errors?.Count > 0)
                 {
-                    result.CrawlJobItem.Status = CrawlItemStatus.Errored;
+                    result.CrawlJobItem.Status = CrawlItemStatus.Failed;
                     // Duplicate error texts are removed, so the same message repeated across
                     // several errors appears once.
                     result.CrawlJobItem.StatusMessage = string.Join(", ",
@@ -233,11 +234,11 @@ namespace RallaRen.CrawlService
                 }
                 else if (!result.CrawlJobItem.HasMorePages)
                 {
-                    result.CrawlJobItem.Status = CrawlItemStatus.Completed;
+                    result.CrawlJobItem.Status = CrawlItemStatus.Finished;
                 }
                 else
                 {
-                    result.CrawlJobItem.Status = CrawlItemStatus.Pending;
+                    result.CrawlJobItem.Status = CrawlItemStatus.New;
                 }
 
                 return result;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using RallaRen.Search.Common.Enrichment;
 using RallaRen.Search.JobFramework.CrawlJobs;
 using Search.Performance;
 using DorbeRex.Search.EnrichmentPipeline;

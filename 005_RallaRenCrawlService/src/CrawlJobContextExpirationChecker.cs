@@ -66,6 +66,12 @@ namespace RallaRen.CrawlService
                 {
                     this.UpdadeModifiedDates();
                 }
+                catch (Exception e)
+                {
+                    // A failed refresh (configuration database not reachable) is logged and tried
+                    // again a minute later: unhandled, it would end the process, not only this thread.
+                    _logger.Error("Cannot refresh the modified dates of connections, contents and destinations", e);
+                }
                 finally
                 {
                     this._modifiedDatesSync.ReleaseWriterLock();

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using DorbeRex.Search.Service.Interfaces;
-using DorbeRex.Search.Service.Interfaces.V4;
 using System.Collections;
 using System.IO;
 using DorbeRex.Search.DataAccess;
@@ -18,6 +17,9 @@ using System.Text.RegularExpressions;
 
 namespace RallaRen.PowerTools
 {
+    // Inside the namespace, so the V4 contract types of IConnector win over their older twins.
+    using DorbeRex.Search.Service.Interfaces.V4;
+
     /// <summary>
     /// Wraps the connector web service calls used by the diagnostics pages. Every method builds a
     /// new proxy and throws ApplicationException when the connector reports an error.
@@ -59,7 +61,7 @@ namespace RallaRen.PowerTools
                 GetConnectionInfo(connectionSettings),
                 dataStoreFilter,
                 dataStore,
-                new CommonRequestParameters() { TraceLevel = LogLevel.Debug },
+                new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug },
                 CancellationToken.None);
 
             Dictionary<string, Metadata> properties = new Dictionary<string, Metadata>();
@@ -116,7 +118,7 @@ namespace RallaRen.PowerTools
             IConnector connector = CreateProxy(connectionSettings, timeout: timeout);
             CustomPair[] selectedDatastores = new CustomPair[0];
             WsConnectionItem connection = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
-            SystemIdentityInfoPageReturn usersPageReturn = connector.GetUsers(GetConnectionInfo(connectionSettings), selectedDatastores, new CommonRequestParameters() { TraceLevel = LogLevel.Debug }, SyncToken.Empty, CancellationToken.None);
+            SystemIdentityInfoPageReturn usersPageReturn = connector.GetUsers(GetConnectionInfo(connectionSettings), selectedDatastores, new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }, SyncToken.Empty, CancellationToken.None);
 
             // The trace is stored before the error check. It is lost when the exception is thrown,
             // because the result object is not returned.
@@ -173,7 +175,7 @@ namespace RallaRen.PowerTools
                 new CustomPair[0];
 
             WsConnectionItem connection = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
-            SystemIdentityInfoPageReturn groupsPageReturn = connector.GetGroups(GetConnectionInfo(connectionSettings), dataStoreFilter, new CommonRequestParameters() { TraceLevel = LogLevel.Debug }, SyncToken.Empty, CancellationToken.None);
+            SystemIdentityInfoPageReturn groupsPageReturn = connector.GetGroups(GetConnectionInfo(connectionSettings), dataStoreFilter, new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }, SyncToken.Empty, CancellationToken.None);
 
             returnObj.Trace = groupsPageReturn.TraceInfo;
 
@@ -226,7 +228,7 @@ namespace RallaRen.PowerTools
                 null,
                 null, 
                 false, 
-                new CommonRequestParameters() { TraceLevel = LogLevel.Debug }
+                new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }
                 );
 
             // DataStores must not be null. This call checks no error flag, so a failed call shows
@@ -256,7 +258,7 @@ namespace RallaRen.PowerTools
                 new CustomPair[0];
 
             WsConnectionItem connection = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
-            StringArrayReturn sar = connector.GetGroupsUsers(GetConnectionInfo(connectionSettings), dataStoreFilter, groupId, new CommonRequestParameters() { TraceLevel = LogLevel.Debug }, CancellationToken.None);
+            StringArrayReturn sar = connector.GetGroupsUsers(GetConnectionInfo(connectionSettings), dataStoreFilter, groupId, new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }, CancellationToken.None);
 
             returnObj.Trace = sar.TraceInfo;
 
@@ -288,7 +290,7 @@ namespace RallaRen.PowerTools
                 new CustomPair[0];
 
             WsConnectionItem connection = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
-            StringArrayReturn sar = connector.GetGroupsGroups(GetConnectionInfo(connectionSettings), dataStoreFilter, groupId, new CommonRequestParameters() { TraceLevel = LogLevel.Debug }, CancellationToken.None);
+            StringArrayReturn sar = connector.GetGroupsGroups(GetConnectionInfo(connectionSettings), dataStoreFilter, groupId, new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }, CancellationToken.None);
 
             returnObj.Trace = sar.TraceInfo;
 
@@ -315,7 +317,7 @@ namespace RallaRen.PowerTools
             CustomPair[] selectedDatastores = new CustomPair[0];
             WsConnectionItem connection = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
             // Members are taken from all data stores, because the filter is empty.
-            StringArrayReturn sar = connector.GetGroupsUsers(GetConnectionInfo(connectionSettings), selectedDatastores, groupId, new CommonRequestParameters() { TraceLevel = LogLevel.Debug }, CancellationToken.None);
+            StringArrayReturn sar = connector.GetGroupsUsers(GetConnectionInfo(connectionSettings), selectedDatastores, groupId, new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }, CancellationToken.None);
 
             returnObj.Trace = sar.TraceInfo;
 
@@ -326,7 +328,7 @@ namespace RallaRen.PowerTools
 
             // The result keeps only the trace of the first call, because the second call does not
             // overwrite it.
-            sar = connector.GetGroupsGroups(GetConnectionInfo(connectionSettings), selectedDatastores, groupId, new CommonRequestParameters() { TraceLevel = LogLevel.Debug }, CancellationToken.None);
+            sar = connector.GetGroupsGroups(GetConnectionInfo(connectionSettings), selectedDatastores, groupId, new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Debug }, CancellationToken.None);
 
             if (sar.Error)
                 throw new ApplicationException(string.Format("Connector error: {0}", sar.ErrorMsg));
@@ -391,7 +393,7 @@ namespace RallaRen.PowerTools
                 MaxFileSize = (contentSettings.MaxFileSize*1024*1024)
             };
 
-            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = LogLevel.Info };
+            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Info };
             
             ServiceAdditionalConnectionFields additionalConnectionParameters = new ServiceAdditionalConnectionFields();
             DiscoveryInfo discoveryInfo = SerializationHelpers.Deserialize<DiscoveryInfo>(connectionItem.WsDiscoveryXml);
@@ -467,11 +469,11 @@ namespace RallaRen.PowerTools
                     break;
 
                 case TypeFilterMode.ExcludeTheFollowing:
-                    filter.FilterAction = DataStoreTypeFilterEnum.ExcludeTheFollowing;
+                    filter.FilterAction = DataStoreTypeFilterEnum.ExcludeOnly;
                     break;
 
                 case TypeFilterMode.IncludeOnlyTheFollowing:
-                    filter.FilterAction = DataStoreTypeFilterEnum.IncludeOnlyTheFollowing;
+                    filter.FilterAction = DataStoreTypeFilterEnum.IncludeOnly;
                     break;
             }
 
@@ -518,7 +520,7 @@ namespace RallaRen.PowerTools
                 LastUpdateFilter = contentItem.CrawlStartDate //set to the last full or incremental crawl date with this custom content source
             };
 
-            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = LogLevel.Info };
+            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Info };
 
             WsConnectionItem connectionItem = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
             ServiceAdditionalConnectionFields additionalConnectionParameters = new ServiceAdditionalConnectionFields();
@@ -620,12 +622,12 @@ namespace RallaRen.PowerTools
             DataStoreTypeFilter dataStoreFilter = GetDatastoreTypeFilter(contentSettings);
 
             WsConnectionItem connectionItem = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
-            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = LogLevel.Info };
+            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Info };
             ServiceAdditionalConnectionFields additionalConnectionParameters = new ServiceAdditionalConnectionFields();
             CommonRequestParameters commonParameters = new CommonRequestParameters();
             DiscoveryInfo discoveryInfo = SerializationHelpers.Deserialize<DiscoveryInfo>(connectionItem.WsDiscoveryXml);
 
-            FetchTypeFlags fetchTypeFlags = FetchTypeFlags.All;
+            FetchTypeFlags fetchTypeFlags = FetchTypeFlags.Security | FetchTypeFlags.Metadata | FetchTypeFlags.RawData;
             // The content source id and crawl id are fixed at 1, and all parts of the item are
             // requested.
             ItemDataRequestDetails itemDataRequestDetails = new ItemDataRequestDetails()
@@ -745,11 +747,11 @@ namespace RallaRen.PowerTools
             DataStoreTypeFilter dataStoreFilter = GetDatastoreTypeFilter(contentSettings);
 
             WsConnectionItem connectionItem = (WsConnectionItem)_dalServiceFactory.GetConnectionService().Get(connectionSettings.ConnectionId);
-            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = LogLevel.Info };
+            CommonRequestParameters commonRequestParameters = new CommonRequestParameters() { TraceLevel = DorbeRex.Search.Logging.LogLevel.Info };
             ServiceAdditionalConnectionFields additionalConnectionParameters = new ServiceAdditionalConnectionFields();
             DiscoveryInfo discoveryInfo = SerializationHelpers.Deserialize<DiscoveryInfo>(connectionItem.WsDiscoveryXml);
 
-            FetchTypeFlags fetchTypeFlags = FetchTypeFlags.All;
+            FetchTypeFlags fetchTypeFlags = FetchTypeFlags.Security | FetchTypeFlags.Metadata | FetchTypeFlags.RawData;
 
             ItemDataRequestDetails itemDataRequestDetails = new ItemDataRequestDetails()
             {
@@ -781,9 +783,9 @@ namespace RallaRen.PowerTools
 
             if (!string.IsNullOrEmpty(itemReturn.ErrorDetails?.ErrorMessage))
                 throw new ApplicationException(string.Format("Connector error: {0}", itemReturn.ErrorDetails?.ErrorMessage));
-            // A LocalFile return has no bytes in the response, so only inline data can be returned
+            // A NoFile return has no bytes in the response, so only inline data can be returned
             // to the caller.
-            if (itemReturn.FileRetType == FileReturnType.LocalFile || itemReturn.FileData == null) throw new Exception("No file data");
+            if (itemReturn.FileRetType == FileReturnType.NoFile || itemReturn.FileData == null) throw new Exception("No file data");
 
             // The title is preferred over the id. For example, a title of "Report.docx" with
             // FileExtension ".pdf" becomes "Report.pdf".
@@ -839,17 +841,14 @@ namespace RallaRen.PowerTools
         }
 
         /// <summary>
-        /// Multi-value Date, Integer and Numeric values must arrive as typed arrays, or the cast
-        /// throws. Text accepts either a single value or a string array, and null becomes an empty
+        /// Multi-value Date, Integer and Double values must arrive as typed arrays, or the cast
+        /// throws. String accepts either a single value or a string array, and null becomes an empty
         /// string. Types not listed here are shown as empty.
         /// </summary>
         private string MetadataToString(MetaDataValue metadata)
         {
             switch (metadata.DataType)
             {
-                case MetaDataTypeEnum.String:
-                    return metadata.Value.ToString();
-
                 case MetaDataTypeEnum.Date:
                     return !metadata.IsMultiValue ? Util.DateTimeToString((DateTime)metadata.Value)
                         : string.Join(", ", (DateTime[])metadata.Value);
@@ -858,11 +857,11 @@ namespace RallaRen.PowerTools
                     return !metadata.IsMultiValue ? metadata.Value.ToString()
                         : string.Join(", ", (int[])metadata.Value);
 
-                case MetaDataTypeEnum.Numeric:
+                case MetaDataTypeEnum.Double:
                     return !metadata.IsMultiValue ? metadata.Value.ToString()
                         : string.Join(", ", (double[])metadata.Value);
 
-                case MetaDataTypeEnum.Text:
+                case MetaDataTypeEnum.String:
                     return !metadata.IsMultiValue || !(metadata.Value is string[]) ?
                         (metadata.Value ?? "").ToString() :
                         string.Join(", ", (string[])metadata.Value);

@@ -75,6 +75,14 @@ namespace RallaRen.Search.Jobs.Quartz
                     jobHistoryService.Save(historyRow);
                 }
 
+                // Distributed jobs (the target updates) are not Jobs: they run as the Quartz 2 path
+                // (QuartzJobBase) ran them, and the distributed job manager closes their history row.
+                if (jobDefintitionItem.Handler.Contains(".Distributed"))
+                {
+                    ExecuteDistributedJob(context, jobDefintitionItem.Handler);
+                    return;
+                }
+
 				Job job = null;
 
 				Stopwatch sw = Stopwatch.StartNew();
@@ -165,7 +173,7 @@ namespace RallaRen.Search.Jobs.Quartz
         /// The handler has the form "TypeName,AssemblyName"; everything after the first comma is
         /// the assembly name, and a handler without a comma makes Substring throw.
         /// </summary>
-        private Job CreateJobFromHandler(string handler)
+        private object CreateJobFromHandler(string handler, params object[] constructorArguments)
         {
             var assemblyName = handler.Substring(handler.IndexOf(",", StringComparison.Ordinal) + 1);
             var typeName = handler.Substring(0, handler.IndexOf(",", StringComparison.Ordinal));
@@ -180,9 +188,46 @@ namespace RallaRen.Search.Jobs.Quartz
             if (type == null)
                 throw new InvalidOperationException($"Type '{typeName}' was not found in assembly '{assemblyName}'");
 
-            // The job type must have a public constructor taking the DAL service factory.
-            var job = (Job)Activator.CreateInstance(type, new object[] { _dalServiceFactory });
-            return job;
+            return Activator.CreateInstance(type, constructorArguments);
+        }
+
+        /// <summary>
+        /// Creates the distributed job with its parameterless constructor, gives it the data
+        /// service, e-mail sender and job data and runs it, as QuartzJobBase did. Execute blocks
+        /// until the manager has finished the job, and the job records its own failures; a failure
+        /// that leaves the history row Running is recorded here as Error.
+        /// </summary>
+        private void ExecuteDistributedJob(IJobExecutionContext context, string handler)
+        {
+            var jobHistoryService = _dalServiceFactory.GetJobHistoryService();
+            try
+            {
+                var job = (RallaRen.Search.Jobs.IJob)CreateJobFromHandler(handler);
+                job.DalFactory = _dalServiceFactory;
+                job.TemplateEmailSender = new TemplateEmailSender(new SmtpServerProvider(_dalServiceFactory));
+                job.JobData = context.JobDetail.JobDataMap.GetJobParameters().CreateJobData(context.JobDetail, context.Trigger, context.Scheduler, jobHistoryService.GetLatest(context.JobDetail.Key.Name));
+                job.JobData.Recovering = context.Recovering;
+                LoggingContext.SetCurrent(LoggingContext.CreateForJob(job.JobData.StartOptions.Title, string.Empty,
+                    job.JobData.Id, _dalServiceFactory.GetDatabaseConnectionService().GetDefaultConnectionString(),
+                    job.JobData.JobHistoryId.GetValueOrDefault(), job.JobData.StartOptions.LogLevel, job.LoggingEnabled));
+                job.Execute();
+                context.SetJobStatusMessage(job.StatusMessage);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("Unhandled exception during execution of a job.", ex);
+                var historyRow = jobHistoryService.GetLatest(context.JobDetail.Key.Name);
+                if (historyRow.Status != JobStatus.Running) return;
+                var sb = new StringBuilder();
+                for (Exception ex2 = ex; ex2 != null; ex2 = ex2.InnerException) {
+                    if (sb.Length > 0) sb.Append(" - ");
+                    sb.Append(ex2.Message);
+                }
+                historyRow.Status = JobStatus.Error;
+                historyRow.EndTime = DateTime.UtcNow;
+                historyRow.ErrorDetails = sb.ToString();
+                jobHistoryService.Save(historyRow);
+            }
         }
 
         private Job CreateJob(IJobExecutionContext context, JobStatus status)
@@ -196,7 +241,8 @@ namespace RallaRen.Search.Jobs.Quartz
             var handler = jobDefinition.Handler;
             var historyItem = jobHistoryServices.GetLatest(context.JobDetail.Key.Name);
 
-            var job = CreateJobFromHandler(handler);
+            // The job type must have a public constructor taking the DAL service factory.
+            var job = (Job)CreateJobFromHandler(handler, _dalServiceFactory);
             job.TemplateEmailSender = new TemplateEmailSender(new SmtpServerProvider(_dalServiceFactory));
             // The latest history row supplies the JobHistoryId, so the new row must already be
             // saved.

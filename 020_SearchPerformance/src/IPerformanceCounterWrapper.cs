@@ -20,7 +20,8 @@ namespace Search.Performance
         /// </summary>
         /// <param name="jobId">The new job id</param>
         /// <param name="jobName">Job name</param>
-        void AddJob(int jobId, string jobName);
+        /// <returns>True when the job was not added before.</returns>
+        bool AddJob(int jobId, string jobName);
 
         /// <summary>
         /// Reset particular counters

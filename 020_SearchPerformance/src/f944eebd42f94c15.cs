@@ -41,12 +41,12 @@ namespace Search.Performance
         /// </summary>
         /// <param name="jobId">The new job id</param>
         /// <param name="jobName">Job name</param>
-        public void AddJob(int jobId, string jobName)
+        public bool AddJob(int jobId, string jobName)
         {
             _logger.Debug("Instantiating performance counters for job '{0}'", jobName);
             var jobAddtionClock = Stopwatch.StartNew();
             // Must run before BuildIdentifier, which reads the job name from the container.
-            AddJobToJobsContainer(jobId, jobName);
+            var added = AddJobToJobsContainer(jobId, jobName);
 
             var jobSpecificCounterList = GetJobSpecificCounterTypes();
 
@@ -69,6 +69,7 @@ namespace Search.Performance
                 }
             }
             _logger.Debug("Finished instantiating performance counters for job {0}. Elapsed time '{1}'", jobName, jobAddtionClock.ElapsedMilliseconds);
+            return added;
         }
 
         /// <summary>
@@ -170,7 +171,7 @@ namespace Search.Performance
         /// </summary>
         /// <param name="jobId">Job id</param>
         /// <param name="jobName">Job name</param>
-        void AddJobToJobsContainer(int jobId, string jobName)
+        bool AddJobToJobsContainer(int jobId, string jobName)
         {
             // This lazy creation is not guarded by a lock, so two threads adding the first job at
             // once can each create a container.
@@ -181,7 +182,7 @@ namespace Search.Performance
 
             // A second add for the same id keeps the first name, so identifiers keep using the
             // original job name.
-            _allJobsContainer.TryAdd(jobId, jobName);
+            return _allJobsContainer.TryAdd(jobId, jobName);
         }
 
         /// <summary>
@@ -425,6 +426,18 @@ namespace Search.Performance
         /// <summary>
         /// Set to zero when a distributed job finishes
         /// </summary>
-        ContentWarden
+        ContentWarden,
+
+        /// <summary>
+        /// The crawl service's counters (RallaRen.CrawlService): items processed, and the time of
+        /// each phase of an item and the rest of its total time
+        /// </summary>
+        JobItemProcessed,
+        ItemDetailsTime,
+        DetailsTime,
+        DataConversionTime,
+        DownloadTime,
+        PipelineTime,
+        OtherTime
     }
 }

@@ -82,6 +82,13 @@ namespace Search.Performance
         FilterTime,
         CheckAccessTime,
         PostProcessingTime,
-        ConnectorMethodInvocation
+        ConnectorMethodInvocation,
+        // Timings of one item in the crawl service (RallaRen.CrawlService): the whole item and its phases.
+        TotalTime,
+        ItemDetailsTime,
+        DetailsTime,
+        DataConversionTime,
+        DownloadTime,
+        PipelineTime
     } 
 }

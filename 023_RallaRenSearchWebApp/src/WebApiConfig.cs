@@ -23,6 +23,7 @@ using RallaRen.Search.Common;
 using DorbeRex.Search.Admin;
 using Microsoft.AspNet.OData.Extensions;
 using DorbeRex.Search.Common.Admin;
+using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.Providers;
 using DorbeRex.Search.DataAccess.DbImpl;

@@ -293,6 +293,11 @@ namespace DorbeRex.Search.DataAccess
         /// Initializes a new instance of the DbLogService class using the database connection of this factory.
         /// </summary>
         /// <returns>An instance of the DbLogService class.</returns>
+        public IAdPrincipalService GetAdPrincipalService()
+        {
+            return new DbAdPrincipalService(_connectionString);
+        }
+
         public ILogService GetLogService()
         {
             return new DbLogService(_connectionString);

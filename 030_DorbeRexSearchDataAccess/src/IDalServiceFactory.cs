@@ -55,6 +55,8 @@ namespace DorbeRex.Search.DataAccess
 
         ILogService GetLogService();
 
+        IAdPrincipalService GetAdPrincipalService();
+
         IContentSourceMetadataPropertyService GetContentSourceMetadataPropertyService();
 
         IDatasetMetadataPropertyService GetDatasetMetadataPropertyService();

@@ -26,7 +26,7 @@ namespace DorbeRex.Search.DataAccess
                 return new XmlSerializer(type).Deserialize(reader);
         }
 
-        public static T Deserialize<T>(string xml)
+        public static T Deserialize<T>(this string xml)
         {
             return (T)Deserialize(xml, typeof(T));
         }

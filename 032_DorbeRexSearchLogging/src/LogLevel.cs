@@ -14,6 +14,10 @@ namespace DorbeRex.Search.Logging
         /// The most detailed level, below every other (the enrichment pipeline's name for what
         /// it sends as its own Verbose).
         /// </summary>
-        Verbose = -1
+        Verbose = -1,
+        /// <summary>
+        /// Above every other level: nothing is logged.
+        /// </summary>
+        Off = 7
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the maker's licence validator (RallaRen.Licensing, not served by any registry).
-// It holds no way to validate a licence: every validation answers Invalid, with the reason in
-// Issues, so nothing behind the licence check passes it.
+// It holds no way to validate a licence: every validation answers Unknown (the state the code's
+// licence checks refuse), with the reason in Issues, so nothing behind a licence check passes it.
 using System;
 
 namespace RallaRen.Licensing.Shared
@@ -45,7 +45,7 @@ namespace RallaRen.Licensing.Validator
         {
             return new LicenseValidationResult
             {
-                State = LicenseState.Invalid,
+                State = LicenseState.Unknown,
                 Issues = $"No licence validator is available for {product}; the licence in '{licenseFolderPath}' is not accepted."
             };
         }

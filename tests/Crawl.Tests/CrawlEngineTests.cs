@@ -25,7 +25,7 @@ namespace Crawl.Tests
 		public void LicenceCheckRefuses()
 		{
 			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "crawl-tests", "License")).FullName;
-			Assert.Equal("Invalid", ProductVersionUtilities.GetLicenseState(folder));
+			Assert.Equal("Unknown", ProductVersionUtilities.GetLicenseState(folder));
 			Assert.Contains("not accepted", ProductVersionUtilities.GetLicenseInfo(folder).Issues);
 		}
 

@@ -1,14 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.TargetSystems;
 using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.Service.Interfaces.V4;
 using Moq;
 using RallaRen.Search.JobFramework.BackgroundTasks;
 using RallaRen.Search.JobFramework.DistributedJobs;
 using RallaRen.Search.Jobs;
 using Search.Performance;
 using Xunit;
+using ConnectorFactory = DorbeRex.Search.Service.Interfaces.ConnectorFactory;
 
 namespace Jobs.Tests
 {
@@ -95,6 +98,43 @@ namespace Jobs.Tests
 			_contents.Verify(s => s.Save(It.Is<ContentItem>(c => c == content && c.MasterContentId == null)), Times.Once());
 			Assert.Equal(new[] { "delete", "clone" }, calls);
 			Assert.Same(own, Assert.Single(_saved));
+		}
+
+		/// <summary>
+		/// The security test bench load (the web app's script page) builds the connection's crawl source
+		/// by its type name and lists the groups or users of the script connector site's Sample
+		/// sub-connector; a connector claiming mailboxes needs an active datastore first.
+		/// </summary>
+		[Fact]
+		public void SecurityTestBenchLoadListsTheConnectionsGroupsUnlessItLacksAnActiveMailbox()
+		{
+			const string Sample = "http://127.0.0.1:8014/SubConnector.asmx?Name=Sample";
+			var connector = ConnectorFactory.CreateConnector<IConnector>(Sample);
+			var discovery = connector.Describe();
+			var connection = new WsConnectionItem
+			{
+				Id = 7, ServicePath = Sample, WsDiscoveryXml = SerializationHelpers.Serialize(discovery),
+				WSDataStoreValue = SerializationHelpers.Serialize(connector.GetAvailableDatastores(new ConnectionInfo(), null, null, null, null, null, false, new CommonRequestParameters()))
+			};
+			var connections = new Mock<IConnectionService<ConnectionItem>>();
+			connections.Setup(s => s.Get(7)).Returns(connection);
+			_dal.Setup(d => d.GetConnectionService()).Returns(connections.Object);
+			var datastores = new Mock<IMailboxService>();
+			datastores.Setup(s => s.GetMailboxesByConnectionId(7)).Returns(new[] { new DatastoreItem { IsActive = false } });
+			_dal.Setup(d => d.GetDatastoreService()).Returns(datastores.Object);
+
+			var groups = (SecurityTestBenchLoadTask)new TaskFactory(_dal.Object).LoadDataTask(7, true);
+			groups.Start();
+			Assert.True(groups.TaskFinished.WaitOne(TimeSpan.FromSeconds(30)));
+			Assert.Null(groups.Error);
+			Assert.Equal(("sample-readers", "Sample Readers"), groups.Result.Select(g => (g.UniqueId, g.Name)).Single());
+
+			discovery.MailBoxes = true;
+			connection.WsDiscoveryXml = SerializationHelpers.Serialize(discovery);
+			var users = new TaskFactory(_dal.Object).LoadDataTask(7, false);
+			users.Start();
+			Assert.True(users.TaskFinished.WaitOne(TimeSpan.FromSeconds(30)));
+			Assert.StartsWith("Security sync terminated. Reason: No active Datastore.", users.Error.Message);
 		}
 
 		[Fact]

@@ -3,6 +3,7 @@ namespace RallaRen.Search.Jobs.Quartz.Server
 	using Client;
 	using JobFramework;
 	using JobFramework.CrawlJobs;
+	using JobFramework.DistributedJobs;
 	using DorbeRex.Search.DataAccess;
 	using DorbeRex.Search.DataAccess.Providers;
 	using DorbeRex.Search.Logging;
@@ -52,6 +53,10 @@ namespace RallaRen.Search.Jobs.Quartz.Server
 				var jobEngine = new RemoteJobEngine(_dalServiceFactory);
 				JobMonitoringThread.Create(_dalServiceFactory, scheduler.SchedulerInstanceId, jobEngine);
 				JobItemSyncThread.Create(_dalServiceFactory);
+				// The distributed jobs (target updates) hand their work to the manager; this service
+				// is known in the farm by its row in JobServices.
+				_dalServiceFactory.GetDistributedJobService().GetLocalQuartzUrlAndServiceId(out _, out var serviceId);
+				DistributedJobManager.Create(_dalServiceFactory, serviceId, new DistributedJobsConfiguration(), CrawlJob.PerformanceCounterWrapper);
 
 				// Subscribe to Quartz scheduler events for logging
 				scheduler.ListenerManager.AddSchedulerListener(new SchedulerListener());

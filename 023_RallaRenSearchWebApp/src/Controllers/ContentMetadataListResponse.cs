@@ -1,13 +1,10 @@
-using RallaRen.Search.EnrichmentPipeline;
 using RallaRen.Search.Security;
 using RallaRen.Search.WebApp.Controllers.Common;
-using RallaRen.Search.WebApp.Filters;
 using RallaRen.Search.WebApp.Models;
 using RallaRen.Search.WebApp.Util;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.EncryptorUtil;
 using DorbeRex.Search.Service;
-using DorbeRex.Search.Services.Interfaces;
 using System.Collections.Generic;
 using System.Net.Http;
 

@@ -6,9 +6,7 @@ using AutoMapper;
 using RallaRen.Search.JobFramework;
 using RallaRen.Search.JobFramework.BackgroundTasks;
 using RallaRen.Search.WebApp.Controllers.Common;
-using RallaRen.Search.WebApp.Core.Metadata;
 using RallaRen.Search.WebApp.Models;
-using RallaRen.Search.WebApp.Tasks;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Query;
 using DorbeRex.Search.Common;
@@ -136,7 +134,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // AvailableEnrichmentPipelineProperties is returned as null rather than as an empty
             // list.
             var availableEnrichmentPipelineProperties = content.CewsOutputProperties?.OrderBy(x => x.PropertyName, StringComparer.OrdinalIgnoreCase);
-            response.AvailableEnrichmentPipelineProperties = availableEnrichmentPipelineProperties?.Where(outputProp => outputProp.PropertyType == propertyType).Select(outputProp => outputProp.PropertyName).ToList();
+            response.AvailableEnrichmentPipelineProperties = availableEnrichmentPipelineProperties?.Where(outputProp => (int)outputProp.PropertyType == (int)propertyType).Select(outputProp => outputProp.PropertyName).ToList();
             
             return response;
         }

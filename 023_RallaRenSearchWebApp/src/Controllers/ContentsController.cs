@@ -1,6 +1,5 @@
 using RallaRen.Search.Jobs;
 using RallaRen.Search.WebApp.Controllers.Common;
-using RallaRen.Search.WebApp.Filters;
 using RallaRen.Search.WebApp.Util;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
@@ -375,7 +374,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 {
                     JobDefinitionId = jobInformation.CrawlJobDefinitionId,
                     ParentItemId = contentId,
-                    LogLevel = DorbeRex.Search.Logging.LogLevel.Default,
+                    LogLevel = DorbeRex.Search.Logging.LogLevel.Warning,
                     Title = $"Target Incremental Update job for " + content.Title + " content source",
                     Schedule = new JobWorkSchedule(ConfigurationManager.AppSettings["DefaultCrawlSchedule"])
                 };
@@ -400,7 +399,7 @@ namespace RallaRen.Search.WebApp.Controllers
                     {
                         JobDefinitionId = jobInformation.SecuritySyncJobDefinitionId,
                         ParentItemId = connection.Id,
-                        LogLevel = DorbeRex.Search.Logging.LogLevel.Default,
+                        LogLevel = DorbeRex.Search.Logging.LogLevel.Warning,
                         Title = $"Security Sync job for " + connection.Title + " connection",
                         Schedule = new JobWorkSchedule(ConfigurationManager.AppSettings["DefaultSecuritySyncSchedule"])
                     };
@@ -424,7 +423,7 @@ namespace RallaRen.Search.WebApp.Controllers
                     {
                         JobDefinitionId = jobInformation.DatastoresLoadJobDefinitionId,
                         ParentItemId = connection.Id,
-                        LogLevel = DorbeRex.Search.Logging.LogLevel.Default,
+                        LogLevel = DorbeRex.Search.Logging.LogLevel.Warning,
                         Title = $"Datastores load job for " + connection.Title + " connection",
                         Schedule = new JobWorkSchedule(ConfigurationManager.AppSettings["DefaultDatastoresLoadSchedule"])
                     };
@@ -448,7 +447,7 @@ namespace RallaRen.Search.WebApp.Controllers
                     {
                         JobDefinitionId = jobInformation.DatastoreTypesLoadJobDefinitionId,
                         ParentItemId = connection.Id,
-                        LogLevel = DorbeRex.Search.Logging.LogLevel.Default,
+                        LogLevel = DorbeRex.Search.Logging.LogLevel.Warning,
                         Title = $"Datastore types load job for " + connection.Title + " connection",
                         Schedule = new JobWorkSchedule(ConfigurationManager.AppSettings["DefaultDatastoreTypesLoadSchedule"])
                     };

@@ -204,7 +204,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 try
                 {
                     var defaults = ActiveDirectoryConfigurationHelper.GetDefaultActiceDirectorySettings();
-                    var adDirReader = new ADTargetDirectory(defaults.Server, defaults.RootDomain);
+                    var adDirReader = new ADTargetDirectory(defaults.Server, defaults.RootDomain, false, true, null, null);
                     var user = adDirReader.GetUserByDisplayIdentifier(defaults.ContentOwner);
                     // Treats a content owner that cannot be resolved as a failure, so settings
                     // that cannot find the owner are never saved.
@@ -273,17 +273,17 @@ namespace RallaRen.Search.WebApp.Controllers
 
             // A new configuration database must be read and written through its own connection
             // string, because the current setting still points to the old one or is empty.
-            var dbConService = model.Type == DatabaseConnectionType.Configuration
+            var dbConService = model.Type == DatabaseConnectionType.ConfigurationDatabase
                 ? _dalServiceFactory.GetDatabaseConnectionService(model.ConnectionString)  // this will use model connection string, which was just connected to instead of the current config 
                 : _dalServiceFactory.GetDatabaseConnectionService();
 
             // if there is already a config DB defined in the DB, then it may be required to 
             // switch the config DB
-            if (model.Type == DatabaseConnectionType.Configuration)
+            if (model.Type == DatabaseConnectionType.ConfigurationDatabase)
             {
                 // When the target database already holds a configuration connection row, its id is
                 // reused so saving updates that row instead of adding a second one.
-                var configDbItem = dbConService.GetByType(DatabaseConnectionType.Configuration).FirstOrDefault();
+                var configDbItem = dbConService.GetByType(DatabaseConnectionType.ConfigurationDatabase).FirstOrDefault();
                 if (configDbItem != null)
                 {
                     model.Id = configDbItem.Id;
@@ -298,7 +298,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // Upgrades run only when connecting to an existing configuration database; Create
             // builds a new schema, and cache databases are upgraded only together with their
             // configuration database.
-            if (model.Type == DatabaseConnectionType.Configuration && dbOperation == DatabaseOperation.Connect)
+            if (model.Type == DatabaseConnectionType.ConfigurationDatabase && dbOperation == DatabaseOperation.Connect)
             {
 
                 if (!_databaseManager.IsDatabaseLatestVersion(version))
@@ -308,7 +308,7 @@ namespace RallaRen.Search.WebApp.Controllers
                     _logger.Info("Configuration database was successfully upgraded");
                 }
 
-                foreach (var db in dbConService.GetByType(DatabaseConnectionType.Cache))
+                foreach (var db in dbConService.GetByType(DatabaseConnectionType.CacheDatabase))
                 {
                     var cacheVersion = _databaseManager.GetVersion(db);
                     _logger.Info($"Checking whether database upgrade is needed for database '{db.Title}'. (Current version is {cacheVersion}.)");
@@ -321,7 +321,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 }
             }
 
-            if (model.Type == DatabaseConnectionType.Configuration)
+            if (model.Type == DatabaseConnectionType.ConfigurationDatabase)
             {
                 // Switches the process to the new configuration database before the target
                 // directory and job service are configured, so both write into it.
@@ -373,7 +373,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
             // The configuration database holds its own connection row, so the check for existing
             // connection items applies only to other types.
-            if (db.Type == DatabaseConnectionType.Configuration) return;
+            if (db.Type == DatabaseConnectionType.ConfigurationDatabase) return;
 
             var dbConService = _dalServiceFactory.GetDatabaseConnectionService();
             if (dbConService.CheckDatabaseConnectionItemsExists(db))

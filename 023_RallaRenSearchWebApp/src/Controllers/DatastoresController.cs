@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using DorbeRex.Search.DataAccess;
 using RallaRen.Search.WebApp.Configuration;
 using RallaRen.Search.WebApp.Controllers.Common;
-using RallaRen.Search.WebApp.WssBridge;
 using DorbeRex.Search.Logging;
 using RallaRen.Search.WebApp.Models.Facade;
 

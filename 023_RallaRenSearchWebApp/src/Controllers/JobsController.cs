@@ -10,11 +10,10 @@ using RallaRen.Search.WebApp.Models;
 using DorbeRex.Search.Common.DynamicUi;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
-using DorbeRex.Search.WebApp.Models;
 using DorbeRex.Toolkit;
 using DorbeRex.Toolkit.SearchJobs;
-using DorbeRex.Toolkit.SearchJobs.Jobs;
 using ILogger = DorbeRex.Search.Logging.ILogger;
+using JobSchedule = RallaRen.Search.WebApp.Models.JobSchedule;
 
 namespace RallaRen.Search.WebApp.Controllers
 {
@@ -228,11 +227,11 @@ namespace RallaRen.Search.WebApp.Controllers
         {
             switch (type)
             {
-                case ProviderType.Global:
+                case ProviderType.Site:
                     return "Global";
                 case ProviderType.Connection:
                     return "Connection";
-                case ProviderType.ContentSource:
+                case ProviderType.Content:
                     return "Content Source";
                 case ProviderType.Target:
                     return "Target";

@@ -194,7 +194,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
 			var setings = new List<Setting>();
 
-			setings.Add(new Setting() { Name = "Crawl Start Date", Value = Util.DateTimeToString(ctSs.CrawlStartDate), Comment = "" });
+			setings.Add(new Setting() { Name = "Crawl Start Date", Value = RallaRen.PowerTools.Util.DateTimeToString(ctSs.CrawlStartDate), Comment = "" });
             setings.Add(new Setting() { Name = "Custom Filter", Value = ctSs.CustomFilter, Comment = "" });
 
 			setings.Add(new Setting() { Name = "Mailboxes", Value = cnSs.MailBoxes.ToString(), Comment = "" });
@@ -269,7 +269,7 @@ namespace RallaRen.Search.WebApp.Controllers
 			httpResponse.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
 			httpResponse.Content.Headers.ContentDisposition.FileName = fileName;
 			httpResponse.Content.Headers.ContentLength = content.Length;
-			httpResponse.Content.Headers.ContentType = new MediaTypeHeaderValue(Util.GetMimeType(Path.GetExtension(fileName)));
+			httpResponse.Content.Headers.ContentType = new MediaTypeHeaderValue(RallaRen.PowerTools.Util.GetMimeType(Path.GetExtension(fileName)));
 
 			return httpResponse;
 

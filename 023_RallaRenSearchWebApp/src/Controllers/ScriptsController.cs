@@ -12,7 +12,6 @@ using DorbeRex.Search.Service.Interfaces.V4;
 using DorbeRex.Search.Common;
 using RallaRen.Search.JobFramework.BackgroundTasks;
 using RallaRen.Search.WebApp.Controllers.Common;
-using RallaRen.Search.WebApp.Extensions;
 using System.Diagnostics;
 using System.Web;
 using DorbeRex.Search.Business;
@@ -245,7 +244,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 IConnectionService<ConnectionItem> connectionService = _dalServiceFactory.GetConnectionService();
                 ConnectionItem connectionItem = connectionService.Get(requestModel.ConnectionId);
                 var crawlSourceFactory = new CrawlSourceFactory();
-                var crawlSource = crawlSourceFactory.Create(connectionItem);
+                var crawlSource = (iCrawlSource)crawlSourceFactory.Create(connectionItem);
                 crawlSource.DalFactory = _dalServiceFactory;
                 crawlSource.configItem = crawlSource.DalFactory.GetConfigurationService().Get();
 

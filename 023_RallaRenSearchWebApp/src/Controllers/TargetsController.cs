@@ -1,6 +1,5 @@
 using AutoMapper;
 using RallaRen.Search.WebApp.Controllers.Common;
-using RallaRen.Search.WebApp.Extensions;
 using RallaRen.Search.WebApp.Models;
 using RallaRen.Search.WebApp.Util;
 using DorbeRex.Search.Common.Crawl;
@@ -40,7 +39,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
             var mapperConfig = new MapperConfiguration(cfg =>
                                                         {
-            cfg.CreateMap<DestinationItem, Models.TargetModel>()
+            cfg.CreateMap<DestinationItem, WebApp.Models.TargetModel>()
                 .ForMember(x => x.Id, opt => opt.Ignore());
             });
             _mapper = mapperConfig.CreateMapper();

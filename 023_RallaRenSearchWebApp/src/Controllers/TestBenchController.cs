@@ -15,12 +15,9 @@ using RallaRen.Search.WebApp.Models;
 using DorbeRex.Search.Logging;
 using System.Text;
 using DorbeRex.Search.Common;
-using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Toolkit.Common;
-using CrawlException = DorbeRex.Toolkit.Common.Exceptions.CrawlException;
 using DorbeRex.Toolkit.Common.Crawl;
 using RallaRen.Search.Common;
-using RallaRen.Search.Common.Exceptions;
 using RallaRen.Search.Security;
 using RallaRen.Search.Security.Interfaces;
 using RallaRen.Search.WebApp.Controllers.Common;
@@ -264,7 +261,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 // The first page is requested as a full crawl with an empty sync token. Each later
                 // page passes the token returned by the previous page and switches to incremental.
                 // Paging stops when the source reports no more items or the cap is reached.
-                CrawlItemCollection cic = crawlSource.Crawl(folderId, folderSubId, nextSyncToken, false, type);
+                CrawlItemCollection cic = crawlSource.Crawl(folderId, folderSubId, nextSyncToken, false, type, System.Threading.CancellationToken.None);
 
                 // The trace is appended after each page and then cleared, so the next page does
                 // not repeat it.
@@ -295,7 +292,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
                 nextSyncToken = cic.NextSyncToken;
 
-                type = CrawlType.Incremental;
+                type = CrawlType.IncrementalUpdates;
             }
 
             return model;
@@ -344,7 +341,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
             while (myMore && _runningCount < _maxResults)
             {
-                CrawlItemCollection cic = ics.Crawl(ci.folderid, ci.foldersubid, nextSyncToken, false, type);
+                CrawlItemCollection cic = ics.Crawl(ci.folderid, ci.foldersubid, nextSyncToken, false, type, System.Threading.CancellationToken.None);
 
                 folder.Trace += m_LogSniffer.ToString();
                 m_LogSniffer.Clear();
@@ -368,7 +365,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
                 nextSyncToken = cic.NextSyncToken;
 
-                type = CrawlType.Incremental;
+                type = CrawlType.IncrementalUpdates;
             }
 
             model.Output.Folders.Add(folder);
@@ -449,16 +446,16 @@ namespace RallaRen.Search.WebApp.Controllers
 
             // Each Skip option adds a No* flag on top of All, so the stages to skip are opted out
             // one by one.
-            var fetchType = FetchTypeFlags.All;
+            var fetchType = FetchTypeFlags.Security | FetchTypeFlags.Metadata | FetchTypeFlags.RawData;
 
             if (model.SkipSecurityStages)
-                fetchType = fetchType | FetchTypeFlags.NoSecurityData;
+                fetchType = fetchType | FetchTypeFlags.SkipSecurityProcessing;
 
             if (model.SkipMetadataStages)
-                fetchType = fetchType | FetchTypeFlags.NoMetaData;
+                fetchType = fetchType | FetchTypeFlags.SkipMetadataProcessing;
 
             if (model.SkipFileDataStages)
-                fetchType = fetchType | FetchTypeFlags.NoFileData;
+                fetchType = fetchType | FetchTypeFlags.SkipBlobProcessing;
 
             try
             {
@@ -476,11 +473,11 @@ namespace RallaRen.Search.WebApp.Controllers
                     itemOutput = GenerateTestBenchOutputForItem(itemData, itemIndex, connectionId, model);
 
                     //to get an idea about how many chunks there are...
-                    itemOutput.ChunkCount = itemData.ChunkItems.Count;
+                    itemOutput.ChunkCount = itemData.ChildChunks.Count;
 
-                    for (var chunkIndex = 0; chunkIndex < Math.Min(itemData.ChunkItems.Count, 10); chunkIndex++)
+                    for (var chunkIndex = 0; chunkIndex < Math.Min(itemData.ChildChunks.Count, 10); chunkIndex++)
                     {
-                        itemOutput.Chunks.Add(GenerateTestBenchOutputForItem(itemData.ChunkItems[chunkIndex], chunkIndex, connectionId, model));
+                        itemOutput.Chunks.Add(GenerateTestBenchOutputForItem(itemData.ChildChunks[chunkIndex], chunkIndex, connectionId, model));
                     }
                 }
                 catch (Exception)
@@ -771,9 +768,9 @@ namespace RallaRen.Search.WebApp.Controllers
 
             // Performance counters are divided by one million before display. A raw 3,000,000
             // shows as 3.
-            itemOutput.ItemProcessingTime = CrawlPerformanceData.Get(CrawlPerformanceDataType.ProcessItemTime) / 1000000;
+            itemOutput.ItemProcessingTime = CrawlPerformanceData.Get(CrawlPerformanceDataType.ItemProcessingTime) / 1000000;
             itemOutput.TextExtractionTime = CrawlPerformanceData.Get(CrawlPerformanceDataType.TextExtractionTime) / 1000000;
-            itemOutput.ExternalProcessingTime = CrawlPerformanceData.Get(CrawlPerformanceDataType.ExternalProcessTime) / 1000000;
+            itemOutput.ExternalProcessingTime = CrawlPerformanceData.Get(CrawlPerformanceDataType.ExternalProcessingTime) / 1000000;
 
             // The raw content bytes are kept only when LeaveTempFiles is set. Outside a hosted
             // environment, MapPath returns null, and the application base directory is used

@@ -8,13 +8,13 @@ using DorbeRex.Search;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service;
-using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.V4;
 using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.Http;
 using TraceLevel = DorbeRex.Search.Service.Interfaces.V4.TraceLevel;
+using ConnectorFactory = DorbeRex.Search.Service.Interfaces.ConnectorFactory;
 
 namespace RallaRen.Search.WebApp.Controllers
 {
@@ -188,9 +188,7 @@ namespace RallaRen.Search.WebApp.Controllers
             {
                 case TraceLevel.Trace:
                     return LogLevel.Debug;
-                case TraceLevel.Info:
-                    return LogLevel.Info;
-                case TraceLevel.Warn:
+                case TraceLevel.Warning:
                     return LogLevel.Warning;
                 case TraceLevel.Error:
                     return LogLevel.Debug;

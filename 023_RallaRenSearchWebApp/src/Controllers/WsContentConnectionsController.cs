@@ -8,6 +8,7 @@ using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces.V4;
 using DorbeRex.Toolkit.Common;
+using DInfo = DorbeRex.Search.Service.Interfaces.DInfo;
 
 namespace RallaRen.Search.WebApp.Controllers
 {

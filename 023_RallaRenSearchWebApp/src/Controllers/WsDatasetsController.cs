@@ -4,7 +4,6 @@ using RallaRen.Search.WebApp.Models;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service;
-using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.V4;
 using System;
 using System.Linq;
@@ -12,6 +11,9 @@ using System.Web.Http;
 using static DorbeRex.Search.Service.Interfaces.V4.BoolPair;
 using static DorbeRex.Search.Service.Interfaces.V4.ChoicePair;
 using static DorbeRex.Search.Service.Interfaces.V4.StringPair;
+using CustomParameter = DorbeRex.Search.Service.Interfaces.CustomParameter;
+using StringParameter = DorbeRex.Search.Service.Interfaces.StringParameter;
+using ConnectorFactory = DorbeRex.Search.Service.Interfaces.ConnectorFactory;
 
 namespace RallaRen.Search.WebApp.Controllers
 {
@@ -151,7 +153,7 @@ namespace RallaRen.Search.WebApp.Controllers
             ConstructCustomParameterValue(x.Value, x.Key, item.CustomParameterValues[x.Key])).ToList();
 
             IDatasetConnector dsConnector = ConnectorFactory.CreateDatasetConnector<IDatasetConnector>(connectionItem.ServicePath);
-            var paramsResult = dsConnector.Params(ci, selectedCustomFunction, TraceLevel.Debug);
+            var paramsResult = dsConnector.Params(ci, selectedCustomFunction, TraceLevel.Trace);
             if (paramsResult.TraceInfo != null)
             {
                 _logger.Debug("Web service GetParams call trace: {0}.", paramsResult.TraceInfo);

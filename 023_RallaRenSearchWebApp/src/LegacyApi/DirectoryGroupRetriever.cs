@@ -1,6 +1,6 @@
-using RallaRen.Search.Security.Directory;
 using RallaRen.Search.Security.Interfaces;
 using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.DataAccess.DbImpl;
 using DorbeRex.Search.Logging;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,8 +13,6 @@ using RallaRen.Search.WebApp.Controllers;
 using RallaRen.Search.Security;
 using RallaRen.Search.Security.Interfaces;
 using RallaRen.Search.WebApp.LegacyApi.Models;
-using RallaRen.Search.WebApp.Models.Extensions;
-using RallaRen.Search.WebApp.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Logging;

@@ -8,11 +8,12 @@ using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.AuditLogging;
 using DorbeRex.Search.Logging;
 using DorbeRex.Search.Common.DynamicUi;
-using DorbeRex.Search.Common.ScriptingMethods;
+using static DorbeRex.Search.Common.ScriptingMethods;
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Linq;
 using LogLevel = DorbeRex.Search.Logging.LogLevel;
 using DorbeRex.Search.Service.Interfaces.V4;
+using ChoiceParameter = DorbeRex.Search.Common.DynamicUi.ChoiceParameter;
 
 namespace RallaRen.Search.WebApp.Models
 {
@@ -62,11 +63,11 @@ namespace RallaRen.Search.WebApp.Models
             var securityModelList = new List<string>();
             if (discovery.allowADOption)
             {
-                securityModelList.Add(DestinationSecurityModel.ActiveDirectory.ToString());
+                securityModelList.Add(DestinationSecurityModel.TargetDirectoryAcl.ToString());
             }
             if (discovery.allowNativeOption)
             {
-                securityModelList.Add(DestinationSecurityModel.Native.ToString());
+                securityModelList.Add(DestinationSecurityModel.CustomAcl.ToString());
             }
 
             return securityModelList;
@@ -679,7 +680,7 @@ namespace RallaRen.Search.WebApp.Models
         /// </summary>
         public WsConnectorGetRepositoriesRequest()
         {
-            LogLevel = TraceLevel.Disabled;
+            LogLevel = TraceLevel.Error;
         }
         public WsConnectionModel ConnectionInfo { get; set; }
         public TraceLevel LogLevel { get; set; }

@@ -13,7 +13,9 @@ namespace RallaRen.Search.WebApp.Models
         DropDownList = 2,
         TimeSpan = 3,
         CustomEditor = 4,
-        SingleLine = 5
+        SingleLine = 5,
+        TextArea = 6,
+        Undefined = 7
     }
 
 }

@@ -12,6 +12,7 @@ namespace RallaRen.Search.WebApp.Models
         /// <summary>
         /// This job is a scheduled job.
         /// </summary>
-        Scheduled = 1
+        Scheduled = 1,
+        None = 2
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DorbeRex.Search.Common.V2;
 using DorbeRex.Toolkit.Common;
 
 namespace RallaRen.Search.WebApp.Models

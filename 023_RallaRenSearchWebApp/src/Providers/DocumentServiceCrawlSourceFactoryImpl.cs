@@ -43,7 +43,7 @@ namespace RallaRen.Search.WebApp.Providers
                         // whenever a cached instance exists.
                         handlerClass = CommonMethods.GetHandlerClass(handlerClass);
                         var content = dalFactory.GetContentService().Get(contentId);
-                        retval = new CrawlSourceFactory().Create(handlerClass, dalFactory.GetConnectionService().Get(content.ConnectionId));
+                        retval = (iCrawlSource)new CrawlSourceFactory().Create(handlerClass, dalFactory.GetConnectionService().Get(content.ConnectionId));
                         retval.Content = content;
                         retval.downloadMode = crawlSourceSettings.DownloadMode;
                         retval.testBenchIgnoreACLs = crawlSourceSettings.TestBenchIgnoreACLs;

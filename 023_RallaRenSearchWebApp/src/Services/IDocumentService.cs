@@ -10,6 +10,8 @@ using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.V4;
 using metadata = DorbeRex.Search.Common.SPWMetaData;
+using SecurityItem = DorbeRex.Search.Service.Interfaces.SecurityItem;
+using FetchTypeFlags = DorbeRex.Search.Service.Interfaces.V4.FetchTypeFlags;
 
 namespace RallaRen.Search.WebApp.Services
 {

@@ -263,7 +263,11 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         /// </summary>
         SkipBlobProcessing = 16,
         SkipSecurityProcessing = 32,
-        SkipMetadataProcessing = 64
+        SkipMetadataProcessing = 64,
+        /// <summary>
+        /// Asks for the connector's diagnostic properties with the metadata.
+        /// </summary>
+        DiagnosticMetadata = 128
     }
 
     /// <summary>

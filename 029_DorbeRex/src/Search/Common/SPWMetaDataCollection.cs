@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DorbeRex.Search.Common
 {
@@ -8,6 +9,12 @@ namespace DorbeRex.Search.Common
     /// </summary>
     public class SPWMetaDataCollection : List<SPWMetaData>
     {
+        /// <summary>Whether the item carries its ACL in levels (the properties after the base ACL).</summary>
+        public bool isBaseACL => this.Any(p => p.isBaseACL);
+
+        /// <summary>Whether the item carries a document ACL property.</summary>
+        public bool isBADocACL => this.Any(p => p.isBADocACL);
+
         public void Add(IEnumerable<SPWMetaData> properties)
         {
             AddRange(properties);

@@ -5,7 +5,7 @@ namespace DorbeRex.Search.Common
     /// parameters (shown when their flag is set), the login prompts and which security options
     /// it allows. DestinationBase turns it into an iDestinationExtensibleUI.
     /// </summary>
-    public class iDestinationUIDiscoveryInfo
+    public class iDestinationUIDiscoveryInfo : iDestinationUIDiscoveryInfoBase
     {
         public bool TextParam1;
         public string TextParam1Desc;
@@ -53,13 +53,6 @@ namespace DorbeRex.Search.Common
         public string BoolParam5Desc;
         public string BoolParam5Prompt;
 
-        public bool Login;
-        public string LoginDesc;
-        public string LoginPrompt;
-        public string PasswordPrompt;
-
-        public bool allowADOption;
         public bool allowEveryoneOption;
-        public bool allowNativeOption;
     }
 }

@@ -269,6 +269,9 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 			// A null setting gives an empty list.
 			crawlSource.AllowedCrawlExtensions = CommonMethods.MyToString(destinationItem.IncludedFileExtensions).Replace(" ", "").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
 			crawlSource.ExcludedCrawlExtensions = CommonMethods.MyToString(destinationItem.ExcludedFileExtensions).Replace(" ", "").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+			// The AD identities stored in the database, read by InitializeDestinationSecurity and the
+			// items' security, as the crawl service's CrawlJobContext loads them.
+			crawlSource.InitializeSecurityIdentities();
 
 			return crawlSource;
 		}

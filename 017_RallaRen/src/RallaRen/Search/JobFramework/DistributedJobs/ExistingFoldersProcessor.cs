@@ -50,7 +50,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 					DestinationId = f.DestinationId,
 					FolderHash = f.FolderHash,
 					FolderId = f.SourceFolderId,
-					FolderSubId = f.SourceFolderId,
+					FolderSubId = f.SourceFolderSubId,
 					Id = f.SourceId,
 					SubId = f.SourceSubId,
 					UniqueHash = f.UniqueHash,

@@ -1,0 +1,1 @@
+<%@ Application Inherits="RallaRen.Search.WebApp.WebApiApplication" Language="C#" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="RallaRen.Search.WebApp.LegacyApi.UserNativeGroups, RallaRen.Search.WebApp" %>
