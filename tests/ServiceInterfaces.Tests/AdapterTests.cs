@@ -31,6 +31,8 @@ namespace ServiceInterfaces.Tests
 
     public class AdapterTests
     {
+        static AdapterTests() => Logging.Configure();
+
         // The chain ConnectorFactory builds for a V4 caller and a V1 connector.
         static V4.IConnector Chain(V1Connector v1) =>
             new V4.ConnectorAdapter(new DorbeRex.Search.Service.Interfaces.V3.ConnectorAdapter(new DorbeRex.Search.Service.Interfaces.V2.ConnectorAdapter(v1)));

@@ -5,9 +5,20 @@ using System.Web;
 using System.Web.Hosting;
 using DorbeRex.Search.Service.Interfaces;
 using Xunit;
+using Xunit.Abstractions;
+
+// The test classes run one at a time, these last: once a test has stood up an ASP.NET request,
+// System.Web's configuration replaces the test domain's, and App.config's settings are no longer read.
+[assembly: TestCollectionOrderer("ServiceInterfaces.Tests.SiteTestsLast", "ServiceInterfaces.Tests")]
 
 namespace ServiceInterfaces.Tests
 {
+    public class SiteTestsLast : ITestCollectionOrderer
+    {
+        public System.Collections.Generic.IEnumerable<ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<ITestCollection> testCollections)
+            => testCollections.OrderBy(c => c.DisplayName.EndsWith(nameof(CacheAndPagingTests)));
+    }
+
     /// <summary>The request of a connector site whose root is Dir: ~/x maps to Dir/x.</summary>
     class SiteRequest : SimpleWorkerRequest
     {

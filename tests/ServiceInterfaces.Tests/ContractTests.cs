@@ -12,13 +12,7 @@ namespace ServiceInterfaces.Tests
 {
     public class ContractTests
     {
-        static ContractTests()
-        {
-            // The host configures logging before the connector classes log anything.
-            var config = Path.Combine(Path.GetTempPath(), "ServiceInterfaces.Tests.Logging.config");
-            File.WriteAllText(config, "<log4net><root><level value=\"OFF\" /></root></log4net>");
-            LogManager.Reconfigure(config, Path.GetTempPath());
-        }
+        static ContractTests() => Logging.Configure();
 
         [Fact]
         public void SyncTokensSurviveXmlAndCompareByValue()
@@ -44,7 +38,7 @@ namespace ServiceInterfaces.Tests
         [Fact]
         public void RepeatedCrawlRequestsAreAnsweredFromTheCacheByKey()
         {
-            var cache = new CacheProcessor();
+            var cache = new CacheProcessor(); System.IO.File.AppendAllText("/tmp/dbg.txt", "cfg=" + System.Configuration.ConfigurationManager.AppSettings["RequestCacheTimeoutMinutes"] + " " + AppDomain.CurrentDomain.SetupInformation.ConfigurationFile + "\n");
             int crawls = 0;
             Func<CrawlReturn> crawl = () => { crawls++; return new CrawlReturn { traceInfo = "page" + crawls }; };
             var conn = new ConnectionInfo { account = "a" + Guid.NewGuid() };
