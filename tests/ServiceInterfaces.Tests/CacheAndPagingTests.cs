@@ -29,6 +29,8 @@ namespace ServiceInterfaces.Tests
 
     public class CacheAndPagingTests
     {
+        static CacheAndPagingTests() => Logging.Configure();
+
         static string NewDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
         static DateTime Day(int d) => new DateTime(2024, 1, d, 0, 0, 0, DateTimeKind.Utc);
