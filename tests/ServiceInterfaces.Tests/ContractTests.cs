@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using DorbeRex.Search.Logging;
 using DorbeRex.Search.Service.Interfaces;
 using DorbeRex.Search.Service.Interfaces.Properties;
 using Xunit;
@@ -38,7 +37,7 @@ namespace ServiceInterfaces.Tests
         [Fact]
         public void RepeatedCrawlRequestsAreAnsweredFromTheCacheByKey()
         {
-            var cache = new CacheProcessor(); System.IO.File.AppendAllText("/tmp/dbg.txt", "cfg=" + System.Configuration.ConfigurationManager.AppSettings["RequestCacheTimeoutMinutes"] + " " + AppDomain.CurrentDomain.SetupInformation.ConfigurationFile + "\n");
+            var cache = new CacheProcessor();
             int crawls = 0;
             Func<CrawlReturn> crawl = () => { crawls++; return new CrawlReturn { traceInfo = "page" + crawls }; };
             var conn = new ConnectionInfo { account = "a" + Guid.NewGuid() };
