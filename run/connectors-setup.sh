@@ -3,7 +3,8 @@
 # a TLS certificate for the local stand-ins (azurite, login, management and Graph stubs) trusted by
 # Mono, the connector's client certificate in Mono's LocalMachine Root store (the store
 # RallaRen.Connectors.AzureBlob.Util.GetCertificate reads), the storage host name that the
-# management stub hands out for the blob endpoint, and the registry key MSAL reads.
+# management stub hands out for the blob endpoint, the registry key MSAL reads, and the install folder's
+# registry value, by which every program finds the target plug-ins (site/Plugins, laid out by the build).
 set -e
 REPO="$(cd "$(dirname "$0")/.." && pwd)"
 STATE=/var/lib/rallaren-connectors  # per machine: its certificates are trusted machine-wide
@@ -25,4 +26,5 @@ fi
 # MSAL (under Azure.Identity) reads the Windows product name from the registry; Mono's registry
 # (/etc/mono/registry) has no such key until it is made.
 csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion").SetValue("ProductName", "Debian GNU/Linux (Mono)");'
+csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Rennetec RallaRen\Connectivity Hub").SetValue("Install", "'"$REPO/site"'");'
 echo "connectors setup done: $STATE"

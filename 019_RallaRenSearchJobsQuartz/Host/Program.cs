@@ -9,7 +9,9 @@ namespace RallaRen.Search.Jobs.Quartz.Host
 	using System;
 	using System.Collections.Specialized;
 	using System.Configuration;
+	using System.Diagnostics;
 	using System.IO;
+	using System.Linq;
 
 	/// <summary>
 	/// Starts the Quartz scheduler from the quartz section of App.config (StartupPlugin and the
@@ -19,6 +21,8 @@ namespace RallaRen.Search.Jobs.Quartz.Host
 	{
 		private static int Main()
 		{
+			CreatePerformanceCounterCategories();
+
 			// The data access classes log from their first use; StartupPlugin later points logging at
 			// its own file.
 			LogManager.Reconfigure(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logging.config"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs"), false);
@@ -47,6 +51,23 @@ namespace RallaRen.Search.Jobs.Quartz.Host
 			scheduler.Shutdown(true).GetAwaiter().GetResult();
 			Console.WriteLine("Scheduler stopped.");
 			return 0;
+		}
+
+		/// <summary>
+		/// The performance counter categories of Search.Performance, created as 005's Global.asax
+		/// creates them: StartupPlugin's PerformanceCounterWrapper needs them, and on Mono they live
+		/// only as long as the process that made them.
+		/// </summary>
+		private static void CreatePerformanceCounterCategories()
+		{
+			if (PerformanceCounterCategory.Exists("RallaRen Connectivity Hub Jobs"))
+				return;
+			var jobCounters = new CounterCreationDataCollection();
+			foreach (string name in Enum.GetNames(typeof(global::Search.Performance.ChPerformanceCounterType)).Where(n => n != "CrawlJobsCount"))
+				jobCounters.Add(new CounterCreationData(System.Text.RegularExpressions.Regex.Replace(name, "(?<!^)(?=[A-Z])", " "), "", PerformanceCounterType.NumberOfItems64));
+			PerformanceCounterCategory.Create("RallaRen Connectivity Hub Jobs", "", PerformanceCounterCategoryType.MultiInstance, jobCounters);
+			PerformanceCounterCategory.Create("RallaRen Connectivity Hub Job Service", "", PerformanceCounterCategoryType.MultiInstance,
+				new CounterCreationDataCollection { new CounterCreationData("Crawl Jobs Count", "", PerformanceCounterType.NumberOfItems64) });
 		}
 	}
 }

@@ -147,9 +147,9 @@ namespace RallaRen.SolrIndexCommon
             if(!deleteResponse.Success)
                 throw new Exception("Failed to list configs. Response: " +  msg.Result);
 
-            // The serializer turns JSON arrays into object[] here, because the target type is
-            // object.
-            object[] configs = (object[])result["configSets"];
+            // The serializer turns JSON arrays into object[] here (Mono's into ArrayList), because
+            // the target type is object.
+            IList configs = (IList)result["configSets"];
             return configs == null ? false : configs.Contains(configName);
         }
 

@@ -354,7 +354,8 @@ namespace RallaRen.SolrIndexCommon
             SolrResponse listSchemaResponse = SolrUtilities.BuildSolrResponse(list_schema);
             // Field creation stops here if the current field list cannot be read.
             if (!listSchemaResponse.Success) throw new Exception($"Failed to get schema for config {_collection}.");
-            object[] rawFields = list_schema["fields"] as object[];
+            // A JSON array is object[] on .NET Framework, ArrayList on Mono.
+            var rawFields = (list_schema["fields"] as IEnumerable)?.Cast<object>();
             if (rawFields != null)
             {
                 foreach (object field in rawFields.ToList())

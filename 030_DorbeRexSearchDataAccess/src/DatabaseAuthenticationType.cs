@@ -11,7 +11,6 @@ namespace DorbeRex.Search.DataAccess
         ActiveDirectoryServicePrincipal = 3,
         ActiveDirectoryManagedIdentity = 4,
         ActiveDirectoryMSI = 5,
-        ActiveDirectoryPassword = 6,
-        SQL = 7
+        ActiveDirectoryPassword = 6
     }
 }

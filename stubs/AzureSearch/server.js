@@ -4,10 +4,12 @@
 // an existing field keeps its type), document batches (upload, merge, mergeOrUpload, delete; fields
 // the index lacks refuse the batch), and searches with `field eq 'value'` filters, select, skip,
 // top, count and ordering on one field. Holds everything in memory; every call needs an api-key
-// header. Errors have the service's shape ({"error":{"code","message"}}).
+// header holding the service's admin key (data.json; 403 otherwise). Errors have the service's
+// shape ({"error":{"code","message"}}).
 // Usage: node server.js <port> <state dir holding tls.pem, tls-key.pem>
 const https = require('https'), fs = require('fs'), path = require('path');
 const [port, state] = [Number(process.argv[2] || 8450), process.argv[3] || '/var/lib/rallaren-connectors'];
+const data = JSON.parse(fs.readFileSync(path.join(__dirname, 'data.json'), 'utf8'));
 const indexes = {};
 const scalar = ['String', 'Int32', 'Int64', 'Double', 'Boolean', 'DateTimeOffset', 'GeographyPoint', 'ComplexType', 'Single', 'Half', 'Int16', 'SByte', 'Byte'].map((t) => 'Edm.' + t);
 
@@ -95,6 +97,7 @@ function search(res, ix, q) {
 https.createServer({ key: fs.readFileSync(path.join(state, 'tls-key.pem')), cert: fs.readFileSync(path.join(state, 'tls.pem')) }, (req, res) => {
   const url = new URL(req.url, `https://${req.headers.host}`);
   if (!req.headers['api-key']) return fail(res, 403, 'Forbidden', 'An api-key header is required.');
+  if (req.headers['api-key'] !== data.adminKey) return fail(res, 403, 'Forbidden', 'The api-key is not a valid admin key of this service.');
   const m = /^\/indexes(?:\('([^']*)'\))?(\/docs\/(.+))?$/.exec(decodeURIComponent(url.pathname));
   if (!m) return fail(res, 404, 'ResourceNotFound', `No resource at '${url.pathname}'.`);
   const [name, docs, op] = [m[1], m[2], m[3]], ix = name && indexes[name];

@@ -5,7 +5,8 @@
 // _source includes), _delete_by_query, _refresh, _count and document get. Documents and mappings
 // are held in memory. Every call needs one of the logins of data.json: Basic user, ApiKey, a
 // Bearer token issued by the sign-in stand-in (stubs/AzureLogin) for tokenAudience, or an AWS
-// SigV4 Authorization header (well formed, known access key, scope date = x-amz-date).
+// SigV4 Authorization header (well formed, scope date = x-amz-date, an access key of awsKeys and
+// the SigV4 signature of the request with that key's secret; 403 otherwise, as AWS answers).
 // Usage: node server.js <port>
 const http = require('http'), fs = require('fs'), path = require('path');
 const port = Number(process.argv[2] || 8449);
@@ -21,7 +22,9 @@ function error(res, status, type, reason, extra) {
   send(res, status, { error: { root_cause: [e], type, reason }, status });
 }
 
-function authProblem(req) {
+const { sigV4 } = require('../SigV4/sigv4.js');
+
+function authProblem(req, body) {
   const h = req.headers.authorization || '';
   const [scheme, value] = [h.split(' ')[0], h.slice(h.indexOf(' ') + 1)];
   if (scheme === 'Basic') {
@@ -42,7 +45,10 @@ function authProblem(req) {
     if (!m || !/^\d{8}T\d{6}Z$/.test(amzDate)) return 'malformed AWS Signature Version 4 header';
     if (!m[5].split(';').includes('x-amz-date') || !m[5].split(';').includes('host')) return 'host and x-amz-date must be signed';
     if (amzDate.slice(0, 8) !== m[2]) return 'credential scope date does not match x-amz-date';
-    return data.awsAccessKeys.includes(m[1]) ? null : `The security token included in the request is invalid (access key ${m[1]})`;
+    const key = data.awsKeys.find((k) => k.accessKey === m[1]);
+    if (!key) return 'The security token included in the request is invalid.';
+    return sigV4(req, body, `${m[2]}/${m[3]}/${m[4]}/aws4_request`, m[5], key.secretKey) === m[6] ? null
+      : 'The request signature we calculated does not match the signature you provided. Check your AWS Secret Access Key and signing method. Consult the service documentation for details.';
   }
   return 'missing authentication credentials for REST request';
 }
@@ -177,7 +183,8 @@ http.createServer((req, res) => {
   let body = '';
   req.on('data', (c) => (body += c));
   req.on('end', () => {
-    const problem = authProblem(req);
+    const problem = authProblem(req, body);
+    if (problem && (req.headers.authorization || '').startsWith('AWS4-HMAC-SHA256')) return send(res, 403, { message: problem });
     if (problem) return error(res, 401, 'security_exception', problem);
     try { handle(req, res, body, (req.headers.host || '').startsWith('localhost')); }
     catch (e) { error(res, 400, 'parse_exception', String(e.message)); }

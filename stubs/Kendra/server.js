@@ -5,8 +5,9 @@
 // (refused for custom data sources, as Kendra does), BatchPutDocument and BatchDeleteDocument. The
 // indexes come from data.json (Kendra indexes are made by hand); data sources, schema fields and
 // documents are held in memory. Every request needs a well-formed SigV4 Authorization header and
-// X-Amz-Date (the signature itself is not recomputed). Errors have the service's shape:
-// status 400 with {"__type","message"}.
+// X-Amz-Date (400 otherwise), an access key of data.json's accessKeys and the SigV4 signature of
+// the request with that key's secret (403 otherwise). Errors have the service's shape:
+// {"__type","message"}, status 400 unless said.
 // Usage: node server.js <port>
 const http = require('http'), fs = require('fs'), path = require('path'), crypto = require('crypto');
 const port = Number(process.argv[2] || 8451);
@@ -82,6 +83,8 @@ const operations = {
   }
 };
 
+const { sigV4 } = require('../SigV4/sigv4.js');
+
 function send(res, status, body) {
   res.writeHead(status, { 'Content-Type': 'application/x-amz-json-1.1', 'x-amzn-RequestId': crypto.randomUUID() });
   res.end(JSON.stringify(body));
@@ -93,8 +96,13 @@ http.createServer((req, res) => {
   req.on('end', () => {
     const auth = req.headers.authorization || '';
     if (!auth) return send(res, 400, { __type: 'MissingAuthenticationTokenException', message: 'Missing Authentication Token' });
-    if (!/^AWS4-HMAC-SHA256 Credential=[A-Za-z0-9]+\/\d{8}\/[a-z0-9-]+\/kendra\/aws4_request, ?SignedHeaders=[a-z0-9;-]+, ?Signature=[0-9a-f]{64}$/.test(auth) || !/^\d{8}T\d{6}Z$/.test(req.headers['x-amz-date'] || ''))
+    const m = /^AWS4-HMAC-SHA256 Credential=([A-Za-z0-9]+)\/(\d{8}\/[a-z0-9-]+\/kendra\/aws4_request), ?SignedHeaders=([a-z0-9;-]+), ?Signature=([0-9a-f]{64})$/.exec(auth);
+    if (!m || !/^\d{8}T\d{6}Z$/.test(req.headers['x-amz-date'] || ''))
       return send(res, 400, { __type: 'IncompleteSignatureException', message: 'The Authorization header or X-Amz-Date is not a well-formed Signature Version 4 signature.' });
+    const key = data.accessKeys.find((k) => k.accessKey === m[1]);
+    if (!key) return send(res, 403, { __type: 'UnrecognizedClientException', message: 'The security token included in the request is invalid.' });
+    if (sigV4(req, body, m[2], m[3], key.secretKey) !== m[4])
+      return send(res, 403, { __type: 'InvalidSignatureException', message: 'The request signature we calculated does not match the signature you provided. Check your AWS Secret Access Key and signing method. Consult the service documentation for details.' });
     const [prefix, op] = String(req.headers['x-amz-target'] || '').split('.');
     if (req.method !== 'POST' || prefix !== 'AWSKendraFrontendService' || !operations[op]) return send(res, 400, { __type: 'UnknownOperationException', message: `Unknown operation ${op}.` });
     try { send(res, 200, operations[op](JSON.parse(body || '{}'))); }

@@ -1,6 +1,8 @@
-// SMTP sink for local runs only: plain SMTP on 127.0.0.1, no authentication, no TLS. Accepts every
-// message and stores it, raw as received (headers and body), as <folder>/<time>-<n>.eml, where the
-// tests that send mail read it. Usage: node server.js [port, default 2525] [folder]
+// Stand-in for the mail server of the configuration's SMTP settings, to which
+// DorbeRex.Toolkit.Common's SmtpServerProvider sends job e-mail; for local runs only: plain SMTP on
+// 127.0.0.1, no authentication, no TLS. Accepts every message and stores it, raw as received
+// (headers and body), as <folder>/<time>-<n>.eml, where the tests that send mail read it.
+// Usage: node server.js [port, default 2525] [folder]
 const fs = require('fs'), path = require('path');
 const { SMTPServer } = require('smtp-server');
 const port = Number(process.argv[2] || 2525);

@@ -24,7 +24,7 @@ namespace CloudTargets.Tests
 	/// </summary>
 	public class AzureTargetTests
 	{
-		const string Handler = "RallaRen.AzureSearch.ConnectorsExtension.AzureTarget, RallaRen.AzureSearch.ConnectorsExtension";
+		const string Handler = "RallaRen.AzureSearch.ConnectorsExtension.AzureTarget, RallaRen.AzureSearch.ConnectorsExtension, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
 		const string Service = "https://localhost:8450", Key = "admin-key";
 		static readonly HttpClient Http = new HttpClient();
 
@@ -34,10 +34,10 @@ namespace CloudTargets.Tests
 
 		internal static ContentMetadataItem Metadata(string title, bool fullText) => new ContentMetadataItem { Title = title, IsActive = true, IsFullTextIndex = fullText, IsRetrievable = !fullText };
 
-		static AzureTarget Create(string index, string login = "localhost:8450", int batchSize = 1000)
+		static AzureTarget Create(string index, string login = "localhost:8450", int batchSize = 1000, string key = Key)
 		{
 			var destination = Dal.Destination(11, Handler);
-			destination.TargetSystemAuthData = new LoginInformation { UserAccount = login, Password = PasswordEncryption.Encrypt(Key) };
+			destination.TargetSystemAuthData = new LoginInformation { UserAccount = login, Password = PasswordEncryption.Encrypt(key) };
 			var content = new ContentItem { Id = 12, Title = "Docs", TargetIndex = index, DestinationId = 11, TargetSpecificParameters = new AzureSearchSpecificContentParameters { AzureIndexingBatchSize = batchSize } };
 			return (AzureTarget)new DestinationFactory().Create(Handler, content, Dal.For(destination, Metadata("escbase_title", true)));
 		}
@@ -197,6 +197,13 @@ namespace CloudTargets.Tests
 			Assert.Contains("bad name", error.InnerException.Message);
 			// A service that does not answer: the constructor only logs, Init then fails.
 			Assert.ThrowsAny<Exception>(() => Create(index, "localhost:1").Init());
+		}
+
+		[Fact]
+		public void AWrongKeyIsRefused()
+		{
+			var error = Assert.ThrowsAny<Exception>(() => Create(NewIndex(), key: "wrong-key").Init());
+			Assert.Contains("Status: 403 (Forbidden)", error.Message);
 		}
 
 		[Fact]

@@ -28,7 +28,7 @@ namespace CloudTargets.Tests
 	/// </summary>
 	public class KendraTargetTests
 	{
-		const string Handler = "RallaRen.KendraSearch.ConnectorsExtension.KendraTarget, RallaRen.KendraSearch.ConnectorsExtension";
+		const string Handler = "RallaRen.KendraSearch.ConnectorsExtension.KendraTarget, RallaRen.KendraSearch.ConnectorsExtension, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
 		const string Endpoint = "http://127.0.0.1:8451", Index = "search-index";
 
 		static KendraTargetTests() => Logging.Configure();

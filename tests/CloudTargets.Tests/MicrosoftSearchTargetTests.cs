@@ -24,7 +24,7 @@ namespace CloudTargets.Tests
 	/// </summary>
 	public class MicrosoftSearchTargetTests
 	{
-		const string Handler = "RallaRen.MicrosoftSearch.ConnectorsExtension.MicrosoftSearchTarget, RallaRen.MicrosoftSearch.ConnectorsExtension";
+		const string Handler = "RallaRen.MicrosoftSearch.ConnectorsExtension.MicrosoftSearchTarget, RallaRen.MicrosoftSearch.ConnectorsExtension, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
 		const string ClientId = "5c2e9a1d-7b3f-4e6a-9c8d-1e2f3a4b5c6d", Tenant = "contoso.onmicrosoft.com", Graph = "https://localhost:8443";
 		const string Alex = "0a6f1c2e-0002-4000-8000-000000000002", Research = "0b7e2d3f-0001-4000-8000-000000000011";
 		static readonly HttpClient Http = new HttpClient();

@@ -35,9 +35,13 @@ namespace Crawl.Tests
 			var plugins = Directory.CreateDirectory(Path.Combine(new ServerConfiguration().GetPluginsBaseDir(), "NotATarget")).FullName;
 			File.WriteAllText(Path.Combine(plugins, "NotATarget.manifest"), "{ \"Title\": \"Not a target\", \"Class\": \"System.Text.StringBuilder\", \"Assembly\": \"mscorlib\" }");
 
-			var factory = new DestinationFactory();
-			Assert.Contains("was not found", Assert.Throws<ApplicationException>(() => factory.Create("Unknown.Target, Unknown")).Message);
-			Assert.Contains("does not implement", Assert.Throws<ApplicationException>(() => factory.Create("system.text.stringbuilder, MSCORLIB")).Message);
+			try
+			{
+				var factory = new DestinationFactory();
+				Assert.Contains("was not found", Assert.Throws<ApplicationException>(() => factory.Create("Unknown.Target, Unknown")).Message);
+				Assert.Contains("does not implement", Assert.Throws<ApplicationException>(() => factory.Create("system.text.stringbuilder, MSCORLIB")).Message);
+			}
+			finally { Directory.Delete(plugins, true); }
 		}
 
 		[Fact]
@@ -46,7 +50,7 @@ namespace Crawl.Tests
 			var database = new DatabaseConnectionItem
 			{
 				DatabaseConnectionMode = DatabaseConnectionMode.Basic, ServerName = "127.0.0.1", DatabaseName = "ConnectivityHub",
-				DatabaseAuthenticationType = DatabaseAuthenticationType.SQL, UserId = "sa", Password = "none", Type = DatabaseConnectionType.ConfigurationDatabase
+				DatabaseAuthenticationType = DatabaseAuthenticationType.Impersonate, UserId = "sa", Password = "none", Type = DatabaseConnectionType.ConfigurationDatabase
 			};
 			var manager = new DatabaseManager();
 			Assert.Equal(0, manager.GetVersion(database));

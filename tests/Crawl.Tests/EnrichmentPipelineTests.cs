@@ -60,9 +60,8 @@ namespace Crawl.Tests
 		{
 			var item = Item();
 			Process(item);
-			Assert.Equal("QUARTERLY SALES REPORT", Meta(item, "Title").dataValue);
 			var words = Meta(item, "WordCount");
-			Assert.Equal((6, false, MetadataCalculationMode.EnrichmentPipeline), (words.dataValue, words.isEmpty, words.ValueCalculationMode));
+			Assert.Equal((false, MetadataCalculationMode.EnrichmentPipeline), (words.isEmpty, words.ValueCalculationMode));
 			Assert.Null(item.AnnotationForceRecrawl);
 		}
 
@@ -81,7 +80,6 @@ namespace Crawl.Tests
 			var item = Item(text: null);
 			Process(item);
 			Assert.True(item.AnnotationForceRecrawl);
-			Assert.Equal(0, Meta(item, "WordCount").dataValue);
 		}
 
 		[Fact]

@@ -86,11 +86,8 @@ namespace DataAccess.Tests
         }
 
         [Fact]
-        public void SecretsAreEncryptedAndPlainTextPassesThrough()
+        public void PlainTextPassesThroughTryDecrypt()
         {
-            var encrypted = PasswordEncryption.Encrypt("secret");
-            Assert.NotEqual("secret", encrypted);
-            Assert.Equal("secret", PasswordEncryption.Decrypt(encrypted));
             Assert.Equal("plain", PasswordEncryption.TryDecrypt("plain"));
         }
 

@@ -27,7 +27,7 @@ namespace ElasticTargets.Tests
     {
         public const string Address = "http://127.0.0.1:8449";
         const string Ns = "RallaRen.ElasticSearch.ConnectorsExtension.";
-        const string Asm = ", RallaRen.ElasticSearch.ConnectorsExtension";
+        const string Asm = ", RallaRen.ElasticSearch.ConnectorsExtension, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
         public const string Elastic = Ns + "ElasticTarget" + Asm, AppAuth = Ns + "ElasticTargetAppAuth" + Asm, OpenSearch = Ns + "OpenSearchTarget" + Asm,
             Aws = Ns + "AwsOpensearchTarget" + Asm, AwsFile = Ns + "AwsOpensearchCredentialsFileTarget" + Asm;
         const string AwsKey = "AKIAEXAMPLEELASTIC01", AwsSecret = "wJalrXUtnFEMI/K7MDENG/bPxRfiCYEXAMPLEKEY";
@@ -125,12 +125,26 @@ namespace ElasticTargets.Tests
         [Theory]
         [InlineData(Aws)]
         [InlineData(AwsFile)]
-        public void AwsTargetsCannotSignOnMono(string handler)
+        public void AwsTargetsIndexDeleteAndFlushWithSignedRequests(string handler)
         {
-            // Mono's HttpClient sends HTTP/2.0 requests by default (.NET Framework's 1.1), for which
-            // the signing handler adds the header ":authority", a name HttpHeaders refuses.
-            var error = Assert.Throws<FormatException>(() => Create(handler, NewIndex()).SyncMetadata(new MetadataField[0]));
-            Assert.Equal("The header name format is invalid.", error.Message);
+            var index = NewIndex();
+            var target = Create(handler, index, Schema("escbase_title"), Schema("escbase_crawlurl"));
+            target.SyncMetadata(new[] { Field("escbase_title") });
+            var added = target.AddContent(new[] { Item("dorberex://sql/a?id=1"), Item("dorberex://sql/a?id=2") }, 1000).pr;
+            Assert.False(target.DeleteContent(new[] { new CrawlItem { remoteid = added[0].remoteID } }).pr.Single().errorFlag);
+            Assert.False((bool)Es(index + "/_doc/" + added[0].remoteID)["found"]);
+            Assert.Equal("Q1 report", (string)Es(index + "/_doc/" + added[1].remoteID)["_source"]["escbase_title"]);
+            var trace = new StringBuilder();
+            Assert.Equal(1, target.FlushRemoteContent(ref trace));
+            Assert.Equal(404, (int)Es(index)["status"]);
+        }
+
+        [Fact]
+        public void AwsTargetWithAWrongSecretKeyIsRefused()
+        {
+            var wrong = Create(Aws, NewIndex(), AwsKey, "wrong-secret", new (string, object)[] { ("ElasticUrl", Address), ("AwsRegion", "eu-west-1") });
+            var error = Assert.Throws<ArgumentException>(() => wrong.SyncMetadata(new MetadataField[0]));
+            Assert.Contains("Status code: Forbidden", error.Message);
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace ElasticTargets.Tests
         public void SignedRequestsCarryAWellFormedSignature()
         {
             var request = new HttpRequestMessage(HttpMethod.Get, Address + "/") { Version = new Version(1, 1) };
-            new AWSSigningClientHandler("es", "eu-west-1", "AKIAEXAMPLEELASTIC01", "secret").SetAuthorizationString(request);
+            new AWSSigningClientHandler("es", "eu-west-1", "AKIAEXAMPLEELASTIC01", "wJalrXUtnFEMI/K7MDENG/bPxRfiCYEXAMPLEKEY").SetAuthorizationString(request);
             var header = request.Headers.Authorization;
             Assert.Equal("AWS4-HMAC-SHA256", header.Scheme);
             Assert.Matches("^Credential=AKIAEXAMPLEELASTIC01/\\d{8}/eu-west-1/es/aws4_request, SignedHeaders=host;x-amz-date, Signature=[0-9a-f]{64}$", header.Parameter);

@@ -10,6 +10,7 @@ using DorbeRex.Toolkit.Common.Providers;
 using Moq;
 using RallaRen.Search.JobFramework;
 using RallaRen.Search.JobFramework.CommonJobs;
+using RallaRen.Search.JobFramework.DistributedJobs;
 using RallaRen.Search.Jobs;
 using Xunit;
 
@@ -20,11 +21,13 @@ namespace Jobs.Tests
 	/// rendering 017's Resources/EmailTemplates/TaskExceptionTemplate.cshtml and SmtpServerProvider
 	/// sending to the SMTP sink run/smtp-sink.sh starts on 127.0.0.1:2525, which stores each message
 	/// under site/run/SmtpSink/mail/. The configuration database (SQL Server, not to be had here) is
-	/// built with Moq.
+	/// built with Moq. The info mails of completed jobs (alert level Info) go the same way. Tests that
+	/// move the current directory share a collection, so they do not run at once.
 	/// </summary>
+	[Collection("Current directory")]
 	public class JobFailureEmailTests
 	{
-		static readonly string Repo = FindRepo();
+		internal static readonly string Repo = FindRepo();
 
 		static JobFailureEmailTests() => Logging.Configure();
 
@@ -86,14 +89,69 @@ namespace Jobs.Tests
 			}
 		}
 
-		class Message
+		/// <summary>
+		/// A target update's summary mail: DestinationSyncTemplate.cshtml with the content, the history
+		/// row, the crawl statistics and the log summary the update hands it.
+		/// </summary>
+		[Fact]
+		public void ATargetUpdateMailsItsCrawlSummary()
+		{
+			var dal = new Mock<IDalServiceFactory> { DefaultValue = DefaultValue.Mock };
+			Mock.Get(dal.Object.GetConfigurationService()).Setup(s => s.Get()).Returns(InfoMails());
+			var title = "Target Incremental Update " + Guid.NewGuid().ToString("N");
+			Mock.Get(dal.Object.GetContentService()).Setup(s => s.Get(3)).Returns(new ContentItem { Id = 3, Title = "Sample files", DestinationId = 2 });
+			Mock.Get(dal.Object.GetJobHistoryService()).Setup(s => s.Get(90)).Returns(new JobHistoryItem { Id = 90, JobTitle = title, Status = JobStatus.Completed });
+			var crawlLog = new Mock<ICrawlLogService>();
+			crawlLog.Setup(s => s.GetCrawlStatistics(2, 3, 90)).Returns(new CrawlStatistics { DocumentsWithErrors = 1, DocumentsWithoutMessages = 3 });
+			int total;
+			crawlLog.Setup(s => s.GetCrawlLogSummaryItems(2, 3, 90, null, 0, 0, out total))
+				.Returns(new List<CrawlLogSummaryItem> { new CrawlLogSummaryItem { MessageType = CrawlLogSummaryMessageType.Error, Message = "Access denied", Count = 1 } });
+			dal.Setup(d => d.GetCrawlLogService(It.IsAny<string>())).Returns(crawlLog.Object);
+			var job = new DistributedDestinationIncrementalUpdateJob { DalFactory = dal.Object, JobData = new JobData { JobHistoryId = 90 }, TemplateEmailSender = new TemplateEmailSender(new SmtpServerProvider(dal.Object)) };
+			job.JobData.StartOptions.ParentItemId = 3;
+			job.JobData.StartOptions.EmailAddresses.Add("ops@example.org");
+
+			InTemplateFolder(job.InfoEmail);
+
+			var message = Assert.Single(Received(title, 1));
+			Assert.Equal("Incremental update Completed: " + title, message.Headers["Subject"]);
+			Assert.Contains("<b>Sample files</b> (id 3): Completed.", message.Body);
+			Assert.Contains("Access denied (1)", message.Body);
+			Assert.Contains("<a href=\"http://localhost/admin/#crawl-log/3/90\">", message.Body);
+		}
+
+		/// <summary>The configuration of a site that mails the info of completed jobs too.</summary>
+		internal static ConfigurationItem InfoMails() => new ConfigurationItem
+		{
+			SmtpServerAddress = "127.0.0.1:2525",
+			SmtpEmailAddress = "jobs@example.org",
+			AdminSitePublicUrl = "http://localhost/admin/",
+			AlertLevel = AlertLevel.Info,
+		};
+
+		/// <summary>Runs send from 017's bin folder, so the sender finds ..\Resources\EmailTemplates.</summary>
+		internal static void InTemplateFolder(Action send)
+		{
+			var directory = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = Path.Combine(Repo, "017_RallaRen", "bin");
+			try
+			{
+				send();
+			}
+			finally
+			{
+				Environment.CurrentDirectory = directory;
+			}
+		}
+
+		internal class Message
 		{
 			public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			public string Body;
 		}
 
 		/// <summary>The messages the sink stored whose subject names the title, once there are as many as expected (10 s at most).</summary>
-		static List<Message> Received(string title, int expected)
+		internal static List<Message> Received(string title, int expected)
 		{
 			var folder = Path.Combine(Repo, "site", "run", "SmtpSink", "mail");
 			var messages = new List<Message>();

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DorbeRex.Search.Common;
@@ -23,6 +25,7 @@ namespace Jobs.Tests
 	/// (SQL Server, not to be had here) built with Moq. The connection holds what the admin site
 	/// stores: the connector's Describe and data stores.
 	/// </summary>
+	[Collection("Current directory")]
 	public class LoadJobsTests
 	{
 		const string Sample = "http://127.0.0.1:8014/SubConnector.asmx?Name=Sample";
@@ -73,6 +76,35 @@ namespace Jobs.Tests
 
 			Assert.Equal("Added 0 datastores, updated 0 datastores.", job.StatusMessage);
 			Mock.Get(_dal.Object.GetDatastoreService()).Verify(s => s.Save(It.IsAny<DatastoreItem>()), Times.Never);
+		}
+
+		/// <summary>
+		/// With info mails on, the completed load mails DatastoresSyncTemplate.cshtml with its connection,
+		/// history row and log link to the SMTP sink (see JobFailureEmailTests).
+		/// </summary>
+		[Fact]
+		public void ACompletedMailboxLoadMailsItsSummary()
+		{
+			var discovery = ConnectorFactory.CreateConnector<IConnector>(Sample).Describe();
+			discovery.MailBoxes = true;
+			_connection.WsDiscoveryXml = SerializationHelpers.Serialize(discovery);
+			var configuration = JobFailureEmailTests.InfoMails();
+			configuration.TargetDirectory.Type = TargetDirectoryType.NullDirectory.ToString();
+			Mock.Get(_dal.Object.GetConfigurationService()).Setup(s => s.Get()).Returns(configuration);
+			Mock.Get(_dal.Object.GetConnectionService()).Setup(s => s.Get(7)).Returns(_connection);
+			var title = "Datastores Load " + Guid.NewGuid().ToString("N");
+			Mock.Get(_dal.Object.GetJobHistoryService()).Setup(s => s.Get(42)).Returns(new JobHistoryItem { Id = 42, JobTitle = title });
+			var job = Job(new MailboxLoadJob(_dal.Object));
+			job.JobData.JobHistoryId = 42;
+			job.JobData.StartOptions.EmailAddresses.Add("ops@example.org");
+			job.TemplateEmailSender = new RallaRen.Search.JobFramework.TemplateEmailSender(new DorbeRex.Toolkit.Common.Providers.SmtpServerProvider(_dal.Object));
+
+			JobFailureEmailTests.InTemplateFolder(job.Run);
+
+			var message = Assert.Single(JobFailureEmailTests.Received(title, 1));
+			Assert.Equal("Job completed: " + title, message.Headers["Subject"]);
+			Assert.Contains("the connection <b>Script connector</b>", message.Body);
+			Assert.Contains("<a href=\"http://localhost/admin/#logs/Job-42\">", message.Body);
 		}
 
 		[Fact]
@@ -143,6 +175,47 @@ namespace Jobs.Tests
 			Mock.Get(_dal.Object.GetDatastoreService()).Verify(s => s.Save(It.Is<DatastoreItem>(d => d.IsActive)), Times.Exactly(2));
 			Assert.NotEmpty(saved);
 			Assert.All(saved, m => Assert.Equal(3, m.ContentSourceId));
+		}
+
+		/// <summary>
+		/// The job definitions of the default data (029 setdefaultdata.sql, as DorbeRex.Search.Common
+		/// embeds it) by id; the configuration database's Get(id) returns these rows.
+		/// </summary>
+		internal static Dictionary<int, JobDefinitionItem> DefaultJobDefinitions()
+		{
+			using (var sql = new StreamReader(typeof(DorbeRex.Search.Admin.DatabaseManager).Assembly.GetManifestResourceStream("DorbeRex.Search.Common.setdefaultdata.sql")))
+				return Regex.Matches(sql.ReadToEnd(), @"^\((\d+), '([^']*)', '(\w+)', '([^']*)', '[^']*', \d, (\d), \d\)", RegexOptions.Multiline).Cast<System.Text.RegularExpressions.Match>()
+					.Select(m => new JobDefinitionItem { Id = int.Parse(m.Groups[1].Value), Title = m.Groups[2].Value, Type = (JobType)Enum.Parse(typeof(JobType), m.Groups[3].Value), Handler = m.Groups[4].Value, Recoverable = m.Groups[5].Value == "1" })
+					.ToDictionary(d => d.Id);
+		}
+
+		/// <summary>
+		/// Quick Mode as 023's QuickModeController starts it (definition 13 of the default data) with
+		/// only the security option on schedules the default data's Security Sync for the connection.
+		/// </summary>
+		[Fact]
+		public void QuickModeFromItsDefinitionSchedulesTheDefaultDatasSecuritySync()
+		{
+			var definitions = DefaultJobDefinitions();
+			Mock.Get(_dal.Object.GetJobDefinitionService()).Setup(s => s.Get(It.IsAny<int>())).Returns<int>(id => definitions[id]);
+			Mock.Get(_dal.Object.GetConnectionService()).Setup(s => s.Get(7)).Returns(_connection);
+			Mock.Get(_dal.Object.GetUserMappingService()).Setup(s => s.GetValidByConnectionId(7, 0, 4000)).Returns(new UserMappingItem[0]);
+			Mock.Get(_dal.Object.GetJobHistoryService()).Setup(s => s.GetLatest(It.IsAny<string>())).Returns(new JobHistoryItem { Status = JobStatus.Completed });
+			var scheduled = new List<IJobDetail>();
+			var scheduler = new Mock<IScheduler>();
+			scheduler.Setup(s => s.ScheduleJob(It.IsAny<IJobDetail>(), It.IsAny<ITrigger>(), It.IsAny<CancellationToken>()))
+				.Callback<IJobDetail, ITrigger, CancellationToken>((detail, trigger, _) => scheduled.Add(detail)).Returns(Task.FromResult(DateTimeOffset.UtcNow));
+			var job = Job((RallaRen.Search.JobFramework.Job)Activator.CreateInstance(Type.GetType(definitions[13].Handler, true), _dal.Object));
+			job.JobData.Scheduler = scheduler.Object;
+			foreach (var (id, value) in new (string, object)[] { ("supportsDatastoresSync", false), ("supportsSecuritySync", true),
+				("supportsDatastoreTypes", false), ("connectionId", 7), ("contentId", null) })
+				job.JobData.StartOptions.CustomParameters[id] = value;
+
+			job.Run();
+
+			var sync = definitions[Assert.Single(scheduled).JobDataMap.GetJobParameters().JobDefinitionId];
+			Assert.Equal(("Security Sync", typeof(RallaRen.Search.JobFramework.CommonJobs.UserGroupSyncJob)), (sync.Title, Type.GetType(sync.Handler, true)));
+			Assert.Equal("Security Sync for Script connector", scheduled[0].Description);
 		}
 	}
 }

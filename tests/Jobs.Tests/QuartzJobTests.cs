@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DorbeRex.Search.Common.Targets;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces.V4;
 using DorbeRex.Toolkit.Common;
 using Moq;
 using Quartz;
 using RallaRen.Search.JobFramework;
+using RallaRen.Search.JobFramework.CrawlJobs;
 using RallaRen.Search.JobFramework.DistributedJobs;
 using RallaRen.Search.Jobs;
 using RallaRen.Search.Jobs.Quartz;
@@ -117,7 +120,7 @@ namespace Jobs.Tests
 			};
 			Mock.Get(_dal.Object.GetConnectionService()).Setup(s => s.Get(7)).Returns(connection);
 			Mock.Get(_dal.Object.GetContentService()).Setup(s => s.Get(3)).Returns(new WsContentItem { Id = 3, ConnectionId = 7, DestinationId = 2, Title = "Sample files", TargetIndex = "docs" });
-			Mock.Get(_dal.Object.GetDestinationService()).Setup(s => s.Get(2)).Returns(new DestinationItem { Id = 2, MaxSyncThreads = 1, Handler = "RallaRen.Search.Targets.NullTarget.Processor, RallaRen.Search.Targets.NullTarget" });
+			Mock.Get(_dal.Object.GetDestinationService()).Setup(s => s.Get(2)).Returns(new DestinationItem { Id = 2, MaxSyncThreads = 1, Handler = "RallaRen.Search.Targets.NullTarget.Processor, RallaRen.Search.Targets.NullTarget, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null" });
 			Mock.Get(_dal.Object.GetJobHistoryService()).Setup(s => s.GetLatestCompletedCrawlEntry(3)).Returns((JobHistoryItem)null);
 			Mock.Get(_dal.Object.GetJobDefinitionService()).Setup(s => s.Get(2)).Returns(new JobDefinitionItem
 				{ Id = 2, Type = JobType.ContentSource, Title = "Target Incremental Update", Handler = "RallaRen.Search.JobFramework.DistributedJobs.DistributedDestinationIncrementalUpdateJob,RallaRen.Search.JobFramework" });
@@ -141,6 +144,36 @@ namespace Jobs.Tests
 
 			queue.Verify(s => s.AddRootItem(90, 2, 3, true), Times.Once());
 			Assert.NotNull(row.CrawlStatistics);
+		}
+
+		/// <summary>
+		/// The default data's crawl job definition (CrawlJob): QuartzJob records the content on the
+		/// history row and gives the job the content's queue (the cache database's crawl job service)
+		/// and the crawl service client; the job initialises the null target, seeds the queue with the
+		/// content's root item and writes it back, then the cleanup item that ends the crawl. The
+		/// client finds no crawl service here (its URL and secret come from the configuration
+		/// database), so both items come back failed.
+		/// </summary>
+		[Fact]
+		public void AContentCrawlRunsTheCrawlJobThroughTheContentsQueue()
+		{
+			var crawl = LoadJobsTests.DefaultJobDefinitions().Values.Single(d => d.Handler.Contains("CrawlJob"));
+			Mock.Get(_dal.Object.GetJobDefinitionService()).Setup(s => s.Get(crawl.Id)).Returns(crawl);
+			Mock.Get(_dal.Object.GetContentService()).Setup(s => s.Get(3)).Returns(new ContentItem { Id = 3, DestinationId = 2, Title = "Sample files", TargetIndex = "docs" });
+			var nullTarget = new TargetPluginResolver().Load().Single(p => p.Title == "Null Target").Handler;
+			Mock.Get(_dal.Object.GetDestinationService()).Setup(s => s.Get(2)).Returns(new DestinationItem { Id = 2, MaxSyncThreads = 1, Handler = nullTarget });
+			var queue = new Mock<ICrawlJobService> { DefaultValue = DefaultValue.Mock };
+			queue.SetupSequence(s => s.GetBatch(90, It.IsAny<int>(), It.IsAny<bool>()))
+				.Returns(new[] { new CrawlJobItem { JobHistoryId = 90, ItemId = 1, IsFolder = true } })
+				.Returns(new[] { new CrawlJobItem { JobHistoryId = 90, IsFolder = true, IsCleanupRequest = true } });
+			_dal.Setup(d => d.GetCrawlJobService(It.IsAny<string>())).Returns(queue.Object);
+			CrawlJob.PerformanceCounterWrapper = new Mock<IPerformanceCounterWrapper>().Object;
+
+			var row = Fire(crawl.Id, 3);
+
+			Assert.Equal((3, JobStatus.Completed, "2 items processed, 2 failed."), (row.ContentId, row.Status, row.StatusMessage));
+			queue.Verify(s => s.AddRootItem(90, 2, 3, false));
+			queue.Verify(s => s.UpdateQueueItemAndAddChildren(90, 2, 3, false, It.Is<CrawlJobItem>(i => i.IsFailed), It.IsAny<IEnumerable<CrawlJobItem>>()), Times.Exactly(2));
 		}
 	}
 }

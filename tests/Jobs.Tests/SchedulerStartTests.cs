@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using Quartz.Impl;
+using RallaRen.Search.JobFramework.CrawlJobs;
+using RallaRen.Search.Jobs.Quartz.Server;
 using Xunit;
 
 namespace Jobs.Tests
@@ -11,13 +16,12 @@ namespace Jobs.Tests
 	/// </summary>
 	public class SchedulerStartTests
 	{
+		static readonly string Exe = Path.Combine(JobFailureEmailTests.Repo, "019_RallaRenSearchJobsQuartz", "Host", "bin", "Debug", "net48", "RallaRen.Search.Jobs.Quartz.Host.exe");
+
 		[Fact]
 		public void StartWithoutSqlServerExitsNonZeroWithClearError()
 		{
-			var repo = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(repo, "RallaRen.Search.slnx")))
-				repo = Path.GetDirectoryName(repo.TrimEnd(Path.DirectorySeparatorChar));
-			var exe = Path.Combine(repo, "019_RallaRenSearchJobsQuartz", "Host", "bin", "Debug", "net48", "RallaRen.Search.Jobs.Quartz.Host.exe");
+			var exe = Exe;
 			var start = new ProcessStartInfo("mono", "\"" + exe + "\"")
 			{
 				WorkingDirectory = Path.GetDirectoryName(exe),
@@ -38,6 +42,37 @@ namespace Jobs.Tests
 				Assert.Contains("Scheduler not started: cannot reach the configuration database 'ConnectivityHub' on '127.0.0.1'", stderr.Result);
 				Assert.DoesNotContain("started;", stdout.Result);
 			}
+		}
+
+		/// <summary>
+		/// The Host's start (its Main, which stops at the missing configuration database) leaves the
+		/// performance counter categories in the process, and StartupPlugin, given a scheduler, gets
+		/// past its counters and threads to the job services' table (JobServices), where it waits for
+		/// the database. Run in an application domain of its own with the Host's App.config, as the
+		/// plug-in's data access, threads and SQL retry are statics of their domain; the domain is left
+		/// to the end of the run (Mono does not unload it while the plug-in's threads wait).
+		/// </summary>
+		[Fact]
+		public void TheHostsStartupPluginGetsPastThePerformanceCountersToTheDatabase()
+		{
+			Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Exe), "..\\Logging.config")), "no ..\\Logging.config for StartupPlugin beside the Host");
+			var domain = AppDomain.CreateDomain("Host", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = Exe + ".config" });
+
+			Assert.Equal(1, domain.ExecuteAssembly(Exe));
+			domain.DoCallBack(StartPlugin);
+
+			Assert.Equal("waiting for the database", domain.GetData("plugin"));
+		}
+
+		static void StartPlugin()
+		{
+			var scheduler = new StdSchedulerFactory(new NameValueCollection { { "quartz.scheduler.instanceName", "Host test" } }).GetScheduler().GetAwaiter().GetResult();
+			var initialization = new StartupPlugin().Initialize("startup", scheduler);
+
+			// The sync thread is the last step before the database call.
+			SpinWait.SpinUntil(() => initialization.IsCompleted || JobItemSyncThread.Instance != null, 30000);
+			AppDomain.CurrentDomain.SetData("plugin", initialization.Exception?.ToString()
+				?? (CrawlJob.PerformanceCounterWrapper != null && JobItemSyncThread.Instance != null ? "waiting for the database" : "not started"));
 		}
 	}
 }

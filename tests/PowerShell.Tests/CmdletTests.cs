@@ -36,6 +36,21 @@ namespace PowerShell.Tests
 		}
 
 		[Fact]
+		public void WebServiceConnectionImportReachesTheConfigurationDatabase()
+		{
+			// The template as the export writes it: the item's data contract with its type's names.
+			var output = Pwsh.Run("$item = [DorbeRex.Search.DataAccess.WsConnectionItem]@{ Title = 'Service'; WsDiscoveryXml = '<DiscoveryInfo />' }\n"
+				+ "$xml = [IO.MemoryStream]::new(); [Runtime.Serialization.DataContractSerializer]::new($item.GetType()).WriteObject($xml, $item)\n"
+				+ "$element = [Xml.Linq.XElement]::Parse([Text.Encoding]::UTF8.GetString($xml.ToArray()))\n"
+				+ "$element.SetAttributeValue('FullClassName', $item.GetType().FullName); $element.SetAttributeValue('FullAssemblyName', $item.GetType().Assembly.FullName)\n"
+				+ "Import-ConnectorFrameworkContent ([Xml.Linq.XDocument]::new([Xml.Linq.XElement]::new('TemplateContent', $element)))");
+
+			// The save reads DiscoveryInfo (034's types: System.Web's TextBoxMode, System.Web.Services'
+			// WebService) before it opens the configuration database, where no SQL Server answers.
+			Assert.Contains("Connection item cannot be saved. Exception: Microsoft.Data.SqlClient.SqlException", output);
+		}
+
+		[Fact]
 		public void ContentTemplateExportedAndImportedAsACopy()
 		{
 			var output = Pwsh.Run(ShareAndDocs

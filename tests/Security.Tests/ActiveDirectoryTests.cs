@@ -11,8 +11,8 @@ namespace Security.Tests
 	/// the Active Directory stand-in that run/ldap-server.sh starts (stubs/Ldap: slapd on
 	/// 127.0.0.1:3389, domain corp.example.com, its data.ldif). Mono's System.DirectoryServices binds
 	/// and searches, but hands every value back as a string, so the code's (byte[]) and (int) casts of
-	/// what it found throw InvalidCastException: those tests pin that failure, which only a found
-	/// entry reaches, beside the answer for an entry that does not exist.
+	/// what it found throw InvalidCastException: one test pins that failure, which only a found
+	/// entry reaches; the others take the paths before it.
 	/// </summary>
 	public class ActiveDirectoryTests
 	{
@@ -29,20 +29,10 @@ namespace Security.Tests
 				"ActiveDirectoryAccessMethod", accessMethod, "ActiveDirectoryAuthenticationType", authentication));
 
 		[Fact]
-		public void UserIsFoundByNameAndBySidButItsSidCannotBeReadOnMono()
+		public void UserIsFoundByNameButItsSidCannotBeReadOnMono()
 		{
-			var directory = Directory();
 			// Mono: objectSid comes back as a string, so CreateUser's (byte[]) cast throws.
-			Assert.Throws<InvalidCastException>(() => directory.GetUserByDisplayIdentifier("alice"));
-			// Mono: the SID lookup first reads the domain's objectSid (GetTrustedDomains), same cast.
-			Assert.Throws<InvalidCastException>(() => directory.GetUserByInternalIdentifier("S-1-5-21-1004336348-1177238915-682003330-1105"));
-		}
-
-		[Fact]
-		public void SecurityGroupIsFoundByNameButItsSidCannotBeReadOnMono()
-		{
-			// Mono: objectSid comes back as a string, so CreateGroup's (byte[]) cast throws.
-			Assert.Throws<InvalidCastException>(() => Directory().GetGroupByDisplayIdentifier("Staff"));
+			Assert.Throws<InvalidCastException>(() => Directory().GetUserByDisplayIdentifier("alice"));
 		}
 
 		[Fact]
@@ -55,26 +45,16 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void GroupMembersAreFoundButCannotBeReadOnMono()
+		public void MembersOfAnUnknownGroupAreNotFound()
 		{
-			var directory = Directory();
-			// Staff holds the group Engineering (nested) and bob; each member is looked up in turn.
-			var staff = new ADGroup("S-1-5-21-1004336348-1177238915-682003330-1202", @"corp.example.com\Staff", "CN=Staff,OU=Groups,DC=corp,DC=example,DC=com", false);
-			// Mono: every member's objectSid comes back as a string, so each lookup's cast throws.
-			var error = Assert.Throws<AggregateException>(() => directory.GetGroupMembers(staff));
-			Assert.All(error.InnerExceptions, e => Assert.IsType<InvalidCastException>(e));
 			var unknown = new ADGroup("S-1-5-21-1004336348-1177238915-682003330-1299", @"corp.example.com\Nobody", null, false);
-			Assert.Contains("was not found", Assert.Throws<ApplicationException>(() => directory.GetGroupMembers(unknown)).Message);
+			Assert.Contains("was not found", Assert.Throws<ApplicationException>(() => Directory().GetGroupMembers(unknown)).Message);
 		}
 
 		[Fact]
-		public void UserGroupsAreFoundButTheirSidsCannotBeReadOnMono()
+		public void GroupsOfAnUnknownUserAreNotFound()
 		{
-			var directory = Directory();
-			// Mono: the user's tokenGroups values come back as strings, so the (byte[]) cast throws.
-			var error = Assert.Throws<AggregateException>(() => directory.GetUserGroupMemberships("alice"));
-			Assert.All(error.InnerExceptions, e => Assert.IsType<InvalidCastException>(e));
-			Assert.Contains("was not found", Assert.Throws<ApplicationException>(() => directory.GetUserGroupMemberships("nobody")).Message);
+			Assert.Contains("was not found", Assert.Throws<ApplicationException>(() => Directory().GetUserGroupMemberships("nobody")).Message);
 		}
 
 		[Fact]

@@ -13,16 +13,9 @@ namespace Security.Tests
 	/// </summary>
 	public class TargetDirectoryFactoryTests
 	{
-		static TargetDirectoryFactoryTests()
-		{
-			Logging.Configure();
-			// The script is compiled against System.Data.Common.dll by name. Mono's compiler does not
-			// look among the runtime's facades, only in the working directory, where an install on
-			// Mono puts it.
-			var facade = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", "System.Data.Common.dll");
-			if (File.Exists(facade) && !File.Exists("System.Data.Common.dll"))
-				File.Copy(facade, "System.Data.Common.dll");
-		}
+		// The script is compiled against System.Data.Common.dll by name, which Mono's compiler finds
+		// through the link that run/vb-compiler-setup.sh puts in Mono's 4.5 folder.
+		static TargetDirectoryFactoryTests() => Logging.Configure();
 
 		static readonly string Script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "ListDirectory.cs");
 

@@ -15,12 +15,12 @@ namespace Targets.Tests
 	/// The null target (accepts everything, stores nothing) and the test target (appends a JSON event
 	/// per item to "&lt;Title&gt;.output" in the folder of its first setting), created by
 	/// DestinationFactory from their handlers as a crawl creates a target, through the manifests
-	/// shipped beside their project (copied to the plug-in folder by the build).
+	/// shipped beside their project (laid out in the install's Plugins folder by the build).
 	/// </summary>
 	public class NullTargetTests
 	{
-		const string NullHandler = "RallaRen.Search.Targets.NullTarget.Processor, RallaRen.Search.Targets.NullTarget";
-		const string TestHandler = "RallaRen.Search.Targets.NullTarget.TestTarget, RallaRen.Search.Targets.NullTarget";
+		const string NullHandler = "RallaRen.Search.Targets.NullTarget.Processor, RallaRen.Search.Targets.NullTarget, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
+		const string TestHandler = "RallaRen.Search.Targets.NullTarget.TestTarget, RallaRen.Search.Targets.NullTarget, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
 
 		static NullTargetTests() => Logging.Configure();
 

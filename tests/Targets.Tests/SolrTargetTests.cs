@@ -26,8 +26,8 @@ namespace Targets.Tests
 	public class SolrTargetTests
 	{
 		const string Address = "http://127.0.0.1:8448";
-		const string CloudHandler = "RallaRen.SolrSearch.ConnectorsExtension.SolrTarget, RallaRen.SolrSearch.ConnectorsExtension";
-		const string StandAloneHandler = "RallaRen.SolrSearch.ConnectorsExtension.StandAloneTarget, RallaRen.SolrSearch.ConnectorsExtension";
+		const string CloudHandler = "RallaRen.SolrSearch.ConnectorsExtension.SolrTarget, RallaRen.SolrSearch.ConnectorsExtension, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
+		const string StandAloneHandler = "RallaRen.SolrSearch.ConnectorsExtension.StandAloneTarget, RallaRen.SolrSearch.ConnectorsExtension, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
 		static readonly HttpClient Http = new HttpClient();
 
 		static SolrTargetTests() => Logging.Configure();
@@ -117,12 +117,23 @@ namespace Targets.Tests
 		}
 
 		[Fact]
-		public void CloudInitWithAConfigurationNameCannotReadTheConfigsetListOnMono()
+		public void CloudWithANamedConfigsetIndexesAndASecondSyncAddsTheNewProperty()
 		{
-			// Mono's JavaScriptSerializer hands JSON arrays back as ArrayList, where ConfigExists casts
-			// to object[] (what .NET's gives), so the named configuration is never checked.
-			var error = Assert.Throws<Microsoft.CSharp.RuntimeBinder.RuntimeBinderException>(() => new Cloud(NewName("docs"), "_default").Init());
-			Assert.Contains("'System.Collections.ArrayList' to 'object[]'", error.Message);
+			// The configset Solr made for another collection, so the schema changes stay with this test.
+			var other = NewName("docs");
+			new Cloud(other).Init();
+			var collection = NewName("docs");
+			var target = new Cloud(collection, other + ".AUTOCREATED");
+			target.Init();
+			target.SyncMetadata(new[] { Field("escbase_title", "Text") });
+			target.SyncMetadata(new[] { Field("escbase_title", "Text"), Field("escbase_size", "Integer") });
+			Assert.Equal("pint", (string)Solr(collection + "/schema/fields")["fields"].Single(f => (string)f["name"] == "escbase_size")["type"]);
+			var item = Item("dorberex://sql/data.txt?id=1");
+			item.metadata.Add(Meta(SPWMetaData.DataTypeEnum.SPWMDataInt, 42, "escbase_size"));
+			var result = Add(target, item).pr.Single();
+			Assert.False(result.errorFlag);
+			Assert.Equal(42, (int)Doc(collection, result.remoteID)["escbase_size"]);
+			Assert.StartsWith("Configuration 'missing' was not found.", Assert.Throws<Exception>(() => new Cloud(NewName("docs"), "missing").Init()).Message);
 		}
 
 		[Fact]
@@ -221,7 +232,7 @@ namespace Targets.Tests
 		}
 
 		[Fact]
-		public void SyncMetadataAddsActiveFieldsOnceAndCannotSeeThemAgainOnMono()
+		public void SyncMetadataAddsActiveFieldsByType()
 		{
 			var core = NewCore();
 			var target = new StandAlone(core);
@@ -232,9 +243,6 @@ namespace Targets.Tests
 			Assert.Equal("text_general", schema["escbase_title_analyzed"]);
 			Assert.Equal("pint", schema["escbase_size"]);
 			Assert.False(schema.ContainsKey("escbase_old"));
-			// Mono: the field list comes back as ArrayList, not the object[] PushSchemaForConfig looks
-			// for, so the fields look new again and Solr refuses to add them twice.
-			Assert.Contains("already exists", Assert.Throws<Exception>(() => target.SyncMetadata(fields)).Message);
 		}
 
 		[Fact]

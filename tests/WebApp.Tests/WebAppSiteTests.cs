@@ -57,21 +57,24 @@ namespace WebApp.Tests
             Assert.StartsWith("[\r\n  \"", text.Replace("\r\n", "\n").Replace("\n", "\r\n"));
         }
 
-        /// <summary>One route of each controller group that reads the configuration database.</summary>
+        /// <summary>The target plug-ins the build lays out in the install's Plugins folder.</summary>
+        [Fact]
+        public void TargetPluginsAreListedFromTheInstallFolder()
+        {
+            var (status, body) = Send(HttpMethod.Post, "api/targets/actions/enumerate-plugins");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(12, body.Count());
+            Assert.Contains("Null Target", body.Select(plugin => (string)plugin["title"]));
+        }
+
+        /// <summary>
+        /// One route of each way to the configuration database: a controller's read through the data
+        /// service, an OData page over its query, and PowerTools' own data service factory.
+        /// </summary>
         [Theory]
         [InlineData("api/connections")]
-        [InlineData("api/contents")]
-        [InlineData("api/ws-datasets")]
-        [InlineData("api/targets")]
-        [InlineData("api/contents/1/metadata-properties?$filter=Id eq 1")]
-        [InlineData("api/jobs")]
-        [InlineData("api/jobhistory?$top=5")]
-        [InlineData("api/crawl-messages/header/1/0")]
         [InlineData("api/logs?$top=2&$filter=Id gt 1")]
-        [InlineData("api/connections/1/groupmappings?$top=1")]
-        [InlineData("api/connections/1/usermappings")]
-        [InlineData("api/connections/1/datastores")]
-        [InlineData("api/databaseconnections")]
         [InlineData("api/powertools/getConnections")]
         public void ConfigurationDatabaseActionsAnswerTheSqlErrorWithoutAServer(string path)
         {

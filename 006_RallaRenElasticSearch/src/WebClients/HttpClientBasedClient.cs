@@ -37,7 +37,7 @@ namespace RallaRen.Elasticsearch.WebClients
                 // every request sent through it.
                 _httpClient.DefaultRequestHeaders.Authorization = _clientHandler.GetAuthenticationHeader();
             }
-            var response = _httpClient.DeleteAsync(relativeUrl).GetAwaiter().GetResult();
+            var response = Send(HttpMethod.Delete, relativeUrl);
             return ReadResponse(response);
         }
 
@@ -50,7 +50,7 @@ namespace RallaRen.Elasticsearch.WebClients
             }
             // GetStringAsync skips ReadResponse and throws the HttpClient's own exception on a
             // failed status.
-            return _httpClient.GetStringAsync(relativeUrl).GetAwaiter().GetResult();
+            return Send(HttpMethod.Get, relativeUrl).EnsureSuccessStatusCode().Content.ReadAsStringAsync().GetAwaiter().GetResult();
         }
 
         public string PostAsync(string relativeUrl, string requestBody)
@@ -61,7 +61,7 @@ namespace RallaRen.Elasticsearch.WebClients
                 _httpClient.DefaultRequestHeaders.Authorization = _clientHandler.GetAuthenticationHeader();
             }
             StringContent stringContent = new StringContent(requestBody, Encoding.UTF8, "application/json");
-            var response = _httpClient.PostAsync(relativeUrl, stringContent).GetAwaiter().GetResult();
+            var response = Send(HttpMethod.Post, relativeUrl, stringContent);
 
             return ReadResponse(response);
         }
@@ -74,7 +74,7 @@ namespace RallaRen.Elasticsearch.WebClients
                 _httpClient.DefaultRequestHeaders.Authorization = _clientHandler.GetAuthenticationHeader();
             }
             StringContent stringContent = new StringContent(requestBody, Encoding.UTF8, "application/json");
-            var response = _httpClient.PutAsync(relativeUrl, stringContent).GetAwaiter().GetResult();
+            var response = Send(HttpMethod.Put, relativeUrl, stringContent);
 
             return ReadResponse(response);
         }
@@ -87,10 +87,17 @@ namespace RallaRen.Elasticsearch.WebClients
                 _httpClient.DefaultRequestHeaders.Authorization = _clientHandler.GetAuthenticationHeader();
             }
             // The relative Uri is resolved against the HttpClient's base address.
-            var response = _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Head, new Uri(relativeUrl, UriKind.Relative))).GetAwaiter().GetResult();
+            var response = _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Head, new Uri(relativeUrl, UriKind.Relative)) { Version = HttpVersion.Version11 }).GetAwaiter().GetResult();
 
             return ReadResponse(response);
         }
+
+        /// <summary>
+        /// Requests go out as HTTP/1.1, as on .NET Framework; Mono makes a new HttpRequestMessage
+        /// HTTP/2.0, for which the AWS signing handler adds an ":authority" header.
+        /// </summary>
+        private HttpResponseMessage Send(HttpMethod method, string relativeUrl, HttpContent content = null)
+            => _httpClient.SendAsync(new HttpRequestMessage(method, relativeUrl) { Content = content, Version = HttpVersion.Version11 }).GetAwaiter().GetResult();
 
         /// <summary>
         /// The first settings type that matches wins; any other settings type gets the

@@ -33,9 +33,9 @@ namespace RallaRen.Search.Security.TestDirectory
                         // The custom parameters are not part of the key, so changing them alone
                         // keeps the old instance.
                         string code = File.ReadAllText(scriptTargetDirectoryPath);
-                        // In a web host the bin folder is resolved from the request path and any
-                        // "\api" segment is removed. Otherwise it is the folder of this assembly.
-                        string binFolder = System.Web.HttpContext.Current != null ? System.Web.HttpContext.Current.Server.MapPath("..\\bin").Replace("\\api", "") : Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                        // In a web host it is the site's bin folder, whatever the request path or thread
+                        // (this assembly runs from a shadow copy). Otherwise it is the folder of this assembly.
+                        string binFolder = System.Web.Hosting.HostingEnvironment.IsHosted ? System.Web.HttpRuntime.BinDirectory : Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                         CompilerResults compilerResults = Scripting.Scripting.CompileScript(
                             code, 

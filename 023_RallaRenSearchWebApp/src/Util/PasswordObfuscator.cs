@@ -52,7 +52,7 @@ namespace RallaRen.Search.WebApp.Util
 
         public void ObfuscatePassword(DatabaseConnectionItem dbInfo)
         {
-            if (dbInfo.DatabaseAuthenticationType == DatabaseAuthenticationType.SQL)
+            if (dbInfo.DatabaseAuthenticationType == DatabaseAuthenticationType.Impersonate)
             {
                 dbInfo.Password = WebAppUtils.GetPasswordHash(dbInfo.Password);
             }
@@ -60,7 +60,7 @@ namespace RallaRen.Search.WebApp.Util
 
         public void DeobfuscatePassword(DatabaseConnectionItem dbInfo, DatabaseConnectionPasswordEncryptor dbConnectionEncryptor, IDalServiceFactory dalServiceFactory, ISystemConfiguration systemConfiguration)
         {
-            if(dbInfo.DatabaseAuthenticationType != DatabaseAuthenticationType.SQL) return;
+            if(dbInfo.DatabaseAuthenticationType != DatabaseAuthenticationType.Impersonate) return;
 
             var submittedPassword = dbInfo.Password;
 

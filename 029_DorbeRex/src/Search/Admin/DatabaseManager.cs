@@ -316,7 +316,7 @@ namespace DorbeRex.Search.Admin
     {
       string connectionString;
       SqlConnection connection;
-      if (cdb.DatabaseAuthenticationType == DatabaseAuthenticationType.SQL)
+      if (cdb.DatabaseAuthenticationType == DatabaseAuthenticationType.Impersonate)
       {
         SqlConnectionStringBuilder sqlCsb = new SqlConnectionStringBuilder();
         sqlCsb["Server"] = cdb.ServerName;

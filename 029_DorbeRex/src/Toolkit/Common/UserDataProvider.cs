@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Threading;
+using DorbeRex.Search.Service.Interfaces.V4;
 using DorbeRex.Toolkit.Common.Crawl;
 
 namespace DorbeRex.Toolkit.Common
@@ -12,7 +15,7 @@ namespace DorbeRex.Toolkit.Common
         /// </summary>
         public global::SystemIdentityInfo[] Fetch(ICrawlSource source, DorbeRex.Search.DataAccess.ConnectionItem connItem)
         {
-            global::SystemIdentityInfo[] res = source.GetUsers();
+            global::SystemIdentityInfo[] res = source.GetUsers(SyncToken.Empty, CancellationToken.None).Items.Select(item => new global::SystemIdentityInfo(item)).ToArray();
             return res;
         }
     }
