@@ -238,9 +238,9 @@ namespace RallaRen.AzureSearch.ConnectorsExtension
 
             string currentCand = contentName;
 
-            // Keeps only letters, digits and hyphens, then strips leading and trailing hyphens.
+            // Keeps only ASCII letters, digits and hyphens, then strips leading and trailing hyphens.
             // Example: "My Docs! 2024" becomes "MyDocs2024".
-            currentCand = string.Join("", currentCand.Where(letter => (Char.IsLetterOrDigit(letter) || letter == '-'))).Trim(new char[] { '-' });
+            currentCand = string.Join("", currentCand.Where(letter => ((letter < 128 && Char.IsLetterOrDigit(letter)) || letter == '-'))).Trim(new char[] { '-' });
             // Removes hyphens sitting in the second position one at a time, so "a--b" becomes "ab"
             // before the double-hyphen pass runs.
             while (currentCand.Length > 1 && currentCand[1] == '-')
