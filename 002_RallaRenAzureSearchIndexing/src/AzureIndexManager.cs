@@ -614,12 +614,12 @@ namespace RallaRen.AzureSearch.Indexing
         /// <returns></returns>
         public AzureIndexingResult DeleteDocumentsByIds(IEnumerable<string> ids)
         {
-            var result = SendIndexItems(ids.Select(id => new AzureIndexItem { Id = id }).ToList(), (document, indexItem, warnings) =>
+            var result = SendIndexItems(ids.Select(id => new AzureIndexItem { Id = UnescapeAzureKey(id) }).ToList(), (document, indexItem, warnings) =>
             {
-                // Unlike indexing, delete ids are sent without EscapeAzureKey. Callers must pass
-                // keys exactly as they are stored, and any escaped key in the result is unescaped
-                // only for matching against warnings.
-                document.Add(ID_FIELD, GetAzureItemId(indexItem));
+                // Ids may be passed either as stored (escaped) or as original ids. They are
+                // unescaped first and escaped again here, as when indexing, so the stored key is
+                // sent and result keys match the warnings.
+                document.Add(ID_FIELD, EscapeAzureKey(GetAzureItemId(indexItem)));
             }, batch => IndexDocumentsBatch.Delete(batch));
             return result.MergeResults();
         }
