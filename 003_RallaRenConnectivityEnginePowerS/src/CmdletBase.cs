@@ -37,9 +37,8 @@ namespace RallaRen.ConnectivityEngine.PowerShell
 
       if (!System.IO.File.Exists(assemblyFileName))
       {
-        // Returns the requesting assembly rather than null when no matching file exists, so the
-        // runtime receives that assembly, not a load failure.
-        return args.RequestingAssembly;
+        // Returns null when no matching file exists, so the runtime reports a load failure.
+        return null;
       }
 
       Assembly libAssembly = Assembly.LoadFrom(assemblyFileName);
