@@ -228,6 +228,9 @@ namespace RallaRen.ConnectivityEngine.PowerShell
         if (bError)
           return;
 
+        if (!ShouldProcess(JobName, "Schedule job"))
+          return;
+
         // Provider lookup and job lookup failures surface as exceptions and are reported by the
         // catch block.
         IJobProvider prov = GetJobProvider(ScheduleTaskFor, theType);
