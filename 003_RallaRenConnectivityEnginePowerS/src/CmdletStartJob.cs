@@ -110,6 +110,8 @@ namespace RallaRen.ConnectivityEngine.PowerShell
 
         // Success is reported only if no exception was thrown; the start itself runs through the
         // remote job engine.
+        if (!ShouldProcess(JobName, "Start job"))
+          return;
         job.Start(CreateStartOptions());
       }
       catch (Exception ex)
