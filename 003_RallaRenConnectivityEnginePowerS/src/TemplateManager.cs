@@ -230,6 +230,11 @@ namespace RallaRen.ConnectivityEngine.PowerShell
                     DsContentItem dsContentItem = objectToCreate as DsContentItem;
                     if (dsContentItem != null && includeContent)
                     {
+                        if (connectionId == 0)
+                        {
+                            connectionId = _connectionId;
+                        }
+
                         try
                         {
                             _dalWrapper.SaveDataset(dsContentItem,connectionId);
@@ -251,6 +256,7 @@ namespace RallaRen.ConnectivityEngine.PowerShell
                             try
                             {
                                 _dalWrapper.SaveDatasetConnection(dsConnection);
+                                _connectionId = dsConnection.Id;
                                 WriteTrace.Invoke("Dataset connection item added to configuration. ", ConsoleColor.Green);
                             }
                             catch (Exception e)
