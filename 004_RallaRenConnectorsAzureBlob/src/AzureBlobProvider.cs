@@ -152,13 +152,13 @@ namespace RallaRen.Connectors.AzureBlob
 			{
 				// Each line is trimmed of spaces, newlines and slashes and must start with the
 				// container name; "docs/reports/" on container "docs" becomes the prefix
-				// "reports". A prefix that equals only the container name stays unchanged, because
-				// it has no trailing slash to strip.
+				// "reports". A prefix that equals only the container name becomes the empty
+				// prefix; one that only starts with the name, as "docs2/x", stays unchanged.
 				filters.AddRange(pathPrefixes
 					.Split('\n')
 					.Select(path => path.Trim(' ', '\n', '/'))
 					.Where(path => path.StartsWith(containerId))
-					.Select(path => path.Replace(containerId + "/", String.Empty)));
+					.Select(path => path == containerId ? String.Empty : path.StartsWith(containerId + "/") ? path.Substring(containerId.Length + 1) : path));
 				
 				// When prefixes are given but none match this container, nothing is listed and no
 				// state is written, so the container is skipped.
