@@ -116,9 +116,13 @@ namespace RallaRen.Connectors.AzureBlob
             DataStoreInfoReturn returnVal = new DataStoreInfoReturn();
             try
             {
-                // All containers come back from the provider. The container prefix filter
-                // (filter1) is only logged here.
+                // All containers come back from the provider. When the container prefix filter
+                // (filter1) is set, only containers whose names start with it are kept.
                 IEnumerable<string> datastores = GetCrawlProvider(conn).GetContainers();
+                if (!string.IsNullOrEmpty(filter1))
+                {
+                    datastores = datastores.Where(d => d != null && d.StartsWith(filter1, StringComparison.OrdinalIgnoreCase)).ToList();
+                }
                 AzureBlobTranslator translator = new AzureBlobTranslator();
                 returnVal.datastores = translator.TranslateDataStores(datastores);
                 _logger.Debug($"[DoGetAvailableDatastores] Returning {returnVal.datastores.Length} datastores.");
