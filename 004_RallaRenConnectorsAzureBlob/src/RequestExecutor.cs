@@ -111,10 +111,10 @@ namespace RallaRen.Connectors.AzureBlob
         {
             _logger.Debug($"{LOGGER_PREFIX} Making GET request to '{requestUrl}'");
 
-            // The header is set on the shared static HttpClient, so it applies to every request
-            // sent through it.
-            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-            Task<HttpResponseMessage> httpRet = _client.GetAsync(requestUrl);
+            // The header is set on this request only, not on the shared static HttpClient.
+            var request = new HttpRequestMessage(HttpMethod.Get, requestUrl);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            Task<HttpResponseMessage> httpRet = _client.SendAsync(request);
             httpRet.Wait();
             HttpResponseMessage retResponse = httpRet.Result;
 
