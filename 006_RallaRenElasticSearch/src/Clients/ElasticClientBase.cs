@@ -471,10 +471,18 @@ namespace RallaRen.Elasticsearch.Clients
             }
             catch (Exception ex)
             {
-                // Any failure whose message lacks "404 (Not Found)" is swallowed here, including
-                // connection errors, and the method returns as if the pipeline already existed.
-                // The check relies on the wording of the exception message, not on a status code.
-                if (ex.Message.Contains("404 (Not Found)"))
+                // A 404 is recognised by its status code or by the wording of the exception
+                // message; any other failure is rethrown, after raising ConnectionError if needed.
+                bool notFound = ex.Message.Contains("404 (Not Found)") || (ex is SimpleHttpResponseException responseException && responseException.StatusCode == HttpStatusCode.NotFound);
+                if (!notFound)
+                {
+                    if (ex is HttpRequestException requestException)
+                    {
+                        OnConnectionError(requestException);
+                    }
+                    throw;
+                }
+                if (notFound)
                 {
                     documentPath = $"_ingest/pipeline/{pipelineName}";
 
