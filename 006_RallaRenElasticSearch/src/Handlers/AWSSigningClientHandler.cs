@@ -97,12 +97,12 @@ namespace RallaRen.ElasticSearch.Handlers
                 // Empty pieces come from an empty query or a doubled "&" and are skipped.
                 if (query.Length != 0)
                 {
-                    // A query part with no "=" gives an index of -1, and Substring then throws.
+                    // A query part with no "=" gives an index of -1 and is taken as a name with an empty value.
                     int idx = query.IndexOf('=');
                     // Names and values are escaped separately; ordinal sorting then orders them by
                     // the escaped form.
-                    string nameUti2 = Uri.EscapeDataString((query.Substring(0, idx).Replace("=", "%3D")));
-                    string valueUti2 = Uri.EscapeDataString((query.Substring(idx + 1).Replace("=", "%3D")));
+                    string nameUti2 = Uri.EscapeDataString(Uri.UnescapeDataString((idx < 0 ? query : query.Substring(0, idx)).Replace("=", "%3D")));
+                    string valueUti2 = Uri.EscapeDataString(Uri.UnescapeDataString((idx < 0 ? string.Empty : query.Substring(idx + 1)).Replace("=", "%3D")));
 
                     canonicalQuerySet.Add(nameUti2 + "=" + valueUti2);
                 }
