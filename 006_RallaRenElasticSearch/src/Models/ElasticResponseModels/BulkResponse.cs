@@ -23,7 +23,7 @@ namespace RallaRen.Elasticsearch.Models.ElasticResponseModels
 
             // Each item is a one-entry dictionary that maps the operation name to its result, so
             // only the first key and value are read.
-            foreach (var item in response.BulkItems)
+            foreach (var item in response.BulkItems ?? Enumerable.Empty<Dictionary<string, BulkItem>>())
             {
                 var status = item.Values.FirstOrDefault().Status;
                 switch (item.Keys.FirstOrDefault().ToLowerInvariant())
