@@ -67,7 +67,8 @@ namespace RallaRen.Elasticsearch.Models.ElasticResponseModels
             var serializedResponse = SerializationHelper.Deserialize<SearchResponse<TResultType>>(rawResponse);
             // Runs after deserialization, so callers of From never see the empty aggregations this
             // helper strips out.
-            AggregationResponseHelper.RemoveEmptyAggregations(serializedResponse.Aggregations);
+            if (serializedResponse != null)
+                AggregationResponseHelper.RemoveEmptyAggregations(serializedResponse.Aggregations);
 
             return serializedResponse;
         }
