@@ -11,7 +11,8 @@ namespace RallaRen.Elasticsearch.Models.ElasticResponseModels
             var searchResponse = SerializationHelper.Deserialize<SearchResponse>(rawResponse);
             // Empty aggregations are pruned once, at parse time. The copy constructor below does
             // not prune, so it keeps whatever the source holds.
-            AggregationResponseHelper.RemoveEmptyAggregations(searchResponse.Aggregations);
+            if (searchResponse != null)
+                AggregationResponseHelper.RemoveEmptyAggregations(searchResponse.Aggregations);
 
             return searchResponse;
         }
