@@ -41,7 +41,7 @@ namespace RallaRen.Elasticsearch.Models
         ///             than this many times is excluded from the set of keywords used in the computation. 
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "min_term_freq")]
-        public int MinTermFrequency { get; set; }
+        public int? MinTermFrequency { get; set; }
 
         /// <summary>
         /// The minimum number of times a term must appear overall in the index to be included in the list of
@@ -49,7 +49,13 @@ namespace RallaRen.Elasticsearch.Models
         ///             will be used. 
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "min_doc_freq")]
-        public int MinDocumentFrequency { get; set; }
+        public int? MinDocumentFrequency
+        {
+            get { return minDocumentFrequency ?? MinTermFrequency; }
+            set { minDocumentFrequency = value; }
+        }
+
+        private int? minDocumentFrequency;
     }
 
     /// <summary>
