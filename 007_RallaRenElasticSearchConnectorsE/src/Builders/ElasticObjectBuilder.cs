@@ -57,7 +57,7 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension.Builders
                     }
 
                     // ignore metadata that is not part of the mappings
-                    if (!metadataMapping.ContainsKey(metadata.strPropID) || metadata.dataValue == null)
+                    if ((metadataMapping != null && metadataMapping.Count > 0 && !metadataMapping.ContainsKey(metadata.strPropID)) || metadata.dataValue == null)
                     {
                         _logger.Debug("[ElasticObjectBuilder] Property '{0}' is not part of the metadata mapping or is null and will be skipped", metadata.strPropID);
                         continue;
