@@ -573,9 +573,10 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension
             }
             else
             {
-                // Splits on the last '/' of the raw string, not of the parsed Uri. A trailing
-                // slash therefore gives an empty index name. Query strings and fragments stay in
+                // Splits on the last '/' of the raw string, not of the parsed Uri. Trailing
+                // slashes are removed first. Query strings and fragments stay in
                 // the index part.
+                elasticAddressAndIndex = elasticAddressAndIndex.TrimEnd('/');
                 int lastSlashIndex = elasticAddressAndIndex.LastIndexOf("/", StringComparison.InvariantCulture);
                 elasticServerAddress = elasticAddressAndIndex.Substring(0, lastSlashIndex);
                 indexName = elasticAddressAndIndex.Substring(lastSlashIndex + 1);
