@@ -292,7 +292,14 @@ namespace RallaRen.MicrosoftSearch.ConnectorsExtension
             }
             else
             {
-                ErrorResponse errorResponse = TranslateResponseToModelObject<ErrorResponse>(httpResponseMessage);
+                ErrorResponse errorResponse = null;
+                try
+                {
+                    errorResponse = TranslateResponseToModelObject<ErrorResponse>(httpResponseMessage);
+                }
+                catch (JsonException)
+                {
+                }
                 // NotFound sets noExists and not errorFlag, so a missing remote item is not
                 // reported as an error. The error body is deserialized for every failure status,
                 // including NotFound.
@@ -303,7 +310,9 @@ namespace RallaRen.MicrosoftSearch.ConnectorsExtension
                 else
                 {
                     processResult.errorFlag = true;
-                    processResult.errorMSG = errorResponse.Error.ToString();
+                    processResult.errorMSG = errorResponse?.Error != null
+                        ? errorResponse.Error.ToString()
+                        : httpResponseMessage.StatusCode.ToString();
                 }
             }
 
