@@ -552,9 +552,9 @@ namespace RallaRen.PowerTools
 
             returnObj.pageToken = crawlResults.NextSyncToken.ToString();
             returnObj.moreExist = crawlResults.MoreExist;
-            // Items is enumerated without a null check here, so the connector must return a list,
-            // even an empty one.
-            foreach (CrawlReturnItem crawlItem in crawlResults.Items)
+            // A page may come back with null Items, for example when nothing changed. That case
+            // gives an empty item list.
+            foreach (CrawlReturnItem crawlItem in crawlResults.Items ?? Enumerable.Empty<CrawlReturnItem>())
             {
                 returnObj.items.Add(new CrawlItem()
                 {
@@ -694,7 +694,7 @@ namespace RallaRen.PowerTools
             if (itemReturn.Metadata != null)
             {
                 foreach (MetaDataValue metadata in itemReturn.Metadata)
-                    returnObj.Properties.Add(new Property() { Name = string.Format("metadata[\"{0}\"]", metadata.PropertyName), Value = MetadataToString(metadata) });
+                    returnObj.Properties.Add(new Property() { Name = string.Format("metadata[\"{0}\"]", HttpUtility.HtmlEncode(metadata.PropertyName)), Value = HttpUtility.HtmlEncode(MetadataToString(metadata)) });
             }
 
             // The list is sorted by name, so the metadata["..."] entries appear among the fixed
@@ -790,10 +790,10 @@ namespace RallaRen.PowerTools
             // The title is preferred over the id. For example, a title of "Report.docx" with
             // FileExtension ".pdf" becomes "Report.pdf".
             fileName = !string.IsNullOrEmpty(itemReturn.Title) ? itemReturn.Title : parameters["id"];
-            fileName = Path.GetFileNameWithoutExtension(fileName);
+            fileName = CleanupFileName(fileName);
             // The leading dot is trimmed so that exactly one dot separates the name and the
             // extension. FileExtension must not be null here.
-            fileName = string.Format("{0}.{1}", CleanupFileName(fileName), itemReturn.FileExtension.TrimStart(new char[] { '.' }));
+            fileName = string.Format("{0}.{1}", fileName, itemReturn.FileExtension.TrimStart(new char[] { '.' }));
             return itemReturn.FileData;
 
         }
