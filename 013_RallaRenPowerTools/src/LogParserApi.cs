@@ -78,7 +78,7 @@ namespace RallaRen.PowerTools
                     continue;
 
                 // Break out of the whole loop if it's after the maxDate
-                if (!string.IsNullOrEmpty(maxDate) && string.Compare(entryList.First()["date"].ToString(), maxDate) > 0)
+                if (!string.IsNullOrEmpty(maxDate) && string.Compare(entryList.First()["date"].ToString(), 0, maxDate, 0, maxDate.Length) > 0)
                     break;
 
                 // Now look through the individual entries
@@ -93,7 +93,7 @@ namespace RallaRen.PowerTools
                         continue;
 
                     // Skip if the date is too big
-                    if (!string.IsNullOrEmpty(maxDate) && string.Compare(entry["date"].ToString(), maxDate) > 0)
+                    if (!string.IsNullOrEmpty(maxDate) && string.Compare(entry["date"].ToString(), 0, maxDate, 0, maxDate.Length) > 0)
                         continue;
 
                     // If we've got this far the entry it is a valid one
