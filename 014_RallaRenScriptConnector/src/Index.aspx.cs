@@ -53,8 +53,8 @@ namespace RallaRen.ScriptConnector
 			StringBuilder sb = new StringBuilder();
 			var errorLines = new List<int>();
 
-			// The null-conditional makes a null Errors count as success.
-			if (compilerResult.Errors?.Count > 0)
+			// The null-conditional makes a null Errors count as success; warnings alone do not fail.
+			if (compilerResult.Errors?.HasErrors == true)
 			{
 				sb.AppendLine("Script connector compilation was <span style='color: red'>Unsuccessful</span>.<br/><br/>");
 				sb.AppendLine("Compilation errors:<br/><br/>");

@@ -54,7 +54,7 @@ namespace RallaRen.ScriptConnector
 				CodeDomProvider.CreateProvider("CSharp"));
 
 			scriptConnectorCompilerResult.Errors = results.Errors;
-			if (!(results.Errors?.Count > 0))
+			if (!(results.Errors?.HasErrors == true))
 			{
 				// The type name must match the class that GenerateSource emits: namespace plus
 				// connector name.
@@ -74,6 +74,7 @@ namespace RallaRen.ScriptConnector
 			FileInfo[] subConnectorFiles = new DirectoryInfo(subConnectorPath).GetFiles();
 
 			var sb = new StringBuilder();
+			sb.AppendLine("using System.Collections;");
 			sb.AppendLine("using System.Web.Services;");
 			sb.AppendLine("using DorbeRex.Search.Service.Interfaces.V4;");
 

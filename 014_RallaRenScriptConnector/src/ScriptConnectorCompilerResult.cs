@@ -4,7 +4,7 @@ using System.CodeDom.Compiler;
 namespace RallaRen.ScriptConnector
 {
 	/// <summary>
-	/// Outcome of one compile. ScriptConnector is set only when Errors is empty.
+	/// Outcome of one compile. ScriptConnector is set only when Errors holds no errors (warnings allowed).
 	/// </summary>
 	public class ScriptConnectorCompilerResult
 	{
