@@ -38,9 +38,15 @@ namespace RallaRen.ScriptConnector
 
 			ConnectorBase subConnector;
 
-			// Double-checked lookup: the first read is unlocked and the second, under the lock,
+			// Double-checked lookup: the first read takes the lock briefly and the second, under the lock,
 			// stops two requests from both compiling and adding the same name.
-			if (!_subConnectorsByName.TryGetValue(subConnectorName, out var subConnectorWithHashCode))
+			(int, ConnectorBase) subConnectorWithHashCode;
+			bool found;
+			lock (_subConnectorsByName)
+			{
+				found = _subConnectorsByName.TryGetValue(subConnectorName, out subConnectorWithHashCode);
+			}
+			if (!found)
 			{
 				lock (_subConnectorsByName)
 				{
@@ -86,7 +92,7 @@ namespace RallaRen.ScriptConnector
 		{
 			var compilerResult = ScriptConnectorCompiler.Compile(subConnectorName, subConnectorPath);
 
-			if (compilerResult.Errors?.Count > 0)
+			if (compilerResult.Errors?.HasErrors == true)
 			{
 				var uriBuilder = new UriBuilder(requestUrl);
 				// Swaps the path for the error page and keeps the query, including Name.
