@@ -55,9 +55,9 @@ namespace RallaRen.Search.JobFramework.BackgroundTasks
                 try { 
                     // Skipped and failed properties leave progress unchanged; the final value is
                     // forced to 1 after the loop.
-                    if (!newColumns.Contains(ps[i].Column)){
+                    if (!newColumns.Contains(ps[i].Column.Trim('[', ']'))){
                         propMetaService.Save(ps[i]);
-                        newColumns.Add(ps[i].Column);
+                        newColumns.Add(ps[i].Column.Trim('[', ']'));
                         // Progress is the index position, not the count saved, e.g. saving item 3
                         // of 4 gives 0.75.
                         _progress = ((double)i + 1) / ((double)ps.Count);
