@@ -89,8 +89,8 @@ namespace RallaRen.Search.JobFramework.CommonJobs
         {
             foreach (var task in tasks)
             {
-                // A faulted task never counts as complete, so a fault here keeps the loop polling.
-                if (task.Status != TaskStatus.RanToCompletion && task.Status != TaskStatus.Canceled)
+                // A task that ran to completion, was cancelled or faulted counts as complete.
+                if (task.Status != TaskStatus.RanToCompletion && task.Status != TaskStatus.Canceled && task.Status != TaskStatus.Faulted)
                     return false;
             }
             return true;
