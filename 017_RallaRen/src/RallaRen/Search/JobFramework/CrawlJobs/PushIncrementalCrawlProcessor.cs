@@ -5,6 +5,7 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
     using DorbeRex.Search.Logging;
     using DorbeRex.Search.Common;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using DorbeRex.Toolkit.Common;
@@ -20,7 +21,10 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
     {
         // logger object
         private static readonly ILogger _logger = LogManager.GetLogger(typeof(PushIncrementalCrawlProcessor));
-        private static DateTime _startCrawlTime;
+        // Start times per content: CleanupFolder runs on another instance than the pass that took
+        // the time, and another content's run must not overwrite it.
+        private static readonly ConcurrentDictionary<int, DateTime> _startCrawlTimes = new ConcurrentDictionary<int, DateTime>();
+        private DateTime _startCrawlTime;
 
         public PushIncrementalCrawlProcessor(CrawlJobData jobData) : base(jobData) { }
 
@@ -46,7 +50,8 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
             var _crawlQueueService = _dalServiceFactory.GetCrawlQueueService(_jobData.CacheDbConnectionItem.ConnectionString);
             // Only queue entries for this content and job up to the start time of the last crawl
             // are removed. Entries written while the crawl ran stay queued.
-            _crawlQueueService.DeleteByContent(_jobData.ContentId, _jobData.Id, _startCrawlTime);
+            _startCrawlTimes.TryGetValue(_jobData.ContentId, out var startCrawlTime);
+            _crawlQueueService.DeleteByContent(_jobData.ContentId, _jobData.Id, startCrawlTime);
             return base.CleanupFolder(jobData, state);
         }
 
@@ -62,9 +67,10 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
             _logger.Debug("Performing on demand incremental crawl for content: '" + _jobData.ContentSourceItem.Title + ". Modified date: '" + crawlStartPoint.ToString() + "'");
             // This is set before the queue is read and later used both as the folder's new
             // LastUpdateTime and as the cut-off in CleanupFolder. Changes queued after this moment
-            // are kept for the next run instead of being deleted unread. The field is static, so
-            // every instance of this processor shares one value.
+            // are kept for the next run instead of being deleted unread. The value is kept per
+            // content, so the cleanup of this content reads it.
             _startCrawlTime = DateTime.UtcNow;
+            _startCrawlTimes[_jobData.ContentId] = _startCrawlTime;
             IDestinationService _destinationService = _dalServiceFactory.GetDestinationService();
             ICrawlQueueService _crawlQueueService = _dalServiceFactory.GetCrawlQueueService(_jobData.CacheDbConnectionItem.ConnectionString);
 
