@@ -64,11 +64,12 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
                             {
                                 new HMACDelegatingHandler(BuiltInClientIds.QuartzServiceClient, clientSecret),
                             };
-                            _httpClient = HttpClientFactory.Create(handlers);
+                            var httpClient = HttpClientFactory.Create(handlers);
 
                             // Timeout is set once when the shared client is created, before it is
                             // returned.
-                            _httpClient.Timeout = TimeSpan.FromMilliseconds(CommonMethods.GetConnectorServiceTimeout());
+                            httpClient.Timeout = TimeSpan.FromMilliseconds(CommonMethods.GetConnectorServiceTimeout());
+                            _httpClient = httpClient;
                         }
                     }
                 }
