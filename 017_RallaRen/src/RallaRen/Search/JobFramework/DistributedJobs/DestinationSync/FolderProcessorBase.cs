@@ -140,9 +140,9 @@ namespace RallaRen.Search.JobFramework.DistributedJobs.DestinationSync
                                 DestinationId = folderState.DestinationId,
                                 FolderHash = folderState.FolderHash,
                                 FolderId = folderState.FolderId,
-                                FolderSubId = folderState.FolderId,
+                                FolderSubId = folderState.FolderSubId,
                                 Id = folderState.Id,
-                                SubId = folderState.Id,
+                                SubId = folderState.SubId,
                                 UniqueHash = folderState.UniqueHash,
                                 LastFullCrawlId = folderState.LastFullCrawlId
                             }.Serialize(),
