@@ -13,13 +13,14 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
     public class DistributedJobData
     {
         /// <summary>
-        /// contentId is not stored, so ContentId keeps its default of zero until set through its
+        /// contentId is stored in ContentId, which can also be set later through its
         /// property.
         /// </summary>
         public DistributedJobData(JobData jobData, IItemProcessorFactory itemProcessorFactory, int contentId, int destinationId)
         {
             _jobData = jobData;
             ItemProcessorFactory = itemProcessorFactory;
+            ContentId = contentId;
             this.destinationId = destinationId;
         }
 
