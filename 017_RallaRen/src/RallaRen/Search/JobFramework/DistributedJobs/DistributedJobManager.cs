@@ -169,7 +169,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
                 job.DistributedJobService.AddRootItem(job.Id, job.DestinationId, job.ContentId, job.IsIncremental);
                 jobs.Add(job);
-                batches[job.Id] = new List<DistributedJobItem>();
+                lock (batches)
+                    batches[job.Id] = new List<DistributedJobItem>();
             }
             jobsChanged.Set();
         }
@@ -219,7 +220,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             job.MaxThreadCount = destination.MaxSyncThreads;
             // A fresh empty batch forces a new fetch from the queue when the job next gets a
             // thread.
-            batches[job.Id] = new List<DistributedJobItem>();
+            lock (batches)
+                batches[job.Id] = new List<DistributedJobItem>();
             jobsChanged.Set();
         }
 
@@ -239,7 +241,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                 jobs.Remove(job);
             lock (job)
             {
-                batches[job.Id] = new List<DistributedJobItem>();
+                lock (batches)
+                    batches[job.Id] = new List<DistributedJobItem>();
                 for (int i = 0; i < jobThreads.Length; i++)
                 {
                     if (jobThreads[i].JobData == job)
@@ -317,9 +320,12 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
                     if (runningJobs == 0)
                     {
-                        // Reset comes before the wait so that a signal set after the count was
-                        // taken still wakes the loop instead of being lost.
+                        // Reset comes before the wait; the event is set again if a job became
+                        // runnable after the count was taken, so its signal is not lost.
                         jobsChanged.Reset();
+                        lock (jobs)
+                            if (jobs.Any(j => !j.IsPaused))
+                                jobsChanged.Set();
                         logger.Info("No running jobs. Waiting...");
                         jobsChanged.WaitOne();
                     }
@@ -328,12 +334,12 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                     // AddJob, ResumeJob, StopJob, PauseJob or RemoveJob set it.
                     if (jobsChanged.WaitOne(0))
                     {
+                        // Reset comes before the reassignment, so a change signalled while
+                        // AssignThreadsToJobs runs is kept and handled in the next pass.
+                        jobsChanged.Reset();
                         logger.Info("Reassigning job threads");
                         AssignThreadsToJobs();
                         waitingJobManager.ContinueAllJobs();
-                        // Reset comes after the reassignment, so a change signalled while
-                        // AssignThreadsToJobs runs is dropped and handled only at the next signal.
-                        jobsChanged.Reset();
                     }
 
                     // Workers that wait on their job or on non-folder items are left out here;
@@ -380,7 +386,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                 continue;
 
                             //Get a new batch if the current one is empty
-                            if (batches[jobThread.JobData.Id].Count == 0)
+                            if (GetBatchForJob(jobThread.JobData.Id).Count == 0)
                             {
                                 logger.Info(string.Format("{0} is getting next batch for job {1}", jobThread.Thread.Name, jobThread.JobData.Id));
                                 // Processed items are purged before each new batch, and the purged
@@ -447,7 +453,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                     }
                                 }
 
-                                batches[jobThread.JobData.Id] = batch;
+                                lock (batches)
+                                    batches[jobThread.JobData.Id] = batch;
 
                                 //All jobThreads must be waiting for non-folder items
                                 bool allThreadsWaiting = true;
@@ -465,14 +472,14 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                 // is empty, another worker is on a folder, and at least one other
                                 // worker of the job is not already waiting, so the last worker is
                                 // never parked.
-                                if ((batches[jobThread.JobData.Id].Count == 0) & otherThreadIsFolderProcessing && !allThreadsWaiting)
+                                if ((GetBatchForJob(jobThread.JobData.Id).Count == 0) & otherThreadIsFolderProcessing && !allThreadsWaiting)
                                 {
                                     //All folders are processed, wait for non-folders
                                     logger.Info(string.Format("Thread {0} is now waiting for nonFolders. JobId: {1}", jobThread.Thread.Name, jobThread.JobData.Id));
                                     jobThread.WaitingForNonFolders = true;
                                     continue;
                                 }
-                                else if (batches[jobThread.JobData.Id].Count > 0)
+                                else if (GetBatchForJob(jobThread.JobData.Id).Count > 0)
                                 {
                                     // A non-empty batch wakes every worker of this job that was
                                     // parked for non-folders, so they take items in the next pass.
@@ -493,9 +500,9 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
                             // GetNextItem locks the same list object, so both sides remove items
                             // without handing one out twice.
-                            lock (batches[jobThread.JobData.Id]) //Lock is also in GetNextItem so make sure it is thread safe
+                            lock (GetBatchForJob(jobThread.JobData.Id)) //Lock is also in GetNextItem so make sure it is thread safe
                             {
-                                if (batches[jobThread.JobData.Id].Count == 0)
+                                if (GetBatchForJob(jobThread.JobData.Id).Count == 0)
                                 {
                                     logger.Info(string.Format("Batch is still empty. Registering job in waiting manager. JobId: {0}", jobThread.JobData.Id));
                                     // With nothing queued, the job goes to the waiting manager so
@@ -508,8 +515,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                 else
                                 {
                                     logger.Trace("Assign item to worker thread");
-                                    jobThread.Item = batches[jobThread.JobData.Id].First();
-                                    batches[jobThread.JobData.Id].RemoveAt(0);
+                                    jobThread.Item = GetBatchForJob(jobThread.JobData.Id).First();
+                                    GetBatchForJob(jobThread.JobData.Id).RemoveAt(0);
                                     jobThread.BatchProcessingFinished = false;
                                     jobThread.ItemProvided.Set();
                                 }
@@ -535,13 +542,22 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
         }
         public event FatalErrorDelegate FatalError;
 
+        private List<DistributedJobItem> GetBatchForJob(int jobId)
+        {
+            lock (batches)
+                return batches[jobId];
+        }
+
         public DistributedJobItem GetNextItem(int jobId)
         {
             List<DistributedJobItem> batch;
             // Returns null for a job with no batch entry, which happens before AddJob or after
             // StopJob replaces the list.
-            if (!batches.TryGetValue(jobId, out batch))
-                return null;
+            lock (batches)
+            {
+                if (!batches.TryGetValue(jobId, out batch))
+                    return null;
+            }
 
             lock (batch)
             {
@@ -590,8 +606,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                 for (int i = 0; i < assignedJobs.Length; i++)
                 {
                     var job = assignedJobs[i];
-                    // Jobs above the average are settled in the second pass; a limit of zero keeps
-                    // result at 0 and is then treated as unassigned.
+                    // Jobs above the average are settled in the second pass; a limit of zero
+                    // settles the job at 0 here.
                     if (job.MaxThreadCount > average)
                         continue;
 
@@ -608,9 +624,9 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                     for (int i = 0; i < assignedJobs.Length; i++)
                     {
                         var job = assignedJobs[i];
-                        // A job already given a count is skipped; a job whose limit was 0 also has
-                        // 0 here and gets an average share.
-                        if (result[job] > 0)
+                        // A job settled in the first pass is skipped, including one whose limit
+                        // was 0.
+                        if (job.MaxThreadCount <= configuration.MaxThreadCount / jobCount)
                             continue;
 
                         if (remainingAverages > 0)
