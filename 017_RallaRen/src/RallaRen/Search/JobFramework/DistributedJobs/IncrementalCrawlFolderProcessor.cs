@@ -245,9 +245,9 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
         /// </summary>
         private void EnumerateAdditionalChangesPage(CrawlResult result, FolderState state)
         {
-            // The first-page flag follows the page token the same way as enumeration: an empty
-            // token means the first page.
-            var additionalChanges = GetAdditionalChanges(state.FolderId, state.FolderSubId, state.NextAdditionalChangesSyncToken, state.PageToken == SyncToken.Empty);
+            // The first additional-changes page is the one read before the folder state has
+            // entered additional-changes mode.
+            var additionalChanges = GetAdditionalChanges(state.FolderId, state.FolderSubId, state.NextAdditionalChangesSyncToken, !state.IsInAdditionalChangesMode);
             _logger.Debug($"GetAdditionalChanges retrieved '{additionalChanges?.Count}' items from connector");
 
             var crawlItems = additionalChanges.Cast<CrawlItem>().ToList();
