@@ -6,6 +6,7 @@ using DorbeRex.Search.Service.Interfaces;
 using SyncToken = DorbeRex.Search.Service.Interfaces.V4.SyncToken;
 using DorbeRex.Toolkit.Common;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using RallaRen.Search.JobFramework.DistributedJobs.DestinationSync;
@@ -15,7 +16,10 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
     public class PushIncrementalCrawlProcessor : FolderProcessorBase
     {
         private static readonly ILogger _logger = LogManager.GetLogger(typeof(PushIncrementalCrawlProcessor));
-        private static DateTime _startCrawlTime;
+        // Start times per content: CleanupFolder runs on another instance than the pass that took
+        // the time, and another content's run must not overwrite it.
+        private static readonly ConcurrentDictionary<int, DateTime> _startCrawlTimes = new ConcurrentDictionary<int, DateTime>();
+        private DateTime _startCrawlTime;
         public PushIncrementalCrawlProcessor(DestinationSyncDistributedJobData jobData)
             : base(jobData)
         {
@@ -55,7 +59,8 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             
             // Queue rows for this content and job are deleted only up to the start time of the
             // last incremental pass. Rows queued after that remain for the next run.
-            crawlQueueService.DeleteByContent(_jobData.ContentId,_jobData.Id,_startCrawlTime);
+            _startCrawlTimes.TryGetValue(_jobData.ContentId, out var startCrawlTime);
+            crawlQueueService.DeleteByContent(_jobData.ContentId,_jobData.Id,startCrawlTime);
 
             return base.CleanupFolder(jobData, state);
         }
@@ -67,6 +72,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             // CleanupFolder later deletes queue rows up to this time, so only changes read by this
             // run are removed.
             _startCrawlTime = DateTime.UtcNow;
+            _startCrawlTimes[_jobData.ContentId] = _startCrawlTime;
             DorbeRex.Search.DataAccess.IDestinationService destinationService =
     _dalServiceFactory.GetDestinationService();
             DorbeRex.Search.DataAccess.ICrawlQueueService crawlQueueService =
