@@ -107,9 +107,12 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
         public int GetWaitingThreadCount(DistributedJobData jobData)
         {
             List<DistributedJobThread> threads;
-            if(jobWaitingThreads.TryGetValue(jobData, out threads))
+            lock (jobWaitingThreads)
             {
-                return threads.Count;
+                if(jobWaitingThreads.TryGetValue(jobData, out threads))
+                {
+                    return threads.Count;
+                }
             }
             return 0;
         }
@@ -119,6 +122,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
             // Releases every waiting thread of every job at once. Flags are set first, then one
             // event signal, then the dictionary is emptied.
             lock (jobChangesSync)
+            lock (jobWaitingThreads)
             {
                 foreach (KeyValuePair<DistributedJobData, List<DistributedJobThread>> jobWaitings in jobWaitingThreads)
                 {
@@ -177,9 +181,12 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                         logger.Info("Notify waiting threads that items are available");
                                         // Flags are set before the event is signalled, so woken
                                         // threads already see BatchProcessingFinished as true.
-                                        foreach (DistributedJobThread jobThread in jobWaitingThreads[jobData]) { jobThread.BatchProcessingFinished = true; }
-                                        distributedJobManager.BatchFinishedEvent.Set();
-                                        jobWaitingThreads.Remove(jobData);
+                                        lock (jobWaitingThreads)
+                                        {
+                                            foreach (DistributedJobThread jobThread in jobWaitingThreads[jobData]) { jobThread.BatchProcessingFinished = true; }
+                                            distributedJobManager.BatchFinishedEvent.Set();
+                                            jobWaitingThreads.Remove(jobData);
+                                        }
                                         jobData.IsWaiting = false;
                                         break;
                                     case DistributedJobState.ItemsWillBeAvailable:
@@ -216,7 +223,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                             job.Status = JobStatus.PostProcessing;
                                             job.FailedPage = jobData.FailedPage.ToString();
                                             dalServiceFactory.GetJobHistoryService().Save(job);
-                                            jobWaitingThreads.Remove(jobData);
+                                            lock (jobWaitingThreads) { jobWaitingThreads.Remove(jobData); }
                                             jobData.IsWaiting = false;
                                         }
                                         else
@@ -224,8 +231,12 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                             // The thread list is taken before the entry is
                                             // removed, because it is still needed to reset
                                             // NextJobData below.
-                                            List<DistributedJobThread> stillWaitingThreads = jobWaitingThreads[jobData];
-                                            jobWaitingThreads.Remove(jobData);
+                                            List<DistributedJobThread> stillWaitingThreads;
+                                            lock (jobWaitingThreads)
+                                            {
+                                                stillWaitingThreads = jobWaitingThreads[jobData];
+                                                jobWaitingThreads.Remove(jobData);
+                                            }
                                             jobData.IsWaiting = false;
                                             distributedJobManager.RemoveJob(jobData);
 
