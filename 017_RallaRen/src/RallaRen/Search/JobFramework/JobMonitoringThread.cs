@@ -24,7 +24,7 @@ namespace RallaRen.Search.JobFramework
         private readonly IDalServiceFactory _dalServiceFactory;
 
         /// <summary>
-        /// Register, Unregister and InterruptJobs lock this dictionary, but DoWork reads it without
+        /// Register, Unregister and InterruptJobs lock this dictionary, and DoWork copies it under
         /// the lock.
         /// </summary>
         private Dictionary<int, Job> _runningJobs = new Dictionary<int, Job>();
@@ -79,21 +79,26 @@ namespace RallaRen.Search.JobFramework
                     // previous value.
                     MaxSyncThreadsPerDestination = destinationSvc.GetMaxSyncThreads();
 
-                    if (_runningJobs.Count > 0)
+                    Dictionary<int, Job> runningJobs;
+                    lock (_runningJobs)
+                    {
+                        runningJobs = new Dictionary<int, Job>(_runningJobs);
+                    }
+
+                    if (runningJobs.Count > 0)
                     {
                         // Update heartbeat on any running jobs
-                        var heartBeats = _runningJobs.Where(kvp => kvp.Value.Status != JobStatus.Paused).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.HeartBeat);
+                        var heartBeats = runningJobs.Where(kvp => kvp.Value.Status != JobStatus.Paused).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.HeartBeat);
 
                         if (heartBeats.Count > 0)
                             jobHistoryService.UpdateHeartBeats(heartBeats);
 
                         // Handle any job status changes
-                        Dictionary<int, JobStatus> statusUpdates = jobHistoryService.GetJobStatuses(_runningJobs.Keys);
+                        Dictionary<int, JobStatus> statusUpdates = jobHistoryService.GetJobStatuses(runningJobs.Keys);
                         foreach (var kvp in statusUpdates)
                         {
-                            // This indexer throws if a job was unregistered after the status
-                            // query; the loop's catch then skips the rest of the cycle.
-                            var job = _runningJobs[kvp.Key];
+                            // Jobs are looked up in the copy taken at the start of this cycle.
+                            var job = runningJobs[kvp.Key];
 
                             // Stop / Pause / Resume the job
                             if (kvp.Value == JobStatus.Stopped && job.Status != JobStatus.Stopped)
