@@ -1,5 +1,6 @@
-// Stand-in for mustache-sharp's FormatCompiler (the package is not served): Compile(format) as
-// RallaRen.Search.JobFramework calls it. mustache-sharp's block tags ({{#each X}}, {{#with X}},
+// Stand-in for mustache-sharp's FormatCompiler and HtmlFormatCompiler (the package is not served):
+// Compile(format) as RallaRen.Search.JobFramework calls it; HtmlFormatCompiler's generator
+// HTML-encodes the values. mustache-sharp's block tags ({{#each X}}, {{#with X}},
 // {{#if X}} ... {{#else}} ... {{/if}}, {{this}}, {{#! comment}}) are rewritten into plain
 // Mustache sections for Stubble.Core, which the Generator hands the rendering on to.
 using System;
@@ -9,8 +10,19 @@ using System.Text.RegularExpressions;
 
 namespace Mustache
 {
-    public sealed class FormatCompiler
+    public class FormatCompiler
     {
+        private readonly bool htmlEncode;
+
+        public FormatCompiler() : this(false)
+        {
+        }
+
+        protected FormatCompiler(bool htmlEncode)
+        {
+            this.htmlEncode = htmlEncode;
+        }
+
         private static readonly Regex Tag = new Regex(@"{{\s*(?<tag>[#/]?)\s*(?<name>[^\s}]*)\s*(?<arg>[^}]*?)\s*}}", RegexOptions.Compiled);
 
         public Generator Compile(string format)
@@ -66,12 +78,19 @@ namespace Mustache
             {
                 throw new FormatException("The block {{#" + open.Peek() + "}} is not closed.");
             }
-            return new Generator(result.ToString());
+            return new Generator(result.ToString(), htmlEncode);
         }
 
         private static string Path(string argument)
         {
             return argument == "this" ? "." : argument;
+        }
+    }
+
+    public sealed class HtmlFormatCompiler : FormatCompiler
+    {
+        public HtmlFormatCompiler() : base(true)
+        {
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for mustache-sharp's Generator (the package is not served): Render(source) as
 // RallaRen.Search.JobFramework calls it, handed on to Stubble.Core. Values are written as they
-// are, without HTML encoding, as mustache-sharp's FormatCompiler does.
+// are from a FormatCompiler, HTML-encoded from an HtmlFormatCompiler, as in mustache-sharp.
+using System.Net;
 using Stubble.Core;
 using Stubble.Core.Builders;
 
@@ -11,16 +12,21 @@ namespace Mustache
         private static readonly StubbleVisitorRenderer Renderer =
             new StubbleBuilder().Configure(settings => settings.SetEncodingFunction(value => value)).Build();
 
-        private readonly string template;
+        private static readonly StubbleVisitorRenderer HtmlRenderer =
+            new StubbleBuilder().Configure(settings => settings.SetEncodingFunction(WebUtility.HtmlEncode)).Build();
 
-        internal Generator(string template)
+        private readonly string template;
+        private readonly bool htmlEncode;
+
+        internal Generator(string template, bool htmlEncode)
         {
             this.template = template;
+            this.htmlEncode = htmlEncode;
         }
 
         public string Render(object source)
         {
-            return Renderer.Render(template, source);
+            return (htmlEncode ? HtmlRenderer : Renderer).Render(template, source);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace RallaRen.Search.JobFramework
     {
         public string Compile(string template, object data)
         {
-            FormatCompiler compiler = new FormatCompiler();
+            HtmlFormatCompiler compiler = new HtmlFormatCompiler();
             Generator generator = compiler.Compile(template);
 
             string result = generator.Render(data);

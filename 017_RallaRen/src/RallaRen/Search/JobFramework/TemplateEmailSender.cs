@@ -44,7 +44,7 @@ namespace RallaRen.Search.JobFramework
             var titleMatch = Regex.Match(results, @"<title>(.*?)</title>");
             if (titleMatch.Success && titleMatch.Groups.Count > 1)
             {
-                subject = titleMatch.Groups[1].Value;
+                subject = System.Net.WebUtility.HtmlDecode(titleMatch.Groups[1].Value);
             }
 
             _smtpServerProvider.SendMail(subject, results, true, recepientAddresses);
