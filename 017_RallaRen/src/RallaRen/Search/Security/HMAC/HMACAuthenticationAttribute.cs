@@ -30,8 +30,8 @@ namespace RallaRen.Search.Security.HMAC
             LogManager.GetLogger(typeof(HMACAuthenticationAttribute));
 
         /// <summary>
-        /// Built on first use and shared by all requests; ExecutionAndPublication ensures the
-        /// configuration database is read only once, even under concurrent first calls.
+        /// Built on first use and shared by all requests; PublicationOnly does not cache a failed
+        /// read, so a later request retries the configuration database.
         /// </summary>
         private static readonly Lazy<AuthorizedApplications> AuthorizedApplications = new Lazy<AuthorizedApplications>(() =>
         {
@@ -39,7 +39,7 @@ namespace RallaRen.Search.Security.HMAC
             var dalServiceFactory = new SecuredDalServiceFactory(connectionString);
 
             return new AuthorizedApplications(dalServiceFactory.GetConfigurationService());
-        }, LazyThreadSafetyMode.ExecutionAndPublication);
+        }, LazyThreadSafetyMode.PublicationOnly);
 
         /// <summary>
         /// The same value is both the largest accepted age of a request and how long a nonce stays
@@ -134,13 +134,24 @@ namespace RallaRen.Search.Security.HMAC
             }
 
             // Ordinal comparison, because Base64 is case-sensitive.
-            if (!requestBase64Signature.Equals(Convert.ToBase64String(signatureBytes), StringComparison.Ordinal))
+            if (!FixedTimeEquals(requestBase64Signature, Convert.ToBase64String(signatureBytes)))
             {
                 _logger.Warn("Request is unathorized (Request signature does not match)");
                 return false;
             }
 
             return true;
+        }
+
+        private static bool FixedTimeEquals(string a, string b)
+        {
+            if (a.Length != b.Length)
+                return false;
+
+            var diff = 0;
+            for (var i = 0; i < a.Length; i++)
+                diff |= a[i] ^ b[i];
+            return diff == 0;
         }
 
         /// <summary>
