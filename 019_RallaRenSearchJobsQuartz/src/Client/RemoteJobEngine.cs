@@ -129,11 +129,11 @@ namespace RallaRen.Search.Jobs.Quartz.Client
 				});
 
 				// Active history is loaded again for every job, and it is matched only against
-				// jobs added to result so far.
+				// the current job.
 				IEnumerable<JobHistoryItem> activeJobs = _dalServiceFactory.GetJobHistoryService().GetActiveJobs();
 				foreach (JobHistoryItem jobHistoryItem in activeJobs)
 				{
-					if (result.TryGetValue(jobHistoryItem.JobId, out JobData jobData))
+					if (jobHistoryItem.JobId == jobKey.Name && result.TryGetValue(jobHistoryItem.JobId, out JobData jobData))
 					{
 						// Selecting the last active of recurring job, which should be triggered by Quartz
 						DateTimeOffset? prevFireTimeUtc = trigger.GetPreviousFireTimeUtc();
@@ -170,7 +170,7 @@ namespace RallaRen.Search.Jobs.Quartz.Client
 			// scheduled.
 			IJobDetail jobDetail = CreateJobDetail(jobId, jobStartOptions, jobDef.Recoverable);
 			ITrigger trigger = CreateJobTrigger(jobDetail, jobStartOptions, DateTime.UtcNow);
-			GetScheduler().ScheduleJob(jobDetail, trigger, CancellationToken.None);
+			GetScheduler().ScheduleJob(jobDetail, trigger, CancellationToken.None).GetAwaiter().GetResult();
 			return jobId;
 		}
 
@@ -184,20 +184,20 @@ namespace RallaRen.Search.Jobs.Quartz.Client
 			var triggers = GetScheduler().GetTriggersOfJob(new JobKey(jobId), CancellationToken.None).GetAwaiter().GetResult();
 			foreach (var t in triggers)
 			{
-				GetScheduler().UnscheduleJob(t.Key, CancellationToken.None);
+				GetScheduler().UnscheduleJob(t.Key, CancellationToken.None).GetAwaiter().GetResult();
 			}
 
 			var triggerList = new List<ITrigger>() { trigger };
 			var triggerSet = new System.Collections.ObjectModel.ReadOnlyCollection<ITrigger>(triggerList);
 			// Passing replace = true overwrites the stored job detail that has the same key.
-			GetScheduler().ScheduleJob(jobDetail, triggerSet, true, CancellationToken.None);
+			GetScheduler().ScheduleJob(jobDetail, triggerSet, true, CancellationToken.None).GetAwaiter().GetResult();
 		}
 
-		public void RemoveJob(string jobId) => GetScheduler().DeleteJob(new JobKey(jobId), CancellationToken.None);
+		public void RemoveJob(string jobId) => GetScheduler().DeleteJob(new JobKey(jobId), CancellationToken.None).GetAwaiter().GetResult();
 
-		public void DisableJob(string jobId) => GetScheduler().PauseJob(new JobKey(jobId), CancellationToken.None);
+		public void DisableJob(string jobId) => GetScheduler().PauseJob(new JobKey(jobId), CancellationToken.None).GetAwaiter().GetResult();
 
-		public void EnableJob(string jobId) => GetScheduler().ResumeJob(new JobKey(jobId), CancellationToken.None);
+		public void EnableJob(string jobId) => GetScheduler().ResumeJob(new JobKey(jobId), CancellationToken.None).GetAwaiter().GetResult();
 
 		public JobData GetJob(string jobId)
 		{
