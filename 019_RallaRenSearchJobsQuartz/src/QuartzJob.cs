@@ -150,6 +150,10 @@ namespace RallaRen.Search.Jobs.Quartz
 						}
 						statusMessage = sb.ToString();
 					}
+					else if (job == null)
+					{
+						statusMessage = ex.Message;
+					}
 				}
 				finally
 				{
@@ -162,6 +166,13 @@ namespace RallaRen.Search.Jobs.Quartz
                         historyRow.EndTime = DateTime.UtcNow;
                         // The status message is cut to at most 250 characters.
                         historyRow.StatusMessage = job.StatusMessage?.Substring(0, Math.Min(job.StatusMessage.Length, 250));
+						historyRow.ErrorDetails = statusMessage;
+						jobHistoryService.Save(historyRow);
+					}
+					else if (historyRow != null)
+					{
+						historyRow.Status = JobStatus.Error;
+						historyRow.EndTime = DateTime.UtcNow;
 						historyRow.ErrorDetails = statusMessage;
 						jobHistoryService.Save(historyRow);
 					}
