@@ -101,7 +101,9 @@ namespace RallaRen.Search.Jobs.Quartz.Server
                 {
                     jobHistoryItem.ErrorDetails = jobException.ToString();
                     jobHistoryItem.Status = JobStatus.Error;
-                    jobHistoryItem.StatusMessage = jobException.Message;
+                    jobHistoryItem.StatusMessage = jobException.Message?.Length > 250
+                        ? jobException.Message.Substring(0, 250)
+                        : jobException.Message;
                 }
                 jobHistoryItem.Alerts.AddRange(((QuartzJobBase)context.JobInstance).Alerts);
                 jobHistoryService.Save(jobHistoryItem);
