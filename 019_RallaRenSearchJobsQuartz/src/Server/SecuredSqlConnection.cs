@@ -38,6 +38,13 @@ namespace RallaRen.Search.Jobs.Quartz.Server
             _innerConnection.Close();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                _innerConnection.Dispose();
+            base.Dispose(disposing);
+        }
+
         public override void Open()
         {
             // Open retries, while OpenAsync below opens once without retrying.
