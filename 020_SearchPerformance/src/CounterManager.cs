@@ -32,17 +32,22 @@ namespace Search.Performance
             string jobName = ChPerformanceCounterType.CrawlJobsCount.ToString();
             string crawlCounter = "Crawl Jobs Count";
 
-            PerformanceCounter counter = new PerformanceCounter
+            if (_instantiatedCounters.ContainsKey(jobName))
             {
-                CategoryName = _jobServiceCategory,
-                CounterName = crawlCounter,
-                InstanceName = "# crawls",
-                ReadOnly = false,
-                RawValue = 0
-            };
+                return;
+            }
 
             try
             {
+                PerformanceCounter counter = new PerformanceCounter
+                {
+                    CategoryName = _jobServiceCategory,
+                    CounterName = crawlCounter,
+                    InstanceName = "# crawls",
+                    ReadOnly = false,
+                    RawValue = 0
+                };
+
                 _instantiatedCounters.TryAdd(jobName, new ComplexCounter { MainPerformanceCounter = counter });
             }
             catch (Exception ex)
