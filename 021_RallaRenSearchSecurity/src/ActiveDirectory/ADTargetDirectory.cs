@@ -462,8 +462,8 @@ namespace RallaRen.Search.Security.ActiveDirectory
         /// </summary>
         private List<KeyValuePair<string, System.Security.Principal.SecurityIdentifier>> GetTrustedDomains()
         {
-            // Double-checked: the unlocked Count test skips the lock once the list is filled.
-            // Another thread can see a part-filled list while it is being added to.
+            // Double-checked: the unlocked Count test skips the filling once the list is filled.
+            // Callers get a copy taken under the lock, never the shared list itself.
             if (this.trustedDomains.Count == 0)
             {
                 lock (this.trustedDomains)
@@ -481,7 +481,7 @@ namespace RallaRen.Search.Security.ActiveDirectory
                         result = RunLdapQuery("CN=System," + ldapBase, "objectClass=trustedDomain", "trustpartner", "securityidentifier");
                         // When the trust query fails, only the root domain is kept, and the trust
                         // query runs again on the next call.
-                        if (result == null) return trustedDomains;
+                        if (result == null) return trustedDomains.ToList();
 
                         foreach (Dictionary<string, List<object>> domain in result)
                         {
@@ -508,7 +508,10 @@ namespace RallaRen.Search.Security.ActiveDirectory
                 }
             }
 
-            return this.trustedDomains;
+            lock (this.trustedDomains)
+            {
+                return this.trustedDomains.ToList();
+            }
         }
 
         /// <summary>
@@ -697,11 +700,16 @@ namespace RallaRen.Search.Security.ActiveDirectory
                 {
                     if (!this.domainsByNetbiosName.TryGetValue(netbiosName, out fqdnDomainName))
                     {
-                        // Takes the last two DC components of the root as the forest root, e.g.
-                        // "DC=a,DC=corp,DC=com" gives
-                        // "CN=Partitions,CN=Configuration,DC=corp,DC=com"; a forest root with more
-                        // than two components would get the wrong base.
-                        string ldapBase = "CN=Partitions,CN=Configuration," + string.Join(",", this.root.Split(',').Reverse().Take(2).Reverse());
+                        // Reads the forest's configuration naming context from RootDSE, e.g.
+                        // "CN=Configuration,DC=corp,DC=com" gives
+                        // "CN=Partitions,CN=Configuration,DC=corp,DC=com".
+                        string ldapBase;
+                        UserInputValidator.ValidateProtocol(this.protocol);
+                        UserInputValidator.ValidateHostName(this.server);
+                        using (DirectoryEntry rootDse = CreateDirectoryEntry(this.protocol + "://" + this.server + "/RootDSE"))
+                        {
+                            ldapBase = "CN=Partitions," + Convert.ToString(rootDse.Properties["configurationNamingContext"].Value);
+                        }
 
                         var result = RunLdapQuery(ldapBase, "(&(objectClass=crossRef)(nETBIOSName=" + Encoder.LdapFilterEncode(netbiosName) + "))", "nCName")?.FirstOrDefault();
 
