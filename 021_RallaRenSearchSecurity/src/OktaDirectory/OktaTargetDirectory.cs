@@ -105,9 +105,10 @@ namespace RallaRen.Search.Security.OktaDirectory
                 var user = _cache.GetUserByAttributeFromCache(attributeName, attributeValue);
                 if (user != null) return user;
             }
-            // The value is put inside double quotes without escaping, so a value that contains a
-            // quote changes the filter expression.
-            var encodedFilter = HttpUtility.UrlEncode($"{attributeName} eq \"{attributeValue}\"");
+            // The value is put inside double quotes with backslashes and quotes escaped, so it
+            // stays a single string literal in the filter expression.
+            var escapedValue = attributeValue?.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            var encodedFilter = HttpUtility.UrlEncode($"{attributeName} eq \"{escapedValue}\"");
             // limit=1 asks for a single match; when several users match, the first one the API
             // returns wins.
             var response = _client.Send(HttpMethod.Get, $"/api/v1/users?filter={encodedFilter}&limit=1", null);
@@ -168,11 +169,11 @@ namespace RallaRen.Search.Security.OktaDirectory
                 var group = _cache.GetGroupByAttributeFromCache("profile.name", displayIdentifier);
                 if (group != null) return group;
             }
-            // "q" is a prefix search, so the first result can be a group whose name only starts
-            // with the given text, for example "Sales" matching "Sales-East".
-            var response = _client.Send(HttpMethod.Get, $"/api/v1/groups?q={HttpUtility.UrlEncode(displayIdentifier)}&limit=1", null);
+            // "q" is a prefix search, so results can include groups whose name only starts with
+            // the given text, for example "Sales" matching "Sales-East"; only an exact name match is returned.
+            var response = _client.Send(HttpMethod.Get, $"/api/v1/groups?q={HttpUtility.UrlEncode(displayIdentifier)}", null);
             var groups = response?.Content is not null ? JsonConvert.DeserializeObject<List<OktaGroup>>(response.Content) : null;
-            return groups?.Count > 0 ? groups[0] : null;
+            return groups?.Find(g => string.Equals(g.DisplayName, displayIdentifier, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -240,11 +241,26 @@ namespace RallaRen.Search.Security.OktaDirectory
         {
             // Throws NullReferenceException when group is null.
             Logger.Debug($"[GetGroupMembers] Fetching users in group ID: {group.InternalIdentifier}");
-            // Only one request is made and no "link" header is followed, so only the first page of
-            // members is returned.
-            var response = _client.Send(HttpMethod.Get, $"/api/v1/groups/{group.InternalIdentifier}/users", null);
-            var users = response?.Content is not null ? JsonConvert.DeserializeObject<List<OktaUser>>(response.Content) : null;
-            return users?.ConvertAll(u => (IIdentity)u);
+            // Further pages are followed through the "link" response header.
+            string nextUrl = $"/api/v1/groups/{group.InternalIdentifier}/users";
+            List<OktaUser> allUsers = new List<OktaUser>();
+            while (!string.IsNullOrEmpty(nextUrl))
+            {
+                var response = _client.Send(HttpMethod.Get, nextUrl, null);
+                if (string.IsNullOrWhiteSpace(response?.Content))
+                    break;
+                var users = JsonConvert.DeserializeObject<List<OktaUser>>(response.Content);
+                if (users != null)
+                    allUsers.AddRange(users);
+                nextUrl = null;
+                if (response.Headers.TryGetValue("link", out string linkHeader))
+                {
+                    var match = System.Text.RegularExpressions.Regex.Match(linkHeader, "<(.+?)>; rel=\"next\"");
+                    if (match.Success)
+                        nextUrl = match.Groups[1].Value;
+                }
+            }
+            return allUsers.ConvertAll(u => (IIdentity)u);
         }
 
         /// <summary>
@@ -254,11 +270,10 @@ namespace RallaRen.Search.Security.OktaDirectory
         {
             get
             {
-                // A prefix query for "Everyone" with limit=1 can return another group whose name
-                // starts with "Everyone".
-                var response = _client.Send(HttpMethod.Get, "/api/v1/groups?q=Everyone&limit=1", null);
+                // "q" is a prefix query, so only the group named exactly "Everyone" is returned.
+                var response = _client.Send(HttpMethod.Get, "/api/v1/groups?q=Everyone", null);
                 var groups = response?.Content is not null ? JsonConvert.DeserializeObject<List<OktaGroup>>(response.Content) : null;
-                return groups?.Count > 0 ? groups[0] : null;
+                return groups?.Find(g => string.Equals(g.DisplayName, "Everyone", StringComparison.OrdinalIgnoreCase));
             }
         }
 
