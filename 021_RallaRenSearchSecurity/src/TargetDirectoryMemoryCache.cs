@@ -35,8 +35,8 @@ namespace RallaRen.Search.Security
         private string _userMetadataKey;
 
         /// <summary>
-        /// Loading flags are keyed only by entity type name, so a load in progress for one tenant
-        /// also shows as loading for every other tenant.
+        /// Loading flags are keyed by the entity cache key, so a load in progress for one tenant
+        /// shows as loading only for that client and tenant.
         /// </summary>
         private static Hashtable _loading = Hashtable.Synchronized(new Hashtable());
 
@@ -144,14 +144,14 @@ namespace RallaRen.Search.Security
 
         public void CacheBeginLoading<T>() where T : AADIdentity
         {
-            // Hashtable.Add throws if this type is already marked as loading, so two overlapping
+            // Hashtable.Add throws if this cache is already marked as loading, so two overlapping
             // begins fail instead of nesting.
-            _loading.Add(typeof(T).FullName, typeof(T).FullName);
+            _loading.Add(GetEntityCacheKey<T>(), typeof(T).FullName);
         }
 
         public void CacheEndLoading<T>() where T : AADIdentity
         {
-            _loading.Remove(typeof(T).FullName);
+            _loading.Remove(GetEntityCacheKey<T>());
         }
 
         public bool CacheIsLoaded<T>() where T : AADIdentity
@@ -160,14 +160,14 @@ namespace RallaRen.Search.Security
             var entityCache = _memoryCache.Get(key);
             // The cache counts as loaded only when it exists and no load is in progress, so a
             // partly filled cache reads as not loaded.
-            bool isLoaded = entityCache != null && !_loading.ContainsKey(typeof(T).FullName);
+            bool isLoaded = entityCache != null && !_loading.ContainsKey(key);
 
             return isLoaded;
         }
 
         public bool CacheIsLoading<T>() where T : AADIdentity
         {
-            return _loading.ContainsKey(typeof(T).FullName);
+            return _loading.ContainsKey(GetEntityCacheKey<T>());
         }
 
         /// <summary>
