@@ -22,9 +22,9 @@ namespace RallaRen.Search.Security.TestDirectory
 
         public static ITargetDirectoryReader Compile(string scriptTargetDirectoryPath, string TargetDirectoryTypeName, string customParameters, string connectionString)
         {
-            // Double-checked: this cheap test skips the lock in the usual case, and the test
-            // inside the lock stops two threads compiling at once.
-            if (_lastTargetDirectoryHashCode != GetScriptHashCode(scriptTargetDirectoryPath, TargetDirectoryTypeName, connectionString))
+            // The key test and the read of the reader both run under the lock, so two threads
+            // never compile at once and each caller gets the reader for its own configuration.
+            ITargetDirectoryReader targetDirectoryReader;
             {
                 lock (_targetDirectoryCompilationSync)
                 {
@@ -69,9 +69,10 @@ namespace RallaRen.Search.Security.TestDirectory
                         // old key and is retried on the next call.
                         _lastTargetDirectoryHashCode = GetScriptHashCode(scriptTargetDirectoryPath, TargetDirectoryTypeName, connectionString);
                     }
+                    targetDirectoryReader = _targetDirectoryReader;
                 }
             }
-            return _targetDirectoryReader;
+            return targetDirectoryReader;
         }
 
         private static int GetScriptHashCode(string scriptTargetDirectoryPath, string TargetDirectoryTypeName, string connectionString)
