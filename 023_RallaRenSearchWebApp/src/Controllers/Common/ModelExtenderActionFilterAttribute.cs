@@ -11,7 +11,7 @@ namespace RallaRen.Search.WebApp.Controllers.Common
             // Every controller using this filter must implement IQueryableController, and the
             // content value must be a PageResult, or the casts throw.
             var controller = (IQueryableController)actionExecutedContext.ActionContext.ControllerContext.Controller;
-            if (actionExecutedContext.Response.Content is ObjectContent)
+            if (actionExecutedContext.Response != null && actionExecutedContext.Response.Content is ObjectContent)
             {
                 var oc = (ObjectContent)actionExecutedContext.Response.Content;
 
