@@ -29,7 +29,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // Changing the destination produces a new index name. Target-specific settings are
             // wiped when the parameter type changes, because the old settings belong to another
             // target type.
-            if (content.DestinationId != model.DestinationId)
+            if (content != null && content.DestinationId != model.DestinationId)
             {
                 model.TargetIndex = _webAppUtils.GetIndexName(model.DestinationId, model.Title);
 
