@@ -67,7 +67,7 @@ namespace RallaRen.Search.WebApp.Controllers
                 header.CrawlStatus =
                     dalServiceFactory.GetJobHistoryService()
                         .GetDisplayJobStatus(jobHistoryItem,
-                            (int)(System.DateTime.UtcNow - jobHistoryItem.HeartBeat.Value).TotalMilliseconds).ToString();
+                            jobHistoryItem.HeartBeat.HasValue ? (int)(System.DateTime.UtcNow - jobHistoryItem.HeartBeat.Value).TotalMilliseconds : int.MaxValue).ToString();
             }
             header.CrawlStatistics = dalServiceFactory.GetCrawlLogService(dalServiceFactory
                 .GetDatabaseConnectionService().Get(contentItem.CacheDatabaseConnectionId).ConnectionString)
