@@ -72,6 +72,7 @@ namespace RallaRen.Search.WebApp.Controllers
             {
                 // A mapping counts as manually defined only when a directory account is set.
                 model.IsManuallyDefined = !string.IsNullOrEmpty(model.AdAccount);
+                this.LogAction(this._auditLogService, null, null, (object)model, "Action logged because of a triggered create on group mappings.", false);
                 return (GroupMappingModel)base.Create(model);
             }
             else
@@ -98,7 +99,9 @@ namespace RallaRen.Search.WebApp.Controllers
                 // Warnings and errors are stored on the mapping as one space-joined string, which
                 // may be just " " when both lists are empty.
                 model.Alerts = string.Join(" ", validationResult.ConfirmationMessages) + " " + string.Join(" ", validationResult.ErrorMessages);
-                return (GroupMappingModel)base.Update(id, model);
+                var updated = (GroupMappingModel)base.Update(id, model);
+                this.LogAction(this._auditLogService, (object)oldItem, (object)updated, (object)deepItem, "Action logged because of a triggered update on group mappings.", true);
+                return updated;
             }
             else
             {
