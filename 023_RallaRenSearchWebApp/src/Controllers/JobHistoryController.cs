@@ -55,9 +55,9 @@ namespace RallaRen.Search.WebApp.Controllers
                 }
                 
                 // The status shown depends on how many milliseconds have passed since the last
-                // heartbeat, measured in UTC. HeartBeat.Value throws when an item has no
-                // heartbeat.
-                jobHistoryItem.DisplayStatus = jobHistoryService.GetDisplayJobStatus(jobHistoryItem, (int)(DateTime.UtcNow - jobHistoryItem.HeartBeat.Value).TotalMilliseconds);
+                // heartbeat, measured in UTC. An item without a heartbeat counts as having none
+                // at all, as in GetActiveJobs.
+                jobHistoryItem.DisplayStatus = jobHistoryService.GetDisplayJobStatus(jobHistoryItem, jobHistoryItem.HeartBeat.HasValue ? (int)(DateTime.UtcNow - jobHistoryItem.HeartBeat.Value).TotalMilliseconds : int.MaxValue);
                
             }
             return result;
