@@ -59,8 +59,8 @@ namespace RallaRen.Search.WebApp.Controllers
             try
             {
                 result = new NativeSecurityResponse();
-                // GetSecurityRestrictionForUsers catches and logs its own exceptions and then
-                // returns a partial or empty list, so those failures do not set ErrorDetails here.
+                // GetSecurityRestrictionForUsers logs its own exceptions and then rethrows them,
+                // so those failures set ErrorDetails here.
                 result.Restrictions = GetSecurityRestrictionForUsers(users, securityLevels);
             }
             catch (Exception ex)
@@ -191,6 +191,7 @@ namespace RallaRen.Search.WebApp.Controllers
             catch (Exception ex)
             {
                 _logger.Error("Unhandled exception in GetSecurityRestrictionForUsers.", ex);
+                throw;
             }
 
             return result;
