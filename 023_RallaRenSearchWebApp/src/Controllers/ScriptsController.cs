@@ -60,7 +60,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
             var task = _tasksManager.GetTask(taskId) as SecurityTestBenchLoadTask;
 
-            if (task.Result != null && task.Result.Any())
+            if (task != null && task.Result != null && task.Result.Any())
             {
                 foreach (var item in task.Result)
                 {
@@ -70,7 +70,7 @@ namespace RallaRen.Search.WebApp.Controllers
             }
             else
             {
-                if (task.Error != null)
+                if (task != null && task.Error != null)
                 {
                     outPutData.TotalIdentities = 0;
                     outPutData.DataOutput = "An error occured: " + HttpUtility.HtmlEncode(task.Error.ToString());
@@ -211,8 +211,8 @@ namespace RallaRen.Search.WebApp.Controllers
                     return new AsyncTaskModel()
                     {
                         Id = recoveredGuid,
-                        Progress = 100,
-                        Status = AsyncTaskStatus.Completed,
+                        Progress = task.IsWorking ? (int)(task.Progress * 100) : 100,
+                        Status = task.IsWorking ? AsyncTaskStatus.Running : AsyncTaskStatus.Completed,
                         StatusMessage = "Retrieving security identities..."
                     };
                 }
