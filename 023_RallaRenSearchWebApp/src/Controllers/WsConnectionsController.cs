@@ -128,8 +128,9 @@ namespace RallaRen.Search.WebApp.Controllers
             // Get Available Master Security Connections
 
             var connectionService = _dalServiceFactory.GetWsConnectionService();
-            // Unlike CreateModel, no filtering here: a new connection has no Id to exclude.
+            // Unlike CreateModel, no Id is excluded here: a new connection has no Id to exclude.
             var availableMasterSecurityConnections = connectionService.GetAll()
+                                                                      .Where(x => x.MasterSecurityConnectionId == 0) // Connections with MasterSecurityConnectionId > 0 cannot be used as MSC
                                                                       .OrderBy(x => x.Title, StringComparer.OrdinalIgnoreCase);
 
             model.AvailableMasterSecurityConnections = availableMasterSecurityConnections.Select(x => new BasicInfoConnectionItem { Id = x.Id, Title = x.Title, Type = x.Type }).ToList();
