@@ -64,7 +64,6 @@ namespace RallaRen.Search.WebApp.Controllers
 
             _passwordObfuscator.Deobfuscate(item);
             _passwordEncryptor.Encrypt(item);
-            base.Update(id, item);
 
             WsDatasetConnectionItem result = base.Update(id, item);
 
