@@ -21,7 +21,7 @@ namespace RallaRen.Search.WebApp.LegacyApi
             hashCode = hashCode * 23 + obj.ConnectionId;
             hashCode = hashCode * 23 + obj.GroupId.GetHashCode();
             if (_includeLevels)
-                hashCode = hashCode * 23 + obj.GroupLevels.GetHashCode();
+                hashCode = hashCode * 23 + (obj.GroupLevels?.GetHashCode() ?? 0);
             return hashCode;
         }
     }
