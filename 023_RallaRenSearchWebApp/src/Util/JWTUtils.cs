@@ -11,7 +11,7 @@ namespace RallaRen.Search.WebApp.Util
 
         /// <summary>
         /// Takes the middle (payload) segment of a dotted token, or the whole input when there is
-        /// no dot, and turns base64url into ASCII text.
+        /// no dot, and turns base64url into UTF-8 text.
         /// </summary>
         private static string DecodeTokenToJSON(string input)
         {
@@ -36,7 +36,7 @@ namespace RallaRen.Search.WebApp.Util
             }
 
             var decodedOutput = Convert.FromBase64String(output);
-            return Encoding.ASCII.GetString(decodedOutput);
+            return Encoding.UTF8.GetString(decodedOutput);
         }
 
         public static string GetPropertyFromToken(string token, string propertyName, string fallback = null)
