@@ -16,10 +16,9 @@ namespace RallaRen.SolrIndexCommon
         private static string _requestToSolrUri = "{0}/solr/{1}/{2}";
         
         /// <summary>
-        /// Static and reassigned by every constructor, so all instances share the timeout and
-        /// credentials of the most recently constructed one.
+        /// Owned by each instance, so every instance keeps its own timeout and credentials.
         /// </summary>
-        private static HttpClient client;
+        private HttpClient client;
         private string _serverAddress;
         
         /// <summary>
