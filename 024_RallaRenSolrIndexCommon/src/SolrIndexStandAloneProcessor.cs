@@ -29,12 +29,14 @@ namespace RallaRen.SolrIndexCommon
         string _deleteCollectionFormatter = $"admin/cores?_={new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds()}&action=UNLOAD&core={{0}}&deleteIndex=true&deleteInstanceDir=true&wt=json";
         string _configurationFolder = "";
         string _serverFolder = "";
+        string _schemaName = "";
         
 
         public SolrIndexStandAloneProcessor(ISolrCommunication solrCommunication, string collection, string configName, string schemaName, string serverFolder, string configurationFolder, bool manuallyCreatedIndex = false) : base(solrCommunication, collection, configName)
         {
             _configurationFolder = configurationFolder;
             _serverFolder = serverFolder;
+            _schemaName = schemaName;
             _manuallyCreatedIndex = manuallyCreatedIndex;
         }
          
@@ -74,7 +76,7 @@ namespace RallaRen.SolrIndexCommon
             // A manually created index is never created here; its absence is an error.
             if (_manuallyCreatedIndex)
                 throw new Exception("Manually created Index:" + _collection + " not found.");
-            string createCollectionCommand = String.Format(_createIndex, _collection, "managed-schema");
+            string createCollectionCommand = String.Format(_createIndex, _collection, _schemaName);
 
             // The core folder must exist under <serverFolder>\solr before CREATE, because
             // instanceDir names it relative to the server.
