@@ -376,7 +376,7 @@ namespace RallaRen.SolrIndexCommon
 
                 // Fields already present in the schema are not sent again, since add-field would
                 // reject duplicates.
-                if (currentFields.Contains(definition.Value.Name))
+                if (currentFields.Contains(definition.Key))
                     continue;
 
                 // C# booleans interpolate as True/False, the same form used in the full-text
