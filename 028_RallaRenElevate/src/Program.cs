@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text;
 using System.Windows.Forms;
 
 namespace RallaRen.Elevate
@@ -28,10 +29,9 @@ namespace RallaRen.Elevate
             // Compose the argument. We'll assume everything after the command is arguments, though this is not always the case.
             for(int index = 1; index < args.Length; index++)
                 {
-                // Each argument is followed by one space, so "a" "b c" becomes "a b c " with a
-                // trailing space, and the target sees three arguments. Original quoting is not
-                // restored.
-                arguments += args[index] + " ";
+                // Each argument is followed by one space. An argument that is empty or holds spaces,
+                // tabs or quotes is quoted again, so the target sees the same arguments.
+                arguments += QuoteArgument(args[index]) + " ";
                 }
 
             try
@@ -54,6 +54,32 @@ namespace RallaRen.Elevate
                 MessageBox.Show(string.Format("Failed to execute command [{0}]. Error: {1}", leadingCommand, ex.Message), "Application error");
                 return ReturnCodeFailedToStart;
                 }
+        }
+
+        private static string QuoteArgument(string argument)
+        {
+            if (argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+                return argument;
+
+            StringBuilder result = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in argument)
+                {
+                if (c == '\\')
+                    {
+                    backslashes++;
+                    continue;
+                    }
+                if (c == '"')
+                    result.Append('\\', backslashes * 2 + 1);
+                else
+                    result.Append('\\', backslashes);
+                backslashes = 0;
+                result.Append(c);
+                }
+            result.Append('\\', backslashes * 2);
+            result.Append('"');
+            return result.ToString();
         }
     }
 }
