@@ -156,7 +156,7 @@ namespace DorbeRex.Search.Admin
         catch(Exception ex)
         {
           _logger.Error("An error occured while trying to run the Deploy Database script. The tables have not been created. Exception: {0}", ex.ToString());
-          return false;
+          throw;
         }
       }
       return false;
@@ -451,11 +451,11 @@ namespace DorbeRex.Search.Admin
           var queryString = "INSERT INTO DatabaseConnections (Type, AdvancedConnectionString, DBConnMode, DBAuthenticationType, UserId, Password, ServerName, DatabaseName) VALUES(@Type, @AdvancedConnectionString, @DBConnMode, @DBAuthenticationType, @UserId, @Password, @ServerName, @DatabaseName)";
           var command = new SqlCommand(queryString, connection);
           command.Parameters.AddWithValue("@Type", dbInfo.Type.ToString());
-          command.Parameters.AddWithValue("@AdvancedConnectionString", dbInfo.AdvancedConnectionString);
+          command.Parameters.AddWithValue("@AdvancedConnectionString", (object)dbInfo.AdvancedConnectionString ?? DBNull.Value);
           command.Parameters.AddWithValue("@DBConnMode", dbInfo.DatabaseConnectionMode.ToString());
           command.Parameters.AddWithValue("@DBAuthenticationType", dbInfo.DatabaseAuthenticationType.ToString());
-          command.Parameters.AddWithValue("@UserId", dbInfo.UserId);
-          command.Parameters.AddWithValue("@Password", dbInfo.Password);
+          command.Parameters.AddWithValue("@UserId", (object)dbInfo.UserId ?? DBNull.Value);
+          command.Parameters.AddWithValue("@Password", (object)dbInfo.Password ?? DBNull.Value);
           command.Parameters.AddWithValue("@ServerName", dbInfo.ServerName);
           command.Parameters.AddWithValue("@DatabaseName", dbInfo.DatabaseName);
           command.ExecuteNonQuery();
