@@ -36,11 +36,13 @@ namespace DorbeRex.Search.Business
                     return _datasethashtable;
 
                 // Create the Hashtable.
-                _datasethashtable = Hashtable.Synchronized(new Hashtable());
+                Hashtable table = Hashtable.Synchronized(new Hashtable());
+                List<DsMetadataItem> metaProperties = new List<DsMetadataItem>();
                 // With no mappings, the empty table is kept, so later calls return it without
                 // querying again.
                 if (_contentItem.DatasetMappings == null || !_contentItem.DatasetMappings.Any())
                 {
+                    _datasethashtable = table;
                     return _datasethashtable;
                 }
 
@@ -52,8 +54,8 @@ namespace DorbeRex.Search.Business
 
                     if (dscontent == null)
                     {
-                        // One missing dataset fails the whole build. The partly filled table stays
-                        // assigned, so a later access returns it as it is rather than retrying.
+                        // One missing dataset fails the whole build. Nothing is kept, so a later
+                        // access retries the build.
                         throw new ApplicationException("DataSet not found for id:" + datasetId.ToString());
                     }
 
@@ -78,7 +80,7 @@ namespace DorbeRex.Search.Business
                     {
                         // Properties of every mapped dataset are gathered into one collection. If
                         // the same dataset id is mapped twice, its properties are added twice.
-                        _dsMetaProperties.Add(dsmetaitem);
+                        metaProperties.Add(dsmetaitem);
                     }
 
                     // The key is the referencing datasetid for mappingparameters, metadata, 
@@ -86,8 +88,13 @@ namespace DorbeRex.Search.Business
                     source.Init(_dsConnectionService.Get(dscontent.DatasetConnectionId), dscontent, datasetId, dbmapping.MappingParameterValues);
                     // Indexer assignment, so a duplicate dataset id replaces the earlier source
                     // instead of throwing.
-                    _datasethashtable[datasetId] = source;
+                    table[datasetId] = source;
                 }
+                foreach (DsMetadataItem dsmetaitem in metaProperties)
+                {
+                    _dsMetaProperties.Add(dsmetaitem);
+                }
+                _datasethashtable = table;
                 return _datasethashtable;
             }
         }
