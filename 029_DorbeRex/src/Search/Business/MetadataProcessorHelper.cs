@@ -431,8 +431,9 @@ namespace DorbeRex.Search.Business
                     Dictionary<string, object> builtInTokens = GetBuiltInColumnStringValues(builtInProperties, columnTemplate);
 
                     // single value case, otherwise the multivalue found is returned
-                    if (!(columnTokens.Count == 0 || columnTokens.TryGetValue("!ARRAY", out returnValue))
-                     || (builtInTokens.Count != 0 && !builtInTokens.TryGetValue("!ARRAY", out returnValue)))
+                    object columnArray = null;
+                    if (!(columnTokens.Count == 0 || columnTokens.TryGetValue("!ARRAY", out columnArray))
+                     || (columnArray == null && builtInTokens.Count != 0 && !builtInTokens.TryGetValue("!ARRAY", out returnValue)))
                     {
                         // Replacement is a plain text replace of each "[name]" token. Tokens that
                         // resolved to nothing stay in the output as literal text, e.g. "[A]-[B]"
@@ -444,6 +445,8 @@ namespace DorbeRex.Search.Business
                             result.Replace(pair.Key, pair.Value.ToString());
                         returnValue = result.ToString();
                     }
+                    else if (columnArray != null)
+                        returnValue = columnArray;
                 }
                 else  // single column is used
                 {
