@@ -387,7 +387,7 @@ namespace DorbeRex.Search.Common{
                                         bool isNullable = property.PropertyType.IsGenericType && property.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>);
                                         bool isDefinedScriptAttribute = property.IsDefined(typeof(ScriptIgnoreAttribute), true);
                                         object propValue = property.GetValue(obj, BindingFlags.Public, null, null, null);
-                                        if (!isNullable && !isDefinedScriptAttribute && propValue != null && (propValue.GetType() != typeof (string) || (string) propValue != string.Empty)) {
+                                        if (!isDefinedScriptAttribute && propValue != null && (propValue.GetType() != typeof (string) || (string) propValue != string.Empty)) {
                                                 result.Add(property.Name, propValue);
                                         }
                                 }
