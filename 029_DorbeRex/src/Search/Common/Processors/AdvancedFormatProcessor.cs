@@ -72,7 +72,7 @@ namespace DorbeRex.Search.Common.Processors {
             // parses. Note that every "}" becomes "]", not only the ones that close "{$"
             // placeholders.
             if (col.Contains("{$"))
-                col = col.Replace("{$", "{").Replace("}", "]");
+                col = col.Replace("{$", "[").Replace("}", "]");
             if (col.Contains("[$SPW_"))
                 col = col.Replace("[$SPW_", "[SPW_");
             if (col.Contains("[$spw_"))
@@ -99,7 +99,7 @@ namespace DorbeRex.Search.Common.Processors {
                 // Each bracketed token in the pattern is replaced with its value. For example,
                 // "[Title] - [SPW_ID]" with Title "Doc" and id "7" becomes "Doc - 7".
                 foreach (DictionaryEntry parva in ht) {
-                    sb.Replace(parva.Key.ToString(), parva.Value.ToString());
+                    sb.Replace(parva.Key.ToString(), Convert.ToString(parva.Value));
                 }
                 return new string[] { sb.ToString() };
             }
