@@ -214,7 +214,7 @@ namespace DorbeRex.Search.Common
 				if (ds.Tables[tableIndx].Columns[colname].DataType.IsArray)
 				{
 					Array arr = ds.Tables[tableIndx].Rows[h][colname] as Array;
-					if (!Convert.IsDBNull(arr))
+					if (arr != null)
 					{
 						for (int i = 0; i <= arr.Length - 1; i++)
 						{
@@ -243,7 +243,7 @@ namespace DorbeRex.Search.Common
 			if (ds.Tables[0].Columns[colname].DataType.IsArray)
 			{
 				Array arr = ds.Tables[0].Rows[currDSRow][colname] as Array;
-				if (!Convert.IsDBNull(arr))
+				if (arr != null)
 				{
 					for (int i = 0; i <= arr.Length - 1; i++)
 					{
