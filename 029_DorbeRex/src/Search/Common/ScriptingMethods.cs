@@ -122,6 +122,9 @@ namespace DorbeRex.Search.Common
                 if (targetDirectoryType == null || string.IsNullOrEmpty(targetDirectoryType.Assembly.Location))
                     targetDirectoryType = typeof(ITargetDirectoryReader);
 
+                if (!assemblyPathToReference.Contains(targetDirectoryType.Assembly.Location))
+                    assemblyPathToReference.Add(targetDirectoryType.Assembly.Location);
+
                 scriptExtraIncludes = scriptExtraIncludes.Replace("<TargetDirectoryType>", targetDirectoryType.FullName);
 
                 if (sType == ScriptingMethods.ScriptFunction.None)
