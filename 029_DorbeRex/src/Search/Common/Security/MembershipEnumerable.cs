@@ -172,15 +172,17 @@ namespace DorbeRex.Search.Common.Security
                     if (existingGroup == null)
                     {
                         // A child seen for the first time is owned by the group that found it
-                        // first.
-                        existingGroup = new MemberGroup
-                        {
-                            Id = member.Id,
-                            ParentId = group.Id,
-                            Active = member.Active
-                        };
+                        // first, and is expanded when it is placed.
+                        BuildGroupHierarchy(
+                            member.Id,
+                            group.Id,
+                            sourceGroupGroups,
+                            sourceGroupUsers,
+                            sourceGroupMembership);
 
-                        sourceGroupMembership.Add(existingGroup);
+                        existingGroup = sourceGroupMembership
+                             .First(sgm => sgm.Id == member.Id);
+                        existingGroup.Active = member.Active;
                     }
 
                     // A child group is linked to this parent at most once, whichever path reached
