@@ -383,7 +383,7 @@ namespace DorbeRex.Search.Common.Security
             {
                 ResolveTargetGroup(sourceId);
             }
-            groupMappingItem = GetGroupBySourceId(sourceId, level, true);
+            groupMappingItem = GetGroupBySourceId(sourceId, level, trackLevels);
 
             if (groupMappingItem == null)
             {
@@ -394,7 +394,7 @@ namespace DorbeRex.Search.Common.Security
             {
                 // A loop-control entry redirects through its ADSid to the real group, and the
                 // resolution that follows applies to that group.
-                if (groupMappingItem.Type == GroupMappingType.LOOPCONTROLGROUP) groupMappingItem = GetGroupBySourceId(groupMappingItem.ADSid, level, true);
+                if (groupMappingItem.Type == GroupMappingType.LOOPCONTROLGROUP) groupMappingItem = GetGroupBySourceId(groupMappingItem.ADSid, level, trackLevels);
                 if (groupMappingItem == null)
                 {
                     ret.Status = ENUM_RESOLVEACCOUNT.NOTFOUND;
@@ -424,7 +424,7 @@ namespace DorbeRex.Search.Common.Security
                                 case GroupMappingType.Expanded:
                                     {
                                         ret.Status = ENUM_RESOLVEACCOUNT.EXPANDED;
-                                        HashSet<IGroupMember> groupGroups = GetGroupGroupsBySourceId(sourceId);
+                                        HashSet<IGroupMember> groupGroups = GetGroupGroupsBySourceId(groupMappingItem.SourceId);
                                         foreach (var member in groupGroups)
                                         {
                                             // Member groups are fetched with tracking off, so
@@ -438,7 +438,7 @@ namespace DorbeRex.Search.Common.Security
                                             }
                                         }
 
-                                        HashSet<IGroupMember> groupUsers = GetGroupUsersBySourceId(sourceId);
+                                        HashSet<IGroupMember> groupUsers = GetGroupUsersBySourceId(groupMappingItem.SourceId);
                                         foreach (var user in groupUsers)
                                         {
                                             var result = GetUserSourceId(user.SourceId);
