@@ -31,6 +31,7 @@ namespace DorbeRex.Search.Common.Wrappers
             // Keyed by character offset, so enumeration yields the parameters in the order their
             // markers appear in the text.
             SortedDictionary<int, IDataParameter> comdParameters = new SortedDictionary<int, IDataParameter>();
+            string originalText = comd.CommandText;
 
             if (comd.CommandText.Contains("@I_SPW_ID"))
             {
@@ -53,7 +54,7 @@ namespace DorbeRex.Search.Common.Wrappers
 
             if (comd.CommandText.Contains("@I_SPW_SUBID"))
             {
-                var indexes = Extensions.Extensions.AllIndexesOf(comd.CommandText, "@I_SPW_SUBID");
+                var indexes = Extensions.Extensions.AllIndexesOf(originalText, "@I_SPW_SUBID");
                 comd.CommandText = comd.CommandText.Replace("@I_SPW_SUBID", "?");
                 foreach (int index in indexes)
                 {
@@ -67,7 +68,7 @@ namespace DorbeRex.Search.Common.Wrappers
 
             if (comd.CommandText.Contains("@S_SPW_ID"))
             {
-                var indexes = Extensions.Extensions.AllIndexesOf(comd.CommandText, "@S_SPW_ID");
+                var indexes = Extensions.Extensions.AllIndexesOf(originalText, "@S_SPW_ID");
                 comd.CommandText = comd.CommandText.Replace("@S_SPW_ID", "?");
                 foreach (int index in indexes)
                 {
@@ -81,7 +82,7 @@ namespace DorbeRex.Search.Common.Wrappers
 
             if (comd.CommandText.Contains("@S_SPW_SUBID"))
             {
-                var indexes = Extensions.Extensions.AllIndexesOf(comd.CommandText, "@S_SPW_SUBID");
+                var indexes = Extensions.Extensions.AllIndexesOf(originalText, "@S_SPW_SUBID");
                 comd.CommandText = comd.CommandText.Replace("@S_SPW_SUBID", "?");
                 foreach (int index in indexes)
                 {
@@ -180,8 +181,8 @@ namespace DorbeRex.Search.Common.Wrappers
 
             if (comd.CommandText.Contains("@S_SPW_GROUPID"))
             {
+                var parametersCount = CommonMethods.CountSubstring(comd.CommandText, "@S_SPW_GROUPID");
                 comd.CommandText = comd.CommandText.Replace("@S_SPW_GROUPID", "?");
-                var parametersCount = CommonMethods.CountSubstring(comd.CommandText, "?");
                 for (int i = 0; i <= parametersCount - 1; i++)
                 {
                     IDataParameter p = comd.CreateParameter();
