@@ -542,7 +542,7 @@ namespace DorbeRex.Search.Common
                 // customint1 = 0 marks rows not yet claimed by a batch. Only non-folder rows in a
                 // pending or error status are picked, oldest insert_d first. NOLOCK means the read
                 // may see rows from other writers that are not yet committed.
-                batchSQL = new SqlCommand("select * from items WITH (NOLOCK) where isFolder=0 and dest_id = @DESTID and customint1 = 0 and status_c in ('PA','PU','PSU','PD','PD2','ED','EU','EA') order by insert_d", oConn);
+                batchSQL = new SqlCommand("select * from items WITH (NOLOCK) where isFolder=0 and dest_id = @DESTID and customint1 = 0 and status_c in ('PA','PU','PSU','PD','PD2','ED','EU','EA','ESU') order by insert_d", oConn);
                 batchSQL.Parameters.Add("@DESTID", SqlDbType.Int);
 
                 // Claims a row for a batch by writing the batch number into customint1. The
@@ -1144,12 +1144,19 @@ namespace DorbeRex.Search.Common
                                         }
                                     }
                                     break;
-                                // Any pending or failed security update becomes a full update,
+                                // A pending or failed security update on a live item becomes a full update,
                                 // which also sends the security again.
                                 case STATUS_PENDING_SEC_UPDATE:
                                 case STATUS_ERROR_SECURITYUPDATE:
                                 case STATUS_FAIL_SECURITYUPDATE:
-                                    updateSQL.Parameters["@STATUS"].Value = STATUS_PENDING_UPDATE;
+                                    if (item.isDeleted)
+                                    {
+                                        updateSQL.Parameters["@STATUS"].Value = STATUS_PENDINGDELETE;
+                                    }
+                                    else
+                                    {
+                                        updateSQL.Parameters["@STATUS"].Value = STATUS_PENDING_UPDATE;
+                                    }
                                     break;
                                 case STATUS_DELETED:
                                     if (item.isDeleted)
