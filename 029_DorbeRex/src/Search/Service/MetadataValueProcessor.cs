@@ -23,8 +23,7 @@ namespace DorbeRex.Search.Service {
                     type = Type.GetType("System.Double" + arrayIdent);
                     break;
                 case MetaDataTypeEnum.Bool:
-                    // Booleans always map to a scalar column, even when the value is multi-valued.
-                    type = Type.GetType("System.Boolean");
+                    type = Type.GetType("System.Boolean" + arrayIdent);
                     break;
                 case MetaDataTypeEnum.Integer:
                     type = Type.GetType("System.Int32" + arrayIdent);
@@ -92,7 +91,7 @@ namespace DorbeRex.Search.Service {
                 var x = mv.SubValues[i];
                 // An entry with no fields adds no row. A field not present in the first entry's
                 // schema throws when it is assigned.
-                if(x.SubValues==null)
+                if(x == null || x.SubValues==null)
                     continue;
                 DataRow subrow = tbl.NewRow();
                 foreach (var field in x.SubValues)
