@@ -35,7 +35,7 @@ namespace DorbeRex.Search.DataAccess.AuditLogging
 
             // Leaf values are returned as they are, so a sensitive value is only hashed when it
             // sits directly on a marked property.
-            if (type.IsPrimitive || obj is string || obj is decimal || obj is DateTime || obj is Guid)
+            if (type.IsPrimitive || type.IsEnum || obj is string || obj is decimal || obj is DateTime || obj is Guid)
                 return obj;
 
             // Any IEnumerable, dictionaries included, becomes a list of its recursively sanitized
