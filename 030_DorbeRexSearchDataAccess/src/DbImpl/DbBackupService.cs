@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using DorbeRex.Search.Logging;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using DorbeRex.Search.DataAccess.BackupAndRestore;
 
 namespace DorbeRex.Search.DataAccess.DbImpl
@@ -134,7 +135,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
             {
                 var serializer = new JsonSerializer
                 {
-                    TypeNameHandling = TypeNameHandling.Auto
+                    TypeNameHandling = TypeNameHandling.Auto,
+                    SerializationBinder = new BackupSerializationBinder()
                 };
                 try
                 {
@@ -356,6 +358,30 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         }
 
         private static ILogger _logger = LogManager.GetLogger(typeof(DbBackupService));
+
+        private sealed class BackupSerializationBinder : DefaultSerializationBinder
+        {
+            private static readonly string RootNamespace = typeof(Backup).Namespace.Split('.')[0] + ".";
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = base.BindToType(assemblyName, typeName);
+                if (!IsAllowed(type))
+                    throw new JsonSerializationException("Type '" + typeName + "' is not allowed in a backup file.");
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                    return IsAllowed(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowed);
+                return type.IsPrimitive || type.IsEnum || type == typeof(string)
+                    || type.Namespace == "System.Collections.Generic"
+                    || (type.Namespace != null && type.Namespace.StartsWith(RootNamespace, StringComparison.Ordinal));
+            }
+        }
 
         private static void AddIndex(Regex pattern,
             Dictionary<string, List<int>> indexesByTitle, string path, string value)
