@@ -276,7 +276,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                     // Enums are stored by name so the reader can parse them back with
                     // EnumHelper.Parse.
                     UpdateOrInsertSetting("SiteHealthStatus", dbCommand, typeof(string), item.SiteHealthStatus.ToString());
-                    UpdateOrInsertSetting("IsSiteHealthWarningAccepted", dbCommand, typeof(bool), item.IsSiteHealthWarningAccepted);
+                    UpdateOrInsertSetting("SiteStatus", dbCommand, typeof(string), item.SiteStatus.ToString());
                     UpdateOrInsertSetting("CommonScriptLibrary", dbCommand, typeof(string), item.CommonScriptLibrary);
                     UpdateOrInsertSetting("CustomErrorPage", dbCommand, typeof(string), item.CustomErrorPage);
                     UpdateOrInsertSetting("SmartHubAddress", dbCommand, typeof(string), item.SmartHubAddress);
