@@ -929,8 +929,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                                     IsFolder = true,
                                     DestinationId = destinationId,
                                     LastUpdateDate = (DateTime)reader["itemlastupdate_d"],
-                                    NextEnumerationSyncToken = new SyncToken((string)reader["NextEnumerationSyncToken"]),
-                                    NextAdditionalChangesSyncToken = new SyncToken((string)reader["NextAdditionalChangesSyncToken"])
+                                    NextEnumerationSyncToken = reader["NextEnumerationSyncToken"] == DBNull.Value ? SyncToken.Empty : new SyncToken((string)reader["NextEnumerationSyncToken"]),
+                                    NextAdditionalChangesSyncToken = reader["NextAdditionalChangesSyncToken"] == DBNull.Value ? SyncToken.Empty : new SyncToken((string)reader["NextAdditionalChangesSyncToken"])
                                 };
 
                                 if (reader["failedPage"] != DBNull.Value)
