@@ -262,7 +262,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					if (!string.IsNullOrEmpty(orderBy))
 						orderBy = ", " + orderBy;
 
-					command.CommandText = $@"SELECT status, lastUpdate_d, isFolder, url, changeType, items.uniqueHash, processingTime, failedPage FROM items WITH (NOLOCK) {sqlJoinMessages} WHERE {sqlFilterWhere} {sqlIsDeleted} ORDER BY lastsync_id DESC {orderBy}, url OFFSET {skip} ROWS FETCH NEXT {take} ROWS ONLY";
+					command.CommandText = $@"SELECT status, lastUpdate_d, isFolder, url, changeType, items.uniqueHash, processingTime, failedPage FROM items WITH (NOLOCK) {sqlJoinMessages} WHERE {sqlFilterWhere} {sqlIsDeleted} ORDER BY lastsync_id DESC {orderBy}, url OFFSET {skip} ROWS" + (take > 0 ? $" FETCH NEXT {take} ROWS ONLY" : "");
 					command.CommandText = command.CommandText + ";SELECT COUNT(*) FROM items WITH (NOLOCK) " + sqlJoinMessages + " WHERE " + sqlFilterWhere + " " + sqlIsDeleted;
 
 					command.Parameters.AddWithValue("@TargetId", (object)targetId);
