@@ -23,7 +23,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 				SqlCommand c = new SqlCommand();
 				if (item.IsNew)
 				{
-					c.CommandText = DbQueryStringProvider.GetInsertQuery(_tableName, tableColumns, string.Format("({0})", string.Join(",", values.Keys)));
+					c.CommandText = DbQueryStringProvider.GetInsertQuery(_tableName, tableColumns, string.Format("({0})", string.Join(",", values.Values)));
 				}
 				else
 				{
