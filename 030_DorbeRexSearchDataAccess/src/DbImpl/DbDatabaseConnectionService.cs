@@ -193,12 +193,11 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         /// <param name="item">Database Connection Item</param>
         public bool CheckDatabaseConnectionItemsExists(DatabaseConnectionItem item)
         {
-            // The new item's connection is opened once and compared against each stored connection
-            // opened in turn, so every stored server must be reachable for the check to complete.
+            // The new item's connection is opened once; stored connections are compared by their
+            // parsed connection strings, so stored servers need not be reachable.
             using (SqlConnection connection = OpenConnection(item.ConnectionString))
             {
-                // GetAll decrypts passwords, which the stored connection strings need in order to
-                // open.
+                var itemBuilder = new SqlConnectionStringBuilder(item.ConnectionString);
                 foreach (var dbItem in GetAll())
                 {
                     // A saved item is skipped when compared with its own row, so editing it does
@@ -208,13 +207,13 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                         continue;
                     }
 
-                    using (var dbconnection = OpenConnection(dbItem.ConnectionString))
+                    var dbBuilder = new SqlConnectionStringBuilder(dbItem.ConnectionString);
                     {
-                        // Matching uses the data source and database reported by the open
-                        // connections rather than the raw strings, so differently written strings
-                        // for the same target still match.
-                        if (dbconnection.DataSource == connection.DataSource && 
-                            dbconnection.Database == connection.Database)
+                        // Matching uses the data source and database parsed from the connection
+                        // strings rather than the raw text, so differently written keys for the
+                        // same target still match.
+                        if (dbBuilder.DataSource == itemBuilder.DataSource && 
+                            dbBuilder.InitialCatalog == itemBuilder.InitialCatalog)
                         {
                             // The matching row's id is written back onto the item so the caller
                             // can refer to the existing entry.
