@@ -92,7 +92,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
             var customValues = ReadColumnValue(Columns.CustomParameterValues, dbItem, dataReaderColumns);
             // As with the auth data, an empty column leaves the existing dictionary untouched.
             if (!string.IsNullOrEmpty(customValues)) dataObject.CustomParameterValues = DbHelper.DeserializeProperty<Dictionary<string, object>>(customValues);
-            dataObject.LastSynchronized = ReadColumnValue(Columns.LastSynchronized, dbItem, dataReaderColumns);
+            var lastSynchronized = ReadColumnValue(Columns.LastSynchronized, dbItem, dataReaderColumns);
+            dataObject.LastSynchronized = lastSynchronized.HasValue ? System.DateTime.SpecifyKind(lastSynchronized.Value, System.DateTimeKind.Utc) : (System.DateTime?)null;
             dataObject.SyncId = ReadColumnValue(Columns.SyncId, dbItem, dataReaderColumns);
             // The column is read as a nullable double of seconds; Convert.ToInt64 rounds to the
             // nearest whole second before scaling by ticks, so a stored 12.6 comes back as 13
