@@ -1104,8 +1104,10 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 
             // Read the batch size from the application settings
             string batchSizeString = ConfigurationManager.AppSettings["ItemsTableClanupBatchSize"];
-            // A missing or non-numeric setting leaves batchSize at 0.
+            // A missing or non-numeric setting leaves batchSize at 0; the whole lookup table is then used as one round.
             Int32.TryParse(batchSizeString, out int batchSize);
+            if (batchSize <= 0)
+                batchSize = itemsTable.Rows.Count;
 
             int totalAffectedRows = 0;
             Stopwatch sw = Stopwatch.StartNew();
