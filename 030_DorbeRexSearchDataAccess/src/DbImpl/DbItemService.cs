@@ -80,7 +80,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                               Columns.ErrorCount.CreateColumnValue(dataObject.ErrorCount),
                               Columns.NextEnumerationSyncToken.CreateColumnValue(dataObject.NextEnumerationSyncToken.ToString()),
                               Columns.NextAdditionalChangesSyncToken.CreateColumnValue(dataObject.NextAdditionalChangesSyncToken.ToString()),
-                              Columns.ErrorCount.CreateColumnValue(dataObject.ErrorCount),
+                              Columns.FolderHash.CreateColumnValue(dataObject.FolderHash),
                               Columns.GroupsHash.CreateColumnValue(dataObject.GroupsHash),
                               Columns.MembersHash.CreateColumnValue(dataObject.MembersHash),
                           };
