@@ -46,9 +46,10 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                             JobStatus status = (JobStatus)Enum.Parse(typeof(JobStatus), (string)reader["Status"]);
                             string jobId = (string)reader["JobId"];
                             string jobTitle = (string)reader["JobTitle"];
-                            // A NULL HeartBeat makes DATEDIFF return NULL, and this cast would
-                            // then fail on DBNull.
-                            int timeSinceLastHeartBeat = (int)reader["TimeSinceLastHeartBeat"];
+                            // A NULL HeartBeat makes DATEDIFF return NULL, which is treated as
+                            // no heartbeat at all.
+                            object t0 = reader["TimeSinceLastHeartBeat"];
+                            int timeSinceLastHeartBeat = t0 == DBNull.Value ? int.MaxValue : (int)t0;
                             DateTime startTime = (DateTime)reader["StartTime"];
                             object t = reader["EndTime"];
                             DateTime? endTime = t == DBNull.Value ? new DateTime?() : (DateTime)t;
@@ -75,7 +76,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                                 ContentId = contentId
                             };
 
-                            item.DisplayStatus = GetDisplayJobStatus(item, timeSinceLastHeartBeat * 1000);
+                            item.DisplayStatus = GetDisplayJobStatus(item, (int)Math.Min((long)timeSinceLastHeartBeat * 1000, int.MaxValue));
                             result.Add(item);
                         }
                     }
