@@ -132,9 +132,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                     sqlType = "[bigint]";
                     break;
 
-                // binary without a length means binary(1) in SQL Server.
+                // varbinary(max) holds byte arrays of any length.
                 case "System.Byte[]":
-                    sqlType = "[binary]";
+                    sqlType = "[varbinary] (max)";
                     break;
 
                 case "System.Char[]":
