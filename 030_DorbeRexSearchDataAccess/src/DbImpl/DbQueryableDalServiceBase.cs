@@ -48,12 +48,14 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                 var forceReferenceToEFSqlServer = typeof(SqlServerOptionsExtension);
             }
 
+            private static readonly ILoggerFactory _loggerFactory = new LoggerFactory(new[] {new LoggerProvider()});
+
             private static DbContextOptions GetOptions(string connectionString)
             {
                 var optionsBuilder = new DbContextOptionsBuilder();
-                // A new LoggerFactory is made for each context, routing EF messages into this
+                // One shared LoggerFactory is used for all contexts, routing EF messages into this
                 // service's own logger.
-                optionsBuilder.UseLoggerFactory(new LoggerFactory(new[] {new LoggerProvider()}));
+                optionsBuilder.UseLoggerFactory(_loggerFactory);
                 return optionsBuilder.UseSqlServer(connectionString).Options;
             }
 
