@@ -484,15 +484,18 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
             if (securityMapUsage == SECURITY_MAP_USAGE.TESTBENCH)
                 return;
 
-            // When a map is already cached, the refresh runs outside the per-map lock, so two
-            // refreshes of the same map can run at the same time.
+            // When a map is already cached, the refresh runs under the per-map lock, so two
+            // refreshes of the same map don't run at the same time.
             securityMapData = GetCachedObject(securityMapUsage, securityMapId);
 
             if (securityMapData != null)
             {
                 // Refresh
 
-                RefreshMapData(securityMapData, securityMapUsage, securityMapId);
+                lock (String.Intern(string.Format("{0}-{1}", _lockIdentifier, securityMapId)))
+                {
+                    RefreshMapData(securityMapData, securityMapUsage, securityMapId);
+                }
                 return;
             }
 
@@ -568,8 +571,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
                 }
 
                 // ToList takes a snapshot so entries can be removed from the HashSet while
-                // looping. HashSet isn't thread-safe, and this runs without a lock while other
-                // threads may read it. Contains uses the members' own equality; with reference
+                // looping. HashSet isn't thread-safe; this runs under the per-map lock, but other
+                // threads may still read it. Contains uses the members' own equality; with reference
                 // equality, every freshly read member is "new" and the whole set gets replaced.
                 foreach (var currentHash in securityMapData.GroupGroups[current.Key].ToList())
                     if (!groupGroup[current.Key].Contains(currentHash))
@@ -713,14 +716,17 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
 
                 // The membership and level results are enumerated without a null check, unlike the
                 // group result above.
-                foreach (IGroupMember groupGroup in groupGroupTask.Result)
+                lock (String.Intern(string.Format("{0}-{1}", _lockIdentifier, securityMapId)))
                 {
-                    if (!securityMapData.GroupGroups.ContainsKey(groupGroup.GroupSourceId))
-                        securityMapData.GroupGroups.TryAdd(groupGroup.GroupSourceId, new HashSet<IGroupMember>());
+                    foreach (IGroupMember groupGroup in groupGroupTask.Result)
+                    {
+                        if (!securityMapData.GroupGroups.ContainsKey(groupGroup.GroupSourceId))
+                            securityMapData.GroupGroups.TryAdd(groupGroup.GroupSourceId, new HashSet<IGroupMember>());
 
-                    // Adding to the HashSet isn't synchronized with other sourceIds' loads or with
-                    // RefreshMapData touching the same parent key.
-                    securityMapData.GroupGroups[groupGroup.GroupSourceId].Add(groupGroup);
+                        // The per-map lock synchronizes adding to the HashSet with other sourceIds'
+                        // loads and with RefreshMapData touching the same parent key.
+                        securityMapData.GroupGroups[groupGroup.GroupSourceId].Add(groupGroup);
+                    }
                 }
 
                 Task<IEnumerable<IGroupMember>> groupUserTask = new Task<IEnumerable<IGroupMember>>(() =>
@@ -731,12 +737,15 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
                 groupUserTask.Start();
                 Task.WaitAll(groupUserTask);
 
-                foreach (IGroupMember groupUser in groupUserTask.Result)
+                lock (String.Intern(string.Format("{0}-{1}", _lockIdentifier, securityMapId)))
                 {
-                    if (!securityMapData.GroupUsers.ContainsKey(groupUser.GroupSourceId))
-                        securityMapData.GroupUsers.TryAdd(groupUser.GroupSourceId, new HashSet<IGroupMember>());
+                    foreach (IGroupMember groupUser in groupUserTask.Result)
+                    {
+                        if (!securityMapData.GroupUsers.ContainsKey(groupUser.GroupSourceId))
+                            securityMapData.GroupUsers.TryAdd(groupUser.GroupSourceId, new HashSet<IGroupMember>());
 
-                    securityMapData.GroupUsers[groupUser.GroupSourceId].Add(groupUser);
+                        securityMapData.GroupUsers[groupUser.GroupSourceId].Add(groupUser);
+                    }
                 }
 
                 Task<ICollection<GroupLevel>> groupLevelTask = new Task<ICollection<GroupLevel>>(() =>
@@ -764,7 +773,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
         /// <summary>
         /// Deletes every mapping of the map from the database and drops its cache entry. This holds
         /// the same per-map lock as the initial load, so a load and a purge of the same map don't
-        /// overlap. Per-sourceId loads and refreshes don't take this lock.
+        /// overlap. Per-sourceId loads hold this lock only for short steps.
         /// </summary>
         public void PurgeMap(int securityMapId)
         {
