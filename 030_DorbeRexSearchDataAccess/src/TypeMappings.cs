@@ -48,7 +48,7 @@ namespace DorbeRex.Search.DataAccess
 					}
 			}
 
-			var result = GetFilteredTypes(matchtypes, mappingTypes);
+			var result = GetFilteredTypes(matchtypes, supportsTypeFilters ? mappingTypes : ContentTypesFilterType.IncludeAll);
 			return result.GroupBy(p => p.Name).Select(g => g.First()).OrderBy(x => x.Name);
 		}
 
