@@ -188,11 +188,14 @@ namespace DorbeRex.Search.EnrichmentPipeline.CEWS
 
 
             HttpClientHandler httpClientHandler = new HttpClientHandler();
-            if (loginInformation.AuthenticationType != AuthenticationMode.None)
+            // Alternate credentials are sent as given; the service account and impersonation use
+            // the default credentials of the process.
+            if (loginInformation.AuthenticationType == AuthenticationMode.AlternateCredentials)
             {
                 httpClientHandler.Credentials = new NetworkCredential(loginInformation.UserAccount, PasswordEncryption.Decrypt(loginInformation.Password));
-                // Setting UseDefaultCredentials to true makes the handler use the process
-                // identity, so the explicit Credentials assigned above do not take effect.
+            }
+            else if (loginInformation.AuthenticationType != AuthenticationMode.None)
+            {
                 httpClientHandler.UseDefaultCredentials = true;
             }
 
