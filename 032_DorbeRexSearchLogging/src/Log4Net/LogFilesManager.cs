@@ -40,7 +40,7 @@ namespace DorbeRex.Search.Logging.Log4Net
             var filesWithDatesString = new List<string>();
             foreach (FileInfo f in files)
             {
-                // Without a regex, a file is a candidate when its full path is no longer than the
+                // Without a regex, a file is a candidate when its full path is longer than the
                 // base name minus its extension.
                 if (dateRegex == null)
                 {
@@ -93,7 +93,7 @@ namespace DorbeRex.Search.Logging.Log4Net
             int extensionCount = Path.GetExtension(baseFileName)?.Length ?? 0;
             int filenameLenght = baseFileName.Substring(0, baseFileName.Length - extensionCount).Length;
 
-            return filenameLenght >= fileName.Length;
+            return filenameLenght < fileName.Length;
         }
 
         /// <summary>
