@@ -35,7 +35,7 @@ namespace DorbeRex.Search.Logging.Log4Net
         protected override void Append(LoggingEvent[] loggingEvents)
         {
             // Each event goes through the single-event path so every entry resolves its own file.
-            Array.ForEach(loggingEvents, (x) => base.Append(x));
+            Array.ForEach(loggingEvents, (x) => this.Append(x));
         }
 
         protected override void Append(LoggingEvent loggingEvent)
