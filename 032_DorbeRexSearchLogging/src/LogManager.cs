@@ -52,9 +52,10 @@ namespace DorbeRex.Search.Logging
     public static void EnableTroubleshooting()
     {
       log4net.Repository.Hierarchy.Hierarchy hierarchy = (log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository();
+      // Reconfigure clears the initialized flag, so the config file is reloaded before the level is raised.
+      Reconfigure(m_CustomConfigFilePath, m_CustomOutputDir, m_UseULS);
+      EnsureConfiguration();
       hierarchy.Root.Level = log4net.Core.Level.All;
-      // Reconfigure clears the initialized flag, so the next GetLogger reloads the config file.
-      Reconfigure(m_CustomConfigFilePath, m_CustomOutputDir, true);
     }
 
     public static void DisableTroubleshooting()
@@ -151,10 +152,10 @@ namespace DorbeRex.Search.Logging
       log4net.GlobalContext.Properties["ProcessId"] = proc.Id;
       log4net.GlobalContext.Properties["MachineName"] = Environment.MachineName;
       log4net.GlobalContext.Properties["NetVersion"] = Assembly.GetExecutingAssembly().GetFrameworkVersion();
-      // This throws when the assembly has no informational version attribute, and Current then
-      // falls back to an empty context.
-      log4net.GlobalContext.Properties["ProductVersion"] = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
+      // Without an informational version attribute, the version properties fall back to
+      // "unspecified".
       AssemblyInformationalVersionAttribute result = (AssemblyInformationalVersionAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false).FirstOrDefault();
+      log4net.GlobalContext.Properties["ProductVersion"] = result != null ? result.InformationalVersion : "unspecified";
       log4net.GlobalContext.Properties["FrameworkVersion"] = result != null ? result.InformationalVersion : "unspecified";
 
       ExtendedRollingFileAppender.s_IsUnauthorizedAccess = false;
