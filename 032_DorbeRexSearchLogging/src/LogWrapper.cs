@@ -38,9 +38,9 @@ namespace DorbeRex.Search.Logging
     }
     private void EnsureLoggingContext(LoggingContext context, string message, object[] args, System.Exception ex)
     {
-      // Setup is skipped once done, when the context has no job ("0") or the thread is already
-      // tagged with this job id.
-      if (_isInitialized && ((context.JobId == "0") || (log4net.ThreadContext.Properties["job_id"] ?? "").ToString() == context.JobId.ToString()))
+      // Setup is skipped once done for this logger's source, when the context has no job ("0") or
+      // the thread is already tagged with this job id.
+      if (_isInitialized && (log4net.ThreadContext.Properties["source"] ?? "").ToString() == _log.Logger.Name && ((context.JobId == "0") || (log4net.ThreadContext.Properties["job_id"] ?? "").ToString() == context.JobId.ToString()))
         return;
       Hierarchy hierarchy = log4net.LogManager.GetRepository() as Hierarchy;
       AdoNetAppender appender = null;
@@ -134,9 +134,9 @@ namespace DorbeRex.Search.Logging
 
     public void Trace(LoggingContext context, string message)
     {
-      // Passes the escaped message with an empty array as arguments, which selects the params
-      // overload.
-      Trace(context, message, new object[] { EncodeBrackets(message), new object[] { } });
+      // Passes the message with an empty array as arguments, which selects the params overload
+      // and logs the message unformatted.
+      Trace(context, message, new object[] { });
     }
 
     public void Trace(LoggingContext context, string message, params object[] args)
@@ -154,8 +154,8 @@ namespace DorbeRex.Search.Logging
 
     public void Trace(string message)
     {
-      // Braces are doubled so that literal text survives the string.Format call further down.
-      Trace(EncodeBrackets(message), new object[] { });
+      // An empty array logs the message unformatted, so braces are written as they are.
+      Trace(message, new object[] { });
     }
 
     public void Trace(string message, params object[] args)
@@ -172,7 +172,7 @@ namespace DorbeRex.Search.Logging
 
     public void Debug(LoggingContext context, string message)
     {
-      Debug(context, message, new object[] { EncodeBrackets(message), new object[] { } });
+      Debug(context, message, new object[] { });
     }
 
     public void Debug(LoggingContext context, string message, params object[] args)
@@ -189,7 +189,7 @@ namespace DorbeRex.Search.Logging
 
     public void Debug(string message)
     {
-      Debug(EncodeBrackets(message), new object[] { });
+      Debug(message, new object[] { });
     }
 
     public void Debug(string message, params object[] args)
@@ -212,7 +212,7 @@ namespace DorbeRex.Search.Logging
 
     public void Info(LoggingContext context, string message)
     {
-      Info(context, message, new object[] { EncodeBrackets(message), new object[] { } });
+      Info(context, message, new object[] { });
     }
  
     public void Info(LoggingContext context, string message, Exception ex)
@@ -223,7 +223,7 @@ namespace DorbeRex.Search.Logging
 
     public void Info(string message)
     {
-      Info(EncodeBrackets(message), new object[] { });
+      Info(message, new object[] { });
     }
 
     public void Info(string message, params object[] args)
@@ -240,7 +240,7 @@ namespace DorbeRex.Search.Logging
 
     public void Error(LoggingContext context, string message)
     {
-      Error(context, message, new object[] { EncodeBrackets(message), new object[] { } });
+      Error(context, message, new object[] { });
     }
 
     public void Error(LoggingContext context, string message, params object[] args)
@@ -257,7 +257,7 @@ namespace DorbeRex.Search.Logging
 
     public void Error(string message)
     {
-      Error(EncodeBrackets(message), new object[] { });
+      Error(message, new object[] { });
     }
 
     public void Error(string message, params object[] args)
@@ -274,7 +274,7 @@ namespace DorbeRex.Search.Logging
 
     public void Warn(LoggingContext context, string message)
     {
-      Warn(context, message, new object[] { EncodeBrackets(message), new object[] { } });
+      Warn(context, message, new object[] { });
     }
 
     public void Warn(LoggingContext context, string message, params object[] args)
@@ -291,7 +291,7 @@ namespace DorbeRex.Search.Logging
 
     public void Warn(string message)
     {
-      Warn(EncodeBrackets(message), new object[] { });
+      Warn(message, new object[] { });
     }
 
     public void Warn(string message, params object[] args)
@@ -308,7 +308,7 @@ namespace DorbeRex.Search.Logging
 
     public void Fatal(LoggingContext context, string message)
     {
-      Fatal(context, message, new object[] { EncodeBrackets(message), new object[] { } });
+      Fatal(context, message, new object[] { });
     }
 
     public void Fatal(LoggingContext context, string message, params object[] args)
@@ -325,7 +325,7 @@ namespace DorbeRex.Search.Logging
 
     public void Fatal(string message)
     {
-      Fatal(EncodeBrackets(message), new object[] { });
+      Fatal(message, new object[] { });
     }
 
     public void Fatal(string message, params object[] args)
@@ -338,14 +338,6 @@ namespace DorbeRex.Search.Logging
     {
       EnsureLoggingContext(LoggingContext.Current, message, ex);
       _log4netLogger.Fatal(message, ex);
-    }
-
-    /// <summary>
-    /// Example: "a{b}" becomes "a{{b}}", which formatting turns back into "a{b}".
-    /// </summary>
-    private string EncodeBrackets(string s)
-    {
-      return s.Replace("{", "{{").Replace("}", "}}");
     }
   }
 }
