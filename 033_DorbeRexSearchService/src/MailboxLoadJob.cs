@@ -76,7 +76,8 @@ namespace DorbeRex.Search.Service
       }
 
       if (_additionalFields == null) _additionalFields = ServiceSource.GetAdditionalConnectionFields(_connectionItem);
-      LoadMailboxes();
+      if (!LoadMailboxes())
+        throw new ApplicationException(StatusMessage);
     }
 
     /// <summary>
@@ -146,6 +147,7 @@ namespace DorbeRex.Search.Service
             content.Name = content.Name ?? content.Owner;
 
             var datastoreItem = datastoreService.Create();
+            var isExisting = datastoreDictionary.ContainsKey(content.Id);
 
             if (datastoreDictionary.ContainsKey(content.Id))
             {
@@ -222,7 +224,7 @@ namespace DorbeRex.Search.Service
 
             // Existing rows keep their active state; new ones become active only when the
             // connection syncs new mailboxes.
-            datastoreItem.IsActive = datastoreItem.IsActive || _connectionItem.SyncNewMailboxes;
+            datastoreItem.IsActive = isExisting ? datastoreItem.IsActive : datastoreItem.IsActive || _connectionItem.SyncNewMailboxes;
 
             // A fixed early date marks the datastore as never synchronized.
             datastoreItem.LastSynchronized = new DateTime(1980, 1, 1);
