@@ -776,6 +776,7 @@ namespace DorbeRex.Search.Service
                     // A DataStores connection lists folders from _dataStores, while a MailBoxes
                     // connection lists them from _dataStoresHt. That table is only filled from
                     // mailboxes during InitModify.
+                    if (_dataStores?.DataStores != null)
                     foreach (var ds in _dataStores.DataStores)
                     {
                         var item = new CrawlItem
@@ -1327,7 +1328,7 @@ namespace DorbeRex.Search.Service
                 // grant, written in lower case to match the Users keys.
                 if (!Content.PermitOwnerAccessOnly)
                 {
-                    if (!String.IsNullOrWhiteSpace(ds.Owner.ToLower()))
+                    if (!String.IsNullOrWhiteSpace(ds.Owner))
                     {
                         var lPerm = new ServiceInterface.Permission
                         {
