@@ -229,10 +229,15 @@ namespace DorbeRex.Search.Service.WebClients
                                           crawlRequestDetails.DataStore, additionalChangesRequestFilters.DataStoreTypeFilter, additionalChangesRequestFilters.CustomFilter,
                                           tokenLastModified, _legacyParameters.MaxReturns, crawlRequestDetails.CrawlId, crawlRequestDetails.ContentSourceId,
                                           crawlRequestDetails.Crawler, GetTraceLevel(commonRequestParameters.TraceLevel));
-            // The connector's own lastUpdateDate and moreExist are overwritten, so the next token
-            // always has page 0 and the request start time; the call is treated as a single page,
-            // which matches the next-page method throwing NotSupportedException.
-            returnValue.lastUpdateDate = now;
+            // The connector's own moreExist is overwritten, so the next token always has page 0;
+            // the call is treated as a single page, which matches the next-page method throwing
+            // NotSupportedException. The request start time becomes the next cutoff only when no
+            // more changes exist; otherwise the connector's lastUpdateDate is kept so the next run
+            // continues from there.
+            if (!returnValue.moreExist)
+            {
+                returnValue.lastUpdateDate = now;
+            }
             returnValue.moreExist = false;
             return CreateCrawlReturn<CrawlReturn3>(returnValue, deltaSyncToken);
         }
