@@ -30,9 +30,9 @@ namespace DorbeRex.Search.Service.Interfaces.Common
                 webPath = System.Environment.CurrentDirectory;
             }
 
-            // MapPath("~/") ends with a separator but CurrentDirectory does not, so outside a web
-            // request the name is joined directly onto the folder name.
-            var logConfigPath = $"{webPath}Logger.config";
+            // MapPath("~/") ends with a separator but CurrentDirectory does not, so the name is
+            // joined with Path.Combine, which handles both forms.
+            var logConfigPath = Path.Combine(webPath, "Logger.config");
             
             if (File.Exists(logConfigPath))
             {
