@@ -68,10 +68,14 @@ namespace DorbeRex.Search.Service.Interfaces
                 using (XmlReader reader = XmlReader.Create(new StringReader(responseData)))
                 {
                     // Skips nodes until the result element; a response without it reads to the end
-                    // and never leaves this loop.
+                    // and throws.
                     while (!reader.IsStartElement("GetInterfaceVersionResult"))
                     {
-                        reader.Read();
+                        if (!reader.Read())
+                        {
+                            _logger.Error("Unable to get connector interface version:\r\n" + responseData);
+                            throw new ApplicationException("Unable to get connector interface version: result element not found in response. Check the logs for more details.");
+                        }
                     }
 
                     return reader.ReadElementContentAsInt();
@@ -107,7 +111,11 @@ namespace DorbeRex.Search.Service.Interfaces
                     {
                         while (!reader.IsStartElement("InterfaceName"))
                         {
-                            reader.Read();
+                            if (!reader.Read())
+                            {
+                                _logger.Error("Unable to get connector interface version:\r\n" + responseData);
+                                throw new ApplicationException("Unable to get connector interface version: interface name not found in response. Check the logs for more details.");
+                            }
                         }
 
                         switch (reader.ReadElementContentAsString())
