@@ -234,7 +234,7 @@ namespace DorbeRex.Search.Service.Interfaces
         public bool AuthorEditable
         {
             get { return _isAuthorEditable; }
-            set { _isAuthorEditable = true; }
+            set { _isAuthorEditable = value; }
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace DorbeRex.Search.Service.Interfaces
         public bool TitleEditable
         {
             get { return _isTitleEditable; }
-            set { _isTitleEditable = true; }
+            set { _isTitleEditable = value; }
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace DorbeRex.Search.Service.Interfaces
         public bool URLEditable
         {
             get { return _isUrlEditable; }
-            set { _isUrlEditable = true; }
+            set { _isUrlEditable = value; }
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace DorbeRex.Search.Service.Interfaces
         public bool ExtensionEditable
         {
             get { return _isExtensionEditable; }
-            set { _isExtensionEditable = true; }
+            set { _isExtensionEditable = value; }
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace DorbeRex.Search.Service.Interfaces
         public bool ContainerURLEditable
         {
             get { return _isContainerEditable; }
-            set { _isContainerEditable = true; }
+            set { _isContainerEditable = value; }
         }
         #endregion
 
