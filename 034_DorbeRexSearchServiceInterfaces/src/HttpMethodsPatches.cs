@@ -83,11 +83,15 @@ namespace DorbeRex.Search.Service.Interfaces
 
             try
             {
-                // The callback passes when there are no SSL policy errors. Otherwise it logs
-                // method, address and error and returns false.
-                __instance.ServerCertificateValidationCallback += (sender, cert, chain, error) =>
+                // The callback returns the decision of the request's own callback, else of the
+                // global one, else passes when there are no SSL policy errors. When the
+                // certificate is rejected it logs method, address and error.
+                RemoteCertificateValidationCallback requestCallback = __instance.ServerCertificateValidationCallback;
+                __instance.ServerCertificateValidationCallback = (sender, cert, chain, error) =>
                 {
-                    if (error == SslPolicyErrors.None)
+                    RemoteCertificateValidationCallback appCallback = requestCallback ?? ServicePointManager.ServerCertificateValidationCallback;
+                    bool accepted = appCallback != null ? appCallback(sender, cert, chain, error) : error == SslPolicyErrors.None;
+                    if (accepted)
                     {
                         return true;
                     }
