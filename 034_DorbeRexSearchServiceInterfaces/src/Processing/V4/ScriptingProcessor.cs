@@ -71,11 +71,11 @@ namespace DorbeRex.Search.Service.Interfaces.Processing.V4
                         log.Error($"[ScriptingStage] There was an error compiling the script at: {scriptPath}.Errors {string.Join("\r\n", results.Errors.Cast<CompilerError>())} " );
                         throw new Exception("[ScriptingStage] There was an error compiling the script at: " + scriptPath + "\r\n" + string.Join("\r\n", results.Errors.Cast<CompilerError>()));
                     }
-                    // The cast assumes the compiled assembly holds an IScript implementation,
+                    // The cast assumes the compiled assembly holds a non-V4 IScript implementation,
                     // which the wrapper built by BuildScript always supplies.
-                    var script = (IScript)Scripting.FindInterface(results.CompiledAssembly, "IScript");
+                    var script = (DorbeRex.Search.Service.Interfaces.Processing.IScript)Scripting.FindInterface(results.CompiledAssembly, "IScript");
 
-                    script.Run(itemReturn, param);
+                    script.Run((ItemReturn)itemReturn, param);
 
                 }
             }
