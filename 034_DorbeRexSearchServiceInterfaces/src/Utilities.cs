@@ -954,6 +954,8 @@ namespace DorbeRex.Search.Service.Interfaces
 
     public static int UpdateCacheData(VistaDBConnection conn, int contentId, string datastoreid, string foldersubid, cacheData item)
     {
+      lock (cacheDBQueryLock)
+      {
       var cmd = new VistaDBCommand(
       "update CrawlCache set data=@data,itemlastupdate=@itemlastupdate where crawlid = @crawlid and id = @id and subid = @subid and folderid=@folderid and foldersubid=@foldersubid and contentID = @contentid",
        conn);
@@ -970,6 +972,7 @@ namespace DorbeRex.Search.Service.Interfaces
       cmd.Parameters.Add("@itemlastupdate", DbType.DateTime).Value = RoundDateToSecond(item.lastUpdate);
       var ret = cmd.ExecuteNonQuery();
       return ret;
+      }
     }
     /// <summary>
     /// Inserts all items in one transaction, so either every row is added or, on any failure, none
@@ -1042,7 +1045,7 @@ namespace DorbeRex.Search.Service.Interfaces
           ret.id = id;
           ret.subid = subid;
           ret.extension = reader["extension"].ToString();
-          ret.lastUpdate = RoundDateToSecond(((DateTime)reader["itemlastupdate"]));
+          ret.lastUpdate = RoundDateToSecond(DateTime.SpecifyKind((DateTime)reader["itemlastupdate"], DateTimeKind.Utc));
           ret.data = reader["data"].ToString();
           // A leading "?" in stored data is dropped on read.
           if (ret.data.StartsWith("?"))
@@ -1075,7 +1078,7 @@ namespace DorbeRex.Search.Service.Interfaces
       var reader = cmd.ExecuteReader();
 
       var arr = new List<CrawlReturnItem>();
-      DateTime lastCrawlDate = DateTime.MinValue;
+      DateTime lastCrawlDate = itemLastUpdate;
       while ( reader.Read() )
       {
         var item = new CrawlReturnItem();
@@ -1083,7 +1086,7 @@ namespace DorbeRex.Search.Service.Interfaces
         item.subid = reader["subid"].ToString();
         item.foldersubid = reader[ "foldersubid" ].ToString();
         item.extension = reader["extension"].ToString();
-        item.lastUpdate = RoundDateToSecond(((DateTime)reader["itemlastupdate"]));
+        item.lastUpdate = RoundDateToSecond(DateTime.SpecifyKind((DateTime)reader["itemlastupdate"], DateTimeKind.Utc));
         // Only a rising date can end the page, so rows equal to the current lastCrawlDate are
         // always added.
         if (lastCrawlDate < item.lastUpdate)
@@ -1113,7 +1116,7 @@ namespace DorbeRex.Search.Service.Interfaces
     /// </summary>
     public static int PurgeCacheData(VistaDBConnection conn, int contentid, int crawlid)
     {
-      lock (cacheDBLock)
+      lock (cacheDBQueryLock)
       {
         var cmd = new VistaDBCommand("delete from crawlCache  WHERE contentID = @contentid and crawlID <> @crawlid", conn);
         cmd.Parameters.Add("@contentid", VistaDBType.Int).Value = contentid;
