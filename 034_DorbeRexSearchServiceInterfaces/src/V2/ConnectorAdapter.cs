@@ -58,10 +58,9 @@ namespace DorbeRex.Search.Service.Interfaces.V2
             DataStoreTypeFilter typefilters, string sharePath, int maxFileSize, string[] allowedExtensions, DateTime lastUpdate, bool isIncremental, int crawlID, int contentID,
             string crawler, bool getmetadata, bool getsecurity, bool getfile, TraceLevel tl)
         {
-            // The datastore id is passed in the V1 folder position, so the V2 foldersubid is never
-            // used; a null datastore yields a null id. The getmetadata, getsecurity and getfile
-            // flags are ignored.
-            return _baseConnector.ItemData(conn, customparams, id, subid, datastore, typefilters, datastore?.id, sharePath, maxFileSize, allowedExtensions, 
+            // The V2 foldersubid is passed in the V1 folder position. The getmetadata, getsecurity
+            // and getfile flags are ignored.
+            return _baseConnector.ItemData(conn, customparams, id, subid, datastore, typefilters, foldersubid, sharePath, maxFileSize, allowedExtensions, 
                 lastUpdate, isIncremental, tl);
         }
 
