@@ -856,6 +856,8 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         // doesn't insert
         public static int UpdateCacheData(VistaDBConnection conn, int contentId, string datastoreid, string foldersubid, CacheData item)
         {
+            lock (cacheDBQueryLock)
+            {
             // The update changes only the data and date of a row that already exists. It matches
             // nothing and returns 0 when the row is absent.
             VistaDBCommand cmd = new VistaDBCommand("update CrawlCache set data=@data,itemlastupdate=@itemlastupdate where crawlid = @crawlid and id = @id and subid = @subid and folderid=@folderid and foldersubid=@foldersubid and contentID = @contentid",conn);
@@ -873,6 +875,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
             cmd.Parameters.Add("@itemlastupdate",DbType.DateTime).Value = RoundDateToSecond(item.LastUpdate);
 
             return cmd.ExecuteNonQuery();
+            }
         }
 
         public static int InsertCacheData(VistaDBConnection conn,int contentId,string datastoreid, string foldersubid, CacheData[] items)
@@ -959,7 +962,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
                     ret.Extension = reader["extension"].ToString();
                     // The stored date is rounded again, so a caller comparing it with a rounded
                     // item date gets an exact match.
-                    ret.LastUpdate = RoundDateToSecond((DateTime)reader["itemlastupdate"]);
+                    ret.LastUpdate = RoundDateToSecond(DateTime.SpecifyKind((DateTime)reader["itemlastupdate"], DateTimeKind.Utc));
 
                     ret.Data = reader["data"].ToString();
 
@@ -977,7 +980,7 @@ namespace DorbeRex.Search.Service.Interfaces.V4
 
         public static int PurgeCacheData(VistaDBConnection conn, int contentid, int crawlid)
         {
-            lock (cacheDBLock)
+            lock (cacheDBQueryLock)
             {
                 // This keeps only the rows of the current crawl for this content id and deletes
                 // the rows of every other crawl.
