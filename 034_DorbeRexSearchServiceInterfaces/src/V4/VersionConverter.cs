@@ -478,14 +478,14 @@ namespace DorbeRex.Search.Service.Interfaces.V4
         }
 
         /// <summary>
-        /// ErrorDetails is always created from errorMsg, whatever that message holds and even when
-        /// it is null. Success cannot be told apart by ErrorDetails being null on this path.
+        /// ErrorDetails is created from errorMsg only when the error flag is set, so a successful
+        /// item has a null ErrorDetails.
         /// </summary>
         internal static ItemReturn UpgradeVersion(this DorbeRex.Search.Service.Interfaces.ItemReturn itemReturn)
         {
             var returnValue = new ItemReturn()
             {
-                ErrorDetails = new ErrorDetails(itemReturn.errorMsg),
+                ErrorDetails = itemReturn.error ? new ErrorDetails(itemReturn.errorMsg) : null,
                 TraceInfo = itemReturn.traceInfo,
                 Author = itemReturn.author,
                 Container = itemReturn.container,
