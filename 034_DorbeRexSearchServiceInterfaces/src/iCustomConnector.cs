@@ -14,11 +14,12 @@ namespace DorbeRex.Search.Service.Interfaces {
         private string m_ConnectorVersion;
 
         /// <summary>
-        /// Shared by every instance and every subclass in the process, so the first DoDescribe
-        /// result to be stored is used by DescribeCache for the life of the AppDomain.
+        /// Shared by every instance in the process. Each connector type stores its own DoDescribe
+        /// result, which DescribeCache uses for the life of the AppDomain.
         /// </summary>
         private static DiscoveryInfo m_DiscoveryInfoCache = null;
         private static object describeCacheSync = new object();
+        private static System.Collections.Generic.Dictionary<System.Type, DiscoveryInfo> m_DiscoveryInfoCacheByType = new System.Collections.Generic.Dictionary<System.Type, DiscoveryInfo>();
 
         /// <summary>
         /// Set at the start of each WebMethod call. The Do* implementations run with the level the
@@ -587,11 +588,13 @@ namespace DorbeRex.Search.Service.Interfaces {
             if (uv.Length > maxSize)
                 uv = uv.Substring(0, maxSize);
 
-            if (HTUserResolvers.ContainsKey(key) == false) {
-                HTUserResolvers[key] = new System.Collections.Hashtable();
+            lock (HTUserResolvers.SyncRoot) {
+                if (HTUserResolvers.ContainsKey(key) == false) {
+                    HTUserResolvers[key] = new System.Collections.Hashtable();
+                }
+                System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTUserResolvers[key];
+                thisHT[uk] = uv;
             }
-            System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTUserResolvers[key];
-            thisHT[uk] = uv;
         }
 
         public void AddGroupResolver(string key, string groupkey, string groupvalue, int maxSize) {
@@ -602,11 +605,13 @@ namespace DorbeRex.Search.Service.Interfaces {
             if (gv.Length > maxSize)
                 gv = gv.Substring(0, maxSize);
 
-            if (HTGroupResolvers.ContainsKey(key) == false) {
-                HTGroupResolvers[key] = new System.Collections.Hashtable();
+            lock (HTGroupResolvers.SyncRoot) {
+                if (HTGroupResolvers.ContainsKey(key) == false) {
+                    HTGroupResolvers[key] = new System.Collections.Hashtable();
+                }
+                System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroupResolvers[key];
+                thisHT[gk] = gv;
             }
-            System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroupResolvers[key];
-            thisHT[gk] = gv;
         }
 
         public string ResolveUser(string key, string userkey, int maxSize) {
@@ -661,54 +666,60 @@ namespace DorbeRex.Search.Service.Interfaces {
         /// groups lists keep their values.
         /// </summary>
         public bool AddGroupMembersToCache(string key, string groupid, string[] memberids, int maxSize) {
-            if (HTGroups.ContainsKey(key) == false) {
-                HTGroups[key] = new System.Collections.Hashtable();
-            }
-            System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroups[key];
+            lock (HTGroups.SyncRoot) {
+                if (HTGroups.ContainsKey(key) == false) {
+                    HTGroups[key] = new System.Collections.Hashtable();
+                }
+                System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroups[key];
 
-            GroupMemClass m = new GroupMemClass();
-            if (thisHT.ContainsKey(groupid) == false) {
-                thisHT[groupid] = m;
+                GroupMemClass m = new GroupMemClass();
+                if (thisHT.ContainsKey(groupid) == false) {
+                    thisHT[groupid] = m;
+                }
+                else {
+                    m = (GroupMemClass)thisHT[groupid];
+                }
+                // This replaces rather than appends, so calling it again for the same group drops the
+                // earlier members.
+                m.unkMembers = trimArray(memberids, maxSize);
             }
-            else {
-                m = (GroupMemClass)thisHT[groupid];
-            }
-            // This replaces rather than appends, so calling it again for the same group drops the
-            // earlier members.
-            m.unkMembers = trimArray(memberids, maxSize);
             return true;
         }
 
         public bool AddGroupUsersToCache(string key, string groupid, string[] userids, int maxSize) {
-            if (HTGroups.ContainsKey(key) == false) {
-                HTGroups[key] = new System.Collections.Hashtable();
-            }
-            System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroups[key];
+            lock (HTGroups.SyncRoot) {
+                if (HTGroups.ContainsKey(key) == false) {
+                    HTGroups[key] = new System.Collections.Hashtable();
+                }
+                System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroups[key];
 
-            GroupMemClass m = new GroupMemClass();
-            if (thisHT.ContainsKey(groupid) == false) {
-                thisHT[groupid] = m;
+                GroupMemClass m = new GroupMemClass();
+                if (thisHT.ContainsKey(groupid) == false) {
+                    thisHT[groupid] = m;
+                }
+                else {
+                    m = (GroupMemClass)thisHT[groupid];
+                }
+                m.users = trimArray(userids, maxSize);
             }
-            else {
-                m = (GroupMemClass)thisHT[groupid];
-            }
-            m.users = trimArray(userids, maxSize);
             return true;
         }
         public bool AddGroupGroupsToCache(string key, string groupid, string[] groupids, int maxSize) {
-            if (HTGroups.ContainsKey(key) == false) {
-                HTGroups[key] = new System.Collections.Hashtable();
-            }
-            System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroups[key];
+            lock (HTGroups.SyncRoot) {
+                if (HTGroups.ContainsKey(key) == false) {
+                    HTGroups[key] = new System.Collections.Hashtable();
+                }
+                System.Collections.Hashtable thisHT = (System.Collections.Hashtable)HTGroups[key];
 
-            GroupMemClass m = new GroupMemClass();
-            if (thisHT.ContainsKey(groupid) == false) {
-                thisHT[groupid] = m;
+                GroupMemClass m = new GroupMemClass();
+                if (thisHT.ContainsKey(groupid) == false) {
+                    thisHT[groupid] = m;
+                }
+                else {
+                    m = (GroupMemClass)thisHT[groupid];
+                }
+                m.groups = trimArray(groupids, maxSize);
             }
-            else {
-                m = (GroupMemClass)thisHT[groupid];
-            }
-            m.groups = trimArray(groupids, maxSize);
             return true;
         }
 
@@ -840,19 +851,20 @@ namespace DorbeRex.Search.Service.Interfaces {
         }
 
         /// <summary>
-        /// Double-checked lock, so DoDescribe runs at most once per process under concurrent
+        /// Locked, so DoDescribe runs at most once per connector type per process under concurrent
         /// requests.
         /// </summary>
         public DiscoveryInfo DescribeCache {
             get {
-                if (m_DiscoveryInfoCache == null) {
-                    lock (describeCacheSync) {
-                        if (m_DiscoveryInfoCache == null) {
-                            m_DiscoveryInfoCache = DoDescribe();
-                        }
+                System.Type t = this.GetType();
+                DiscoveryInfo info;
+                lock (describeCacheSync) {
+                    if (!m_DiscoveryInfoCacheByType.TryGetValue(t, out info)) {
+                        info = DoDescribe();
+                        m_DiscoveryInfoCacheByType[t] = info;
                     }
                 }
-                return m_DiscoveryInfoCache;
+                return info;
             }
         }
         public string CurrentCrawler = "indexer";
