@@ -35,7 +35,7 @@ namespace DorbeRex.Toolkit.Common
             string strExtension = url.Substring(num3 + 1, num4 - num3 - 1);
             Handler = OriginalUrl.Substring(num1, num2 - num1);
 
-            string temp = url.Substring(num4 + 1);
+            string temp = OriginalUrl.Substring(num4 + 1);
             var paramsTable = new Hashtable();
             // Each non-empty pair must contain '='; a bare key makes sVal[1] throw, and a repeated
             // key makes Hashtable.Add throw.
