@@ -22,9 +22,9 @@ namespace DorbeRex.Toolkit.Common
         public string ToString(bool encode, bool forDisplayOnly = false)
         {
             var id = encode ? EncodeId(Id) : Id;
-            var subId = encode ? EncodeId(SubId) : SubId;
-            var fid = encode ? EncodeId(FolderId) : FolderId;
-            var fsubid = encode ? EncodeId(FolderSubId) : FolderSubId;
+            var subId = encode && SubId != null ? EncodeId(SubId) : SubId;
+            var fid = encode && FolderId != null ? EncodeId(FolderId) : FolderId;
+            var fsubid = encode && FolderSubId != null ? EncodeId(FolderSubId) : FolderSubId;
             // Spaces in the content type become the _x0020_ escape so the host part carries no
             // literal space.
             var contentType = (ContentType ?? "").Replace(" ", "_x0020_");
