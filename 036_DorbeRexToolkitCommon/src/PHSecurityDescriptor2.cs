@@ -103,9 +103,10 @@ namespace DorbeRex.Toolkit.Common{
                         }
                     }
                     catch (System.Exception e) {
-                        // An ACL that has grown too long is rethrown to the caller; any other
-                        // failure skips only that entry.
-                        if (CommonFunctions.IsACLExceededLengthException(e)) {
+                        // An ACL that has grown too long, or a deny entry that cannot be added, is
+                        // rethrown to the caller; any other failure skips only that entry.
+                        if (CommonFunctions.IsACLExceededLengthException(e)
+                            || (acl[i] != null && !acl[i].IsAllowed)) {
                             throw;
                         }
 
