@@ -104,6 +104,10 @@ namespace DorbeRex.Toolkit.Common
             for (int i = 0, iMax = accesses.Length; i < iMax; i++)
             {
                 FileSystemAccessRule _access = accesses[i];
+                if ((_access.PropagationFlags & PropagationFlags.InheritOnly) != 0)
+                {
+                    continue;
+                }
                 if (_access.AccessControlType == AccessControlType.Deny)
                 {
                     // Deny bits are collected separately so they win over any allow, whatever the
@@ -135,9 +139,16 @@ namespace DorbeRex.Toolkit.Common
 
             foreach (AuthorizationRule _rule in acl)
             {
-                // Translate can throw for a SID that no longer resolves to an account, which fails
-                // the whole call.
-                System.Console.WriteLine(String.Format("FileSystem Rule name: '{0}'-'{1}' ", _rule.IdentityReference.Value, _rule.IdentityReference.Translate(typeof(NTAccount)).Value));
+                // Translate can throw for a SID that no longer resolves to an account, so a failed
+                // translation is logged and does not stop the call.
+                try
+                {
+                    System.Console.WriteLine(String.Format("FileSystem Rule name: '{0}'-'{1}' ", _rule.IdentityReference.Value, _rule.IdentityReference.Translate(typeof(NTAccount)).Value));
+                }
+                catch (Exception _x)
+                {
+                    System.Console.WriteLine("proplem with logging: {0}", _x);
+                }
             }
             //如果有群组权限，还要检查该用户所属的群组是否有权限列表中
             string[] sids = GetSecurityIdentifierArray(userName);
