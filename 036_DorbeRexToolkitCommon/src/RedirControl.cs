@@ -23,10 +23,10 @@ namespace DorbeRex.Toolkit.Common
         {
             get
             {
-                // ViewState keeps the value across postbacks; an unset path reads as an empty
-                // string.
+                // ViewState keeps the value across postbacks; an unset path reads as the default
+                // page.
                 string s = (string)ViewState["Path"];
-                return ((s == null) ? string.Empty : s);
+                return ((s == null) ? "/pages/default.aspx" : s);
             }
             set { ViewState["Path"] = value; }
         }
