@@ -86,6 +86,20 @@ namespace DataAccess.Tests
         }
 
         [Fact]
+        public void AuditRecordKeepsEnumValues()
+        {
+            Assert.Contains("\"Status\": 2", DorbeRex.Search.DataAccess.AuditLogging.AuditSanitizer.ToHashedJson(new { Status = CrawlItemStatus.Finished }));
+        }
+
+        [Fact]
+        public void ByteArrayColumnOfATemporaryTableHoldsAnyLength()
+        {
+            var table = new DataTable();
+            table.Columns.Add("content", typeof(byte[]));
+            Assert.EndsWith("CREATE TABLE ##T ([content] [varbinary] (max))", DbQueryStringProvider.CreateTemporaryTableQuery("tempdb..", "##T", table));
+        }
+
+        [Fact]
         public void PlainTextPassesThroughTryDecrypt()
         {
             Assert.Equal("plain", PasswordEncryption.TryDecrypt("plain"));
