@@ -46,6 +46,20 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void GroupMembersFollowTheNextLinkAcrossPages()
+		{
+			var directory = Directory();
+			var members = directory.GetGroupMembers(directory.GetGroupByInternalIdentifier("00g1everyone00000001"));
+			Assert.Equal(new[] { "alice@example.com", "bob@example.com", "carol@example.com" }, members.Select(m => m.DisplayIdentifier));
+		}
+
+		[Fact]
+		public void GroupNameThatOnlyStartsAnotherGroupsNameFindsNoGroup()
+		{
+			Assert.Null(Directory().GetGroupByDisplayIdentifier("Sale"));
+		}
+
+		[Fact]
 		public void UserGroupsFollowTheNextLinkAcrossPages()
 		{
 			var groups = Directory().GetUserGroupMemberships("00u1alice00000000001");

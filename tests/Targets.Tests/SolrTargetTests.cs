@@ -246,6 +246,16 @@ namespace Targets.Tests
 		}
 
 		[Fact]
+		public void ASecondSyncWithTheNameRecasedDoesNotAddTheFieldAgain()
+		{
+			var core = NewCore();
+			var target = new StandAlone(core);
+			target.SyncMetadata(new[] { Field("ProductName", "Text") });
+			target.SyncMetadata(new[] { Field("productname", "Text") });
+			Assert.Single(Solr(core + "/schema/fields")["fields"], f => (string)f["name"] == "ProductName");
+		}
+
+		[Fact]
 		public void MetadataDiagnosticsAskForAnActiveCrawlUrl()
 		{
 			var target = new DestinationFactory().Create(CloudHandler);
