@@ -67,5 +67,15 @@ namespace Foundation.Tests
             Assert.Equal(0, Read("Enumeration Time Base", "Crawl A"));
             wrapper.Stop();
         }
+
+        [Fact]
+        public void ANewCounterManagerKeepsTheCrawlJobsCount()
+        {
+            new CounterManager().SetCounter("CrawlJobsCount", 3);
+
+            new CounterManager();
+
+            Assert.Equal(3, new PerformanceCounter("RallaRen Connectivity Hub Job Service", "Crawl Jobs Count", "# crawls", true).RawValue);
+        }
     }
 }

@@ -87,5 +87,43 @@ namespace Jobs.Tests
 			var child = (FolderState)CrawlItemState.Deserialize(Processor(control).Process(control).Single().Data);
 			Assert.Equal(("2021", "y", "reports", "r", "h2"), (child.Id, child.SubId, child.FolderId, child.FolderSubId, child.UniqueHash));
 		}
+
+		/// <summary>
+		/// A push-mode content's cleanup, a queued item of its own, deletes the content's change queue up
+		/// to the time its own run read the queue, also when another content's run read its queue later.
+		/// </summary>
+		[Fact]
+		public void APushCleanupDeletesTheChangeQueueUpToItsOwnRunsStart()
+		{
+			var queue = new Mock<ICrawlQueueService>();
+			queue.Setup(q => q.GetChangesByContent(It.IsAny<int>(), It.IsAny<DateTime>())).Returns(new List<QueuedItem>());
+			_dal.Setup(d => d.GetCrawlQueueService(It.IsAny<string>())).Returns(queue.Object);
+			Mock.Get(_dal.Object.GetContentService()).Setup(s => s.Get(8)).Returns(new ContentItem { Id = 8, DestinationId = 3, CacheDatabaseConnectionId = 5, ConnectionId = 2 });
+			Mock.Get(_dal.Object.GetConnectionService()).Setup(s => s.Get(2)).Returns(new ConnectionItem { Id = 2 });
+			DestinationSyncDistributedJobData Job(int historyId, int contentId)
+			{
+				var jobData = new JobData { JobHistoryId = historyId };
+				jobData.StartOptions.ParentItemId = contentId;
+				var job = new DestinationSyncDistributedJobData(jobData, _factory, _dal.Object, _source.Object, Mock.Of<IDestination>(d => d.destID == 3)) { SyncMode = Mode.Incremental };
+				job.ContentSourceItem.PushIncrementalCrawlMode = true;
+				job.PermanentChangeLogItems = new Dictionary<string, List<CrawlItem>>();
+				return job;
+			}
+			void Process(DestinationSyncDistributedJobData job, bool cleanup)
+			{
+				var root = new DistributedJobItem { JobId = job.Id, IsFolder = true, Existing = true, IsCleanupRequest = cleanup, Data = new FolderState().Serialize() };
+				_factory.GetProcessor(job, root, job.DistributedJobService).Process(root);
+			}
+			var first = Job(5, 7);
+
+			var before = DateTime.UtcNow;
+			Process(first, false);
+			var after = DateTime.UtcNow;
+			Thread.Sleep(20);
+			Process(Job(6, 8), false);
+			Process(first, true);
+
+			queue.Verify(q => q.DeleteByContent(7, 5, It.Is<DateTime>(t => t >= before && t <= after)), Times.Once());
+		}
 	}
 }

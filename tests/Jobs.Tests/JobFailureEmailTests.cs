@@ -82,7 +82,7 @@ namespace Jobs.Tests
 				Assert.Equal("Job failed: " + title, message.Headers["Subject"]);
 				Assert.StartsWith("text/html", message.Headers["Content-Type"]);
 				Assert.Contains("<p>The job <b>" + title + "</b> failed.</p>", message.Body);
-				Assert.Contains("<pre>Job '" + title + "' failed; Error details: System.InvalidCastException", message.Body);
+				Assert.Contains("<pre>Job &#39;" + title + "&#39; failed; Error details: System.InvalidCastException", message.Body);
 				Assert.Contains("<a href=\"http://localhost/admin/#logs/Job-42\">", message.Body);
 				// The job failed before setting a status message, so the template leaves the status out.
 				Assert.DoesNotContain("Status:", message.Body);

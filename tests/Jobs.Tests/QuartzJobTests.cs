@@ -102,6 +102,23 @@ namespace Jobs.Tests
 		}
 
 		/// <summary>
+		/// A definition whose handler names no job type: the job cannot be created, and the Running
+		/// row opened for the run is closed as Error with the reason.
+		/// </summary>
+		[Fact]
+		public void AJobThatCannotBeCreatedIsRecordedAsError()
+		{
+			Mock.Get(_dal.Object.GetJobDefinitionService()).Setup(s => s.Get(3)).Returns(new JobDefinitionItem
+				{ Id = 3, Type = JobType.Application, Title = "Missing", Handler = "RallaRen.Search.JobFramework.CommonJobs.MissingJob,RallaRen.Search.JobFramework" });
+
+			var row = Fire(3);
+
+			Assert.Equal(JobStatus.Error, row.Status);
+			Assert.NotNull(row.EndTime);
+			Assert.Contains("MissingJob", row.ErrorDetails);
+		}
+
+		/// <summary>
 		/// The default data's "Target Incremental Update" row names a distributed job (not a Job): it
 		/// builds the crawl source (the script connector site's Sample sub-connector) and the null
 		/// target, and hands the content to the distributed job manager, created as StartupPlugin
