@@ -113,6 +113,21 @@ namespace ElasticTargets.Tests
             Assert.Equal(HttpStatusCode.OK, new HttpClient().SendAsync(request).Result.StatusCode);
         }
 
+        [Fact]
+        public void SignedRequestsWithAnEscapedValueOrANameAloneInTheQueryAreAccepted()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, Address + "/?pretty&q=a%2Cb") { Version = new Version(1, 1) };
+            new AWSSigningClientHandler("es", "eu-west-1", "AKIAEXAMPLEELASTIC01", "wJalrXUtnFEMI/K7MDENG/bPxRfiCYEXAMPLEKEY").SetAuthorizationString(request);
+            Assert.Equal(HttpStatusCode.OK, new HttpClient().SendAsync(request).Result.StatusCode);
+        }
+
+        [Fact]
+        public void MoreLikeThisLeavesOutUnsetFrequencies()
+        {
+            Assert.DoesNotContain("freq", SerializationHelper.Serialize(new MoreLikeThisQuery()));
+            Assert.Contains("\"min_doc_freq\":3", SerializationHelper.Serialize(new MoreLikeThisQuery { MinTermFrequency = 3 }));
+        }
+
         static string SignInToken()
         {
             // A client-credentials token from the sign-in stand-in (stubs/AzureLogin) for the cluster's audience.

@@ -83,6 +83,17 @@ namespace PowerShell.Tests
 		}
 
 		[Fact]
+		public void DatasetImportedWithItsConnectionBelongsToTheImportedConnection()
+		{
+			var output = Pwsh.Run("Use-ConfigurationStore @([DorbeRex.Search.DataAccess.SqlDatasetConnectionItem]@{ Id = 5; Title = 'Sales db' }, [DorbeRex.Search.DataAccess.SqlDatasetContentItem]@{ Id = 6; Title = 'Customers'; DatasetConnectionId = 5 })\n"
+				+ "$template = Export-ConnectorFrameworkDataset 6\n"
+				+ "Import-ConnectorFrameworkDataset ([Xml.Linq.XDocument]::Parse($template.ToString().Replace('>Customers<', '>Customers 2<').Replace('>Sales db<', '>Sales db 2<'))) -IncludeAll\nShow-ConfigurationStore");
+
+			Assert.Contains("item: SqlDatasetConnectionItem 102 Sales db 2", output);
+			Assert.Contains("item: SqlDatasetContentItem 103 Customers 2 102", output);
+		}
+
+		[Fact]
 		public void StartJobReachesTheJobStore()
 		{
 			var output = Pwsh.Run(ShareAndDocs + "[ConfigurationStore]::Items.Add(" + FullUpdateJob + ")\n"
@@ -91,6 +102,16 @@ namespace PowerShell.Tests
 			// Quartz's store opens the configuration database first: no SQL Server answers.
 			Assert.Contains("Executing job error: Database schema validation failed", output);
 			Assert.DoesNotContain("Task has been started", output);
+		}
+
+		[Fact]
+		public void StartJobWithWhatIfStartsNothing()
+		{
+			var output = Pwsh.Run(ShareAndDocs + "[ConfigurationStore]::Items.Add(" + FullUpdateJob + ")\n"
+				+ "Start-ConnectivityEngineJob -ContentTask -ScheduleTaskFor Docs -JobName 'target full update' -WhatIf");
+
+			Assert.Contains("What if: Performing the operation \"Start job\" on target \"target full update\".", output);
+			Assert.DoesNotContain("Executing job error", output);
 		}
 
 		[Fact]
