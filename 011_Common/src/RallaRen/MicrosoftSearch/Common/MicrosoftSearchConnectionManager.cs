@@ -74,7 +74,14 @@ namespace RallaRen.MicrosoftSearch.Common
 
         internal static Exception Fail(string method, HttpResponseMessage response)
         {
-            var error = Read<ErrorResponse>(response);
+            ErrorResponse error = null;
+            try
+            {
+                error = Read<ErrorResponse>(response);
+            }
+            catch (JsonException)
+            {
+            }
             var message = $"[{method}] StatusCode:{response.StatusCode} {error?.ErrorString}";
             _logger.Error(message);
             return new Exception(message);
