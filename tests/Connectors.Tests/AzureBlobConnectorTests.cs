@@ -51,6 +51,14 @@ namespace Connectors.Tests
 		}
 
 		[Fact]
+		public void ContainerPrefixFilterKeepsOnlyMatchingDataStores()
+		{
+			var ids = Connector.GetAvailableDatastores(Conn, null, "med", null, null, null, false, Common).DataStores.Select(d => d.Id).ToList();
+			Assert.Contains("media", ids);
+			Assert.All(ids, id => Assert.StartsWith("med", id));
+		}
+
+		[Fact]
 		public void FullCrawlPagesThroughTheContainer()
 		{
 			var connector = Connector;

@@ -36,6 +36,19 @@ namespace Foundation.Tests
         }
 
         [Fact]
+        public void AnArgumentWithASpaceStaysOneArgument()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+
+            Assert.Equal(0, RunElevate("mkdir '" + dir + "/a b'"));
+            for (int i = 0; i < 50 && !Directory.Exists(dir + "/a b"); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.True(Directory.Exists(dir + "/a b"));
+            Assert.False(Directory.Exists(dir + "/a"));
+        }
+
+        [Fact]
         public void ExitCodesTellAMissingArgumentAndACommandThatCannotStart()
         {
             Assert.Equal(1, RunElevate(""));

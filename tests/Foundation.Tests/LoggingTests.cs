@@ -75,6 +75,32 @@ namespace Foundation.Tests
         }
 
         [Fact]
+        public void MessagesWithoutArgumentsAreWrittenAsTheyAre()
+        {
+            ILogger logger = LogManager.GetLogger("Braces");
+            logger.Info(LoggingContext.CreateDefault(), "context {id} {0}");
+            logger.Info("plain {id}");
+
+            string text = LogText();
+            Assert.Contains("INFO Braces context {id} {0}", text);
+            Assert.Contains("INFO Braces plain {id}", text);
+        }
+
+        [Fact]
+        public void WithoutADateRegexTheOlderRolledFilesAreSelected()
+        {
+            string dir = Path.Combine(Dir, "rolled-plain");
+            Directory.CreateDirectory(dir);
+            foreach (string name in new[] { "app.log.2024-01-01", "app.log.2024-01-02" })
+                File.WriteAllText(Path.Combine(dir, name), "");
+            FileInfo[] files = new DirectoryInfo(dir).GetFiles().OrderBy(f => f.Name).ToArray();
+
+            var toDelete = LogFilesManager.GetFilesToDelete(files, Path.Combine(dir, "app.log"), null, 1);
+
+            Assert.Equal(new[] { "app.log.2024-01-01" }, toDelete.Select(Path.GetFileName));
+        }
+
+        [Fact]
         public void MultiStopwatchCarriesOnTimingsOfTheSameName()
         {
             var first = new MultiStopwatch();

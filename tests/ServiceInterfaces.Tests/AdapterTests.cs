@@ -71,6 +71,14 @@ namespace ServiceInterfaces.Tests
         }
 
         [Fact]
+        public void ASuccessfulItemComesBackWithoutErrorDetails()
+        {
+            var item = Chain(new V1Connector()).ItemData(new V4.ItemDataRequestDetails { Id = "x", Subid = "y" }, Warn, new V4.CrawlRequestFilters());
+
+            Assert.Null(item.ErrorDetails);
+        }
+
+        [Fact]
         public void ErrorFlagsAndUnsupportedCallsCrossTheVersions()
         {
             var chain = Chain(new V1Connector());
