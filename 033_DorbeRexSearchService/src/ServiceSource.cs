@@ -1913,10 +1913,7 @@ namespace DorbeRex.Search.Service
                 case ServiceInterface.MetaDataTypeEnum.Double:
                     return MetadataValueProcessor.SetValue<double>(mv, dr);
                 case ServiceInterface.MetaDataTypeEnum.Bool:
-                    // A Boolean is cast directly, so a value that is not a bool throws
-                    // InvalidCastException. FillItemDS catches and traces it.
-                    dr[mv.PropertyName] = (bool)mv.Value;
-                    break;
+                    return MetadataValueProcessor.SetValue<bool>(mv, dr);
                 case ServiceInterface.MetaDataTypeEnum.Integer:
                     return MetadataValueProcessor.SetValue<Int32>(mv, dr);
                 case ServiceInterface.MetaDataTypeEnum.Date:
