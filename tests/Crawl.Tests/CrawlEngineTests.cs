@@ -73,7 +73,7 @@ namespace Crawl.Tests
 		{
 			Assert.Equal(typeof(string[]), MetadataValueProcessor.BuildColumnFromMetadataValue(new MetaDataValue { PropertyName = "tags", DataType = MetaDataTypeEnum.String, IsMultiValue = true }).DataType);
 			Assert.Equal(typeof(int[]), MetadataValueProcessor.BuildColumnFromMetadataValue(new MetaDataValue { PropertyName = "ids", DataType = MetaDataTypeEnum.Integer, Value = new[] { 1 } }).DataType);
-			Assert.Equal(typeof(bool), MetadataValueProcessor.BuildColumnFromMetadataValue(new MetaDataValue { PropertyName = "flags", DataType = MetaDataTypeEnum.Bool, IsMultiValue = true }).DataType);
+			Assert.Equal(typeof(bool[]), MetadataValueProcessor.BuildColumnFromMetadataValue(new MetaDataValue { PropertyName = "flags", DataType = MetaDataTypeEnum.Bool, IsMultiValue = true }).DataType);
 			Assert.Equal(typeof(DataTable), MetadataValueProcessor.BuildColumnFromMetadataValue(new MetaDataValue { PropertyName = "rows", DataType = MetaDataTypeEnum.Table }).DataType);
 			Assert.Throws<ArgumentException>(() => MetadataValueProcessor.BuildColumnFromMetadataValue(new MetaDataValue { PropertyName = "file", DataType = MetaDataTypeEnum.File }));
 

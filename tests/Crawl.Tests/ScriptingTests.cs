@@ -43,6 +43,14 @@ namespace Crawl.Tests
 		}
 
 		[Fact]
+		public void ScriptCompilesForADirectoryTypeOfAnotherAssembly()
+		{
+			var directory = new TestDirectory();
+			var script = Compile(directory.DefaultUserMappingScript, ScriptFunction.User, directoryType: directory.GetType());
+			Assert.Equal("jdoe", script.ProcessUser(new ScriptNameResolutionHost { systemId = "jdoe" }, directory).InternalIdentifier);
+		}
+
+		[Fact]
 		public void ScriptThatDoesNotCompileThrowsNamingTheErrorAndTheLibraries()
 		{
 			var config = new ConfigurationItem { CommonScriptLibrary = "Function Shout(s As String) As String\nReturn s.ToUpper()\nEnd Function" };
@@ -59,4 +67,7 @@ namespace Crawl.Tests
 			Assert.Same(first, Compile("Return HOST.GetID()", ScriptFunction.TextField, cache: cache));
 		}
 	}
+
+	/// <summary>A directory type outside the assemblies the scripts always reference.</summary>
+	public class TestDirectory : NullTargetDirectory { }
 }

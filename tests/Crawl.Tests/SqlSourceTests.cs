@@ -133,6 +133,16 @@ namespace Crawl.Tests
 		}
 
 		[Fact]
+		public void LegacyBracePlaceholdersAreFilledIn()
+		{
+			var content = Content();
+			content.ItemTitle = new ScriptableProperty { Column = "{$SPW_TITLE}" };
+			var source = new InitializedSource(Connection(), content);
+			ItemProcessingContext.Reset();
+			Assert.Equal("Quarterly report", source.GetItem("1", "a", "", "", "txt", false, false, FetchTypeFlags.None, "", false, false, out _, out _).Title);
+		}
+
+		[Fact]
 		public void ABadQuerySurfacesAsSqlFailedException()
 		{
 			var content = Content();
