@@ -143,8 +143,8 @@ namespace RallaRen.SolrIndexCommon
             var msg = Task.Run(() => _solrCommunication.GetFromSolrAdminAsync(_listConfigs));
             msg.Wait();
             dynamic result = serializer.Deserialize<object>(msg.Result);
-            SolrResponse deleteResponse = SolrUtilities.BuildSolrResponse(result);
-            if(!deleteResponse.Success)
+            SolrResponse listConfigsResponse = SolrUtilities.BuildSolrResponse(result);
+            if(!listConfigsResponse.Success)
                 throw new Exception("Failed to list configs. Response: " +  msg.Result);
 
             // The serializer turns JSON arrays into object[] here (Mono's into ArrayList), because

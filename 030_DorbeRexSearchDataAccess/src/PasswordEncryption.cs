@@ -38,9 +38,9 @@ namespace DorbeRex.Search.DataAccess
         public static string TryDecrypt(string encryptedText)
         {
             _logger.Trace("[TryDecrypt password] Try to decrypt the password.");
-            Encryptor.TryDecrypt(encryptedText, out string encryptedPassword);
+            Encryptor.TryDecrypt(encryptedText, out string decryptedPassword);
 
-            return encryptedPassword ?? encryptedText;
+            return decryptedPassword ?? encryptedText;
         }
 
         public static string Decrypt(string encryptedText)

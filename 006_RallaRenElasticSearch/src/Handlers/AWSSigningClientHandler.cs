@@ -101,10 +101,10 @@ namespace RallaRen.ElasticSearch.Handlers
                     int idx = query.IndexOf('=');
                     // Names and values are escaped separately; ordinal sorting then orders them by
                     // the escaped form.
-                    string nameUti2 = Uri.EscapeDataString(Uri.UnescapeDataString((idx < 0 ? query : query.Substring(0, idx)).Replace("=", "%3D")));
-                    string valueUti2 = Uri.EscapeDataString(Uri.UnescapeDataString((idx < 0 ? string.Empty : query.Substring(idx + 1)).Replace("=", "%3D")));
+                    string escapedName = Uri.EscapeDataString(Uri.UnescapeDataString((idx < 0 ? query : query.Substring(0, idx)).Replace("=", "%3D")));
+                    string escapedValue = Uri.EscapeDataString(Uri.UnescapeDataString((idx < 0 ? string.Empty : query.Substring(idx + 1)).Replace("=", "%3D")));
 
-                    canonicalQuerySet.Add(nameUti2 + "=" + valueUti2);
+                    canonicalQuerySet.Add(escapedName + "=" + escapedValue);
                 }
             }
             string canonicalQuery = String.Join("&", canonicalQuerySet);

@@ -559,8 +559,7 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
                 return false;
             }
 
-            var ret = group.InternalIdentifier.StartsWith(GroupNamePrefix);
-            return ret;
+            return group.InternalIdentifier.StartsWith(GroupNamePrefix);
         }
 
         private bool IsMsSearchGroup(string displayIdentifier)
@@ -571,8 +570,7 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
                 return false;
             }
 
-            var ret = displayIdentifier.StartsWith(GroupNamePrefix);
-            return ret;
+            return displayIdentifier.StartsWith(GroupNamePrefix);
         }
 
         private IGroup GetMSGroupByIdentifier(string displayIdentifier)
@@ -607,8 +605,7 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
             // This blocks on .Result. If the body cannot be deserialized into T, the result may be
             // null, and callers then throw on ErrorString.
             var result = response.Content.ReadAsStringAsync();
-            var group = JsonConvert.DeserializeObject<T>(result.Result);
-            return group;
+            return JsonConvert.DeserializeObject<T>(result.Result);
         }
 
         private JObject GetJSONResponse(string url)
@@ -638,9 +635,9 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
             }
             catch(WebException ex)
             {
-                using (var viaWebResponse = ex.Response)
+                using (var response = ex.Response)
                 {
-                    var webResponse = (HttpWebResponse)viaWebResponse;
+                    var webResponse = (HttpWebResponse)response;
                     if (webResponse == null)
                     {
                         throw;
@@ -664,7 +661,7 @@ namespace RallaRen.Search.Security.AzureActiveDirectory
 
                     // For errors other than 401, the body is read only so it can be logged; the
                     // original WebException is then rethrown.
-                    using (System.IO.Stream data = viaWebResponse.GetResponseStream())
+                    using (System.IO.Stream data = response.GetResponseStream())
                     using (var reader = new System.IO.StreamReader(data))
                     {
                         string errorMessage = reader.ReadToEnd();

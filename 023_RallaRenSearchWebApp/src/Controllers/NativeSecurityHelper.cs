@@ -52,7 +52,7 @@ namespace RallaRen.Search.WebApp.Controllers
         /// </summary>
         public NativeSecurityResponse GetUserSecurityRestictions(IEnumerable < string > users, int securityLevels = 1)
         {
-            var iisRequestReceived = DateTime.UtcNow;
+            var chRequestReceived = DateTime.UtcNow;
             Stopwatch sw = new Stopwatch();
             sw.Start();
             var result = new NativeSecurityResponse();
@@ -73,7 +73,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // Users are joined into the log line, so a null users sequence throws here, outside
             // the try.
             var logString = string.Format("Summary: User: {0} | Took: {1} | Has Error: {2} | Returned: {3} user maps | IIS Request received UTC: {4} | CH Request received UTC: {5} | CH Request finished UTC: {6} | Error: {7}",
-                string.Join(", ", users), sw.ElapsedMilliseconds, result?.ErrorDetails?.HasError, result?.Restrictions?.Count(), HttpContext.Current?.Timestamp.ToString("o"), iisRequestReceived.ToString("o"), chRequestFinished.ToString("o"), string.IsNullOrEmpty((result?.ErrorDetails?.ErrorMessage)) ? "<none>" : result?.ErrorDetails?.ErrorMessage);
+                string.Join(", ", users), sw.ElapsedMilliseconds, result?.ErrorDetails?.HasError, result?.Restrictions?.Count(), HttpContext.Current?.Timestamp.ToString("o"), chRequestReceived.ToString("o"), chRequestFinished.ToString("o"), string.IsNullOrEmpty((result?.ErrorDetails?.ErrorMessage)) ? "<none>" : result?.ErrorDetails?.ErrorMessage);
 
             if (result == null || (result.ErrorDetails?.HasError ?? false))
                 _logger.Error(logString);
@@ -91,8 +91,8 @@ namespace RallaRen.Search.WebApp.Controllers
         {
             // Materialised once so the directory lookups and the log line see the same users.
             List<string> lstUsers = users.ToList();
-            var iisRequestReceived = DateTime.UtcNow;
-            var isWatch = Stopwatch.StartNew();
+            var chRequestReceived = DateTime.UtcNow;
+            var stopwatch = Stopwatch.StartNew();
             var result = new NativeSecurityResponse();
             try
             {
@@ -103,10 +103,10 @@ namespace RallaRen.Search.WebApp.Controllers
                 if (result.Restrictions==null) result = new NativeSecurityResponse();
                 result.ErrorDetails = new ErrorDetails("Exception:" + ex?.ToString());
             }
-            isWatch.Stop();
+            stopwatch.Stop();
             var chRequestFinished = DateTime.UtcNow;
             var logString = string.Format("Summary: User: {0}  | Took: {1} | Has Error: {2} | Returned: {3} groups | IIS Request received UTC: {4} | CH Request received UTC: {5} | CH Request finished UTC: {6} | Error: {7}",
-                string.Join(", ", users), isWatch.ElapsedMilliseconds, result?.ErrorDetails?.ErrorMessage, result?.Restrictions?.Count(), HttpContext.Current?.Timestamp.ToString("o"), iisRequestReceived.ToString("o"), chRequestFinished.ToString("o"), string.IsNullOrEmpty((result?.ErrorDetails?.ErrorMessage)) ? "<none>" : result?.ErrorDetails?.ErrorMessage);
+                string.Join(", ", users), stopwatch.ElapsedMilliseconds, result?.ErrorDetails?.ErrorMessage, result?.Restrictions?.Count(), HttpContext.Current?.Timestamp.ToString("o"), chRequestReceived.ToString("o"), chRequestFinished.ToString("o"), string.IsNullOrEmpty((result?.ErrorDetails?.ErrorMessage)) ? "<none>" : result?.ErrorDetails?.ErrorMessage);
             if (result == null || (result.ErrorDetails?.HasError ?? false))
                 _logger.Error(logString);
             else

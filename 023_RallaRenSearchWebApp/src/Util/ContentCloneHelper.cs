@@ -54,8 +54,8 @@ namespace RallaRen.Search.WebApp.Util
 
             int originalContentId = originalItem.Id, afterContentId = item.Id;
 
-            var csIdown = _dalServiceFactory.GetContentSourceMetadataPropertyService();
-            csIdown.CloneContentSourceMetadata(originalContentId, afterContentId);
+            var metadataPropertyService = _dalServiceFactory.GetContentSourceMetadataPropertyService();
+            metadataPropertyService.CloneContentSourceMetadata(originalContentId, afterContentId);
         }
 
         private void DeobfuscatePassword(LoginInformation loginInfo, LoginInformation originalLoginInfo)

@@ -149,10 +149,10 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                 CommonColumns.Type.Name
             };
 
-            var (conditionParameters, parameterNames) = connectionIds.ToSqlParameters();
-            var filter = "WHERE ID IN (" + string.Join(",", conditionParameters) + ")";
+            var (parameterNames, parameters) = connectionIds.ToSqlParameters();
+            var filter = "WHERE ID IN (" + string.Join(",", parameterNames) + ")";
 
-            var connections = GetSelectedColumnsByFilter(columns, filter, parameterNames);
+            var connections = GetSelectedColumnsByFilter(columns, filter, parameters);
             return connections.Select(c => c.Id);
         }
 

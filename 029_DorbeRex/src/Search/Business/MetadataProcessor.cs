@@ -364,15 +364,15 @@ namespace DorbeRex.Search.Business
       /// </summary>
       static void CheckMultiValueMismatch(List<String> multivalueMismatchProperties, SPWMetaData metadata, Object value)
       {
-         var check1 = value.GetType();
-         var check2 = check1.IsArray;
+         var valueType = value.GetType();
+         var isArray = valueType.IsArray;
 
          // Only generic List<T> counts besides arrays; other collections such as ArrayList are not
          // reported.
-         var check3 = value is System.Collections.IList && check1.IsGenericType && check1.GetGenericTypeDefinition().IsAssignableFrom(typeof(List<>));
+         var isGenericList = value is System.Collections.IList && valueType.IsGenericType && valueType.GetGenericTypeDefinition().IsAssignableFrom(typeof(List<>));
 
 
-         if ((!metadata.isMultiValueType) && (check2 || check3))
+         if ((!metadata.isMultiValueType) && (isArray || isGenericList))
             multivalueMismatchProperties.Add(metadata.DisplayName);
       }
 

@@ -97,9 +97,9 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
             // after a restart or reset.
             _crawlJobService.ResetBatch(_jobHistoryId);
 
-            (int withoutFolders, int withFolders) = _crawlJobService.GetQueueItemCountByStatus(_jobHistoryId, CrawlItemStatus.New);
-            _numberOfNewItems = withoutFolders + withFolders;
-            _numberOfNonFolderItems = withFolders;
+            (int folderCount, int nonFolderCount) = _crawlJobService.GetQueueItemCountByStatus(_jobHistoryId, CrawlItemStatus.New);
+            _numberOfNewItems = folderCount + nonFolderCount;
+            _numberOfNonFolderItems = nonFolderCount;
             _numberOfBatchedItems = 0;
 
             UpdateQueueCountPerformanceCounter();

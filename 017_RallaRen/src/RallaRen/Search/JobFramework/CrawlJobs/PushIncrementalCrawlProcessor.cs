@@ -293,9 +293,9 @@ namespace RallaRen.Search.JobFramework.CrawlJobs
         {
             var repos = new List<FolderState>();
 
-            var langDatastoreService = _dalServiceFactory.GetDatastoreService();
+            var datastoreService = _dalServiceFactory.GetDatastoreService();
 
-            var modifiedAtRepos = langDatastoreService.GeChangesByConnectionId(_jobData.ConnectionItem.Id, crawlStartPoint);
+            var modifiedAtRepos = datastoreService.GeChangesByConnectionId(_jobData.ConnectionItem.Id, crawlStartPoint);
             _logger.Info(string.Format("GetModifiedRepositories: received {0} datastores to reprocess", modifiedAtRepos.Count));
 
             foreach (var modifiedRepo in modifiedAtRepos)
