@@ -137,9 +137,7 @@ namespace RallaRen.Connectors.AzureBlob
 		/// <param name="groupId">The group identifier to get members from.</param>
 		public GraphGroupMembers GetGroupMembers(string groupId)
 		{
-			var result = _graphClient.GetGroupMembers(groupId);
-
-			return result;
+			return _graphClient.GetGroupMembers(groupId);
 		}
 
 		/// <summary>

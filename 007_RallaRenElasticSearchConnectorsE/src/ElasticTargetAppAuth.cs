@@ -61,8 +61,7 @@ namespace RallaRen.ElasticSearch.ConnectorsExtension
             // Address and timeout are set after the branch so both kinds of settings receive them.
             elasticConnectionSettings.Address = elasticServerAddress;
             elasticConnectionSettings.TimeoutInSeconds = timeout;
-            var result = new ElasticIndexManager(indexName, id, elasticConnectionSettings);
-            return result;
+            return new ElasticIndexManager(indexName, id, elasticConnectionSettings);
         }
         
         private string AzureTenant

@@ -481,8 +481,7 @@ namespace RallaRen.KendraSearch.ConnectorsExtension
                 }
                 KendraIndexCommon.Model.PostStatus postStatus = _indexProcessor.Post();
                 _logger.Debug($"Posting Complete");
-                var result = Utils.BuildProcessResultWrapper(crawlItemData, postStatus);
-                return result;
+                return Utils.BuildProcessResultWrapper(crawlItemData, postStatus);
             }
             catch (Exception ex)
             {

@@ -55,8 +55,7 @@ namespace RallaRen.SolrIndexCommon
                     = new StringContent(text, Encoding.UTF8, contentType);
 
                 HttpResponseMessage httpResponse = await client.PostAsync(postUrl, httpContent);
-                var httpResponseString = await httpResponse.Content.ReadAsStringAsync();
-                return httpResponseString;
+                return await httpResponse.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -80,8 +79,7 @@ namespace RallaRen.SolrIndexCommon
 
                 HttpResponseMessage httpResponse = await client.PostAsync(postUrl, httpContent);
                 httpResponse.EnsureSuccessStatusCode();
-                var httpResponseString = await httpResponse.Content.ReadAsStringAsync();
-                return httpResponseString;
+                return await httpResponse.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -96,8 +94,7 @@ namespace RallaRen.SolrIndexCommon
             {
                 string getUrl = string.Format(_requestToSolrUri, _serverAddress, collection, commandUrl);
                 HttpResponseMessage httpResponse = await client.GetAsync(getUrl);
-                var httpResponseString = await httpResponse.Content.ReadAsStringAsync();
-                return httpResponseString;
+                return await httpResponse.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -118,8 +115,7 @@ namespace RallaRen.SolrIndexCommon
             {
                 string getUrl = string.Format(_getUrlFormat, _serverAddress, commandUrl);
                 HttpResponseMessage httpResponse = await client.GetAsync(getUrl);
-                var httpResponseString = await httpResponse.Content.ReadAsStringAsync();
-                return httpResponseString;
+                return await httpResponse.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -156,8 +152,7 @@ namespace RallaRen.SolrIndexCommon
             try
             {
                 HttpResponseMessage httpResponse = await client.PostAsync(requestUri, httpContent);
-                var httpResponseString = await httpResponse.Content.ReadAsStringAsync();
-                return httpResponseString;
+                return await httpResponse.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {

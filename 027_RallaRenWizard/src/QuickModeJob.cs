@@ -44,16 +44,16 @@ namespace RallaRen.Wizard
             
             Stopwatch stopWatch = Stopwatch.StartNew();
 
-            RunJobs((Dictionary<string, object>) CustomParameterValues);
+            RunJobs(CustomParameterValues);
 
             // Runs only after every sync job has completed, so the datastores created by the
             // datastore sync exist to be activated. The indexer throws KeyNotFoundException if
             // "connectionId" is absent, but a wrong type or null only logs a warning.
-            ActivateDatastores(((Dictionary<string, object>) CustomParameterValues)["connectionId"]);
+            ActivateDatastores(CustomParameterValues["connectionId"]);
             
             // Metadata is generated last, after the connection's stores are active. A missing
             // "contentId" key throws; an invalid value is skipped with a warning.
-            GenerateMetadata(((Dictionary<string,object>) CustomParameterValues)["contentId"]);
+            GenerateMetadata(CustomParameterValues["contentId"]);
 
             _logger.Trace($"Finished executing Quick Mode Wizard job. Elapsed time: {stopWatch.ElapsedMilliseconds} ms");
         }
@@ -192,7 +192,7 @@ namespace RallaRen.Wizard
             _connectionService = _dalServiceFactory.GetConnectionService();
 
             //create jobstartoptions for all supported jobs 
-            foreach (KeyValuePair<string, object> param in (Dictionary<string, object>) CustomParameterValues)
+            foreach (KeyValuePair<string, object> param in CustomParameterValues)
             {
                 if (param.Value is bool)
                 {
@@ -282,14 +282,12 @@ namespace RallaRen.Wizard
             JobDataMap jobData = new JobDataMap();
             jobData.SetJobParameters(new PersistedJobParameters(jobParameters));
 
-            IJobDetail newJob = JobBuilder.Create<QuartzJob>()
+            return JobBuilder.Create<QuartzJob>()
                 .WithIdentity(jobId)
                 .WithDescription(jobParameters.Title)
                 .UsingJobData(jobData)
                 .RequestRecovery(jobDefinition.Recoverable)
                 .Build();
-
-            return newJob;
         }
         
         private static ITrigger CreateJobTrigger(IJobDetail job, JobStartOptions jobParameters, DateTime startDate)

@@ -191,7 +191,7 @@ namespace DorbeRex.Search.DataAccess
 
         private static GroupLevel CreateGroupLevel(IDataRecord record)
         {
-            var user = new GroupLevel
+            return new GroupLevel
             {
                 ConnectionId = (int)record["ConnectionId"],
                 GroupId = (int)record["GroupId"],
@@ -199,7 +199,6 @@ namespace DorbeRex.Search.DataAccess
                 GroupSourceId = (string)record["GroupSourceId"],
                 ModifiedAt = DateTime.SpecifyKind((DateTime)record["ModifiedAt"], DateTimeKind.Utc)
             };
-            return user;
         }
 
         private static DataTable CreateGroupLevelTable(List<GroupLevel> items)

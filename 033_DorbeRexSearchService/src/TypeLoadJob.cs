@@ -207,7 +207,7 @@ namespace DorbeRex.Search.Service
 
       // we need to have this one.
       _logger.Info("DeSerialize repositories");
-      ConnectorServiceInterfaces.DataStoreInfoReturn dret = (ConnectorServiceInterfaces.DataStoreInfoReturn)DorbeRex.Toolkit.Common.CommonFunctions.DeSerialize(((string)_connectionItem.GetWSDataStoreValue()).MyToString(), typeof(ConnectorServiceInterfaces.DataStoreInfoReturn));
+      ConnectorServiceInterfaces.DataStoreInfoReturn dret = (ConnectorServiceInterfaces.DataStoreInfoReturn)DorbeRex.Toolkit.Common.CommonFunctions.DeSerialize(_connectionItem.GetWSDataStoreValue().MyToString(), typeof(ConnectorServiceInterfaces.DataStoreInfoReturn));
 
       // When data stores are supported, at least one must be selected on the connection, otherwise
       // nothing would be rebuilt after the delete.

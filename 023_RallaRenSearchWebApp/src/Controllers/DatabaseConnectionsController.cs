@@ -247,7 +247,7 @@ namespace RallaRen.Search.WebApp.Controllers
             var dbConService = _dalServiceFactory.GetDatabaseConnectionService();
 
             ((IDalService<DatabaseConnectionItem>) dbConService).Delete(id);
-            this.LogAction(this._auditLogService, null, null, (object)id, "Request logged because of a triggered delete on a database connection.", false);
+            this.LogAction(this._auditLogService, null, null, id, "Request logged because of a triggered delete on a database connection.", false);
         }
 
         /// <summary>

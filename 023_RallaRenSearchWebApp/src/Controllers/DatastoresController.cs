@@ -63,7 +63,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // reads.
             var updatedItem = CreateModel(base.Update(id, model));
 
-            this.LogAction(this._auditLogService, oldItem, updatedItem, (object)model, "Request logged because of a triggered update on a datastore.", true);
+            this.LogAction(this._auditLogService, oldItem, updatedItem, model, "Request logged because of a triggered update on a datastore.", true);
             return updatedItem;
         }
         
@@ -76,7 +76,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // Removes every datastore of the connection in one call; the audit entry records only
             // the connection id.
             srv.DeleteByConnectionId(connectionId);
-            this.LogAction(this._auditLogService, null, null, (object)connectionId, "Request logged because of a triggered purge on datastores.", false);
+            this.LogAction(this._auditLogService, null, null, connectionId, "Request logged because of a triggered purge on datastores.", false);
         }
 
         [HttpPost]
@@ -86,7 +86,7 @@ namespace RallaRen.Search.WebApp.Controllers
             // Sets all datastores of the connection in one call; individual before and after
             // states are not audited.
             SetActiveStatusForDatastores(connectionId, true);
-            this.LogAction(this._auditLogService, null, null, (object)connectionId, "Request logged because of a triggered activation of all datastores.", false);
+            this.LogAction(this._auditLogService, null, null, connectionId, "Request logged because of a triggered activation of all datastores.", false);
         }
 
         [HttpPost]
@@ -94,7 +94,7 @@ namespace RallaRen.Search.WebApp.Controllers
         public void DeactivateAllAction([FromUri] int connectionId)
         {
             SetActiveStatusForDatastores(connectionId, false);
-            this.LogAction(this._auditLogService, null, null, (object)connectionId, "Request logged because of a triggered deactivation of all datastores.", false);
+            this.LogAction(this._auditLogService, null, null, connectionId, "Request logged because of a triggered deactivation of all datastores.", false);
         }
 
         [HttpPatch]
@@ -106,7 +106,7 @@ namespace RallaRen.Search.WebApp.Controllers
             var oldItem = Get(id);
             var updatedItem = base.Patch(id, patch);
 
-            this.LogAction(this._auditLogService, oldItem, updatedItem, (object)id, "Request logged because of a triggered patch on a datastore.", false);
+            this.LogAction(this._auditLogService, oldItem, updatedItem, id, "Request logged because of a triggered patch on a datastore.", false);
             return updatedItem;
         }
 

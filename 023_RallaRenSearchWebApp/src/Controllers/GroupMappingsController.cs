@@ -72,13 +72,13 @@ namespace RallaRen.Search.WebApp.Controllers
             {
                 // A mapping counts as manually defined only when a directory account is set.
                 model.IsManuallyDefined = !string.IsNullOrEmpty(model.AdAccount);
-                this.LogAction(this._auditLogService, null, null, (object)model, "Action logged because of a triggered create on group mappings.", false);
+                this.LogAction(this._auditLogService, null, null, model, "Action logged because of a triggered create on group mappings.", false);
                 return (GroupMappingModel)base.Create(model);
             }
             else
             {
                 // An unconfirmed request is audited even though nothing was saved.
-                this.LogAction(this._auditLogService, null, null, (object)model, "Action logged because of a triggered create on group mappings.", false);
+                this.LogAction(this._auditLogService, null, null, model, "Action logged because of a triggered create on group mappings.", false);
                 return model;
             }
         }
@@ -100,12 +100,12 @@ namespace RallaRen.Search.WebApp.Controllers
                 // may be just " " when both lists are empty.
                 model.Alerts = string.Join(" ", validationResult.ConfirmationMessages) + " " + string.Join(" ", validationResult.ErrorMessages);
                 var updated = (GroupMappingModel)base.Update(id, model);
-                this.LogAction(this._auditLogService, (object)oldItem, (object)updated, (object)deepItem, "Action logged because of a triggered update on group mappings.", true);
+                this.LogAction(this._auditLogService, oldItem, updated, deepItem, "Action logged because of a triggered update on group mappings.", true);
                 return updated;
             }
             else
             {
-                this.LogAction(this._auditLogService, (object)oldItem, (object)model, (object)deepItem, "Action logged because of a triggered update on group mappings.", true);
+                this.LogAction(this._auditLogService, oldItem, model, deepItem, "Action logged because of a triggered update on group mappings.", true);
                 return model;
             }
         }
@@ -115,7 +115,7 @@ namespace RallaRen.Search.WebApp.Controllers
         public override void Delete(int id)
         {
             base.Delete(id);
-            this.LogAction(this._auditLogService, null, null, (object)id, "Action logged because of a triggered delete on group mappings.", false);
+            this.LogAction(this._auditLogService, null, null, id, "Action logged because of a triggered delete on group mappings.", false);
         }
 
         /// <summary>

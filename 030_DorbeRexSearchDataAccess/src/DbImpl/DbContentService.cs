@@ -185,8 +185,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         /// <returns>Content Item</returns>
         public override T Create()
         {
-            var f = new T();
-            return f;
+            return new T();
         }
 
         /// <summary>

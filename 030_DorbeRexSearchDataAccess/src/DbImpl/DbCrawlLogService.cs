@@ -60,16 +60,16 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                       ORDER BY MessageType ASC, IsFolderRelated DESC, ItemCount";
 					
 					if (take > 0)
-						sqlCommand.CommandText += string.Format(" OFFSET {0} ROWS FETCH NEXT {1} ROWS ONLY", (object)skip, (object)take);
+						sqlCommand.CommandText += string.Format(" OFFSET {0} ROWS FETCH NEXT {1} ROWS ONLY", skip, take);
 					
 					sqlCommand.CommandText += ";SELECT COUNT(*) FROM (\r\n                      SELECT A.*, (SELECT TOP 1 Message FROM CrawlMessages B WITH(NOLOCK) WHERE " + str2 + "\r\n                    AND A.MessageHash = B.MessageHash " + str3 + ") AS Message FROM(\r\n                       SELECT IsFolderRelated, MessageType, MessageHash, Source, COUNT(*) AS ItemCount\r\n                        FROM CrawlMessages A WITH(NOLOCK)\r\n                        WHERE " + str2 + "\r\n                    GROUP BY IsFolderRelated, MessageType, MessageHash, Source\r\n                       ) A\r\n                      ) C WHERE Message IS NOT NULL";
 
-					sqlCommand.Parameters.AddWithValue("@TargetId", (object)targetId);
-					sqlCommand.Parameters.AddWithValue("@ContentId", (object)contentId);
-					sqlCommand.Parameters.AddWithValue("@CrawlId", (object)jobHistoryId);
+					sqlCommand.Parameters.AddWithValue("@TargetId", targetId);
+					sqlCommand.Parameters.AddWithValue("@ContentId", contentId);
+					sqlCommand.Parameters.AddWithValue("@CrawlId", jobHistoryId);
 					
 					foreach (var parameterPair in sqlFilterInfo.ParametersList)
-						sqlCommand.Parameters.AddWithValue(parameterPair.Key, (object)parameterPair.Value);
+						sqlCommand.Parameters.AddWithValue(parameterPair.Key, parameterPair.Value);
 
 					using (SqlDataReader sqlDataReader = sqlCommand.ExecuteReader())
 					{
@@ -123,9 +123,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					// Items
 					command.CommandText = $@"SELECT status, COUNT(*) AS itemCount FROM items WITH (NOLOCK) WHERE dest_id = @TargetId AND contentId = @ContentId " + sqlCrawlWhere + " " + sqlIsDeleted + " GROUP BY status";
 
-					command.Parameters.AddWithValue("@TargetId", (object)targetId);
-					command.Parameters.AddWithValue("@ContentId", (object)contentId);
-					command.Parameters.AddWithValue("@CrawlId", (object)jobHistoryId);
+					command.Parameters.AddWithValue("@TargetId", targetId);
+					command.Parameters.AddWithValue("@ContentId", contentId);
+					command.Parameters.AddWithValue("@CrawlId", jobHistoryId);
 
 					using (SqlDataReader reader = command.ExecuteReader())
 						while (reader.Read())
@@ -154,7 +154,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					command.Connection = connection;
 					command.CommandText = $@"SELECT status, COUNT(*) AS itemCount FROM ItemQueue WITH (NOLOCK) WHERE JobHistoryId=@CrawlId AND IsCleanUp = 0 GROUP BY status";
 
-					command.Parameters.AddWithValue("@CrawlId", (object)jobHistoryId);
+					command.Parameters.AddWithValue("@CrawlId", jobHistoryId);
 
 					using (SqlDataReader reader = command.ExecuteReader())
 						while (reader.Read())
@@ -190,7 +190,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					// Items
 					command.CommandText = $@"SELECT status, COUNT(*) AS itemCount FROM items WITH (NOLOCK) WHERE " + sqlCrawlWhere + " " + sqlIsDeleted + " GROUP BY status";
 					
-					command.Parameters.AddWithValue("@CrawlId", (object)jobHistoryId);
+					command.Parameters.AddWithValue("@CrawlId", jobHistoryId);
 
 					using (SqlDataReader reader = command.ExecuteReader())
 						while (reader.Read())
@@ -265,15 +265,15 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					command.CommandText = $@"SELECT status, lastUpdate_d, isFolder, url, changeType, items.uniqueHash, processingTime, failedPage FROM items WITH (NOLOCK) {sqlJoinMessages} WHERE {sqlFilterWhere} {sqlIsDeleted} ORDER BY lastsync_id DESC {orderBy}, url OFFSET {skip} ROWS" + (take > 0 ? $" FETCH NEXT {take} ROWS ONLY" : "");
 					command.CommandText = command.CommandText + ";SELECT COUNT(*) FROM items WITH (NOLOCK) " + sqlJoinMessages + " WHERE " + sqlFilterWhere + " " + sqlIsDeleted;
 
-					command.Parameters.AddWithValue("@TargetId", (object)targetId);
-					command.Parameters.AddWithValue("@ContentId", (object)contentId);
-					command.Parameters.AddWithValue("@CrawlId", (object)jobHistoryId);
+					command.Parameters.AddWithValue("@TargetId", targetId);
+					command.Parameters.AddWithValue("@ContentId", contentId);
+					command.Parameters.AddWithValue("@CrawlId", jobHistoryId);
 
 					foreach (var parameter in sqlFilterInfo.ParametersList)
-						command.Parameters.AddWithValue(parameter.Key, (object)parameter.Value);
+						command.Parameters.AddWithValue(parameter.Key, parameter.Value);
 
 					if (messageHash.HasValue)
-						command.Parameters.AddWithValue("@MessageHash", (object)messageHash.Value);
+						command.Parameters.AddWithValue("@MessageHash", messageHash.Value);
 
 					using (SqlDataReader reader = command.ExecuteReader())
 					{
@@ -353,9 +353,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 						string sqlCrawlWhere = jobHistoryId > 0 ? "AND CrawlId = @CrawlId" : "";
 					
 						command.CommandText = "SELECT ItemUniqueHash, MessageType, Message, Parameters, Source, MessageHash FROM CrawlMessages WITH (NOLOCK) WHERE TargetId = @TargetId AND ContentId = @ContentId " + sqlCrawlWhere + " AND ItemUniqueHash IN (" + crawlItemsSql + ")";
-						command.Parameters.AddWithValue("@TargetId", (object)targetId);
-						command.Parameters.AddWithValue("@ContentId", (object)contentId);
-						command.Parameters.AddWithValue("@CrawlId", (object)jobHistoryId);
+						command.Parameters.AddWithValue("@TargetId", targetId);
+						command.Parameters.AddWithValue("@ContentId", contentId);
+						command.Parameters.AddWithValue("@CrawlId", jobHistoryId);
 
 						using (SqlDataReader reader = command.ExecuteReader())
 						{
@@ -406,7 +406,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					{
 						command.Connection = connection;
 						command.CommandText = "SELECT uniqueHash, errorCount FROM PermanentChangelog WITH (NOLOCK) WHERE ContentId = @ContentId AND uniqueHash IN (" + crawlItemsSql + ")";
-						command.Parameters.AddWithValue("@ContentId", (object)contentId);
+						command.Parameters.AddWithValue("@ContentId", contentId);
 
 						foreach (CrawlLogItem crawlLogItem in crawlItemsMap.Values)
 							if (crawlLogItem.Type == CrawlLogItemType.Document)
@@ -454,7 +454,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 				{
 					command.Connection = connection;
 					command.CommandText = "DELETE TOP (1000) FROM items WHERE changeType = 'D' AND lastupdate_d < @startDate";
-					command.Parameters.AddWithValue("@startDate", (object)(DateTime.UtcNow - maxAge));
+					command.Parameters.AddWithValue("@startDate", DateTime.UtcNow - maxAge);
 
 					int result = 0;
 					int rows = 1000;
@@ -493,7 +493,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 						sqlFilterInfo.ParametersList.Add(parameter.Key, parameter.Value);
 				}
 
-				string str1 = string.Join(" " + str + " ", (IEnumerable<string>)stringList);
+				string str1 = string.Join(" " + str + " ", stringList);
 
 				if (str == "OR")
 					sqlFilterInfo.SqlFilter = "(" + str1 + ")";
@@ -605,8 +605,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 					})
 					{
 						sqlCommand.CommandText = "SELECT itemid, itemsubid, folderid, foldersubid, isFolder FROM items WITH (NOLOCK) WHERE dest_id = @targetId AND contentId = @contentId AND uniqueHash = @uniqueHash";
-						sqlCommand.Parameters.AddWithValue("@targetId", (object)targetId);
-						sqlCommand.Parameters.AddWithValue("@contentId", (object)contentId);
+						sqlCommand.Parameters.AddWithValue("@targetId", targetId);
+						sqlCommand.Parameters.AddWithValue("@contentId", contentId);
 						sqlCommand.Parameters.Add("@uniqueHash", System.Data.SqlDbType.VarChar, 50).Value = uniqueHash;
 						using (SqlDataReader sqlDataReader = sqlCommand.ExecuteReader())
 						{
@@ -634,8 +634,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 						})
 						{
 							sqlCommand.CommandText = "SELECT COUNT(*) FROM PermanentChangeLog WITH (NOLOCK) WHERE contentId = @contentId AND uniqueHash = @uniqueHash";
-							sqlCommand.Parameters.AddWithValue("@contentId", (object)contentId);
-							sqlCommand.Parameters.AddWithValue("@uniqueHash", (object)uniqueHash);
+							sqlCommand.Parameters.AddWithValue("@contentId", contentId);
+							sqlCommand.Parameters.AddWithValue("@uniqueHash", uniqueHash);
 							int num = (int)sqlCommand.ExecuteScalar();
 							recordExists = num > 0;
 						}
@@ -649,13 +649,13 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 							{
 								DateTime utcNow = DateTime.UtcNow;
 								sqlCommand.CommandText = "INSERT INTO PermanentChangeLog (contentid, itemid, itemsubid, folderid, foldersubid, error, insert_d, lastupdate_d, itemlastupdate_d, uniqueHash, status_c, errorCount) VALUES (@contentid, @itemid, @itemsubid, @folderid, @foldersubid, 'User Request', @utcNow, @utcNow, @utcNow, @uniqueHash, '', 1)";
-								sqlCommand.Parameters.AddWithValue("@contentId", (object)contentId);
-								sqlCommand.Parameters.AddWithValue("@itemid", (object)itemId);
-								sqlCommand.Parameters.AddWithValue("@itemsubid", (object)itemSubId);
-								sqlCommand.Parameters.AddWithValue("@folderid", (object)folderId);
-								sqlCommand.Parameters.AddWithValue("@foldersubid", (object)folderSubId);
-								sqlCommand.Parameters.AddWithValue("@utcNow", (object)utcNow);
-								sqlCommand.Parameters.AddWithValue("@uniqueHash", (object)uniqueHash);
+								sqlCommand.Parameters.AddWithValue("@contentId", contentId);
+								sqlCommand.Parameters.AddWithValue("@itemid", itemId);
+								sqlCommand.Parameters.AddWithValue("@itemsubid", itemSubId);
+								sqlCommand.Parameters.AddWithValue("@folderid", folderId);
+								sqlCommand.Parameters.AddWithValue("@foldersubid", folderSubId);
+								sqlCommand.Parameters.AddWithValue("@utcNow", utcNow);
+								sqlCommand.Parameters.AddWithValue("@uniqueHash", uniqueHash);
 								sqlCommand.ExecuteNonQuery();
 							}
 						}
@@ -669,8 +669,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 						})
 						{
 							sqlCommand.CommandText = "UPDATE items SET failedPage = '' WHERE dest_id = @targetId AND contentId = @contentId AND uniqueHash = @uniqueHash";
-							sqlCommand.Parameters.AddWithValue("@targetId", (object)targetId);
-							sqlCommand.Parameters.AddWithValue("@contentId", (object)contentId);
+							sqlCommand.Parameters.AddWithValue("@targetId", targetId);
+							sqlCommand.Parameters.AddWithValue("@contentId", contentId);
 							sqlCommand.Parameters.Add("@uniqueHash", System.Data.SqlDbType.VarChar, 50).Value = uniqueHash;
 							sqlCommand.ExecuteNonQuery();
 						}
@@ -701,9 +701,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                                              WHEN NOT MATCHED THEN  
                                               INSERT (contentId, itemid, itemsubid, folderid, foldersubid, insert_d, lastupdate_d, errorCount, error, itemlastUpdate_d, uniqueHash, status_c)
                                                VALUES (@contentId, S.itemid, S.itemsubid, S.folderid, S.foldersubid, GETUTCDATE(), GETUTCDATE(), 1, 'User Request', GETUTCDATE(), S.uniqueHash, '');";
-					sqlCommand.Parameters.AddWithValue("@targetId", (object)targetId);
-					sqlCommand.Parameters.AddWithValue("@contentId", (object)contentId);
-					sqlCommand.Parameters.AddWithValue("@messageHash", (object)messageHash);
+					sqlCommand.Parameters.AddWithValue("@targetId", targetId);
+					sqlCommand.Parameters.AddWithValue("@contentId", contentId);
+					sqlCommand.Parameters.AddWithValue("@messageHash", messageHash);
 					sqlCommand.ExecuteNonQuery();
 				}
 
@@ -717,9 +717,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                                              SET failedPage = 0
                                             FROM items
                                              INNER JOIN CrawlMessages ON items.dest_id = @targetId AND items.contentId = @contentId AND items.isFolder = 1 AND items.uniqueHash = CrawlMessages.ItemUniqueHash AND CrawlMessages.TargetId = @targetId AND CrawlMessages.ContentId = @contentId AND CrawlMessages.MessageHash = @messageHash";
-					sqlCommand.Parameters.AddWithValue("@targetId", (object)targetId);
-					sqlCommand.Parameters.AddWithValue("@contentId", (object)contentId);
-					sqlCommand.Parameters.AddWithValue("@messageHash", (object)messageHash);
+					sqlCommand.Parameters.AddWithValue("@targetId", targetId);
+					sqlCommand.Parameters.AddWithValue("@contentId", contentId);
+					sqlCommand.Parameters.AddWithValue("@messageHash", messageHash);
 					sqlCommand.ExecuteNonQuery();
 				}		
 			}

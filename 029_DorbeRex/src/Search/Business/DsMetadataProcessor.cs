@@ -481,8 +481,7 @@ namespace DorbeRex.Search.Business
                 var assembly = Assembly.Load(assemblyName);
                 if (assembly == null)
                     throw new ApplicationException("Unable to load assembly" + assemblyName);
-                var source = (iDatasetSource)assembly.CreateInstance(classXName, true);
-                return source;
+                return (iDatasetSource)assembly.CreateInstance(classXName, true);
             }
             else
             {
@@ -491,8 +490,7 @@ namespace DorbeRex.Search.Business
                 var assembly = Assembly.Load(assemblyname);
                 if (assembly == null)
                     throw new ApplicationException("Unable to load assembly" + assemblyname);
-                var source = (iDatasetSource)assembly.CreateInstance(fullClassName, true);
-                return source;
+                return (iDatasetSource)assembly.CreateInstance(fullClassName, true);
             }
         }
     }

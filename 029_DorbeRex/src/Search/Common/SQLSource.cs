@@ -1096,8 +1096,7 @@ namespace DorbeRex.Search.Common
 
             if (!string.IsNullOrEmpty(CommonMethods.MyToString(fieldStr)))
             {
-                var result = (SQLSourceAdditionalFields)CommonFunctions.DeSerialize(fieldStr, typeof(SQLSourceAdditionalFields));
-                return result;
+                return (SQLSourceAdditionalFields)CommonFunctions.DeSerialize(fieldStr, typeof(SQLSourceAdditionalFields));
             }
 
             return new SQLSourceAdditionalFields();

@@ -3011,8 +3011,7 @@ namespace DorbeRex.Search.Common
                                                     FileContent = fileContent,
                                                     ExtraScript = Content.ExtraScript != null ? Content.ExtraScript : string.Empty
                                                 };
-                string[] values = FormatProcessor.ProcessAdvancedFormat(Content.ItemAuthor, ctx);
-                return values;
+                return FormatProcessor.ProcessAdvancedFormat(Content.ItemAuthor, ctx);
             }
             catch (System.Exception x)
             {

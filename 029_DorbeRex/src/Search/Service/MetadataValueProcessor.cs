@@ -38,8 +38,7 @@ namespace DorbeRex.Search.Service {
                 default:
                     throw new ArgumentException(string.Format("Unsupported metadata type \"{0}\"", mv.DataType));
             }
-            DataColumn column = CreateDatasetColumn(mv.PropertyName, type);
-            return column;
+            return CreateDatasetColumn(mv.PropertyName, type);
         }
 
         public static DataColumn CreateDatasetColumn(string name, Type type) {

@@ -41,8 +41,7 @@ namespace RallaRen.Search.JobFramework.CommonJobs
                     // Cancelling the token makes its callback throw, which is how cancellation
                     // reaches the catch blocks below as an exception with the message "Canceled".
                     ct.Register(() => { throw new Exception("Canceled"); });
-                    var result = SecurityPurge();
-                    return result;
+                    return SecurityPurge();
                 }, ct);
                 securitypurgeTask.Start();
 
