@@ -238,7 +238,7 @@ namespace RallaRen.AzureSearch.Indexing
             name = Regex.Replace(name, @"[^0-9A-Za-z _-]", "");
 
             // Azure AI Search names have a max length of 128
-            name = name.Length > 128 ? name.Substring(0, 128) : name;
+            name = name.Length > AzureConstants.NameLength ? name.Substring(0, AzureConstants.NameLength) : name;
 
             return name;
         }
@@ -371,17 +371,17 @@ namespace RallaRen.AzureSearch.Indexing
                 // Missing keys fall back to the defaults used when there are no advanced settings:
                 // m 4, efConstruction 400, efSearch 500. The JSON key is read as "efConstuction",
                 // spelled exactly that way.
-                hnswParam.M = jsonObj.m != null ? (int)jsonObj.m.Value : 4;
-                hnswParam.EfConstruction = jsonObj.efConstuction != null ? (int)jsonObj.efConstuction.Value : 400;
-                hnswParam.EfSearch = jsonObj.efSearch != null ? (int)jsonObj.efSearch.Value : 500;
+                hnswParam.M = jsonObj.m != null ? (int)jsonObj.m.Value : AzureConstants.DefaultHnswMValue;
+                hnswParam.EfConstruction = jsonObj.efConstuction != null ? (int)jsonObj.efConstuction.Value : AzureConstants.DefaultHnswEfConstructionValue;
+                hnswParam.EfSearch = jsonObj.efSearch != null ? (int)jsonObj.efSearch.Value : AzureConstants.DefaultHnswEfSearchValue;
                 hnswParam.Metric = GetVectorSearchAlgorithmMetric(jsonObj.metric != null ? jsonObj.metric.Value : null);
             }
             else
             {
                 var dataType = GetFieldDataType(field);
-                hnswParam.M = 4;
-                hnswParam.EfConstruction = 400;
-                hnswParam.EfSearch = 500;
+                hnswParam.M = AzureConstants.DefaultHnswMValue;
+                hnswParam.EfConstruction = AzureConstants.DefaultHnswEfConstructionValue;
+                hnswParam.EfSearch = AzureConstants.DefaultHnswEfSearchValue;
                 // By default, byte vectors use Hamming and every other vector type uses Cosine.
                 hnswParam.Metric = dataType == SearchFieldDataType.Collection(new SearchFieldDataType("Edm.Byte")) ? new VectorSearchAlgorithmMetric("hamming") : VectorSearchAlgorithmMetric.Cosine;
             }

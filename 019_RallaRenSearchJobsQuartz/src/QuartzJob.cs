@@ -273,11 +273,11 @@ namespace RallaRen.Search.Jobs.Quartz
 
                 // Crawl jobs read their queue from the content's cache database and send work in
                 // batches of 100 to 1000 items.
-                crawlJob.CrawlJobItemQueue = new DatabaseCrawlJobItemQueue(_dalServiceFactory, crawlCacheDatabaseConnectionString, CrawlJob.PerformanceCounterWrapper, contentDatabaseId, 5000);
+                crawlJob.CrawlJobItemQueue = new DatabaseCrawlJobItemQueue(_dalServiceFactory, crawlCacheDatabaseConnectionString, CrawlJob.PerformanceCounterWrapper, contentDatabaseId, CrawlConstants.MaxNonFolderItemCount);
                 crawlJob.CrawlServiceClient = new RestCrawlServiceClient(JobMonitoringThread.Instance);
                 crawlJob.DestinationFactory = new DestinationFactory();
-                crawlJob.MinBatchSize = 100;
-                crawlJob.MaxBatchSize = 1000;
+                crawlJob.MinBatchSize = CrawlConstants.MinBatchSize;
+                crawlJob.MaxBatchSize = CrawlConstants.MaxBatchSize;
                 crawlJob.JobSettingsCache = JobMonitoringThread.Instance;
             }
 
