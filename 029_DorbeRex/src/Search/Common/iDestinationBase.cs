@@ -82,7 +82,7 @@ namespace DorbeRex.Search.Common
         public const string STATUS_UPDATED = "U";
         public const string STATUS_DELETED = "D";
         public const string STATUS_PENDINGDELETE = "PD";
-        public const string STATUS_PENDINGDELETE2 = "PD2"; // status used when manual deletion results in parent deletion but child not (backup case 11904)
+        public const string STATUS_PENDINGDELETE2 = "PD2"; // status used when manual deletion results in parent deletion but child not
         public const string STATUS_ERROR_ADD = "EA";
         public const string STATUS_ERROR_UPDATE = "EU";
         public const string STATUS_ERROR_SECURITYUPDATE = "ESU";
@@ -506,8 +506,7 @@ namespace DorbeRex.Search.Common
         /// </summary>
         public IDestination Clone()
         {
-            IDestination newItem = (IDestination)Activator.CreateInstance(this.GetType());
-            return newItem;
+            return (IDestination)Activator.CreateInstance(this.GetType());
         }
 
         public virtual void Init() { }

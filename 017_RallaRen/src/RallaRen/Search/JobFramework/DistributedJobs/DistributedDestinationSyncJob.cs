@@ -278,7 +278,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
 		private void InitDestination(IDestination destination, ContentItem contentSourceItem, JobData jobData, IDistributedJobService jobService)
 		{
-			//CLR769: Destination initilization is only necessary once per destination. Therefore do it between the destinations crawls
+			//Destination initilization is only necessary once per destination. Therefore do it between the destinations crawls
 			jobService.ManageTargetInitalization(jobData.JobHistoryId.Value, delegate()
 			{
 				//Initilize the target
@@ -286,13 +286,13 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
 				//Sync the target
 				IContentSourceMetadataPropertyService csPropService = DalFactory.GetContentSourceMetadataPropertyService();
-				// CLR-813: Get the master contents properties before syncing the target
+				// Get the master contents properties before syncing the target
 				var props = csPropService
 					.GetAllContentMetadataByContent(contentSourceItem.MasterContentId ?? contentSourceItem.Id)
 					.Select(x => (MetadataItem)x)
 					.ToList();
 
-				// CLR-212: Search Metadata in default is show in Destination-BA search Schema, but cannot be searched
+				// Search Metadata in default is show in Destination-BA search Schema, but cannot be searched
 				if (contentSourceItem.DatasetMappings != null && contentSourceItem.DatasetMappings.Any())
 				{
 					IDatasetMetadataPropertyService dsPropService = DalFactory.GetDatasetMetadataPropertyService();

@@ -251,7 +251,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
 
                                             logger.Info(String.Format("Job is finished (Job Id: {0})", jobData.Id));
 
-                                            // Fixes ACC-566. As thread might have gone into queue in crawling stage, after they have been cleant
+                                            // As thread might have gone into queue in crawling stage, after they have been cleant
                                             // clean inside the processing state should not have incremented damagedItemsCount performance counter
                                             jobData.DistributedJobService.RemoveProcessedItems(jobData.Id, jobData.DestinationId, jobData.ContentId, jobData.IsIncremental);
 
@@ -303,7 +303,7 @@ namespace RallaRen.Search.JobFramework.DistributedJobs
                                                 job.Status = JobStatus.Completed;
                                             }
 
-                                            // ADO-285: Sometimes there can be a few milliseconds off in the timing, since this is being recorded by an external application (RallaRen.Search), this can actually appear in a future time relative to the one recorded by the central service
+                                            // Sometimes there can be a few milliseconds off in the timing, since this is being recorded by an external application (RallaRen.Search), this can actually appear in a future time relative to the one recorded by the central service
                                             job.EndTime = jobData.DistributedJobService.GetServerTimeUtc();
                                             dalServiceFactory.GetJobHistoryService().Save(job);
                                             var destinationService = dalServiceFactory.GetDestinationService();
