@@ -378,7 +378,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                   solrItem.ItemProperties.Add(new Property<List<String>>
                   {
                      Name = propName,
-                     Value = ((System.Collections.IEnumerable)(object)metadata.dataValue).Cast<object>().Select(x => x.ToString()).ToList()
+                     Value = ((System.Collections.IEnumerable)metadata.dataValue).Cast<object>().Select(x => x.ToString()).ToList()
                   }
                   );
                   //not adding to textbulk since it is already a crawl file prop
@@ -387,7 +387,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                   solrItem.ItemProperties.Add(new Property<List<DateTime>>
                   {
                      Name = propName,
-                     Value = ((System.Collections.IEnumerable)(object)metadata.dataValue).Cast<object>().Select(x => Convert.ToDateTime(x)).ToList()
+                     Value = ((System.Collections.IEnumerable)metadata.dataValue).Cast<object>().Select(x => Convert.ToDateTime(x)).ToList()
                   }
                   );
                   break;
@@ -395,7 +395,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                   solrItem.ItemProperties.Add(new Property<List<bool>>
                   {
                      Name = propName,
-                     Value = ((System.Collections.IEnumerable)(object)metadata.dataValue).Cast<object>().Select(x => Convert.ToBoolean(x)).ToList()
+                     Value = ((System.Collections.IEnumerable)metadata.dataValue).Cast<object>().Select(x => Convert.ToBoolean(x)).ToList()
                   }
                   );
                   break;
@@ -403,7 +403,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                   solrItem.ItemProperties.Add(new Property<List<Int32>>
                   {
                      Name = propName,
-                     Value = ((System.Collections.IEnumerable)(object)metadata.dataValue).Cast<object>().Select(x => Convert.ToInt32(x)).ToList()
+                     Value = ((System.Collections.IEnumerable)metadata.dataValue).Cast<object>().Select(x => Convert.ToInt32(x)).ToList()
                   }
                   );
                   break;
@@ -411,7 +411,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
                   solrItem.ItemProperties.Add(new Property<List<double>>
                   {
                      Name = propName,
-                     Value = ((System.Collections.IEnumerable)(object)metadata.dataValue).Cast<object>().Select(x => Convert.ToDouble(x)).ToList()
+                     Value = ((System.Collections.IEnumerable)metadata.dataValue).Cast<object>().Select(x => Convert.ToDouble(x)).ToList()
                   }
                   );
                   break;
@@ -456,8 +456,7 @@ namespace RallaRen.SolrSearch.ConnectorsExtension
          byte[] crypto = crypt.ComputeHash(Encoding.UTF8.GetBytes(input));
          // Base64 of 32 bytes is 44 characters with one '='; removing '=', '+' and '/' leaves at
          // most 43. Two different hashes could reduce to the same string.
-         string hash = Convert.ToBase64String(crypto).Replace("=", "").Replace("+", "").Replace("/", ""); ;
-         return hash;
+         return Convert.ToBase64String(crypto).Replace("=", "").Replace("+", "").Replace("/", "");
       }
 
    }//class
