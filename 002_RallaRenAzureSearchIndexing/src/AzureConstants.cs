@@ -15,7 +15,7 @@ namespace RallaRen.AzureSearch.Indexing
 
         public const string EdmSingleCollection = "collection(edm.single)";
 
-        public const string EdmHalfleCollection = "collection(edm.half)";
+        public const string EdmHalfCollection = "collection(edm.half)";
 
         public const string EdmIntCollection = "collection(edm.int16)";
 
