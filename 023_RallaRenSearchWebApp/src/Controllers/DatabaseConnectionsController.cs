@@ -78,10 +78,6 @@ namespace RallaRen.Search.WebApp.Controllers
                         con.Version = _databaseManager.GetVersion(con);
                         con.IsLatestVersion = _databaseManager.IsDatabaseLatestVersion(con.Version);
 
-                        // Masked before the item leaves the controller; a failure before this line
-                        // skips masking for that item, yet it is still added below.
-                        _dbPasswordObfuscator.ObfuscatePassword(con);
-
                         var contents = new List<ContentItem>();
 
                         contents = contentService.GetByCacheDbUsed(con.Id).ToList();
@@ -101,6 +97,9 @@ namespace RallaRen.Search.WebApp.Controllers
                     {
                         _logger.Warn("Failed to fetch content sources for the specified cache database. Please make sure your database is up to date");
                     }
+                    // Masked after the try block, so a failure inside it never returns the item
+                    // with its password unmasked.
+                    _dbPasswordObfuscator.ObfuscatePassword(con);
                     itemlist.Add(con);
                 }
             }

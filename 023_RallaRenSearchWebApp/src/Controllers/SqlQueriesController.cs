@@ -90,9 +90,9 @@ namespace RallaRen.Search.WebApp.Controllers
 
             try
             {
-                IDbConnection conn = SQLSource.GetConnection(connection);
+                using IDbConnection conn = SQLSource.GetConnection(connection);
 
-                var command = conn.CreateCommand();
+                using var command = conn.CreateCommand();
 
                 command.CommandType = CommandType.Text;
 
@@ -102,7 +102,7 @@ namespace RallaRen.Search.WebApp.Controllers
 
                 providerFactory.SetLastUpdateParam(command, DateTime.Now.AddYears(-20), null);
 
-                var reader = command.ExecuteReader();
+                using var reader = command.ExecuteReader();
 
                 var schemaTable = reader.GetSchemaTable();
 

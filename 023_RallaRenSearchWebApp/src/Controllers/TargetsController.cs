@@ -73,9 +73,6 @@ namespace RallaRen.Search.WebApp.Controllers
                 model.CustomParameters = defaultModel.CustomParameters;
                 model.Login = defaultModel.Login;
                 model.SecurityModelList = defaultModel.SecurityModelList;
-                // Masking is inside the try block, so when the plugin fails to load, this step is
-                // skipped as well.
-                _targetPasswordObfuscator.Obfuscate(model);
             }
             catch (AssemblyLoadException ex)
             {
@@ -84,6 +81,9 @@ namespace RallaRen.Search.WebApp.Controllers
                 model.Alerts = message;
             }
 
+            // Masked after the try block, so the password is masked even when the plugin fails to
+            // load.
+            _targetPasswordObfuscator.Obfuscate(model);
             PostProcessModel(model);
             return model;
         }

@@ -69,8 +69,8 @@ namespace RallaRen.Search.WebApp.Controllers
         }
 
         [HttpGet]
-        [Route("{id}/{uniqueHash=uniqueHash}")]
-        public TestBenchModel CreateModel(int id, string uniqueHash)
+        [Route("{id}/{uniqueHash?}")]
+        public TestBenchModel CreateModel(int id, string uniqueHash = null)
         {
             var model = new TestBenchModel();
 
@@ -396,9 +396,9 @@ namespace RallaRen.Search.WebApp.Controllers
                 if (!ci.isFolder && dupHash.ContainsKey(key))
                 {
                     ItemProcessingContext.AddWarning(Source.ConnectivityHub, "Duplicate enumerated item. Please verify that your enumerated results are distinct.");
-
-                    dupHash[key] = true;
                 }
+
+                dupHash[key] = true;
 
                 if (ci.isFolder)
                 {
