@@ -29,9 +29,8 @@ namespace RallaRen.Connectors.AzureBlob
         /// <exception cref="IOException"></exception>
         public CrawlState GetCrawlState(int contentId, string containerId)
         {
-            // The key is the content id followed by the container id with no separator, so content
-            // 12 with container "3abc" and content 123 with container "abc" both give "123abc" and
-            // share one state file and one entropy value.
+            // The key is the content id and the container id joined by an underscore, so each
+            // content and container pair has its own state file and entropy value.
             string key = GetKey(contentId, containerId);
             var crawlStatePath = GetCrawlStatePath(key);
 
@@ -166,7 +165,7 @@ namespace RallaRen.Connectors.AzureBlob
         /// <returns></returns>
         private string GetKey(int contentId, string containerId)
         {
-            return contentId.ToString() + containerId;
+            return contentId.ToString() + "_" + containerId;
         }
     }
 }

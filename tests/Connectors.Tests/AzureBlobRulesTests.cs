@@ -55,6 +55,15 @@ namespace Connectors.Tests
 		}
 
 		[Fact]
+		public void CrawlStatesOfPairsWithTheSameJoinedTextAreKeptApart()
+		{
+			var store = new CrawlStateStore();
+			store.SaveCrawlState(new CrawlState { ContentId = 7004, ContainerId = "1docs", ContinuationToken = "marker-1" });
+			Assert.Throws<ArgumentException>(() => store.GetCrawlState(70041, "docs"));
+			store.RemoveCrawlState(7004, "1docs");
+		}
+
+		[Fact]
 		public void GetItemsResumesFromTheStoredTokenUntilNoMoreExist()
 		{
 			var pages = new Pages();
