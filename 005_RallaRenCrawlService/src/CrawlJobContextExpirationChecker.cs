@@ -19,15 +19,15 @@ namespace RallaRen.CrawlService
         /// <summary>
         /// The _connection modified dates
         /// </summary>
-        private Dictionary<int, DateTime> _connectionModifiedDates;
+        private Dictionary<int, DateTime> _connectionModifiedDates = new Dictionary<int, DateTime>();
         /// <summary>
         /// The _content modified dates
         /// </summary>
-        private Dictionary<int, DateTime> _contentModifiedDates;
+        private Dictionary<int, DateTime> _contentModifiedDates = new Dictionary<int, DateTime>();
         /// <summary>
         /// The _destination modified dates
         /// </summary>
-        private Dictionary<int, DateTime> _destinationModifiedDates;
+        private Dictionary<int, DateTime> _destinationModifiedDates = new Dictionary<int, DateTime>();
         /// <summary>
         /// The _synchronize
         /// </summary>
@@ -59,22 +59,24 @@ namespace RallaRen.CrawlService
         {
             while (true)
             {
-                // Waits up to 10 seconds for the writer lock; on timeout ReaderWriterLock throws,
-                // which ends this loop.
-                this._modifiedDatesSync.AcquireWriterLock(10000);
                 try
                 {
+                    // Waits up to 10 seconds for the writer lock; on timeout ReaderWriterLock throws,
+                    // and the refresh is skipped like a failed one.
+                    this._modifiedDatesSync.AcquireWriterLock(10000);
                     this.UpdadeModifiedDates();
                 }
                 catch (Exception e)
                 {
-                    // A failed refresh (configuration database not reachable) is logged and tried
-                    // again a minute later: unhandled, it would end the process, not only this thread.
+                    // A failed refresh (configuration database not reachable, writer lock timeout) is
+                    // logged and tried again a minute later: unhandled, it would end the process, not
+                    // only this thread.
                     _logger.Error("Cannot refresh the modified dates of connections, contents and destinations", e);
                 }
                 finally
                 {
-                    this._modifiedDatesSync.ReleaseWriterLock();
+                    if (this._modifiedDatesSync.IsWriterLockHeld)
+                        this._modifiedDatesSync.ReleaseWriterLock();
                 }
                 // Modified dates are refreshed once a minute, so a settings change may take up to
                 // a minute to expire cached contexts.
@@ -110,10 +112,11 @@ namespace RallaRen.CrawlService
                     || !this._destinationModifiedDates.ContainsKey(crawlJobContext.DestinationItem.Id))
                     this.UpdadeModifiedDates();
                 // A context is stale when any of its connection, content or destination has a
-                // later modified date in the database than the copy it was built from.
-                var changedConnection = this._connectionModifiedDates[crawlJobContext.ConnectionItem.Id] > crawlJobContext.ConnectionItem.ModifiedAt;
-                var changedContent = this._contentModifiedDates[crawlJobContext.ContentItem.Id] > crawlJobContext.ContentItem.ModifiedAt;
-                var changedDestination = this._destinationModifiedDates[crawlJobContext.DestinationItem.Id] > crawlJobContext.DestinationItem.ModifiedAt;
+                // later modified date in the database than the copy it was built from, or is no
+                // longer in the database.
+                var changedConnection = !this._connectionModifiedDates.TryGetValue(crawlJobContext.ConnectionItem.Id, out var connectionModifiedAt) || connectionModifiedAt > crawlJobContext.ConnectionItem.ModifiedAt;
+                var changedContent = !this._contentModifiedDates.TryGetValue(crawlJobContext.ContentItem.Id, out var contentModifiedAt) || contentModifiedAt > crawlJobContext.ContentItem.ModifiedAt;
+                var changedDestination = !this._destinationModifiedDates.TryGetValue(crawlJobContext.DestinationItem.Id, out var destinationModifiedAt) || destinationModifiedAt > crawlJobContext.DestinationItem.ModifiedAt;
                 var changed = changedConnection || changedContent || changedDestination;
                 if (changed)
                     _logger.Info(

@@ -50,5 +50,42 @@ namespace CrawlService.Tests
 			Assert.True(checker.IsCrawlJobContextExpired(Context(4, Built)));
 			Assert.False(checker.IsCrawlJobContextExpired(Context(4, Built.AddMinutes(5))));
 		}
+
+		[Fact]
+		public void AContextIsCheckedAfterAFailedFirstRefresh()
+		{
+			Logging.Configure();
+			var firstRefresh = new ManualResetEventSlim();
+			var factory = new Mock<IDalServiceFactory>();
+			factory.Setup(f => f.GetConnectionService().GetModifiedDates()).Returns(() =>
+			{
+				// The configuration database cannot be reached at the background thread's first refresh.
+				if (!firstRefresh.IsSet) { firstRefresh.Set(); throw new TimeoutException("configuration database not reachable"); }
+				return new Dictionary<int, DateTime> { { 1, Built } };
+			});
+			factory.Setup(f => f.GetContentService().GetModifiedDates()).Returns(() => new Dictionary<int, DateTime> { { 2, Built } });
+			factory.Setup(f => f.GetDestinationService().GetModifiedDates()).Returns(() => new Dictionary<int, DateTime> { { 3, Built } });
+			var checker = new CrawlJobContextExpirationChecker(factory.Object);
+			Assert.True(firstRefresh.Wait(10000));
+
+			Assert.False(checker.IsCrawlJobContextExpired(Context(2, Built)));
+		}
+
+		[Fact]
+		public void AContextExpiresWhenAnItemOfItWasDeleted()
+		{
+			Logging.Configure();
+			var firstRefresh = new ManualResetEventSlim();
+			var factory = new Mock<IDalServiceFactory>();
+			factory.Setup(f => f.GetConnectionService().GetModifiedDates()).Returns(() => new Dictionary<int, DateTime> { { 1, Built } });
+			factory.Setup(f => f.GetContentService().GetModifiedDates()).Returns(() => new Dictionary<int, DateTime> { { 2, Built } });
+			factory.Setup(f => f.GetDestinationService().GetModifiedDates()).Returns(() => new Dictionary<int, DateTime> { { 3, Built } })
+				.Callback(() => firstRefresh.Set());
+			var checker = new CrawlJobContextExpirationChecker(factory.Object);
+			Assert.True(firstRefresh.Wait(10000));
+
+			// Content 5 was deleted from the database after its context was built.
+			Assert.True(checker.IsCrawlJobContextExpired(Context(5, Built)));
+		}
 	}
 }
