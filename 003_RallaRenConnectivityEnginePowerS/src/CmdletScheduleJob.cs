@@ -6,6 +6,7 @@ using DorbeRex.Toolkit.SearchJobs;
 using IJob = DorbeRex.Toolkit.SearchJobs.IJob;
 using System;
 using System.Management.Automation;
+using System.Reflection;
 
 namespace RallaRen.ConnectivityEngine.PowerShell
 {
@@ -183,13 +184,15 @@ namespace RallaRen.ConnectivityEngine.PowerShell
             }
             break;
           case ScheduleTypeEnum.Monthly:
-            // Only presence is checked; SelectedMonth and SelectedDay are not copied into
-            // paramsToSchedule.
+            // Only presence is checked: SelectedMonth (here) and SelectedDay (Weekly) set the flag
+            // of that name in any letter case; a name that is none of them selects nothing.
             if (String.IsNullOrEmpty(SelectedMonth))
             {
               bError = true;
               WriteHost("A month must be selected", ConsoleColor.Red);
             }
+            else
+              typeof(SelectedMonths).GetField(SelectedMonth.Trim(), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.SetValue(paramsToSchedule.SelectedMonths, true);
             break;
           case ScheduleTypeEnum.Weekly:
             if (String.IsNullOrEmpty(SelectedDay))
@@ -197,6 +200,8 @@ namespace RallaRen.ConnectivityEngine.PowerShell
               bError = true;
               WriteHost("A week must be picked", ConsoleColor.Red);
             }
+            else
+              typeof(SelectedWeekDays).GetField(SelectedDay.Trim(), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.SetValue(paramsToSchedule.SelectedWeekDays, true);
             if (runEvery < 0)
             {
               bError = true;
