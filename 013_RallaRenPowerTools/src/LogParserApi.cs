@@ -84,8 +84,9 @@ namespace RallaRen.PowerTools
                 // Now look through the individual entries
                 foreach (var entry in entryList)
                 {
-                    // Skip if it doesn't match the specified level
-                    if ((LogLevel)(System.Enum.Parse(typeof(LogLevel), entry["level"].ToString())) < minLevel)
+                    // Skip if it doesn't match the specified level; the level is read in any letter
+                    // case, and one that is not of the five names (as ULS's Medium) is kept
+                    if (System.Enum.TryParse(entry["level"].ToString(), true, out LogLevel level) && level < minLevel)
                         continue;
 
                     // Skip if the date does not pass our filter

@@ -69,5 +69,22 @@ namespace PowerTools.Tests
 			var entry = Assert.Single(entries);
 			Assert.Equal(("2026-03-02 09:00:05", "WARNING"), ((string)entry["date"], (string)entry["level"]));
 		}
+
+		/// <summary>
+		/// Levels are read in any letter case; a level outside the five, as ULS's Medium, is not
+		/// filtered out.
+		/// </summary>
+		[Fact]
+		public void LevelsOtherThanTheFiveUpperCaseNamesAreRead()
+		{
+			string dir = NewFolder("uls");
+			File.WriteAllLines(Path.Combine(dir, "uls.log"), new[] { "2026-03-01 08:00:01 Debug reading settings",
+				"2026-03-01 08:00:02 Medium crawl started", "2026-03-01 08:00:03 Warning disk nearly full" });
+
+			var entries = LogParserApi.ReadEntries(dir, "*.log", "SPULS",
+				@"^(?<date>\S+ \S+) (?<level>\S+) (?<message>.*)$", RallaRen.PowerTools.LogLevel.INFO, null, null);
+
+			Assert.Equal(new[] { "Medium", "Warning" }, entries.Select(e => e["level"]));
+		}
 	}
 }
