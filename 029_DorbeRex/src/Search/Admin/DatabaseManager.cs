@@ -434,7 +434,7 @@ namespace DorbeRex.Search.Admin
 
     /// <summary>
     /// Only SQL-type connections register themselves in their own DatabaseConnections table. The
-    /// password column gets dbInfo.Password, and encryptString is not used here.
+    /// password column gets dbInfo.Password encrypted, as the connection service reads it back.
     /// </summary>
     private void AddConfigConnectionInNewConfigDatabase(DatabaseConnectionItem dbInfo)
     {
@@ -455,7 +455,7 @@ namespace DorbeRex.Search.Admin
           command.Parameters.AddWithValue("@DBConnMode", dbInfo.DatabaseConnectionMode.ToString());
           command.Parameters.AddWithValue("@DBAuthenticationType", dbInfo.DatabaseAuthenticationType.ToString());
           command.Parameters.AddWithValue("@UserId", (object)dbInfo.UserId ?? DBNull.Value);
-          command.Parameters.AddWithValue("@Password", (object)dbInfo.Password ?? DBNull.Value);
+          command.Parameters.AddWithValue("@Password", (object)PasswordEncryption.Encrypt(dbInfo.Password) ?? DBNull.Value);
           command.Parameters.AddWithValue("@ServerName", dbInfo.ServerName);
           command.Parameters.AddWithValue("@DatabaseName", dbInfo.DatabaseName);
           command.ExecuteNonQuery();
