@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
 using System.Data;
 using System.IO;
 using System.Linq;
 using DorbeRex.Search.Admin;
+using DorbeRex.Search.Business;
+using DorbeRex.Search.Common;
+using DorbeRex.Search.Common.Business;
 using DorbeRex.Search.Common.Admin;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service;
@@ -86,6 +90,21 @@ namespace Crawl.Tests
 			var local = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Local);
 			MetadataValueProcessor.SetDateTimeValue(new MetaDataValue { PropertyName = "modified", Value = local }, row);
 			Assert.Equal(local.ToUniversalTime(), (DateTime)row["modified"]);
+		}
+
+		[Fact]
+		public void MetadataPropertyWithoutAValueTakesItsColumn()
+		{
+			// A property new in the UI may carry its column but no value yet.
+			var property = new ContentMetadataItem { Property = "department", Column = "[dept]", IsActive = true, Value = null };
+			var processor = new MetadataProcessor(null, new SqlConnectionItem(), new SqlContentItem(), new[] { property });
+			var table = new DataTable();
+			table.Columns.Add("dept");
+			table.Rows.Add("Sales");
+			var data = new DataSet();
+			data.Tables.Add(table);
+			var result = processor.ProcessMetadata(data, new SPWMetaDataCollection(), new Hashtable(), new Hashtable(), new MetadataProcessorItem(), new Hashtable());
+			Assert.Equal("Sales", result.MetaDataCollection.Single().dataValue);
 		}
 	}
 }

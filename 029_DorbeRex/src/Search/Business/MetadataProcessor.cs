@@ -36,8 +36,8 @@ namespace DorbeRex.Search.Business
             if (metadataItem.Value == null || string.IsNullOrEmpty(metadataItem.Value.Column.MyToString()) & string.IsNullOrEmpty(metadataItem.Value.ScriptText.MyToString()) & metadataItem.Column != null)
             {
                // Operator precedence matters here: the whole condition is "Value is null OR (both
-               // texts empty AND Column set)". When Value itself is null this line dereferences it
-               // and throws, so the constructor fails for such an item.
+               // texts empty AND Column set)". A null Value is created first to take the column.
+               metadataItem.Value ??= new ScriptableProperty();
                metadataItem.Value.Column = metadataItem.Column;
             }
             // Every item is kept, active or not; the processing methods filter on IsActive later.
