@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
@@ -8,10 +11,14 @@ using System.Threading;
 using DorbeRex.Search.Business;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.Processors;
+using DorbeRex.Search.Common.Security;
 using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.DataAccess.DbImpl.Mappers;
 using DorbeRex.Search.Service.Interfaces.V4;
 using DorbeRex.Toolkit.Common;
 using DorbeRex.Toolkit.Common.Crawl;
+using RallaRen.Search.Security;
+using RallaRen.Search.Security.Interfaces;
 using Xunit;
 
 namespace Crawl.Tests
@@ -152,6 +159,28 @@ namespace Crawl.Tests
 			Assert.Contains("no_such_table", error.InnerException.Message);
 		}
 
+		[Fact]
+		public void RawPermissionsOfTheHighestLevelAreKept()
+		{
+			var source = new SecuredSource(Connection(), Content());
+			var item = new CrawlItemData { InternalId = new CrawlItemId("1", "a", "", ""), IsPublic = true };
+			var raw = new Hashtable();
+			var permissions = new ItemPermissions { GrantGroupsPermissions = new[] { new Permission { IdentityId = "!!@10@!!sales", IdentityType = IdentityType.Group } } };
+			source.ProcessSecurity(item, new DataSet(), raw, new Hashtable(), permissions, "escbasebadocacl", "escbaseacl1", "escbase_itemaclhr", out _, out _);
+			Assert.Equal(10, ((SecurityLevelIdentityInfoCollection[])raw["rawitemaclgranted"]).Single().Level);
+		}
+
+		[Fact]
+		public void AnAclScriptThatFailsFailsTheItem()
+		{
+			var content = Content();
+			content.SecurityAclScript = "HOST.SetIsPublic(False)\nThrow New ApplicationException(\"The owner column is empty\")";
+			var source = new SecuredSource(Connection(), content);
+			var item = new CrawlItemData { InternalId = new CrawlItemId("1", "a", "", ""), IsPublic = true };
+			var error = Assert.Throws<VBNetScriptingException>(() => source.ProcessSecurity(item, new DataSet(), new Hashtable(), new Hashtable(), new ItemPermissions(), "escbasebadocacl", "escbaseacl1", "escbase_itemaclhr", out _, out _));
+			Assert.Contains("failed with: The owner column is empty", error.Message);
+		}
+
 		/// <summary>
 		/// The source as Init leaves it for item data: Init also builds the metadata processor over the
 		/// content's stored metadata definitions (none here). The ACL is left out (limited mode): resolving
@@ -179,6 +208,39 @@ namespace Crawl.Tests
 				FillItemDS(id, subid, "", "", "", new System.Data.DataSet(), ref fileIsTemp, false, false, FetchTypeFlags.None, true, ref file, ref fileName, permissions);
 				return permissions;
 			}
+		}
+
+		/// <summary>The source with the ACL resolved, as Init sets it up, over a security map that knows no one yet.</summary>
+		class SecuredSource : InitializedSource
+		{
+			public SecuredSource(SqlConnectionItem connection, SqlContentItem content) : base(connection, content)
+			{
+				SecurityConnectionItem = connection;
+				SecurityMap = new EmptySecurityMap();
+				TargetDirectory = new NullTargetDirectory();
+			}
+		}
+
+		class EmptySecurityMap : ISecurityMap
+		{
+			public ConcurrentDictionary<string, UserMappingItem> Users { get; } = new ConcurrentDictionary<string, UserMappingItem>();
+			public ConcurrentDictionary<string, GroupMappingItem> Groups { get; } = new ConcurrentDictionary<string, GroupMappingItem>();
+			public ConcurrentDictionary<string, HashSet<IGroupMember>> GroupGroups { get; } = new ConcurrentDictionary<string, HashSet<IGroupMember>>();
+			public ConcurrentDictionary<string, HashSet<IGroupMember>> GroupUsers { get; } = new ConcurrentDictionary<string, HashSet<IGroupMember>>();
+			public void UpdateSecurityDataChanges() { }
+			public SecurityDefinition ResolveUser(string sourceId) => throw new NotSupportedException();
+			public SecurityDefinition ResolveGroup(string sourceId, bool trackLevels, int level) => throw new NotSupportedException();
+			public void UpdateUsers(IEnumerable<UserMappingItem> mappingItems, bool initialSecuritySync = false) => throw new NotSupportedException();
+			public void UpdateGroups(IEnumerable<GroupMappingItem> mappingItems, bool initialSecuritySync = false) => throw new NotSupportedException();
+			public void UpdateGroupUsers(IEnumerable<IGroupMember> mappingItems, bool initialSecuritySync = false) => throw new NotSupportedException();
+			public void UpdateGroupGroups(IEnumerable<IGroupMember> mappingItems, bool initialSecuritySync = false) => throw new NotSupportedException();
+			public GroupMappingItem CreateNewGroup() => throw new NotSupportedException();
+			public UserMappingItem CreateNewUser() => throw new NotSupportedException();
+			public void SecuritySyncStarted() => throw new NotSupportedException();
+			public void SecuritySyncCompleted() => throw new NotSupportedException();
+			public void LoadMapData(SECURITY_MAP_USAGE securityMapUsage) => throw new NotSupportedException();
+			public GroupMappingItem GetGroupMapping(IGroup group, int level) => throw new NotSupportedException();
+			public void FlushCache() => throw new NotSupportedException();
 		}
 	}
 }

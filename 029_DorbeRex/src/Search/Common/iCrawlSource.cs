@@ -1557,11 +1557,9 @@ namespace DorbeRex.Search.Common
             List<SecurityIdentities> itemSecurityGrantIdentities = new List<SecurityIdentities>();
             List<SecurityIdentities> itemSecurityDenyIdentities = new List<SecurityIdentities>();
 
-            // The raw ACL arrays hold only 9 levels, 0 through 8. A raw permission with level 9 or
-            // 10 fits the totals lists but would throw when AddRawSecurityIdentityToList stores it
-            // here.
-            SecurityIdentityInfoCollection[] rawItemAclGrantedList = new SecurityIdentityInfoCollection[9]; //initializes the grant level list
-            SecurityIdentityInfoCollection[] rawItemAclDeniedList = new SecurityIdentityInfoCollection[9]; //initializes the deny level list
+            // The raw ACL arrays hold 11 levels, 0 through 10, as the totals lists below do.
+            SecurityIdentityInfoCollection[] rawItemAclGrantedList = new SecurityIdentityInfoCollection[11]; //initializes the grant level list
+            SecurityIdentityInfoCollection[] rawItemAclDeniedList = new SecurityIdentityInfoCollection[11]; //initializes the deny level list
 
             IEnumerable<Permission> grantGroups = itemPermissions.GrantGroupsPermissions;
             IEnumerable<Permission> grantUsers = itemPermissions.GrantUsersPermissions;
@@ -2105,6 +2103,7 @@ namespace DorbeRex.Search.Common
             {
                 ThreadAbortExceptionHandler.HandleException(x);
                 ItemProcessingContext.AddError(Source.ConnectivityHub, x.Message);
+                throw;
             }
 
             return new AclScriptResult();
