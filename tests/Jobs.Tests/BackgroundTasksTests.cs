@@ -5,6 +5,7 @@ using DorbeRex.Search.Common;
 using DorbeRex.Search.Common.TargetSystems;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.Service.Interfaces.V4;
+using DorbeRex.Toolkit.SearchJobs;
 using Moq;
 using RallaRen.Search.JobFramework.BackgroundTasks;
 using RallaRen.Search.JobFramework.DistributedJobs;
@@ -135,6 +136,49 @@ namespace Jobs.Tests
 			users.Start();
 			Assert.True(users.TaskFinished.WaitOne(TimeSpan.FromSeconds(30)));
 			Assert.StartsWith("Security sync terminated. Reason: No active Datastore.", users.Error.Message);
+		}
+
+		/// <summary>
+		/// A content source's job as the cmdlets start it (SearchJobsContext, the content's job
+		/// provider, Start through the job engine), read as the background task it also is.
+		/// </summary>
+		IBackgroundTask StartContentJob(JobHistoryItem latestHistory)
+		{
+			_contents.Setup(s => s.Get(3)).Returns(new ContentItem { Id = 3, Title = "Docs" });
+			var definitions = new Mock<IJobDefinitionService>();
+			definitions.Setup(s => s.GetByType(JobType.ContentSource)).Returns(new[] { new JobDefinitionItem { Id = 9, Title = "Crawl" } });
+			_dal.Setup(d => d.GetJobDefinitionService()).Returns(definitions.Object);
+			var histories = new Mock<IJobHistoryService>();
+			histories.Setup(s => s.GetLatest("job-1")).Returns(latestHistory);
+			_dal.Setup(d => d.GetJobHistoryService()).Returns(histories.Object);
+			var engine = new Mock<IJobEngine>();
+			engine.Setup(e => e.AddJob(It.IsAny<JobStartOptions>())).Returns("job-1");
+
+			var job = new SearchJobsContext(_dal.Object, engine.Object).GetJobProviderFactory().GetContentJobProviderById(3).GetJob("Crawl");
+			job.Start(new JobStartOptions());
+			return job;
+		}
+
+		[Fact]
+		public void AStartedJobReportsAnErrorOnlyWhenItsRunHasOne()
+		{
+			Assert.Null(StartContentJob(null).Error);
+			Assert.Null(StartContentJob(new JobHistoryItem { Status = JobStatus.Completed }).Error);
+			Assert.Equal("Crawl failed", StartContentJob(new JobHistoryItem { Status = JobStatus.Failed, ErrorDetails = "Crawl failed" }).Error.Message);
+		}
+
+		[Fact]
+		public void AStartedJobIsWorkingUntilItsRunHasEnded()
+		{
+			var job = StartContentJob(null);
+			var data = (JobData)job.GetType().GetProperty("Job").GetValue(job);
+
+			data.DisplayStatus = DisplayJobStatus.Running;
+			Assert.True(job.IsWorking);
+			data.DisplayStatus = DisplayJobStatus.Completed;
+			Assert.False(job.IsWorking);
+			data.DisplayStatus = DisplayJobStatus.Failed;
+			Assert.False(job.IsWorking);
 		}
 
 		[Fact]

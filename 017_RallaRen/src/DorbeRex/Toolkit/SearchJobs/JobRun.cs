@@ -140,11 +140,14 @@ namespace DorbeRex.Toolkit.SearchJobs
             }
         }
 
+        /// <summary>
+        /// The history entry's error details; null while the run has no history entry yet.
+        /// </summary>
         public string Alerts
         {
             get
             {
-                throw new NotImplementedException();
+                return _jobHistoryItem == null ? null : _jobHistoryItem.ErrorDetails;
             }
         }
 

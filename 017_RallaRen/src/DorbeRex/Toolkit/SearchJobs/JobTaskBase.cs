@@ -48,28 +48,27 @@ namespace DorbeRex.Toolkit.SearchJobs
         }
 
         /// <summary>
-        /// When a run exists, this always wraps its Alerts, which throw NotImplementedException in
-        /// JobRun.
+        /// Null until a run exists and while its Alerts hold no error; otherwise wraps them.
         /// </summary>
         public Exception Error
         {
             get
             {
-                return _currentJobRun == null ? null : new ApplicationException(_currentJobRun.Alerts);
+                return _currentJobRun == null || string.IsNullOrEmpty(_currentJobRun.Alerts) ? null : new ApplicationException(_currentJobRun.Alerts);
             }
         }
 
         /// <summary>
-        /// True for every display status other than Scheduled, Completed and Running, and also for
-        /// Failed.
+        /// False once the job has ended (Completed, Failed, Stopped, Skipped or Interrupted), true
+        /// for every other display status.
         /// </summary>
         public bool IsWorking
         {
             get
             {
                 if (Job != null)
-                    return !(Job.DisplayStatus != DisplayJobStatus.Scheduled && Job.DisplayStatus != DisplayJobStatus.Completed &&
-                          Job.DisplayStatus != DisplayJobStatus.Running) || Job.DisplayStatus == DisplayJobStatus.Failed;
+                    return Job.DisplayStatus != DisplayJobStatus.Completed && Job.DisplayStatus != DisplayJobStatus.Failed &&
+                          Job.DisplayStatus != DisplayJobStatus.Stopped && Job.DisplayStatus != DisplayJobStatus.Skipped && Job.DisplayStatus != DisplayJobStatus.Interrupted;
                 return false;
             }
         }
