@@ -312,8 +312,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         
         /// <summary>
         /// Sends one MergeGroupUsers call per ParentId. Each call carries only that parent's rows,
-        /// so its table never mixes parents. A parent whose rows are all deleted still produces a
-        /// call, with an empty table.
+        /// so its table never mixes parents. Deleted rows are sent with their flag, so a parent
+        /// whose rows are all deleted still names its parent and loses those members.
         /// </summary>
         private void MergeUsers(IEnumerable<IGroupMember> groupUsers)
         {
@@ -334,11 +334,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl
 
                         foreach (var updateGroup in updateGroups)
                         {
-                            // Deleted rows are left out of the table, and rows repeating the same
-                            // connection, parent and member are collapsed to the first one, so
-                            // each key appears once per call.
+                            // Rows repeating the same connection, parent and member are collapsed
+                            // to the first one, so each key appears once per call.
                             var groupValues = updateGroup
-                                .Where(g => !g.IsDeleted)
                                 .DistinctBy(g => new { g.ConnectionId, g.ParentId, g.Id })
                                 .ToList();
                             var sw = Stopwatch.StartNew();
@@ -799,8 +797,8 @@ namespace DorbeRex.Search.DataAccess.DbImpl
         }
 
         /// <summary>
-        /// Sends one MergeGroupGroups call per ParentId, skipping deleted rows. Unlike MergeUsers,
-        /// rows are not de-duplicated here.
+        /// Sends one MergeGroupGroups call per ParentId, deleted rows with their flag. Unlike
+        /// MergeUsers, rows are not de-duplicated here.
         /// </summary>
         public void MergeGroups(IEnumerable<IGroupMember> groupGroups)
         {
@@ -821,8 +819,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                         {
                             foreach (var item in updateGroup)
                             {
-                                if(!item.IsDeleted)
-                                    groupValues.Add(item);
+                                groupValues.Add(item);
                             }
                             var sw = Stopwatch.StartNew();
                             cmd.Parameters.AddWithValue("@groupGroupItems", CreateGroupMemberTable(groupValues));
