@@ -100,6 +100,14 @@ namespace DataAccess.Tests
         }
 
         [Fact]
+        public void DecimalColumnOfATemporaryTableKeepsFractionalDigits()
+        {
+            var table = new DataTable();
+            table.Columns.Add("price", typeof(decimal));
+            Assert.EndsWith("CREATE TABLE ##T ([price] [decimal] (38, 10))", DbQueryStringProvider.CreateTemporaryTableQuery("tempdb..", "##T", table));
+        }
+
+        [Fact]
         public void PlainTextPassesThroughTryDecrypt()
         {
             Assert.Equal("plain", PasswordEncryption.TryDecrypt("plain"));

@@ -158,10 +158,10 @@ namespace DorbeRex.Search.DataAccess.DbImpl
                     sqlType = "[float]";
                     break;
 
-                // decimal without precision means decimal(18,0) in SQL Server, so fractional
-                // digits are lost.
+                // decimal without precision means decimal(18,0) in SQL Server, which drops
+                // fractional digits, so precision and scale are given.
                 case "System.Decimal":
-                    sqlType = "[decimal]";
+                    sqlType = "[decimal] (38, 10)";
                     break;
 
                 case "System.DateTime":
