@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using DorbeRex.Search.Common;
+using DorbeRex.Search.Common.Security;
 using DorbeRex.Search.DataAccess;
 using DorbeRex.Search.DataAccess.DbImpl.Mappers;
 using DorbeRex.Search.Service.Interfaces.V4;
@@ -94,6 +95,94 @@ namespace Jobs.Tests
 			mapper.Verify(m => m.LoadMapData(SECURITY_MAP_USAGE.SECURITY_SYNC, 5));
 			mapper.Verify(m => m.FlushCache(5));
 			source.Verify(s => s.PostSecuritySync());
+		}
+
+		[Fact]
+		public void SecuritySyncAfterALookupInTheMapKnowsTheStoredUsers()
+		{
+			var connection = new ConnectionItem { Id = 6, Title = "Files" };
+			var connections = new Mock<IConnectionService<ConnectionItem>>();
+			connections.As<IDalService<ConnectionItem>>().Setup(s => s.Get(6)).Returns(connection);
+			_dal.Setup(d => d.GetConnectionService()).Returns(connections.Object);
+
+			// The security map as the database holds it (SecurityMapper over the data services): two users.
+			UserMappingItem Stored(int id, string sourceId) => new UserMappingItem { Id = id, SourceId = sourceId, Title = sourceId.ToUpper(), AdAccount = "DOM\\" + sourceId, IsActive = true, IsValid = true, IsUsed = true };
+			var users = new Mock<IUserMappingService>();
+			users.Setup(s => s.GetByConnectionIdPaged(6, It.IsAny<int>())).Returns(() => new List<UserMappingItem> { Stored(11, "u1"), Stored(12, "u2") });
+			users.Setup(s => s.GetUserBySourceId(6, "u1")).Returns(() => new[] { Stored(11, "u1") });
+			users.Setup(s => s.Create()).Returns(() => new UserMappingItem());
+			users.Setup(s => s.MergeUsers(It.IsAny<IEnumerable<UserMappingItem>>(), It.IsAny<bool>())).Returns(new Dictionary<string, int>());
+			var groups = new Mock<IGroupMappingService>();
+			groups.Setup(s => s.GetByConnectionIdPaged(6, It.IsAny<int>())).Returns(new List<GroupMappingItem>());
+			var memberships = new Mock<IGroupMembershipService>();
+			memberships.Setup(s => s.GetGroupUsersByConnectionIdPaged(6, It.IsAny<int>())).Returns(new List<(int, int)>());
+			memberships.Setup(s => s.GetGroupGroupsByConnectionIdPaged(6, It.IsAny<int>())).Returns(new List<(int, int)>());
+			var levels = new Mock<IGroupLevelService>();
+			levels.Setup(s => s.GetGroupLevelsByConnectionIdPaged(6, It.IsAny<int>())).Returns(new List<(int, string)>());
+			_dal.Setup(d => d.GetUserMappingService()).Returns(users.Object);
+			_dal.Setup(d => d.GetGroupMappingService()).Returns(groups.Object);
+			_dal.Setup(d => d.GetGroupMembershipService()).Returns(memberships.Object);
+			_dal.Setup(d => d.GetGroupLevelService()).Returns(levels.Object);
+			_dal.Setup(d => d.GetSecurityMapper()).Returns(new SecurityMapper());
+
+			var source = new Mock<iCrawlSource>();
+			string reason;
+			source.Setup(s => s.ValidateTaskPrerequisites(typeof(UserGroupSyncJob), connection, out reason)).Returns(true);
+			source.Setup(s => s.IsUserLoadEnabled).Returns(true);
+			source.Setup(s => s.GetUsers(It.IsAny<SyncToken>(), It.IsAny<CancellationToken>())).Returns(Page(false, "", "u1", "u2"));
+			var sources = new Mock<ICrawlSourceFactory>();
+			sources.Setup(f => f.Create(connection)).Returns(source.Object);
+
+			// A lookup of one user in the map (as a crawl of the connection makes) before the sync loads it.
+			new SecurityMap(_dal.Object, connection).ResolveUser("u1");
+			var job = new UserGroupSyncJob(_dal.Object) { JobData = Data(6), CrawlSourceFactory = sources.Object };
+			job.Run();
+
+			Assert.Equal("Users Added:0, Users Modified: 0 Groups Added: 0 Groups Modified: 0.", job.StatusMessage);
+			users.Verify(s => s.MergeUsers(It.IsAny<IEnumerable<UserMappingItem>>(), It.IsAny<bool>()), Times.Never());
+		}
+
+		[Fact]
+		public void SecurityPurgeStoppedWhileLoadingTheMapDeletesNothingAndSaysSo()
+		{
+			var connection = new ConnectionItem { Id = 5, Title = "Files" };
+			var connections = new Mock<IConnectionService<ConnectionItem>>();
+			connections.As<IDalService<ConnectionItem>>().Setup(s => s.Get(5)).Returns(connection);
+			_dal.Setup(d => d.GetConnectionService()).Returns(connections.Object);
+			var contents = new Mock<IContentService<ContentItem>>();
+			contents.Setup(s => s.GetByConnection(5)).Returns(new[] { new ContentItem { Id = 7 } });
+			_dal.Setup(d => d.GetContentService()).Returns(contents.Object);
+			_dal.Setup(d => d.GetGroupMembershipService()).Returns(new Mock<IGroupMembershipService>().Object);
+			// The Microsoft Search directory, the one that deletes the groups the sync created.
+			var directory = new TargetDirectorySettings { Type = "MicrosoftSearchDirectory", Login = "5c2e9a1d-7b3f-4e6a-9c8d-1e2f3a4b5c6d", Password = PasswordEncryption.Encrypt("directory-reader-secret") };
+			directory.AdditionalSettings["AzureActiveDirectoryTenant"] = "contoso.onmicrosoft.com";
+			directory.AdditionalSettings["AuthorityEndpoint"] = "https://localhost:8441";
+			directory.AdditionalSettings["GraphEndpoint"] = "https://localhost:8443";
+			directory.AdditionalSettings["AzureActiveDirectoryPropertiesToLoad"] = "";
+			var configuration = new Mock<IConfigurationService>();
+			configuration.Setup(s => s.Get()).Returns(new ConfigurationItem { TargetDirectory = directory });
+			_dal.Setup(d => d.GetConfigurationService()).Returns(configuration.Object);
+
+			// The map holds one synchronized group; loading it lasts until the job has been stopped.
+			var loading = new ManualResetEventSlim();
+			var stopped = new ManualResetEventSlim();
+			var groups = new ConcurrentDictionary<string, GroupMappingItem>();
+			groups["g1"] = new GroupMappingItem { SourceId = "g1", AdAccount = "Files g1", Type = GroupMappingType.SyncGroup };
+			var mapper = new Mock<ISecurityMapper>();
+			mapper.Setup(m => m.LoadMapData(SECURITY_MAP_USAGE.SECURITY_PURGE, 5)).Callback(() => { loading.Set(); stopped.Wait(10000); });
+			mapper.Setup(m => m.Groups(SECURITY_MAP_USAGE.SECURITY_PURGE, 5)).Returns(groups);
+			_dal.Setup(d => d.GetSecurityMapper()).Returns(mapper.Object);
+
+			var job = new UserGroupPurgeJob(_dal.Object) { JobData = Data(5) };
+			var run = new Thread(job.Execute);
+			run.Start();
+			Assert.True(loading.Wait(10000));
+			job.Stop();
+			stopped.Set();
+			Assert.True(run.Join(10000));
+
+			Assert.Equal("Execution Stopped", job.StatusMessage);
+			mapper.Verify(m => m.PurgeMap(5), Times.Never());
 		}
 
 		[Fact]

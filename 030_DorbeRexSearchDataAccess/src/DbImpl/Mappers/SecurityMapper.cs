@@ -114,9 +114,9 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
         #region Public
 
         /// <summary>
-        /// Each accessor first makes sure a cache entry exists, so callers get an empty dictionary
-        /// instead of null when the map hasn't been loaded. The returned dictionary is the live
-        /// cached one, and changes to it change the cache.
+        /// Each accessor first makes sure a cache entry exists, so callers get the map read from
+        /// the database (an empty one for TESTBENCH) instead of null when it hasn't been loaded.
+        /// The returned dictionary is the live cached one, and changes to it change the cache.
         /// </summary>
         public ConcurrentDictionary<string, UserMappingItem> Users(SECURITY_MAP_USAGE securityMapUsage, int securityMapId)
         {
@@ -606,9 +606,10 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
         }
 
         /// <summary>
-        /// Guarantees that a cache entry exists for the id, creating an empty SecurityMapData if
-        /// needed. The CacheObject call has no effect when an entry is already cached, because
-        /// MemoryCache.Add doesn't overwrite.
+        /// Guarantees that a cache entry exists for the id, reading the map from the database if
+        /// needed (TESTBENCH gets an empty SecurityMapData), so a later LoadMapData refreshes a
+        /// complete map. The CacheObject call has no effect when an entry is already cached,
+        /// because MemoryCache.Add doesn't overwrite.
         /// </summary>
         private void CheckCachedMapExists(SECURITY_MAP_USAGE securityMapUsage, int securityMapId)
         {
@@ -617,7 +618,7 @@ namespace DorbeRex.Search.DataAccess.DbImpl.Mappers
                 var securityMapData = GetCachedObject(securityMapUsage, securityMapId);
 
                 if (securityMapData == null)
-                    securityMapData = new SecurityMapData();
+                    securityMapData = securityMapUsage == SECURITY_MAP_USAGE.TESTBENCH ? new SecurityMapData() : ReadMapData(securityMapUsage, securityMapId);
 
                 CacheObject(securityMapUsage, securityMapId, securityMapData);
             }

@@ -38,9 +38,8 @@ namespace RallaRen.Search.JobFramework.CommonJobs
             {
                 var securitypurgeTask = new Task<bool>(() =>
                 {
-                    // Cancelling the token makes its callback throw, which is how cancellation
-                    // reaches the catch blocks below as an exception with the message "Canceled".
-                    ct.Register(() => { throw new Exception("Canceled"); });
+                    // Cancelling the token makes the group deletes in SecurityPurge throw an
+                    // exception with the message "Canceled", which its catch block reports.
                     return SecurityPurge();
                 }, ct);
                 securitypurgeTask.Start();
@@ -122,6 +121,8 @@ namespace RallaRen.Search.JobFramework.CommonJobs
                         , new ParallelOptions() { MaxDegreeOfParallelism = (new MsSearchUtil()).MaxThreadCount }
                         , group =>
                         {
+                            if (_cancellationTokenSource.Token.IsCancellationRequested)
+                                throw new Exception("Canceled");
                             var groupDel = (targetDirectory as ITargetDirectoryWriter).GetGroupByDisplayIdentifier(group.AdAccount);
                             // Groups no longer found in the directory are skipped, so an earlier
                             // partial purge can be rerun.
