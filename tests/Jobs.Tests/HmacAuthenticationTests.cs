@@ -88,6 +88,7 @@ namespace Jobs.Tests
 			Assert.True(Accepted(request));
 
 			Assert.True(Accepted(Signed(HttpMethod.Get, "http://127.0.0.1:8080/api/CrawlService/Status?ID=7", null)));
+			Assert.True(Accepted(Signed(HttpMethod.Post, "http://127.0.0.1:8080/api/CrawlService/StopCrawl?siteId=7", "")));
 		}
 
 		[Fact]

@@ -203,8 +203,7 @@ namespace RallaRen.Search.Security.HMAC
                 byte[] hash = null;
                 var content = httpContent.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                 // An empty body gives a null hash, which the caller turns into an empty string to
-                // match the sender. The sender hashes an empty but non-null Content, so the two
-                // sides differ for that case.
+                // match the sender, which signs an empty or absent body with an empty string.
                 if (content.Length != 0)
                 {
                     hash = sha256.ComputeHash(content);

@@ -39,13 +39,13 @@ namespace RallaRen.Search.Security.HMAC
 
             if (request.Content != null)
             {
-                // Reads the whole body into memory to hash it. A zero-length body still produces a
-                // hash here.
+                // Reads the whole body into memory to hash it. A zero-length body is signed with an
+                // empty string, as the server reads it.
                 byte[] content = request.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                 using (var sha256 = SHA256.Create())
                 {
                     var hash = sha256.ComputeHash(content);
-                    requestContentBase64String = Convert.ToBase64String(hash);
+                    requestContentBase64String = content.Length != 0 ? Convert.ToBase64String(hash) : string.Empty;
                 }
             }
 
