@@ -84,5 +84,25 @@ namespace ServiceInterfaces.Tests
                 Settings.Default.ScriptingFilePath.Remove(script);
             }
         }
+
+        [Fact]
+        public void ScriptingStageCompilesEachScriptOnceForManyItems()
+        {
+            var script = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cs");
+            File.WriteAllText(script, "item.title = GetType().Assembly.FullName;");
+            Settings.Default.ScriptingFilePath.Add(script);
+            try
+            {
+                var first = new ItemReturn();
+                var second = new ItemReturn();
+                ProcessingFramework.ProcessItem(first, new ConnectionParams(), FetchTypeFlags.None);
+                ProcessingFramework.ProcessItem(second, new ConnectionParams(), FetchTypeFlags.None);
+                Assert.Equal(first.title, second.title);
+            }
+            finally
+            {
+                Settings.Default.ScriptingFilePath.Remove(script);
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 using DorbeRex.Search.Logging;
 using RallaRen.Scripting;
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.CodeDom.Compiler;
@@ -36,12 +37,18 @@ namespace DorbeRex.Search.Service.Interfaces.Processing
         private static readonly ILogger log = LogManager.GetLogger(typeof(ScriptingStage));
 
         /// <summary>
+        /// The compiled script of each script path, shared by the threads that run the stage.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, IScript> compiledScripts = new ConcurrentDictionary<string, IScript>();
+
+        /// <summary>
         /// Process the data of an item to transform it
         /// </summary>
         /// <param name="itemReturn">Content, metadata and security info fetched from the source</param>
         /// <param name="param">Connection parameters to access the data source from this server</param>
         /// <remarks>
-        /// Each configured script file is compiled (C# for files ending in .cs, VB otherwise) and run against the item.
+        /// Each configured script file is compiled (C# for files ending in .cs, VB otherwise) once per
+        /// process, on its first item, and run against every item.
         /// </remarks>
         public void ProcessItem(IBaseItemReturn itemReturn, ConnectionParams param)
         {
@@ -58,26 +65,28 @@ namespace DorbeRex.Search.Service.Interfaces.Processing
                 {
                     lang = Scripting.Languages.CSharp;
                 }
-                using (StreamReader inputFile = new StreamReader(scriptPath))
+                IScript script;
+                if (!compiledScripts.TryGetValue(scriptPath, out script))
                 {
-                    // The compiled script references this library from the running assembly's
-                    // folder so that IScript, ItemReturn and ConnectionParams resolve. Each call
-                    // compiles the script again for every item.
-                    CompilerResults results = Scripting.CompileScript(BuildScript(inputFile.ReadToEnd(), lang), Path.Combine(AssemblyDirectory, "DorbeRex.Search.Service.Interfaces.dll"), lang);
-
-                    // A compile failure stops the whole item, and no later script runs.
-                    if (results.Errors.HasErrors)
+                    using (StreamReader inputFile = new StreamReader(scriptPath))
                     {
-                        log.Error($"[ScriptingStage] There was an error compiling the script at: {scriptPath}.Errors {string.Join("\r\n", results.Errors.Cast<CompilerError>())} " );
-                        throw new Exception("[ScriptingStage] There was an error compiling the script at: " + scriptPath + "\r\n" + string.Join("\r\n", results.Errors.Cast<CompilerError>()));
+                        // The compiled script references this library from the running assembly's
+                        // folder so that IScript, ItemReturn and ConnectionParams resolve. The file is
+                        // read and compiled on its first item only; later items reuse the script.
+                        CompilerResults results = Scripting.CompileScript(BuildScript(inputFile.ReadToEnd(), lang), Path.Combine(AssemblyDirectory, "DorbeRex.Search.Service.Interfaces.dll"), lang);
+
+                        // A compile failure stops the whole item, and no later script runs.
+                        if (results.Errors.HasErrors)
+                        {
+                            log.Error($"[ScriptingStage] There was an error compiling the script at: {scriptPath}.Errors {string.Join("\r\n", results.Errors.Cast<CompilerError>())} " );
+                            throw new Exception("[ScriptingStage] There was an error compiling the script at: " + scriptPath + "\r\n" + string.Join("\r\n", results.Errors.Cast<CompilerError>()));
+                        }
+                        // The cast assumes the compiled assembly holds an IScript implementation,
+                        // which the wrapper built by BuildScript always supplies.
+                        script = compiledScripts.GetOrAdd(scriptPath, (IScript)Scripting.FindInterface(results.CompiledAssembly, "IScript"));
                     }
-                    // The cast assumes the compiled assembly holds an IScript implementation,
-                    // which the wrapper built by BuildScript always supplies.
-                    var script = (IScript)Scripting.FindInterface(results.CompiledAssembly, "IScript");
-
-                    script.Run((ItemReturn)itemReturn, param);
-
                 }
+                script.Run((ItemReturn)itemReturn, param);
             }
         }
 
