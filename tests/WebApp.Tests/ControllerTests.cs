@@ -5,13 +5,16 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using DorbeRex.Search.Admin;
 using DorbeRex.Search.Common;
 using DorbeRex.Search.DataAccess;
+using DorbeRex.Search.Service.Interfaces.V4;
 using Moq;
+using RallaRen.Search.Common;
 using RallaRen.Search.WebApp.Configuration;
 using RallaRen.Search.WebApp.Controllers;
 using RallaRen.Search.WebApp.Models;
@@ -83,6 +86,110 @@ namespace WebApp.Tests
                 .Invoke(new TestBenchController(null, null), new object[] { page, null, new TestBenchModel { OnlyEnumeration = true }, new ContentItem(), 0, 0, 0 });
 
             Assert.Equal("Duplicate enumerated item. Please verify that your enumerated results are distinct.", ItemProcessingContext.Warnings.Single().Text);
+        }
+
+        /// <summary>A clone of a web service content source, saved as a new content source.</summary>
+        [Fact]
+        public void ClonedWebServiceContentKeepsTheStoredPipelineCredentials()
+        {
+            var contents = new Mock<IContentService<WsContentItem>>();
+            contents.Setup(s => s.Get(9)).Returns(() => new WsContentItem { Id = 9, ConnectionId = -1, PipelineServiceAuthInfo = new LoginInformation { AuthenticationType = AuthenticationMode.AlternateCredentials, UserAccount = "svc", Password = "pipe-secret" } });
+            var data = new Mock<IDalServiceFactory> { DefaultValue = DefaultValue.Mock };
+            data.Setup(f => f.GetWsContentService()).Returns(contents.Object);
+            string saved = null;
+            contents.Setup(s => s.Save(It.IsAny<WsContentItem>())).Callback<WsContentItem>(c => saved = c.PipelineServiceAuthInfo.Password);
+            var controller = new WsContentsController(data.Object, new Mock<IAuditLogService>().Object);
+
+            controller.Create(controller.CloneContent(9));
+
+            Assert.Equal("pipe-secret", saved);
+        }
+
+        static readonly ConfigurationItem NullDirectory = new ConfigurationItem { TargetDirectory = new TargetDirectorySettings { Type = "NullDirectory" } };
+
+        [Fact]
+        public void TestBenchBuildsTheDirectoryReaderOfEachConnection()
+        {
+            var connections = new Mock<IConnectionService<ConnectionItem>>();
+            var data = new Mock<IDalServiceFactory> { DefaultValue = DefaultValue.Mock };
+            data.Setup(f => f.GetConnectionService()).Returns(connections.Object);
+            data.Setup(f => f.GetConfigurationService().Get()).Returns(NullDirectory);
+            foreach (var connectionId in new[] { 41, 42 })
+            {
+                var controller = new TestBenchController(data.Object, null);
+                typeof(TestBenchController).GetField("_connectionId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(controller, connectionId);
+                // The crawl source, built after the reader, needs a connector there is none of.
+                Assert.ThrowsAny<TargetInvocationException>(() => typeof(TestBenchController).GetMethod("BuildCrawlSource", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(controller, new object[] { "", new TestBenchModel(), "", new TestBenchOutput() }));
+            }
+
+            connections.Verify(s => s.Get(42));
+        }
+
+        /// <summary>One item fetched through the test bench's single-item path from a stand-in crawl source.</summary>
+        static TestBenchOutput.Item TestBenchItem(TestBenchController controller, TestBenchModel model, bool supportsLoggingEngine, Func<CrawlItemData> fetch)
+        {
+            var source = new Mock<iCrawlSource>();
+            int members, groups;
+            source.Setup(s => s.GetItem(It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<FetchTypeFlags>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<bool>(), out members, out groups)).Returns(fetch);
+            source.Object.supportsLoggingEngine = supportsLoggingEngine;
+            var adapter = (CrawlSourceAdapter)FormatterServices.GetUninitializedObject(typeof(CrawlSourceAdapter));
+            typeof(CrawlSourceAdapter).GetProperty("CrawlSource").SetValue(adapter, source.Object);
+            model.Output = new TestBenchOutput();
+            typeof(TestBenchController).GetMethod("ProcessItem", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(CrawlSourceAdapter), typeof(string), typeof(TestBenchModel), typeof(int), typeof(int) }, null)
+                .Invoke(controller, new object[] { adapter, "dorberex://ws/data.txt?contentid=5&id=7&subid=a&fid=f&fsubid=&csid=0", model, 1, 3 });
+            return model.Output.Items.Single();
+        }
+
+        /// <summary>A test bench user check over the null directory, with the given user mappings.</summary>
+        static TestBenchController ValidatingTestBench(Mock<IUserMappingService> mappings)
+        {
+            var data = new Mock<IDalServiceFactory> { DefaultValue = DefaultValue.Mock };
+            data.Setup(f => f.GetConnectionService().Get(It.IsAny<int>())).Returns(new ConnectionItem());
+            data.Setup(f => f.GetConfigurationService().Get()).Returns(NullDirectory);
+            data.Setup(f => f.GetUserMappingService()).Returns(mappings.Object);
+            return new TestBenchController(data.Object, null);
+        }
+
+        [Fact]
+        public void TestBenchShowsAnItemOfAConnectorWithoutTheLoggingEngine()
+        {
+            var item = TestBenchItem(new TestBenchController(null, null), new TestBenchModel(), false, () => new CrawlItemData { Title = "Budget 2024" });
+
+            Assert.Equal("Budget 2024", item.Title);
+        }
+
+        [Fact]
+        public void TestBenchValidatesAUserOnAnItemWithoutThePublicFlag()
+        {
+            var item = TestBenchItem(ValidatingTestBench(new Mock<IUserMappingService>()), new TestBenchModel { AccessValidationUser = "ann" }, true, () => new CrawlItemData { Title = "Budget 2024" });
+
+            Assert.Equal("Budget 2024", item.Title);
+            Assert.False(item.PermissionValidationResult.HasAccess);
+        }
+
+        [Fact]
+        public void TestBenchLooksTheUserMappingUpOnTheMasterSecurityConnection()
+        {
+            var mappings = new Mock<IUserMappingService>();
+            mappings.Setup(s => s.GetByUsernameAndConnectionId("ann", 8)).Returns(new[] { new UserMappingItem { Title = "ann.source" } });
+            var controller = ValidatingTestBench(mappings);
+            typeof(TestBenchController).GetField("_masterSecurityConnectionId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(controller, 8);
+            var data = new CrawlItemData { Title = "Budget 2024" };
+            data.metadata.Add(new SPWMetaData(false, SPWMetaData.DataTypeEnum.SPWMDataString, "True", "escbase_ispublic", false, false));
+
+            var item = TestBenchItem(controller, new TestBenchModel { AccessValidationUser = "ann" }, true, () => data);
+
+            Assert.True(item.PermissionValidationResult.HasAccess);
+            Assert.Null(item.PermissionValidationResult.Error);
+        }
+
+        [Fact]
+        public void TestBenchItemThatFailsToLoadCarriesTheError()
+        {
+            var item = TestBenchItem(new TestBenchController(null, null), new TestBenchModel(), true, () => throw new ApplicationException("The item is locked by another user."));
+
+            Assert.Contains("The item is locked by another user.", item.Errors.Single());
         }
 
         /// <summary>

@@ -300,8 +300,11 @@ namespace RallaRen.Search.WebApp.Controllers
 
         private void PrepareForCollectTheCSTrace(CrawlSourceAdapter ics)
         {
+            // A connector without the logging engine gets a sniffer that is not attached, so its
+            // traces stay empty.
             if (!ics.CrawlSource.supportsLoggingEngine)
             {
+                m_LogSniffer = m_LogSniffer ?? new LogSniffer();
                 return;
             }
 
@@ -480,8 +483,9 @@ namespace RallaRen.Search.WebApp.Controllers
                         itemOutput.Chunks.Add(GenerateTestBenchOutputForItem(itemData.ChildChunks[chunkIndex], chunkIndex, connectionId, model));
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    ItemProcessingContext.AddError(Source.ConnectivityHub, ex.ToString());
                     itemOutput = new TestBenchOutput.Item
                     {
                         Index = itemIndex,
@@ -547,9 +551,9 @@ namespace RallaRen.Search.WebApp.Controllers
 
         private CrawlSourceAdapter BuildCrawlSource(string logpath, TestBenchModel model, string connectionType, TestBenchOutput output)
         {
-            // The directory reader is cached for ten minutes and reused across runs. Only a cache
-            // miss builds it from the connection in _connectionId.
-            var targetDirectoryReader = m_CacheService.Get<ITargetDirectoryReader>(TargetDirectoryCacheKey);
+            // The directory reader is cached per connection for ten minutes and reused across runs.
+            // Only a cache miss builds it from the connection in _connectionId.
+            var targetDirectoryReader = m_CacheService.Get<ITargetDirectoryReader>(TargetDirectoryCacheKey + _connectionId);
 
             if (targetDirectoryReader == null)
             {
@@ -557,17 +561,17 @@ namespace RallaRen.Search.WebApp.Controllers
                 var sqlConnection = sqlConnectionService.Get(_connectionId);
 
                 targetDirectoryReader = TargetDirectoryFactory.Create(_dalServiceFactory, sqlConnection);
-                m_CacheService.Insert(TargetDirectoryCacheKey, targetDirectoryReader, new TimeSpan(0, 10, 0));
+                m_CacheService.Insert(TargetDirectoryCacheKey + _connectionId, targetDirectoryReader, new TimeSpan(0, 10, 0));
             }
 
             var crawlSource = new CrawlSourceAdapter(model.SelectedContentId, 0, logpath, "TestBench", _dalServiceFactory, new CrawlSourceFactory(), false, targetDirectoryReader);
 
-            // The sniffer is attached before the logging level is set below, because that line
-            // goes through LoggingContext.Current.LogSniffer.
+            // The sniffer is prepared before the logging level is set below. When attached, it is
+            // also LoggingContext.Current.LogSniffer.
             PrepareForCollectTheCSTrace(crawlSource);
 
             // Disable any default logging.
-            LoggingContext.Current.LogSniffer.LogLevel = LogLevel.Off;
+            m_LogSniffer.LogLevel = LogLevel.Off;
             
             if (crawlSource.CrawlSource.initErrors != "") _logger.Info("<B>Class Factory Init Error:" + crawlSource.CrawlSource.initErrors + "</B>");
 
@@ -827,7 +831,7 @@ namespace RallaRen.Search.WebApp.Controllers
                     else
                     {
                         var userMappingService = _dalServiceFactory.GetUserMappingService();
-                        var sourceSystemMappedUser = userMappingService.GetByUsernameAndConnectionId(model.AccessValidationUser, connectionId).FirstOrDefault();
+                        var sourceSystemMappedUser = userMappingService.GetByUsernameAndConnectionId(model.AccessValidationUser, _masterSecurityConnectionId != 0 ? _masterSecurityConnectionId : connectionId).FirstOrDefault();
 
                         if (sourceSystemMappedUser == null)
                         {
@@ -843,8 +847,9 @@ namespace RallaRen.Search.WebApp.Controllers
                             _securityValidator = GetUserLevelSecurityValidator(cid.metadata.isBADocACL, _connectionId);
 
                         // Public status is read back from the escbase_ispublic permission property
-                        // built above. Its text must parse as a boolean.
-                        var isPublic = itemOutput.PermissionProperties.Where(p => p.Name.ToLower() == "escbase_ispublic").Select(p => bool.Parse(p.Value)).First();
+                        // built above. Its text must parse as a boolean; an item without it is not
+                        // public.
+                        var isPublic = itemOutput.PermissionProperties.Where(p => p.Name.ToLower() == "escbase_ispublic").Select(p => bool.Parse(p.Value)).FirstOrDefault();
 
                         // A public item grants access to everyone, so membership is not evaluated.
                         if (isPublic)

@@ -106,6 +106,14 @@ namespace RallaRen.Search.WebApp.Controllers
             return target;
         }
 
+        public override WsContentItem Create(WsContentItem model)
+        {
+            // A clone is saved as a new item and carries the hidden credentials of the content it
+            // was cloned from; they are restored from ClonedContentId.
+            _cloneHelper.Deobfuscate(model, x => _dalServiceFactory.GetWsContentService().Get(x));
+            return base.Create(model);
+        }
+
         [HttpPut]
         [Route("{id}")]
         public override WsContentItem Update(int id, WsContentItem model)
