@@ -7,7 +7,8 @@ namespace Foundation.Tests
 {
     /// <summary>
     /// Runs the built RallaRen.Elevate.exe under Mono in a virtual X display (xvfb-run), pressing
-    /// Return until it exits so that a message box it shows is closed.
+    /// Return until it exits so that a message box it shows is closed. The display does not reset
+    /// when a key press's client disconnects, so Elevate's own connection is never refused.
     /// </summary>
     public class ElevateTests
     {
@@ -15,7 +16,7 @@ namespace Foundation.Tests
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RallaRen.Elevate.exe");
             string script = "mono '" + exe + "' " + arguments + " & p=$!; while kill -0 $p 2>/dev/null; do sleep 1; xdotool key Return 2>/dev/null; done; wait $p";
-            var start = new ProcessStartInfo("xvfb-run", "-a sh -c \"" + script.Replace("\"", "\\\"").Replace("$", "\\$") + "\"") { UseShellExecute = false };
+            var start = new ProcessStartInfo("xvfb-run", "-a --server-args=-noreset sh -c \"" + script.Replace("\"", "\\\"").Replace("$", "\\$") + "\"") { UseShellExecute = false };
             using (Process process = Process.Start(start))
             {
                 Assert.True(process.WaitForExit(120000));
